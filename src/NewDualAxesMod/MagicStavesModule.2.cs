@@ -10,7 +10,6 @@ using Jotunn.Extensions;
 using Jotunn.Managers;
 using Jotunn.Utils;
 using UnityEngine;
-using ProjectPathOfTheFallen.Skills;
 
 namespace NewDualAxesMod
 {

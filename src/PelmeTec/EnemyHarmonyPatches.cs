@@ -503,7 +503,7 @@ namespace PelmeTec
                 // Hold interactions fall through to the original unchanged.
                 if (hold || __instance == null) return true;
 
-                if (CursedDungeonSystem.IsExitTeleportSealed(__instance, forTeleportActivation: true))
+                if (CursedDungeonSystem.IsExitTeleportSealed(__instance, allowSpawnFallback: true))
                 {
                     if (character != null)
                         character.Message(MessageHud.MessageType.Center, EnemyLocalization.Loc("$ceo_cursed_exit_locked"));
@@ -531,7 +531,7 @@ namespace PelmeTec
                 Player player = collider.GetComponent<Player>();
                 if (player == null || player != Player.m_localPlayer) return true;
 
-                if (CursedDungeonSystem.IsExitTeleportSealed(__instance, forTeleportActivation: true))
+                if (CursedDungeonSystem.IsExitTeleportSealed(__instance, allowSpawnFallback: true))
                 {
                     // Messages are throttled to one every 2 s. Returning false still blocks every
                     // entry.
@@ -558,7 +558,7 @@ namespace PelmeTec
             {
                 if (__instance == null) return;
 
-                if (CursedDungeonSystem.IsExitTeleportSealed(__instance, forTeleportActivation: false))
+                if (CursedDungeonSystem.IsExitTeleportSealed(__instance, allowSpawnFallback: false))
                     __result = EnemyLocalization.Loc("$ceo_cursed_exit_hover");
             }
         }

@@ -213,7 +213,7 @@ namespace PelroNix
                     RPPlayerClassManager.SyncClassToZDO(__instance, cls);
                     RPClassEvolutionManager.SyncEvolutionToZDO(__instance);
                     RPPlayerClassManager.EnsureStatusEffects(__instance, cls);
-                    RPPlayerClassManager.RefreshMaxVitals(__instance, force: true);
+                    RPPlayerClassManager.RefreshMaxVitals(__instance, refill: false);
                 }
             }
         }

@@ -277,7 +277,7 @@ namespace PelroNix
                     slowComp = c.gameObject.AddComponent<HunterEnemySlowComponent>();
                 }
                 // Targets in the volley move at 75% speed for 4 s.
-                slowComp.ApplySlow(slowMultiplier: 0.75f, durationSec: 4f);
+                slowComp.ApplySlow(speedMult: 0.75f, duration: 4f);
                 
                 HitData hit = new HitData();
                 hit.m_damage.m_pierce = dmgAmount;

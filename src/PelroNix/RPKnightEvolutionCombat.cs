@@ -460,7 +460,7 @@ namespace PelroNix
             facing.Normalize();
 
             Vector3 origin = knight.transform.position + Vector3.up * 0.35f;
-            RPWarriorEvolutionCombat.SpawnGroundFissureVfx(origin, facing, red: false);
+            RPWarriorEvolutionCombat.SpawnGroundFissureVfx(origin, facing, earthquake: false);
             SpawnShieldSparkVfx(origin + facing * 1.4f, gold: false);
 
             float armor = GetKnightEquipmentArmorForScaling(knight);

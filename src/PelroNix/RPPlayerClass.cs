@@ -400,7 +400,7 @@ namespace PelroNix
             if (args == null || args.Length == 0 ||
                 string.Equals(args[0], "ui", StringComparison.OrdinalIgnoreCase))
             {
-                RPClassSelectionUI.Open(cannotClose: false, centerOnPlayer: true);
+                RPClassSelectionUI.Open(isRespecFromScroll: false, forceAllowCancel: true);
                 Console.instance.Print("Opened RP Class selection UI.");
                 return;
             }
@@ -410,7 +410,7 @@ namespace PelroNix
                 // Resetting goes through SetPlayerClass, so the class trees are cleared when a
                 // class was set.
                 RPPlayerClassManager.SetPlayerClass(p, RPClassType.None, refillVitals: false, showBanner: false);
-                RPClassSelectionUI.Open(cannotClose: false, centerOnPlayer: false);
+                RPClassSelectionUI.Open(isRespecFromScroll: false, forceAllowCancel: true);
                 Console.instance.Print("Player RP class reset. Selection UI opened.");
                 return;
             }

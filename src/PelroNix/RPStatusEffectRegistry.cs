@@ -92,6 +92,7 @@ public static class RPStatusEffectRegistry
 		RPThiefEvolutionCombat.RegisterEvolutionStatusEffects();
 		RPHunterEvolutionCombat.RegisterEvolutionStatusEffects();
 		RPSorcererEvolutionCombat.RegisterEvolutionStatusEffects();
+		RPBeggarEvolutionCombat.RegisterEvolutionStatusEffects();
 		// Set last, after markers, passives and evolution effects are all added.
 		s_registered = true;
 	}

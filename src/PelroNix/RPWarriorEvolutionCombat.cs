@@ -470,6 +470,15 @@ namespace PelroNix
                     applied.ResetTime();
                 }
             }
+
+            // The horn is heard by allies within 10 m: each gets the stance on its owner's client.
+            var allies = new List<Player>();
+            Player.GetPlayersInRange(caster.transform.position, 10f, allies);
+            foreach (var ally in allies)
+            {
+                var allyNv = ally != caster ? RPPlayerClassManager.GetNetView(ally) : null;
+                if (allyNv != null && allyNv.IsValid()) allyNv.InvokeRPC(RpcApplyBattleHorn, RelicDuration);
+            }
         }
 
         public static void ApplyBattleHornBuffLocal(Player target, float durationSeconds)
@@ -749,6 +758,15 @@ namespace PelroNix
                 h.m_skill = Skills.SkillType.None;
                 h.SetAttacker(attacker);
                 c.Damage(h);
+
+                // The fissure sunders the armour of each enemy it hits for 8 s (+15% physical
+                // damage taken), kept locally and in the ZDO for the other clients.
+                var sunder = c.GetComponent<WarriorValhallaSunderComponent>();
+                if (sunder == null) sunder = c.gameObject.AddComponent<WarriorValhallaSunderComponent>();
+                sunder.ExpireTime = Time.time + 8f;
+                var cnv = RPPlayerClassManager.GetNetView(c);
+                if (cnv != null && cnv.IsValid() && cnv.GetZDO() != null && ZNet.instance != null)
+                    cnv.GetZDO().Set(ZdoValhallaSunderUntil, (float)(ZNet.instance.GetTimeSeconds() + 8.0));
             }
         }
 

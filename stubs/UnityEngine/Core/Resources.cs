@@ -1,0 +1,87 @@
+// Stand-in for the engine's Resources: built-in assets are made on request; FindObjectsOfTypeAll looks
+// through every live Object, inactive ones included.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public static partial class Resources
+    {
+        private static readonly Dictionary<string, Object> s_builtin = new Dictionary<string, Object>();
+
+        public static T GetBuiltinResource<T>(string path) where T : Object
+        {
+            return (T)GetBuiltinResource(typeof(T), path);
+        }
+
+        public static Object GetBuiltinResource(Type type, string path)
+        {
+            string key = type.FullName + "|" + path;
+            Object o;
+            if (s_builtin.TryGetValue(key, out o) && o)
+            {
+                return o;
+            }
+            o = (Object)Activator.CreateInstance(type, true);
+            string n = path ?? string.Empty;
+            int dot = n.LastIndexOf('.');
+            o.name = dot > 0 ? n.Substring(0, dot) : n;
+            s_builtin[key] = o;
+            return o;
+        }
+
+        public static T Load<T>(string path) where T : Object
+        {
+            return null;
+        }
+
+        public static Object Load(string path)
+        {
+            return null;
+        }
+
+        public static Object Load(string path, Type systemTypeInstance)
+        {
+            return null;
+        }
+
+        public static T[] LoadAll<T>(string path) where T : Object
+        {
+            return new T[0];
+        }
+
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object
+        {
+            return Object.FindAll<T>(typeof(T), true).ToArray();
+        }
+
+        public static Object[] FindObjectsOfTypeAll(Type type)
+        {
+            return Object.FindAll<Object>(type, true).ToArray();
+        }
+
+        public static AsyncOperation UnloadUnusedAssets()
+        {
+            return new AsyncOperation();
+        }
+
+        public static void UnloadAsset(Object assetToUnload)
+        {
+        }
+    }
+
+    public partial class AsyncOperation : YieldInstruction
+    {
+        public bool isDone
+        {
+            get { return true; }
+        }
+
+        public float progress
+        {
+            get { return 1f; }
+        }
+
+        public bool allowSceneActivation { get; set; } = true;
+    }
+}

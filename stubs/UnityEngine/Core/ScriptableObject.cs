@@ -1,0 +1,49 @@
+// Stand-in for the engine's ScriptableObject: plain data object created with CreateInstance.
+using System;
+
+namespace UnityEngine
+{
+    public partial class ScriptableObject : Object
+    {
+        public ScriptableObject()
+        {
+        }
+
+        public static T CreateInstance<T>() where T : ScriptableObject
+        {
+            return (T)CreateInstance(typeof(T));
+        }
+
+        public static ScriptableObject CreateInstance(Type type)
+        {
+            if (type == null || type.IsAbstract || !typeof(ScriptableObject).IsAssignableFrom(type))
+            {
+                return null;
+            }
+            var so = (ScriptableObject)Activator.CreateInstance(type, true);
+            EngineLoop.AwakeScriptableObject(so);
+            return so;
+        }
+
+        public static ScriptableObject CreateInstance(string className)
+        {
+            foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
+            {
+                Type t;
+                try
+                {
+                    t = asm.GetType(className, false);
+                }
+                catch (Exception)
+                {
+                    continue;
+                }
+                if (t != null)
+                {
+                    return CreateInstance(t);
+                }
+            }
+            return null;
+        }
+    }
+}

@@ -1,0 +1,404 @@
+// Stand-in for the engine's Matrix4x4: a plain column-vector 4x4 matrix (mRC = row R, column C).
+using System;
+
+namespace UnityEngine
+{
+    [Serializable]
+    public partial struct Matrix4x4 : IEquatable<Matrix4x4>
+    {
+        public float m00, m10, m20, m30;
+        public float m01, m11, m21, m31;
+        public float m02, m12, m22, m32;
+        public float m03, m13, m23, m33;
+
+        public Matrix4x4(Vector4 column0, Vector4 column1, Vector4 column2, Vector4 column3)
+        {
+            m00 = column0.x; m10 = column0.y; m20 = column0.z; m30 = column0.w;
+            m01 = column1.x; m11 = column1.y; m21 = column1.z; m31 = column1.w;
+            m02 = column2.x; m12 = column2.y; m22 = column2.z; m32 = column2.w;
+            m03 = column3.x; m13 = column3.y; m23 = column3.z; m33 = column3.w;
+        }
+
+        public float this[int row, int column]
+        {
+            get { return this[row + column * 4]; }
+            set { this[row + column * 4] = value; }
+        }
+
+        public float this[int index]
+        {
+            get
+            {
+                switch (index)
+                {
+                    case 0: return m00;
+                    case 1: return m10;
+                    case 2: return m20;
+                    case 3: return m30;
+                    case 4: return m01;
+                    case 5: return m11;
+                    case 6: return m21;
+                    case 7: return m31;
+                    case 8: return m02;
+                    case 9: return m12;
+                    case 10: return m22;
+                    case 11: return m32;
+                    case 12: return m03;
+                    case 13: return m13;
+                    case 14: return m23;
+                    case 15: return m33;
+                    default: throw new IndexOutOfRangeException("Invalid matrix index");
+                }
+            }
+            set
+            {
+                switch (index)
+                {
+                    case 0: m00 = value; break;
+                    case 1: m10 = value; break;
+                    case 2: m20 = value; break;
+                    case 3: m30 = value; break;
+                    case 4: m01 = value; break;
+                    case 5: m11 = value; break;
+                    case 6: m21 = value; break;
+                    case 7: m31 = value; break;
+                    case 8: m02 = value; break;
+                    case 9: m12 = value; break;
+                    case 10: m22 = value; break;
+                    case 11: m32 = value; break;
+                    case 12: m03 = value; break;
+                    case 13: m13 = value; break;
+                    case 14: m23 = value; break;
+                    case 15: m33 = value; break;
+                    default: throw new IndexOutOfRangeException("Invalid matrix index");
+                }
+            }
+        }
+
+        public static Matrix4x4 zero { get { return new Matrix4x4(); } }
+
+        public static Matrix4x4 identity
+        {
+            get
+            {
+                Matrix4x4 m = new Matrix4x4();
+                m.m00 = 1f;
+                m.m11 = 1f;
+                m.m22 = 1f;
+                m.m33 = 1f;
+                return m;
+            }
+        }
+
+        public bool isIdentity { get { return Equals(identity); } }
+
+        public Vector4 GetColumn(int index)
+        {
+            return new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
+        }
+
+        public Vector4 GetRow(int index)
+        {
+            return new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
+        }
+
+        public void SetColumn(int index, Vector4 column)
+        {
+            this[0, index] = column.x;
+            this[1, index] = column.y;
+            this[2, index] = column.z;
+            this[3, index] = column.w;
+        }
+
+        public void SetRow(int index, Vector4 row)
+        {
+            this[index, 0] = row.x;
+            this[index, 1] = row.y;
+            this[index, 2] = row.z;
+            this[index, 3] = row.w;
+        }
+
+        public Vector3 GetPosition()
+        {
+            return new Vector3(m03, m13, m23);
+        }
+
+        public Vector3 lossyScale
+        {
+            get
+            {
+                return new Vector3(
+                    new Vector3(m00, m10, m20).magnitude,
+                    new Vector3(m01, m11, m21).magnitude,
+                    new Vector3(m02, m12, m22).magnitude);
+            }
+        }
+
+        public Quaternion rotation
+        {
+            get
+            {
+                Vector3 r = new Vector3(m00, m10, m20).normalized;
+                Vector3 u = new Vector3(m01, m11, m21).normalized;
+                Vector3 f = new Vector3(m02, m12, m22).normalized;
+                return Quaternion.FromBasis(r, u, f);
+            }
+        }
+
+        public static Matrix4x4 Translate(Vector3 v)
+        {
+            Matrix4x4 m = identity;
+            m.m03 = v.x;
+            m.m13 = v.y;
+            m.m23 = v.z;
+            return m;
+        }
+
+        public static Matrix4x4 Scale(Vector3 v)
+        {
+            Matrix4x4 m = identity;
+            m.m00 = v.x;
+            m.m11 = v.y;
+            m.m22 = v.z;
+            return m;
+        }
+
+        public static Matrix4x4 Rotate(Quaternion q)
+        {
+            float x2 = q.x * 2f, y2 = q.y * 2f, z2 = q.z * 2f;
+            float xx = q.x * x2, yy = q.y * y2, zz = q.z * z2;
+            float xy = q.x * y2, xz = q.x * z2, yz = q.y * z2;
+            float wx = q.w * x2, wy = q.w * y2, wz = q.w * z2;
+            Matrix4x4 m = identity;
+            m.m00 = 1f - (yy + zz); m.m01 = xy - wz; m.m02 = xz + wy;
+            m.m10 = xy + wz; m.m11 = 1f - (xx + zz); m.m12 = yz - wx;
+            m.m20 = xz - wy; m.m21 = yz + wx; m.m22 = 1f - (xx + yy);
+            return m;
+        }
+
+        public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
+        {
+            Matrix4x4 m = Rotate(q);
+            m.m00 *= s.x; m.m10 *= s.x; m.m20 *= s.x;
+            m.m01 *= s.y; m.m11 *= s.y; m.m21 *= s.y;
+            m.m02 *= s.z; m.m12 *= s.z; m.m22 *= s.z;
+            m.m03 = pos.x;
+            m.m13 = pos.y;
+            m.m23 = pos.z;
+            return m;
+        }
+
+        public void SetTRS(Vector3 pos, Quaternion q, Vector3 s)
+        {
+            this = TRS(pos, q, s);
+        }
+
+        public Matrix4x4 transpose
+        {
+            get
+            {
+                Matrix4x4 t = new Matrix4x4();
+                for (int r = 0; r < 4; r++)
+                {
+                    for (int c = 0; c < 4; c++)
+                    {
+                        t[r, c] = this[c, r];
+                    }
+                }
+                return t;
+            }
+        }
+
+        public Matrix4x4 inverse { get { return Inverse(this); } }
+
+        public float determinant
+        {
+            get
+            {
+                float[,] a = ToArray(this);
+                float det;
+                Invert(a, out det);
+                return det;
+            }
+        }
+
+        public static Matrix4x4 Inverse(Matrix4x4 m)
+        {
+            float[,] a = ToArray(m);
+            float det;
+            float[,] inv = Invert(a, out det);
+            if (inv == null)
+            {
+                return zero;
+            }
+            Matrix4x4 r = new Matrix4x4();
+            for (int i = 0; i < 4; i++)
+            {
+                for (int j = 0; j < 4; j++)
+                {
+                    r[i, j] = inv[i, j];
+                }
+            }
+            return r;
+        }
+
+        private static float[,] ToArray(Matrix4x4 m)
+        {
+            float[,] a = new float[4, 4];
+            for (int i = 0; i < 4; i++)
+            {
+                for (int j = 0; j < 4; j++)
+                {
+                    a[i, j] = m[i, j];
+                }
+            }
+            return a;
+        }
+
+        // Gauss-Jordan elimination with partial pivoting, in double precision.
+        private static float[,] Invert(float[,] src, out float det)
+        {
+            double[,] a = new double[4, 8];
+            for (int i = 0; i < 4; i++)
+            {
+                for (int j = 0; j < 4; j++)
+                {
+                    a[i, j] = src[i, j];
+                }
+                a[i, i + 4] = 1.0;
+            }
+            double d = 1.0;
+            for (int col = 0; col < 4; col++)
+            {
+                int pivot = col;
+                for (int r = col + 1; r < 4; r++)
+                {
+                    if (Math.Abs(a[r, col]) > Math.Abs(a[pivot, col]))
+                    {
+                        pivot = r;
+                    }
+                }
+                if (Math.Abs(a[pivot, col]) < 1e-12)
+                {
+                    det = 0f;
+                    return null;
+                }
+                if (pivot != col)
+                {
+                    for (int j = 0; j < 8; j++)
+                    {
+                        double tmp = a[col, j];
+                        a[col, j] = a[pivot, j];
+                        a[pivot, j] = tmp;
+                    }
+                    d = -d;
+                }
+                double p = a[col, col];
+                d *= p;
+                for (int j = 0; j < 8; j++)
+                {
+                    a[col, j] /= p;
+                }
+                for (int r = 0; r < 4; r++)
+                {
+                    if (r == col)
+                    {
+                        continue;
+                    }
+                    double f = a[r, col];
+                    if (f == 0.0)
+                    {
+                        continue;
+                    }
+                    for (int j = 0; j < 8; j++)
+                    {
+                        a[r, j] -= f * a[col, j];
+                    }
+                }
+            }
+            float[,] result = new float[4, 4];
+            for (int i = 0; i < 4; i++)
+            {
+                for (int j = 0; j < 4; j++)
+                {
+                    result[i, j] = (float)a[i, j + 4];
+                }
+            }
+            det = (float)d;
+            return result;
+        }
+
+        public Vector3 MultiplyPoint(Vector3 p)
+        {
+            float x = m00 * p.x + m01 * p.y + m02 * p.z + m03;
+            float y = m10 * p.x + m11 * p.y + m12 * p.z + m13;
+            float z = m20 * p.x + m21 * p.y + m22 * p.z + m23;
+            float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
+            if (w != 0f && w != 1f)
+            {
+                return new Vector3(x / w, y / w, z / w);
+            }
+            return new Vector3(x, y, z);
+        }
+
+        public Vector3 MultiplyPoint3x4(Vector3 p)
+        {
+            return new Vector3(
+                m00 * p.x + m01 * p.y + m02 * p.z + m03,
+                m10 * p.x + m11 * p.y + m12 * p.z + m13,
+                m20 * p.x + m21 * p.y + m22 * p.z + m23);
+        }
+
+        public Vector3 MultiplyVector(Vector3 v)
+        {
+            return new Vector3(
+                m00 * v.x + m01 * v.y + m02 * v.z,
+                m10 * v.x + m11 * v.y + m12 * v.z,
+                m20 * v.x + m21 * v.y + m22 * v.z);
+        }
+
+        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
+        {
+            Matrix4x4 r = new Matrix4x4();
+            for (int i = 0; i < 4; i++)
+            {
+                for (int j = 0; j < 4; j++)
+                {
+                    r[i, j] = a[i, 0] * b[0, j] + a[i, 1] * b[1, j] + a[i, 2] * b[2, j] + a[i, 3] * b[3, j];
+                }
+            }
+            return r;
+        }
+
+        public static Vector4 operator *(Matrix4x4 m, Vector4 v)
+        {
+            return new Vector4(
+                m.m00 * v.x + m.m01 * v.y + m.m02 * v.z + m.m03 * v.w,
+                m.m10 * v.x + m.m11 * v.y + m.m12 * v.z + m.m13 * v.w,
+                m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
+                m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
+        }
+
+        public static bool operator ==(Matrix4x4 a, Matrix4x4 b) { return a.Equals(b); }
+        public static bool operator !=(Matrix4x4 a, Matrix4x4 b) { return !a.Equals(b); }
+
+        public bool Equals(Matrix4x4 other)
+        {
+            for (int i = 0; i < 16; i++)
+            {
+                if (this[i] != other[i])
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        public override bool Equals(object other) { return other is Matrix4x4 m && Equals(m); }
+
+        public override int GetHashCode()
+        {
+            return GetColumn(0).GetHashCode() ^ (GetColumn(1).GetHashCode() << 2) ^ (GetColumn(2).GetHashCode() >> 2) ^ (GetColumn(3).GetHashCode() >> 1);
+        }
+    }
+}

@@ -1,0 +1,66 @@
+// Stand-in for TextMesh Pro's text components and enums: plain settings; nothing is drawn.
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace TMPro
+{
+    public enum TextAlignmentOptions
+    {
+        TopLeft = 257,
+        Top = 258,
+        TopRight = 260,
+        Left = 513,
+        Center = 514,
+        Right = 516,
+        BottomLeft = 1025,
+        Bottom = 1026,
+        BottomRight = 1028
+    }
+
+    public enum TextOverflowModes
+    {
+        Overflow = 0,
+        Ellipsis = 1,
+        Masking = 2,
+        Truncate = 3
+    }
+
+    public enum TextWrappingModes
+    {
+        NoWrap = 0,
+        Normal = 1,
+        PreserveWhitespace = 2,
+        PreserveWhitespaceNoWrap = 3
+    }
+
+    public enum FontStyles
+    {
+        Normal = 0,
+        Bold = 1,
+        Italic = 2,
+        Underline = 4
+    }
+
+    public partial class TMP_FontAsset : ScriptableObject
+    {
+    }
+
+    public partial class TMP_Text : MaskableGraphic
+    {
+        public virtual string text { get; set; } = string.Empty;
+        public float fontSize { get; set; } = 36f;
+        public float fontSizeMin { get; set; } = 18f;
+        public float fontSizeMax { get; set; } = 72f;
+        public bool enableAutoSizing { get; set; }
+        public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
+        public TextOverflowModes overflowMode { get; set; } = TextOverflowModes.Overflow;
+        public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
+        public bool richText { get; set; } = true;
+        public FontStyles fontStyle { get; set; } = FontStyles.Normal;
+        public TMP_FontAsset font { get; set; }
+    }
+
+    public partial class TextMeshProUGUI : TMP_Text
+    {
+    }
+}

@@ -1,0 +1,266 @@
+// Stand-ins for the game's character helpers: CharacterAnimEvent, ZSyncAnimation, VisEquipment, EnemyHud, DamageText, CreatureSpawner, Smoke and Ragdoll: plain, only what src/ calls.
+using System.Collections.Generic;
+using TMPro;
+using UnityEngine;
+
+public partial class CharacterAnimEvent : MonoBehaviour
+{
+    protected Character m_character;
+    protected Animator m_animator;
+    protected float m_pauseTimer;
+
+    protected virtual void Awake()
+    {
+        m_character = GetComponentInParent<Character>();
+        m_animator = GetComponent<Animator>();
+    }
+
+    public void CustomFixedUpdate(float fixedDeltaTime)
+    {
+        if (m_pauseTimer > 0f)
+        {
+            m_pauseTimer -= fixedDeltaTime;
+        }
+    }
+
+    public void OnAttackTrigger()
+    {
+        if (m_character != null)
+        {
+            m_character.OnAttackTrigger();
+        }
+    }
+
+    public void Pause(float pauseDuration)
+    {
+        m_pauseTimer = pauseDuration;
+    }
+}
+
+public partial class ZSyncAnimation : MonoBehaviour
+{
+    private readonly Dictionary<string, bool> m_bools = new Dictionary<string, bool>();
+    private readonly Dictionary<string, float> m_floats = new Dictionary<string, float>();
+    private readonly List<string> m_triggers = new List<string>();
+
+    public void SetTrigger(string name)
+    {
+        m_triggers.Add(name);
+    }
+
+    public void SetBool(string name, bool value)
+    {
+        m_bools[name] = value;
+    }
+
+    public bool GetBool(string name)
+    {
+        bool value;
+        return m_bools.TryGetValue(name, out value) && value;
+    }
+
+    public void SetFloat(string name, float value)
+    {
+        m_floats[name] = value;
+    }
+
+    public void SetSpeed(float speed)
+    {
+        m_floats["speed"] = speed;
+    }
+}
+
+public partial class VisEquipment : MonoBehaviour
+{
+    public SkinnedMeshRenderer m_bodyModel;
+    public Transform m_leftHand;
+    public Transform m_rightHand;
+    public Transform m_helmet;
+    public Transform m_backShield;
+    public Transform m_backMelee;
+    public Transform m_backTwohandedMelee;
+    public Transform m_backBow;
+    public Transform m_backTool;
+    public Transform m_backAtgeir;
+    public bool m_isPlayer;
+}
+
+public partial class EnemyHud : MonoBehaviour
+{
+    public partial class HudData
+    {
+        public Character m_character;
+        public BaseAI m_ai;
+        public GameObject m_gui;
+        public GameObject m_healthRoot;
+        public TextMeshProUGUI m_name;
+        public float m_hoverTimer = 99999f;
+    }
+
+    public static EnemyHud instance;
+
+    public float m_maxShowDistance = 10f;
+    public float m_hoverShowDuration = 60f;
+
+    protected readonly Dictionary<Character, HudData> m_huds = new Dictionary<Character, HudData>();
+
+    protected virtual void Awake()
+    {
+        instance = this;
+    }
+
+    protected virtual void OnDestroy()
+    {
+        if (instance == this)
+        {
+            instance = null;
+        }
+    }
+
+    protected virtual void LateUpdate()
+    {
+        Player player = Player.m_localPlayer;
+        if (player != null)
+        {
+            foreach (Character c in Character.GetAllCharacters())
+            {
+                if (c != null && c != player && !c.IsDead() && Vector3.Distance(c.transform.position, player.transform.position) < m_maxShowDistance)
+                {
+                    ShowHud(c, false);
+                }
+            }
+        }
+        UpdateHuds(player, Time.deltaTime);
+    }
+
+    public void ShowHud(Character c, bool isHover)
+    {
+        if (c == null || m_huds.ContainsKey(c))
+        {
+            return;
+        }
+        HudData hud = new HudData();
+        hud.m_character = c;
+        hud.m_ai = c.GetComponent<BaseAI>();
+        GameObject gui = new GameObject("EnemyHud_" + c.m_name);
+        gui.transform.SetParent(transform);
+        hud.m_gui = gui;
+        hud.m_name = gui.AddComponent<TextMeshProUGUI>();
+        hud.m_name.text = c.GetHoverName();
+        m_huds[c] = hud;
+    }
+
+    public bool ShowingBossHud()
+    {
+        foreach (KeyValuePair<Character, HudData> pair in m_huds)
+        {
+            if (pair.Key != null && pair.Key.IsBoss())
+            {
+                return true;
+            }
+        }
+        return false;
+    }
+
+    private void UpdateHuds(Player player, float dt)
+    {
+        List<Character> remove = new List<Character>();
+        foreach (KeyValuePair<Character, HudData> pair in m_huds)
+        {
+            Character c = pair.Key;
+            if (c == null || c.IsDead() || player == null || Vector3.Distance(c.transform.position, player.transform.position) > m_maxShowDistance * 1.5f)
+            {
+                remove.Add(c);
+            }
+        }
+        foreach (Character c in remove)
+        {
+            HudData hud;
+            if (m_huds.TryGetValue(c, out hud) && hud.m_gui != null)
+            {
+                UnityEngine.Object.Destroy(hud.m_gui);
+            }
+            m_huds.Remove(c);
+        }
+    }
+}
+
+public partial class DamageText : MonoBehaviour
+{
+    public enum TextType
+    {
+        Normal,
+        Resistant,
+        Weak,
+        Immune,
+        Heal,
+        TooHard,
+        Blocked,
+        Bonus
+    }
+
+    public static DamageText instance;
+
+    public float m_maxTextDistance = 30f;
+
+    protected virtual void Awake()
+    {
+        instance = this;
+    }
+
+    public void ShowText(HitData.DamageModifier type, Vector3 pos, float dmg, bool player = false)
+    {
+        TextType textType = TextType.Normal;
+        switch (type)
+        {
+            case HitData.DamageModifier.Resistant:
+            case HitData.DamageModifier.VeryResistant:
+            case HitData.DamageModifier.SlightlyResistant:
+                textType = TextType.Resistant;
+                break;
+            case HitData.DamageModifier.Weak:
+            case HitData.DamageModifier.VeryWeak:
+            case HitData.DamageModifier.SlightlyWeak:
+                textType = TextType.Weak;
+                break;
+            case HitData.DamageModifier.Immune:
+                textType = TextType.Immune;
+                break;
+        }
+        ShowText(textType, pos, dmg, player);
+    }
+
+    public void ShowText(TextType type, Vector3 pos, float dmg, bool player = false)
+    {
+        ShowText(type, pos, Mathf.RoundToInt(dmg).ToString(), player);
+    }
+
+    public void ShowText(TextType type, Vector3 pos, string text, bool player = false)
+    {
+    }
+}
+
+public partial class CreatureSpawner : MonoBehaviour
+{
+    public GameObject m_creaturePrefab;
+    public int m_minLevel = 1;
+    public int m_maxLevel = 1;
+    public float m_levelupChance = 10f;
+    public float m_respawnTimeMinuts = 20f;
+    public float m_triggerDistance = 60f;
+    public bool m_setPatrolSpawnPoint;
+    public bool m_spawnAtNight = true;
+    public bool m_spawnAtDay = true;
+    public string m_requireSpawnArea = "";
+}
+
+public partial class Smoke : MonoBehaviour
+{
+    public float m_ttl = 10f;
+}
+
+public partial class Ragdoll : MonoBehaviour
+{
+    public float m_ttl = 8f;
+    public EffectList m_removeEffect = new EffectList();
+}

@@ -1,0 +1,82 @@
+// Stand-ins for small game components that src/ adds or looks up (Feast, StationExtension, EffectArea, ZSyncTransform, DisableInPlacementGhost, UIInputHandler): plain fields.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class Feast : MonoBehaviour
+{
+    public ItemDrop m_foodItem;
+    public int m_eatStacks = 1;
+    public List<GameObject> m_feastParts = new List<GameObject>();
+}
+
+public partial class StationExtension : MonoBehaviour
+{
+    public CraftingStation m_craftingStation;
+    public float m_maxStationDistance = 5f;
+    public bool m_stack;
+}
+
+public partial class EffectArea : MonoBehaviour
+{
+    [Flags]
+    public enum Type
+    {
+        None = 0,
+        Heat = 1,
+        Fire = 2,
+        PlayerBase = 4,
+        Burning = 8,
+        Teleport = 16,
+        NoMonsters = 32,
+        WarmCozyArea = 64,
+        PrivateProperty = 128
+    }
+
+    public static List<EffectArea> s_allAreas = new List<EffectArea>();
+
+    public Type m_type = Type.None;
+    public float m_radius = 10f;
+
+    public virtual void Awake()
+    {
+        s_allAreas.Add(this);
+    }
+
+    public virtual void OnDestroy()
+    {
+        s_allAreas.Remove(this);
+    }
+
+    public static EffectArea IsPointInsideArea(Vector3 p, Type type, float radius = 0f)
+    {
+        foreach (EffectArea area in s_allAreas)
+        {
+            if (area != null && (area.m_type & type) != 0
+                && Vector3.Distance(area.transform.position, p) <= area.m_radius + radius)
+            {
+                return area;
+            }
+        }
+        return null;
+    }
+}
+
+public partial class ZSyncTransform : MonoBehaviour
+{
+    public bool m_syncPosition = true;
+    public bool m_syncRotation = true;
+    public bool m_syncScale;
+    public bool m_syncBodyVelocity;
+    public bool m_characterParentSync;
+}
+
+public partial class DisableInPlacementGhost : MonoBehaviour
+{
+    public List<GameObject> m_objects = new List<GameObject>();
+    public List<Behaviour> m_components = new List<Behaviour>();
+}
+
+public partial class UIInputHandler : MonoBehaviour
+{
+}

@@ -1,0 +1,709 @@
+// Stand-ins for the game's network layer in one local game: ZNet (server and client at once), ZNetView, ZDO, ZDOID, ZDOMan, ZRoutedRpc, ZRpc, ZNetPeer and ZPackage; RPCs are delivered in-process and ZDOs live in memory.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
+
+public partial class ZNet : MonoBehaviour
+{
+    public static ZNet instance;
+    public static bool m_isServer = true;
+
+    private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
+    private double m_netTime = 2040.0;
+    private readonly long m_uid = 1L;
+    private readonly ZRpc m_serverRpc = new ZRpc();
+
+    public virtual void Awake()
+    {
+        instance = this;
+    }
+
+    public virtual void Update()
+    {
+        m_netTime += Time.deltaTime;
+    }
+
+    public bool IsServer()
+    {
+        return true;
+    }
+
+    public bool IsDedicated()
+    {
+        return false;
+    }
+
+    public static long GetUID()
+    {
+        return ZDOMan.GetSessionID();
+    }
+
+    public double GetTimeSeconds()
+    {
+        return m_netTime;
+    }
+
+    public DateTime GetTime()
+    {
+        return new DateTime(2000, 1, 1).AddSeconds(m_netTime);
+    }
+
+    public float GetWrappedDayTimeSeconds()
+    {
+        return (float)(m_netTime % 1800.0);
+    }
+
+    public void SetNetTime(double time)
+    {
+        m_netTime = time;
+    }
+
+    public void GetNetStats(out float localQuality, out float remoteQuality, out int ping, out float outByteSec, out float inByteSec)
+    {
+        localQuality = 1f;
+        remoteQuality = 1f;
+        ping = 0;
+        outByteSec = 0f;
+        inByteSec = 0f;
+    }
+
+    public List<ZNetPeer> GetPeers()
+    {
+        return m_peers;
+    }
+
+    public ZNetPeer GetServerPeer()
+    {
+        return null;
+    }
+
+    public ZRpc GetServerRPC()
+    {
+        return null;
+    }
+
+    public ZNetPeer GetPeer(long uid)
+    {
+        foreach (ZNetPeer peer in m_peers)
+        {
+            if (peer.m_uid == uid)
+            {
+                return peer;
+            }
+        }
+        return null;
+    }
+
+    public int GetNrOfPlayers()
+    {
+        return 1;
+    }
+
+    public string GetWorldName()
+    {
+        return "LocalWorld";
+    }
+
+    public bool IsConnected(long uid)
+    {
+        return uid == ZDOMan.GetSessionID();
+    }
+}
+
+public partial class ZNetPeer
+{
+    public long m_uid;
+    public ZRpc m_rpc;
+    public string m_playerName = "";
+    public ZDOID m_characterID;
+    public Vector3 m_refPos;
+    public bool m_server;
+}
+
+public partial class ZRpc
+{
+    private static float m_pingInterval = 1f;
+    private float m_pingTimer;
+    private float m_timeSinceLastPing;
+
+    public void UpdatePing(float dt)
+    {
+        m_pingTimer += dt;
+        m_timeSinceLastPing += dt;
+        if (m_pingTimer > m_pingInterval)
+        {
+            m_pingTimer = 0f;
+        }
+    }
+
+    public void ReceivePing(ZPackage package)
+    {
+        m_timeSinceLastPing = 0f;
+    }
+
+    public float GetTimeSinceLastPing()
+    {
+        return m_timeSinceLastPing;
+    }
+
+    public void Invoke(string method, params object[] parameters)
+    {
+    }
+}
+
+public partial struct ZDOID : IEquatable<ZDOID>
+{
+    public static readonly ZDOID None = new ZDOID(0L, 0u);
+
+    public long UserID;
+    public uint ID;
+
+    public ZDOID(long userID, uint id)
+    {
+        UserID = userID;
+        ID = id;
+    }
+
+    public bool IsNone()
+    {
+        return UserID == 0L && ID == 0u;
+    }
+
+    public bool Equals(ZDOID other)
+    {
+        return UserID == other.UserID && ID == other.ID;
+    }
+
+    public override bool Equals(object obj)
+    {
+        return obj is ZDOID other && Equals(other);
+    }
+
+    public override int GetHashCode()
+    {
+        return UserID.GetHashCode() ^ ID.GetHashCode();
+    }
+
+    public static bool operator ==(ZDOID a, ZDOID b)
+    {
+        return a.Equals(b);
+    }
+
+    public static bool operator !=(ZDOID a, ZDOID b)
+    {
+        return !a.Equals(b);
+    }
+
+    public override string ToString()
+    {
+        return UserID + ":" + ID;
+    }
+}
+
+public partial class ZDO
+{
+    public enum ObjectType
+    {
+        Default,
+        Prioritized,
+        Solid,
+        Terrain
+    }
+
+    public ZDOID m_uid;
+    public ObjectType Type;
+    public bool Persistent = true;
+    public bool Distant;
+    private int m_prefab;
+    private Vector3 m_position;
+    private Quaternion m_rotation = Quaternion.identity;
+    private long m_owner;
+
+    private readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
+
+    public int GetPrefab()
+    {
+        return m_prefab;
+    }
+
+    public void SetPrefab(int prefab)
+    {
+        m_prefab = prefab;
+    }
+
+    public Vector3 GetPosition()
+    {
+        return m_position;
+    }
+
+    public void SetPosition(Vector3 pos)
+    {
+        m_position = pos;
+    }
+
+    public Quaternion GetRotation()
+    {
+        return m_rotation;
+    }
+
+    public void SetRotation(Quaternion rot)
+    {
+        m_rotation = rot;
+    }
+
+    public long GetOwner()
+    {
+        return m_owner;
+    }
+
+    public void SetOwner(long uid)
+    {
+        m_owner = uid;
+    }
+
+    public bool IsOwner()
+    {
+        return true;
+    }
+
+    public bool HasOwner()
+    {
+        return m_owner != 0L;
+    }
+
+    public bool IsValid()
+    {
+        return true;
+    }
+
+    public void SetType(ObjectType type)
+    {
+        Type = type;
+    }
+
+    public void SetPersistent(bool persistent)
+    {
+        Persistent = persistent;
+    }
+
+    private void SetValue(int hash, object value)
+    {
+        m_values[hash] = value;
+    }
+
+    private T GetValue<T>(int hash, T defaultValue)
+    {
+        object value;
+        if (m_values.TryGetValue(hash, out value) && value is T)
+        {
+            return (T)value;
+        }
+        return defaultValue;
+    }
+
+    public void Set(string name, int value) { SetValue(name.GetStableHashCode(), value); }
+    public void Set(string name, float value) { SetValue(name.GetStableHashCode(), value); }
+    public void Set(string name, bool value) { SetValue(name.GetStableHashCode(), value); }
+    public void Set(string name, string value) { SetValue(name.GetStableHashCode(), value); }
+    public void Set(string name, long value) { SetValue(name.GetStableHashCode(), value); }
+    public void Set(string name, Vector3 value) { SetValue(name.GetStableHashCode(), value); }
+    public void Set(string name, Quaternion value) { SetValue(name.GetStableHashCode(), value); }
+    public void Set(string name, byte[] value) { SetValue(name.GetStableHashCode(), value); }
+    public void Set(string name, ZDOID value) { SetValue(name.GetStableHashCode(), value); }
+    public void Set(int hash, int value) { SetValue(hash, value); }
+    public void Set(int hash, float value) { SetValue(hash, value); }
+    public void Set(int hash, bool value) { SetValue(hash, value); }
+    public void Set(int hash, string value) { SetValue(hash, value); }
+    public void Set(int hash, long value) { SetValue(hash, value); }
+    public void Set(int hash, Vector3 value) { SetValue(hash, value); }
+    public void Set(int hash, Quaternion value) { SetValue(hash, value); }
+    public void Set(int hash, byte[] value) { SetValue(hash, value); }
+
+    public int GetInt(string name, int defaultValue = 0) { return GetValue(name.GetStableHashCode(), defaultValue); }
+    public float GetFloat(string name, float defaultValue = 0f) { return GetValue(name.GetStableHashCode(), defaultValue); }
+    public bool GetBool(string name, bool defaultValue = false) { return GetValue(name.GetStableHashCode(), defaultValue); }
+    public string GetString(string name, string defaultValue = "") { return GetValue(name.GetStableHashCode(), defaultValue); }
+    public long GetLong(string name, long defaultValue = 0L) { return GetValue(name.GetStableHashCode(), defaultValue); }
+    public Vector3 GetVec3(string name, Vector3 defaultValue) { return GetValue(name.GetStableHashCode(), defaultValue); }
+    public Quaternion GetQuaternion(string name, Quaternion defaultValue) { return GetValue(name.GetStableHashCode(), defaultValue); }
+    public byte[] GetByteArray(string name, byte[] defaultValue = null) { return GetValue(name.GetStableHashCode(), defaultValue); }
+    public ZDOID GetZDOID(string name) { return GetValue(name.GetStableHashCode(), ZDOID.None); }
+    public int GetInt(int hash, int defaultValue = 0) { return GetValue(hash, defaultValue); }
+    public float GetFloat(int hash, float defaultValue = 0f) { return GetValue(hash, defaultValue); }
+    public bool GetBool(int hash, bool defaultValue = false) { return GetValue(hash, defaultValue); }
+    public string GetString(int hash, string defaultValue = "") { return GetValue(hash, defaultValue); }
+    public long GetLong(int hash, long defaultValue = 0L) { return GetValue(hash, defaultValue); }
+    public Vector3 GetVec3(int hash, Vector3 defaultValue) { return GetValue(hash, defaultValue); }
+    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) { return GetValue(hash, defaultValue); }
+    public byte[] GetByteArray(int hash, byte[] defaultValue = null) { return GetValue(hash, defaultValue); }
+}
+
+public partial class ZDOMan
+{
+    private static ZDOMan s_instance;
+    private static readonly long s_sessionID = 1L;
+
+    private uint m_nextUid = 1u;
+    private readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
+
+    public static ZDOMan instance
+    {
+        get
+        {
+            if (s_instance == null)
+            {
+                s_instance = new ZDOMan();
+            }
+            return s_instance;
+        }
+    }
+
+    public static long GetSessionID()
+    {
+        return s_sessionID;
+    }
+
+    public static void ResetAll()
+    {
+        s_instance = null;
+    }
+
+    public ZDO CreateNewZDO(Vector3 position, int prefabHash = 0)
+    {
+        ZDO zdo = new ZDO();
+        zdo.m_uid = new ZDOID(s_sessionID, m_nextUid++);
+        zdo.SetPosition(position);
+        zdo.SetPrefab(prefabHash);
+        zdo.SetOwner(s_sessionID);
+        m_objectsByID[zdo.m_uid] = zdo;
+        return zdo;
+    }
+
+    public ZDO GetZDO(ZDOID id)
+    {
+        ZDO zdo;
+        return m_objectsByID.TryGetValue(id, out zdo) ? zdo : null;
+    }
+
+    public void DestroyZDO(ZDO zdo)
+    {
+        if (zdo != null)
+        {
+            m_objectsByID.Remove(zdo.m_uid);
+        }
+    }
+
+    public void ForceSendZDO(ZDOID id)
+    {
+    }
+
+    public List<ZDO> GetAllZDOsWithPrefab(string prefab)
+    {
+        int hash = prefab.GetStableHashCode();
+        List<ZDO> result = new List<ZDO>();
+        foreach (ZDO zdo in m_objectsByID.Values)
+        {
+            if (zdo.GetPrefab() == hash)
+            {
+                result.Add(zdo);
+            }
+        }
+        return result;
+    }
+}
+
+public partial class ZNetView : MonoBehaviour
+{
+    internal static ZDO s_pendingZdo;
+
+    public bool m_persistent;
+    public bool m_distant;
+    public ZDO.ObjectType m_type;
+    public bool m_syncInitialScale;
+
+    private ZDO m_zdo;
+    private readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
+
+    public virtual void Awake()
+    {
+        if (s_pendingZdo != null)
+        {
+            m_zdo = s_pendingZdo;
+            s_pendingZdo = null;
+            RegisterInstance();
+        }
+    }
+
+    public virtual void OnDestroy()
+    {
+        if (m_zdo != null && ZNetScene.instance != null)
+        {
+            ZNetScene.instance.m_instances.Remove(m_zdo);
+        }
+    }
+
+    private void RegisterInstance()
+    {
+        if (ZNetScene.instance != null && m_zdo != null)
+        {
+            ZNetScene.instance.m_instances[m_zdo] = this;
+        }
+    }
+
+    public ZDO GetZDO()
+    {
+        if (m_zdo == null)
+        {
+            int prefab = Utils.GetPrefabName(gameObject).GetStableHashCode();
+            m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, prefab);
+            m_zdo.SetRotation(transform.rotation);
+            m_zdo.Type = m_type;
+            m_zdo.Persistent = m_persistent;
+            m_zdo.Distant = m_distant;
+            RegisterInstance();
+        }
+        return m_zdo;
+    }
+
+    public bool IsValid()
+    {
+        return GetZDO() != null;
+    }
+
+    public bool IsOwner()
+    {
+        return true;
+    }
+
+    public bool HasOwner()
+    {
+        return true;
+    }
+
+    public void ClaimOwnership()
+    {
+        GetZDO().SetOwner(ZDOMan.GetSessionID());
+    }
+
+    public void ResetZDO()
+    {
+        m_zdo = null;
+    }
+
+    public void SetLocalScale(Vector3 scale)
+    {
+        transform.localScale = scale;
+    }
+
+    public void SetPersistent(bool persistent)
+    {
+        m_persistent = persistent;
+        GetZDO().Persistent = persistent;
+    }
+
+    public void Destroy()
+    {
+        if (ZNetScene.instance != null)
+        {
+            ZNetScene.instance.Destroy(gameObject);
+        }
+        else
+        {
+            UnityEngine.Object.Destroy(gameObject);
+        }
+    }
+
+    public void Register(string name, Action<long> f) { m_functions[name.GetStableHashCode()] = f; }
+    public void Register<T>(string name, Action<long, T> f) { m_functions[name.GetStableHashCode()] = f; }
+    public void Register<T, U>(string name, Action<long, T, U> f) { m_functions[name.GetStableHashCode()] = f; }
+    public void Register<T, U, V>(string name, Action<long, T, U, V> f) { m_functions[name.GetStableHashCode()] = f; }
+    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) { m_functions[name.GetStableHashCode()] = f; }
+
+    public void Unregister(string name)
+    {
+        m_functions.Remove(name.GetStableHashCode());
+    }
+
+    public void InvokeRPC(string method, params object[] parameters)
+    {
+        InvokeRPC(ZNetView.Everybody, method, parameters);
+    }
+
+    public void InvokeRPC(long targetID, string method, params object[] parameters)
+    {
+        Delegate f;
+        if (m_functions.TryGetValue(method.GetStableHashCode(), out f))
+        {
+            ZRoutedRpc.Deliver(f, ZDOMan.GetSessionID(), parameters);
+        }
+    }
+
+    public static long Everybody = 0L;
+}
+
+public partial class ZRoutedRpc
+{
+    public static ZRoutedRpc instance;
+    public static long Everybody = 0L;
+
+    private readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
+
+    public Action<long> m_onNewPeer;
+
+    public ZRoutedRpc(bool server = true)
+    {
+        instance = this;
+    }
+
+    public void Register(string name, Action<long> f) { m_functions[name.GetStableHashCode()] = f; }
+    public void Register<T>(string name, Action<long, T> f) { m_functions[name.GetStableHashCode()] = f; }
+    public void Register<T, U>(string name, Action<long, T, U> f) { m_functions[name.GetStableHashCode()] = f; }
+    public void Register<T, U, V>(string name, Action<long, T, U, V> f) { m_functions[name.GetStableHashCode()] = f; }
+    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) { m_functions[name.GetStableHashCode()] = f; }
+    public void Register<T, U, V, B, K>(string name, Action<long, T, U, V, B, K> f) { m_functions[name.GetStableHashCode()] = f; }
+
+    public void InvokeRoutedRPC(string methodName, params object[] parameters)
+    {
+        InvokeRoutedRPC(ZDOMan.GetSessionID(), methodName, parameters);
+    }
+
+    public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
+    {
+        InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);
+    }
+
+    public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] parameters)
+    {
+        if (!targetZDO.IsNone())
+        {
+            ZDO zdo = ZDOMan.instance.GetZDO(targetZDO);
+            ZNetView view = zdo != null && ZNetScene.instance != null ? ZNetScene.instance.FindInstance(zdo) : null;
+            if (view != null)
+            {
+                view.InvokeRPC(methodName, parameters);
+            }
+            return;
+        }
+        Delegate f;
+        if (m_functions.TryGetValue(methodName.GetStableHashCode(), out f))
+        {
+            Deliver(f, ZDOMan.GetSessionID(), parameters);
+        }
+    }
+
+    // Calls a registered handler with the sender first, converting plain values to the handler's parameter types.
+    internal static void Deliver(Delegate f, long sender, object[] parameters)
+    {
+        f.DynamicInvoke(BuildArgs(sender, parameters ?? new object[0], f));
+    }
+
+    private static object[] BuildArgs(long sender, object[] parameters, Delegate f)
+    {
+        // Delegates may be closed over a target (instance methods and lambdas): the invoke list is the sender then the values.
+        Type[] types = f.GetType().GetGenericArguments();
+        object[] args = new object[parameters.Length + 1];
+        args[0] = sender;
+        for (int i = 0; i < parameters.Length; i++)
+        {
+            object value = parameters[i];
+            Type want = i + 1 < types.Length ? types[i + 1] : (value != null ? value.GetType() : typeof(object));
+            if (value != null && !want.IsInstanceOfType(value) && value is IConvertible && typeof(IConvertible).IsAssignableFrom(want))
+            {
+                value = Convert.ChangeType(value, want);
+            }
+            else if (value is ZPackage && want == typeof(ZPackage))
+            {
+                value = new ZPackage(((ZPackage)value).GetArray());
+            }
+            args[i + 1] = value;
+        }
+        return args;
+    }
+}
+
+public partial class ZPackage
+{
+    private MemoryStream m_stream = new MemoryStream();
+    private BinaryWriter m_writer;
+    private BinaryReader m_reader;
+
+    public ZPackage()
+    {
+        m_writer = new BinaryWriter(m_stream);
+        m_reader = new BinaryReader(m_stream);
+    }
+
+    public ZPackage(byte[] data) : this()
+    {
+        m_writer.Write(data);
+        m_stream.Position = 0;
+    }
+
+    public ZPackage(string base64) : this(Convert.FromBase64String(base64 ?? ""))
+    {
+    }
+
+    public void Write(int v) { m_writer.Write(v); }
+    public void Write(uint v) { m_writer.Write(v); }
+    public void Write(long v) { m_writer.Write(v); }
+    public void Write(ulong v) { m_writer.Write(v); }
+    public void Write(float v) { m_writer.Write(v); }
+    public void Write(double v) { m_writer.Write(v); }
+    public void Write(bool v) { m_writer.Write(v); }
+    public void Write(byte v) { m_writer.Write(v); }
+    public void Write(char v) { m_writer.Write(v); }
+    public void Write(string v) { m_writer.Write(v ?? ""); }
+    public void Write(byte[] v) { m_writer.Write(v.Length); m_writer.Write(v); }
+    public void Write(Vector3 v) { m_writer.Write(v.x); m_writer.Write(v.y); m_writer.Write(v.z); }
+    public void Write(Quaternion v) { m_writer.Write(v.x); m_writer.Write(v.y); m_writer.Write(v.z); m_writer.Write(v.w); }
+    public void Write(ZDOID v) { m_writer.Write(v.UserID); m_writer.Write(v.ID); }
+    public void Write(ZPackage pkg) { Write(pkg.GetArray()); }
+
+    public int ReadInt() { return m_reader.ReadInt32(); }
+    public uint ReadUInt() { return m_reader.ReadUInt32(); }
+    public long ReadLong() { return m_reader.ReadInt64(); }
+    public ulong ReadULong() { return m_reader.ReadUInt64(); }
+    public float ReadSingle() { return m_reader.ReadSingle(); }
+    public double ReadDouble() { return m_reader.ReadDouble(); }
+    public bool ReadBool() { return m_reader.ReadBoolean(); }
+    public byte ReadByte() { return m_reader.ReadByte(); }
+    public char ReadChar() { return m_reader.ReadChar(); }
+    public string ReadString() { return m_reader.ReadString(); }
+    public byte[] ReadByteArray() { int n = m_reader.ReadInt32(); return m_reader.ReadBytes(n); }
+    public Vector3 ReadVector3() { return new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle()); }
+    public Quaternion ReadQuaternion() { return new Quaternion(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle()); }
+    public ZDOID ReadZDOID() { return new ZDOID(m_reader.ReadInt64(), m_reader.ReadUInt32()); }
+    public ZPackage ReadPackage() { return new ZPackage(ReadByteArray()); }
+
+    public byte[] GetArray()
+    {
+        m_writer.Flush();
+        return m_stream.ToArray();
+    }
+
+    public string GetBase64()
+    {
+        return Convert.ToBase64String(GetArray());
+    }
+
+    public void SetPos(int pos)
+    {
+        m_stream.Position = pos;
+    }
+
+    public int GetPos()
+    {
+        return (int)m_stream.Position;
+    }
+
+    public int Size()
+    {
+        return (int)m_stream.Length;
+    }
+
+    public void Clear()
+    {
+        m_stream.SetLength(0);
+    }
+}

@@ -1,0 +1,215 @@
+// Stand-ins for the game's Trader, StoreGui and Container classes: plain, only what src/ calls.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class Trader : MonoBehaviour, Hoverable, Interactable
+{
+    public partial class TradeItem
+    {
+        public ItemDrop m_prefab;
+        public int m_stack = 1;
+        public int m_price = 100;
+        public string m_requiredGlobalKey = "";
+        public string m_name = "";
+        public string m_tooltip = "";
+        public string m_buyKey = "";
+        public string m_incrementKey = "";
+        public int m_incrementAmount = 1;
+        public EffectList m_buyPlayerEffects = new EffectList();
+    }
+
+    public string m_name = "Haldor";
+    public List<TradeItem> m_items = new List<TradeItem>();
+    public float m_standRange = 15f;
+
+    public List<TradeItem> GetAvailableItems()
+    {
+        List<TradeItem> result = new List<TradeItem>();
+        foreach (TradeItem item in m_items)
+        {
+            if (string.IsNullOrEmpty(item.m_requiredGlobalKey)
+                || (ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(item.m_requiredGlobalKey)))
+            {
+                result.Add(item);
+            }
+        }
+        return result;
+    }
+
+    public string GetHoverText()
+    {
+        return Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $raven_interact");
+    }
+
+    public string GetHoverName()
+    {
+        return Localization.instance.Localize(m_name);
+    }
+
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold)
+        {
+            return false;
+        }
+        if (StoreGui.instance != null)
+        {
+            StoreGui.instance.Show(this);
+        }
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        return false;
+    }
+
+    public void OnBought(TradeItem item)
+    {
+    }
+
+    public void OnSold()
+    {
+    }
+}
+
+public partial class StoreGui : MonoBehaviour
+{
+    public static StoreGui instance;
+
+    public string m_coinPrefab = "Coins";
+
+    private Trader m_trader;
+    private List<Trader.TradeItem> m_itemList = new List<Trader.TradeItem>();
+
+    public virtual void Awake()
+    {
+        instance = this;
+    }
+
+    public static bool IsVisible()
+    {
+        return instance != null && instance.m_trader != null;
+    }
+
+    public void Show(Trader trader)
+    {
+        m_trader = trader;
+        m_itemList = trader.GetAvailableItems();
+    }
+
+    public void Hide()
+    {
+        m_trader = null;
+    }
+
+    public List<Trader.TradeItem> GetItems()
+    {
+        return m_itemList;
+    }
+
+    // Buys one listed item for the local player: pays coins and adds the stack.
+    public bool BuyItem(Trader.TradeItem item)
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null || item == null || item.m_prefab == null)
+        {
+            return false;
+        }
+        Inventory inventory = player.GetInventory();
+        GameObject coins = ObjectDB.instance.GetItemPrefab(m_coinPrefab);
+        string coinName = coins != null ? coins.GetComponent<ItemDrop>().m_itemData.m_shared.m_name : "$item_coins";
+        if (inventory.CountItems(coinName) < item.m_price)
+        {
+            return false;
+        }
+        if (!inventory.AddItem(item.m_prefab.gameObject, item.m_stack))
+        {
+            return false;
+        }
+        inventory.RemoveItem(coinName, item.m_price);
+        if (m_trader != null)
+        {
+            m_trader.OnBought(item);
+        }
+        return true;
+    }
+}
+
+public partial class Container : MonoBehaviour, Hoverable, Interactable
+{
+    public string m_name = "Container";
+    public int m_width = 3;
+    public int m_height = 2;
+    public DropTable m_defaultItems = new DropTable();
+    public bool m_autoDestroyEmpty;
+
+    private Inventory m_inventory;
+    private ZNetView m_nview;
+    private bool m_defaultsAdded;
+
+    public virtual void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_inventory = new Inventory(m_name, null, m_width, m_height);
+        if (m_nview != null && m_nview.GetZDO() != null && !m_nview.GetZDO().GetBool("addedDefaultItems"))
+        {
+            AddDefaultItems();
+            m_nview.GetZDO().Set("addedDefaultItems", true);
+        }
+    }
+
+    public Inventory GetInventory()
+    {
+        return m_inventory;
+    }
+
+    private void AddDefaultItems()
+    {
+        m_defaultsAdded = true;
+        if (m_defaultItems == null)
+        {
+            return;
+        }
+        foreach (GameObject drop in m_defaultItems.GetDropList())
+        {
+            if (drop != null)
+            {
+                m_inventory.AddItem(drop, 1);
+            }
+        }
+    }
+
+    public string GetHoverText()
+    {
+        return Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_container_open");
+    }
+
+    public string GetHoverName()
+    {
+        return m_name;
+    }
+
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold)
+        {
+            return false;
+        }
+        if (!m_defaultsAdded && m_nview == null)
+        {
+            AddDefaultItems();
+        }
+        if (InventoryGui.instance != null)
+        {
+            InventoryGui.instance.Show(this);
+        }
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        return false;
+    }
+}

@@ -1,0 +1,630 @@
+// Stand-ins for the game's world classes (Heightmap, WorldGenerator, ZoneSystem, Location, Vegvisir, Teleport, DungeonGenerator, Room, EnvMan, GameCamera, Sign): plain, a flat world of meadows.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class Heightmap : MonoBehaviour
+{
+    [Flags]
+    public enum Biome
+    {
+        None = 0,
+        Meadows = 1,
+        Swamp = 2,
+        Mountain = 4,
+        BlackForest = 8,
+        Plains = 16,
+        AshLands = 32,
+        DeepNorth = 64,
+        Ocean = 256,
+        Mistlands = 512,
+        All = 895
+    }
+
+    public enum BiomeArea
+    {
+        Edge = 1,
+        Median = 2,
+        Everything = 3
+    }
+
+    public static Biome s_defaultBiome = Biome.Meadows;
+    public static List<Heightmap> s_heightmaps = new List<Heightmap>();
+
+    public Biome m_biome = Biome.Meadows;
+
+    public static Biome FindBiome(Vector3 point)
+    {
+        if (WorldGenerator.instance != null)
+        {
+            return WorldGenerator.instance.GetBiome(point);
+        }
+        return s_defaultBiome;
+    }
+
+    public static Heightmap FindHeightmap(Vector3 point)
+    {
+        return null;
+    }
+
+    public Biome GetBiome(Vector3 point, float oceanLevel = 0.02f, bool waterAlwaysOcean = false)
+    {
+        return FindBiome(point);
+    }
+}
+
+public partial class WorldGenerator
+{
+    public static WorldGenerator instance;
+
+    private readonly int m_seed;
+    public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
+
+    public WorldGenerator(int seed = 1337)
+    {
+        m_seed = seed;
+        instance = this;
+    }
+
+    public int GetSeed()
+    {
+        return m_seed;
+    }
+
+    public Heightmap.Biome GetBiome(Vector3 point)
+    {
+        return m_biome;
+    }
+
+    public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel = 0.02f, bool waterAlwaysOcean = false)
+    {
+        return m_biome;
+    }
+
+    public float GetHeight(float wx, float wy)
+    {
+        return 30f;
+    }
+}
+
+public partial struct Vector2s : IEquatable<Vector2s>
+{
+    public short x;
+    public short y;
+
+    public Vector2s(int x, int y)
+    {
+        this.x = (short)x;
+        this.y = (short)y;
+    }
+
+    public bool Equals(Vector2s other)
+    {
+        return x == other.x && y == other.y;
+    }
+
+    public override bool Equals(object obj)
+    {
+        return obj is Vector2s other && Equals(other);
+    }
+
+    public override int GetHashCode()
+    {
+        return x * 31 + y;
+    }
+
+    public static bool operator ==(Vector2s a, Vector2s b)
+    {
+        return a.Equals(b);
+    }
+
+    public static bool operator !=(Vector2s a, Vector2s b)
+    {
+        return !a.Equals(b);
+    }
+
+    public override string ToString()
+    {
+        return "(" + x + ", " + y + ")";
+    }
+}
+
+// Reference to a prefab that the game loads on demand; here it holds the prefab's name.
+public partial struct SoftReference<T>
+{
+    public string m_name;
+
+    public SoftReference(string name)
+    {
+        m_name = name;
+    }
+
+    public bool IsValid
+    {
+        get
+        {
+            return !string.IsNullOrEmpty(m_name);
+        }
+    }
+
+    public string Name
+    {
+        get
+        {
+            return m_name;
+        }
+    }
+}
+
+public partial class ZoneSystem : MonoBehaviour
+{
+    public partial class ZoneLocation
+    {
+        public bool m_enable = true;
+        public string m_prefabName = "";
+        public SoftReference<GameObject> m_prefab;
+        public Heightmap.Biome m_biome;
+        public int m_quantity;
+        public bool m_unique;
+        public string m_group = "";
+        public bool m_iconAlways;
+        public bool m_iconPlaced;
+        public float m_exteriorRadius = 10f;
+        public float m_interiorRadius = 10f;
+    }
+
+    public partial struct LocationInstance
+    {
+        public ZoneLocation m_location;
+        public Vector3 m_position;
+        public bool m_placed;
+    }
+
+    public static ZoneSystem instance;
+    public const float c_ZoneSize = 64f;
+
+    public float m_waterLevel = 30f;
+    public List<ZoneLocation> m_locations = new List<ZoneLocation>();
+    public Dictionary<Vector2s, LocationInstance> m_locationInstances = new Dictionary<Vector2s, LocationInstance>();
+    private readonly HashSet<string> m_globalKeys = new HashSet<string>();
+
+    public virtual void Awake()
+    {
+        instance = this;
+    }
+
+    public virtual void OnDestroy()
+    {
+        if (instance == this)
+        {
+            instance = null;
+        }
+    }
+
+    public static Vector2s GetZone(Vector3 point)
+    {
+        return new Vector2s(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
+    }
+
+    public static Vector3 GetZonePos(Vector2s zone)
+    {
+        return new Vector3(zone.x * c_ZoneSize, 0f, zone.y * c_ZoneSize);
+    }
+
+    public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000)
+    {
+        height = m_waterLevel;
+        return true;
+    }
+
+    public float GetGroundHeight(Vector3 p)
+    {
+        return m_waterLevel;
+    }
+
+    public bool GetGlobalKey(string name)
+    {
+        return m_globalKeys.Contains(name.ToLowerInvariant());
+    }
+
+    public bool GetGlobalKey(GlobalKeys key)
+    {
+        return GetGlobalKey(key.ToString());
+    }
+
+    public void SetGlobalKey(string name)
+    {
+        m_globalKeys.Add(name.ToLowerInvariant());
+    }
+
+    public void SetGlobalKey(GlobalKeys key)
+    {
+        SetGlobalKey(key.ToString());
+    }
+
+    public void RemoveGlobalKey(string name)
+    {
+        m_globalKeys.Remove(name.ToLowerInvariant());
+    }
+
+    public void RemoveGlobalKey(GlobalKeys key)
+    {
+        RemoveGlobalKey(key.ToString());
+    }
+
+    public List<string> GetGlobalKeys()
+    {
+        return new List<string>(m_globalKeys);
+    }
+
+    public bool IsZoneLoaded(Vector3 point)
+    {
+        return true;
+    }
+
+    public ZoneLocation GetLocation(string name)
+    {
+        return m_locations.Find(l => l.m_prefabName == name);
+    }
+
+    // Places a location instance and spawns its prefab through the ZDO path, as the game does when a zone loads.
+    public GameObject SpawnLocation(string prefabName, Vector3 position)
+    {
+        ZoneLocation location = GetLocation(prefabName);
+        if (location == null)
+        {
+            location = new ZoneLocation();
+            location.m_prefabName = prefabName;
+            location.m_prefab = new SoftReference<GameObject>(prefabName);
+            m_locations.Add(location);
+        }
+        LocationInstance inst = new LocationInstance();
+        inst.m_location = location;
+        inst.m_position = position;
+        inst.m_placed = true;
+        Vector2s zone = GetZone(position);
+        m_locationInstances[zone] = inst;
+        GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(prefabName) : null;
+        if (prefab == null)
+        {
+            return null;
+        }
+        return ZNetScene.instance.SpawnObject(position, Quaternion.identity, prefab);
+    }
+}
+
+public partial class Location : MonoBehaviour
+{
+    public static List<Location> s_allLocations = new List<Location>();
+
+    public bool m_hasInterior;
+    public DungeonGenerator m_generator;
+    public float m_exteriorRadius = 20f;
+    public bool m_noBuild = true;
+    public bool m_clearArea = true;
+    public Heightmap.Biome m_biome;
+
+    public virtual void Awake()
+    {
+        if (m_generator == null)
+        {
+            m_generator = GetComponentInChildren<DungeonGenerator>();
+        }
+        s_allLocations.Add(this);
+    }
+
+    public virtual void OnDestroy()
+    {
+        s_allLocations.Remove(this);
+    }
+
+    public static Location GetLocation(Vector3 point, bool checkDungeons = true)
+    {
+        foreach (Location loc in s_allLocations)
+        {
+            if (loc != null && Utils.DistanceXZ(loc.transform.position, point) < loc.m_exteriorRadius)
+            {
+                return loc;
+            }
+        }
+        return null;
+    }
+
+    public static Location GetZoneLocation(Vector3 point)
+    {
+        Vector2s zone = ZoneSystem.GetZone(point);
+        foreach (Location loc in s_allLocations)
+        {
+            if (loc != null && ZoneSystem.GetZone(loc.transform.position) == zone)
+            {
+                return loc;
+            }
+        }
+        return null;
+    }
+
+    public static bool IsInsideNoBuildLocation(Vector3 point)
+    {
+        return false;
+    }
+}
+
+public partial class Vegvisir : MonoBehaviour, Hoverable, Interactable
+{
+    public partial class VegvisrLocation
+    {
+        public string m_locationName = "";
+        public string m_pinName = "Pin";
+        public Minimap.PinType m_pinType = Minimap.PinType.Boss;
+        public bool m_discoverAll;
+        public bool m_showMap;
+    }
+
+    public string m_name = "$piece_vegvisir";
+    public string m_useText = "$piece_register_location";
+    public string m_hoverName = "Pin";
+    public string m_setsGlobalKey = "";
+    public string m_setsPlayerKey = "";
+    public List<VegvisrLocation> m_locations = new List<VegvisrLocation>();
+
+    public string GetHoverText()
+    {
+        return Localization.instance.Localize(m_name + " " + m_hoverName + "\n[<color=yellow><b>$KEY_Use</b></color>] " + m_useText);
+    }
+
+    public string GetHoverName()
+    {
+        return m_name;
+    }
+
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold)
+        {
+            return false;
+        }
+        foreach (VegvisrLocation loc in m_locations)
+        {
+            if (Minimap.instance != null)
+            {
+                Minimap.instance.DiscoverLocation(transform.position, loc.m_pinType, loc.m_pinName, loc.m_showMap);
+            }
+        }
+        if (character != null)
+        {
+            character.Message(MessageHud.MessageType.Center, "$msg_vegvisir_found", 0, null);
+        }
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        return false;
+    }
+}
+
+public partial class Teleport : MonoBehaviour, Hoverable, Interactable
+{
+    public string m_hoverText = "$location_enter";
+    public GameObject m_enterObject;
+    public Teleport m_targetPoint;
+
+    public string GetHoverText()
+    {
+        return Localization.instance.Localize("[<color=yellow><b>$KEY_Use</b></color>] " + m_hoverText);
+    }
+
+    public string GetHoverName()
+    {
+        return "";
+    }
+
+    private void OnTriggerEnter(Collider collider)
+    {
+        Player player = collider != null ? collider.GetComponent<Player>() : null;
+        if (player == null || Player.m_localPlayer != player)
+        {
+            return;
+        }
+        Interact(player, false, false);
+    }
+
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold || m_targetPoint == null)
+        {
+            return false;
+        }
+        Player player = character as Player;
+        if (player == null)
+        {
+            return false;
+        }
+        Vector3 target = m_targetPoint.transform.position + m_targetPoint.transform.forward;
+        player.TeleportTo(target, m_targetPoint.transform.rotation, false);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        return false;
+    }
+}
+
+public partial class DungeonGenerator : MonoBehaviour
+{
+    public partial class RoomData
+    {
+        public Room m_room;
+
+        public Room RoomInPrefab
+        {
+            get
+            {
+                return m_room;
+            }
+        }
+    }
+
+    public partial struct RoomPlacementData
+    {
+        public RoomData m_roomData;
+        public Vector3 m_position;
+        public Quaternion m_rotation;
+    }
+
+    public static List<DungeonGenerator> m_instances = new List<DungeonGenerator>();
+
+    public Vector3 m_zoneCenter;
+    public Vector3 m_zoneSize = new Vector3(64f, 64f, 64f);
+    public bool m_useCustomInteriorTransform;
+    public ZNetView m_nview;
+    private RoomPlacementData[] m_loadedRooms = new RoomPlacementData[0];
+
+    public virtual void Awake()
+    {
+        m_nview = GetComponentInParent<ZNetView>();
+        m_instances.Add(this);
+        Generate();
+    }
+
+    public virtual void OnDestroy()
+    {
+        m_instances.Remove(this);
+    }
+
+    public void Generate(ZoneSystem.SpawnMode mode = ZoneSystem.SpawnMode.Full)
+    {
+        List<RoomPlacementData> placed = new List<RoomPlacementData>();
+        foreach (Room room in GetComponentsInChildren<Room>(true))
+        {
+            RoomData data = new RoomData();
+            data.m_room = room;
+            RoomPlacementData placement = new RoomPlacementData();
+            placement.m_roomData = data;
+            placement.m_position = room.transform.position;
+            placement.m_rotation = room.transform.rotation;
+            placed.Add(placement);
+        }
+        m_loadedRooms = placed.ToArray();
+    }
+}
+
+public partial class ZoneSystem
+{
+    public enum SpawnMode
+    {
+        Full,
+        Client,
+        Ghost
+    }
+}
+
+public partial class Room : MonoBehaviour
+{
+    public bool m_entrance;
+    public bool m_endCap;
+    public bool m_divider;
+    public int m_weight = 1;
+
+    public virtual void Awake()
+    {
+    }
+}
+
+public partial class EnvSetup
+{
+    public string m_name = "Clear";
+    public bool m_default = true;
+    public bool m_isWet;
+    public bool m_isFreezing;
+    public bool m_isFreezingAtNight;
+    public bool m_isCold;
+    public bool m_isColdAtNight;
+}
+
+public partial class EnvMan : MonoBehaviour
+{
+    public static EnvMan instance;
+
+    public EnvSetup m_currentEnv = new EnvSetup();
+    public float m_dayLengthSec = 1800f;
+
+    public virtual void Awake()
+    {
+        instance = this;
+    }
+
+    public EnvSetup GetCurrentEnvironment()
+    {
+        return m_currentEnv;
+    }
+
+    public static bool IsWet()
+    {
+        return instance != null && instance.m_currentEnv.m_isWet;
+    }
+
+    public static bool IsNight()
+    {
+        if (instance == null || ZNet.instance == null)
+        {
+            return false;
+        }
+        float dayFraction = (float)(ZNet.instance.GetTimeSeconds() % instance.m_dayLengthSec) / instance.m_dayLengthSec;
+        return dayFraction < 0.25f || dayFraction > 0.75f;
+    }
+
+    public static bool IsDay()
+    {
+        return !IsNight();
+    }
+
+    public static bool IsCold()
+    {
+        return instance != null && instance.m_currentEnv.m_isCold;
+    }
+
+    public static bool IsFreezing()
+    {
+        return instance != null && instance.m_currentEnv.m_isFreezing;
+    }
+}
+
+public partial class GameCamera : MonoBehaviour
+{
+    public static GameCamera instance;
+
+    public float m_shakeIntensity;
+
+    public virtual void Awake()
+    {
+        instance = this;
+    }
+
+    public void AddShake(Vector3 point, float range, float strength, bool continous)
+    {
+        m_shakeIntensity = Mathf.Max(m_shakeIntensity, strength);
+    }
+
+    public static bool InFreeFly()
+    {
+        return false;
+    }
+}
+
+public partial class Sign : MonoBehaviour
+{
+    public string m_name = "Sign";
+    public string m_text = "";
+
+    public string GetText()
+    {
+        return m_text;
+    }
+
+    public void SetText(string text)
+    {
+        m_text = text;
+    }
+}
