@@ -36,7 +36,7 @@ public partial class ZNet : MonoBehaviour
 
     public static long GetUID()
     {
-        return ZDOMan.GetSessionID();
+        return ZDOMan.GetLocalPeerID();
     }
 
     public double GetTimeSeconds()
@@ -107,7 +107,7 @@ public partial class ZNet : MonoBehaviour
 
     public bool IsConnected(long uid)
     {
-        return uid == ZDOMan.GetSessionID();
+        return uid == ZDOMan.GetLocalPeerID();
     }
 }
 
@@ -342,7 +342,7 @@ public partial class ZDO
 public partial class ZDOMan
 {
     private static ZDOMan s_instance;
-    private static readonly long s_sessionID = 1L;
+    private static readonly long s_localPeerID = 1L;
 
     private uint m_nextUid = 1u;
     private readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
@@ -359,9 +359,9 @@ public partial class ZDOMan
         }
     }
 
-    public static long GetSessionID()
+    public static long GetLocalPeerID()
     {
-        return s_sessionID;
+        return s_localPeerID;
     }
 
     public static void ResetAll()
@@ -372,10 +372,10 @@ public partial class ZDOMan
     public ZDO CreateNewZDO(Vector3 position, int prefabHash = 0)
     {
         ZDO zdo = new ZDO();
-        zdo.m_uid = new ZDOID(s_sessionID, m_nextUid++);
+        zdo.m_uid = new ZDOID(s_localPeerID, m_nextUid++);
         zdo.SetPosition(position);
         zdo.SetPrefab(prefabHash);
-        zdo.SetOwner(s_sessionID);
+        zdo.SetOwner(s_localPeerID);
         m_objectsByID[zdo.m_uid] = zdo;
         return zdo;
     }
@@ -483,7 +483,7 @@ public partial class ZNetView : MonoBehaviour
 
     public void ClaimOwnership()
     {
-        GetZDO().SetOwner(ZDOMan.GetSessionID());
+        GetZDO().SetOwner(ZDOMan.GetLocalPeerID());
     }
 
     public void ResetZDO()
@@ -535,7 +535,7 @@ public partial class ZNetView : MonoBehaviour
         Delegate f;
         if (m_functions.TryGetValue(method.GetStableHashCode(), out f))
         {
-            ZRoutedRpc.Deliver(f, ZDOMan.GetSessionID(), parameters);
+            ZRoutedRpc.Deliver(f, ZDOMan.GetLocalPeerID(), parameters);
         }
     }
 
@@ -565,7 +565,7 @@ public partial class ZRoutedRpc
 
     public void InvokeRoutedRPC(string methodName, params object[] parameters)
     {
-        InvokeRoutedRPC(ZDOMan.GetSessionID(), methodName, parameters);
+        InvokeRoutedRPC(ZDOMan.GetLocalPeerID(), methodName, parameters);
     }
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
@@ -588,7 +588,7 @@ public partial class ZRoutedRpc
         Delegate f;
         if (m_functions.TryGetValue(methodName.GetStableHashCode(), out f))
         {
-            Deliver(f, ZDOMan.GetSessionID(), parameters);
+            Deliver(f, ZDOMan.GetLocalPeerID(), parameters);
         }
     }
 

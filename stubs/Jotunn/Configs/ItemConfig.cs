@@ -41,7 +41,7 @@ namespace Jotunn.Configs
         /// <summary>
         /// Writes the configured texts and icons onto the item's shared data.
         /// </summary>
-        public void Apply(GameObject prefab)
+        internal void Apply(GameObject prefab)
         {
             ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
             if (drop == null || drop.m_itemData == null || drop.m_itemData.m_shared == null)
@@ -67,7 +67,7 @@ namespace Jotunn.Configs
         /// Builds the recipe for the item, or null when the config names no ingredient.
         /// Station names are resolved when the recipe is added to the game.
         /// </summary>
-        public Recipe GetRecipe(GameObject prefab)
+        internal Recipe GetRecipe(GameObject prefab)
         {
             if (m_requirements.Count == 0 || prefab == null)
             {

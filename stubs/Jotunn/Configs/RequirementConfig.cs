@@ -23,7 +23,7 @@ namespace Jotunn.Configs
             Recover = recover;
         }
 
-        public bool IsValid()
+        internal bool IsValid()
         {
             return !string.IsNullOrEmpty(Item) && (Amount > 0 || AmountPerLevel > 0);
         }
@@ -32,7 +32,7 @@ namespace Jotunn.Configs
         /// Builds the game's requirement, resolving the item name through the prefab lookup.
         /// Returns null when the item cannot be found.
         /// </summary>
-        public Piece.Requirement GetRequirement()
+        internal Piece.Requirement GetRequirement()
         {
             if (!IsValid())
             {

@@ -36,27 +36,6 @@ namespace Jotunn.Entities
             AddTranslation(language, localization);
         }
 
-        public IEnumerable<string> GetLanguages()
-        {
-            return m_languages.Keys;
-        }
-
-        public bool Contains(string language, string token)
-        {
-            Dictionary<string, string> table;
-            return m_languages.TryGetValue(language ?? string.Empty, out table) && table.ContainsKey(Managers.LocalizationManager.TrimToken(token));
-        }
-
-        /// <summary>
-        /// Looks a token up in one language, without the leading '$'.
-        /// </summary>
-        public bool TryTranslate(string language, string token, out string translation)
-        {
-            translation = null;
-            Dictionary<string, string> table;
-            return m_languages.TryGetValue(language ?? string.Empty, out table) && table.TryGetValue(Managers.LocalizationManager.TrimToken(token), out translation);
-        }
-
         internal Dictionary<string, string> GetTable(string language)
         {
             Dictionary<string, string> table;

@@ -29,11 +29,6 @@ namespace Jotunn.Managers
         private readonly List<ConsoleCommand> m_commands = new List<ConsoleCommand>();
         private readonly Dictionary<string, Terminal.ConsoleCommand> m_gameCommands = new Dictionary<string, Terminal.ConsoleCommand>();
 
-        public IEnumerable<ConsoleCommand> CustomCommands
-        {
-            get { return m_commands; }
-        }
-
         public void AddConsoleCommand(ConsoleCommand cmd)
         {
             if (cmd == null || string.IsNullOrEmpty(cmd.Name))

@@ -35,18 +35,6 @@ namespace Jotunn.Managers
             return m_localization;
         }
 
-        /// <summary>
-        /// Translates a token (with or without its leading '$') into the selected language,
-        /// falling back to English.
-        /// </summary>
-        public bool TryTranslate(string token, out string translation)
-        {
-            translation = null;
-            string language = Localization.instance != null ? Localization.instance.GetSelectedLanguage() : "English";
-            return m_localization.TryTranslate(language, token, out translation)
-                || m_localization.TryTranslate("English", token, out translation);
-        }
-
         internal static string TrimToken(string token)
         {
             if (token == null)

@@ -74,7 +74,7 @@ namespace Jotunn.Managers
         /// Finds a piece table by the name of its prefab, by a short name such as "Hammer"
         /// (its "_HammerPieceTable" prefab), or by the tool item that carries it.
         /// </summary>
-        public PieceTable GetPieceTable(string name)
+        internal PieceTable GetPieceTable(string name)
         {
             if (string.IsNullOrEmpty(name))
             {

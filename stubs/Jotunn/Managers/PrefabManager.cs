@@ -76,14 +76,6 @@ namespace Jotunn.Managers
             return clone;
         }
 
-        public GameObject CreateEmptyPrefab(string name)
-        {
-            GameObject prefab = new GameObject(name);
-            prefab.transform.SetParent(Container.transform);
-            m_clones[name] = prefab;
-            return prefab;
-        }
-
         public void AddPrefab(GameObject prefab)
         {
             if (prefab == null)
@@ -95,11 +87,6 @@ namespace Jotunn.Managers
             {
                 RegisterInZNetScene(prefab);
             }
-        }
-
-        public void RemovePrefab(string name)
-        {
-            m_prefabs.Remove(name);
         }
 
         /// <summary>
