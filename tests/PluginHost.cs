@@ -31,7 +31,9 @@ namespace PathOfTheFallen.Tests
         /// <param name="config">Lines of a config file to lay down before the start, if any.</param>
         public PluginHost(string config = null)
         {
+            // A new game in the same process: a fresh scene, cheats off.
             EngineLoop.Reset();
+            Terminal.m_cheat = false;
             Directory.SetCurrentDirectory(Folder);
             if (config != null)
             {

@@ -70,6 +70,7 @@ public partial class Piece : MonoBehaviour, Hoverable
         Carpet
     }
 
+    [Serializable]
     public partial class Requirement
     {
         public ItemDrop m_resItem;

@@ -15,6 +15,7 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
     public GameObject m_pieceEnableObj;
     public GameObject m_pieceDisabledObj;
 
+    [Serializable]
     public partial class ItemData
     {
         public enum ItemType
@@ -72,6 +73,7 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             Friend
         }
 
+        [Serializable]
         public partial class SharedData
         {
             public string m_name = "";

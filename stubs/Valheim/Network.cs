@@ -11,8 +11,6 @@ public partial class ZNet : MonoBehaviour
 
     private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
     private double m_netTime = 2040.0;
-    private readonly long m_uid = 1L;
-    private readonly ZRpc m_serverRpc = new ZRpc();
 
     public virtual void Awake()
     {
@@ -423,10 +421,13 @@ public partial class ZNetView : MonoBehaviour
     public bool m_syncInitialScale;
 
     private ZDO m_zdo;
-    private readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
+    private Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
 
     public virtual void Awake()
     {
+        // A copy starts with its own object data and no handlers, as a new network object does.
+        m_zdo = null;
+        m_functions = new Dictionary<int, Delegate>();
         if (s_pendingZdo != null)
         {
             m_zdo = s_pendingZdo;

@@ -5,6 +5,7 @@ using UnityEngine;
 
 public partial class Trader : MonoBehaviour, Hoverable, Interactable
 {
+    [Serializable]
     public partial class TradeItem
     {
         public ItemDrop m_prefab;

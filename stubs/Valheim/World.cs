@@ -158,6 +158,7 @@ public partial struct SoftReference<T>
 
 public partial class ZoneSystem : MonoBehaviour
 {
+    [Serializable]
     public partial class ZoneLocation
     {
         public bool m_enable = true;
@@ -351,6 +352,7 @@ public partial class Location : MonoBehaviour
 
 public partial class Vegvisir : MonoBehaviour, Hoverable, Interactable
 {
+    [Serializable]
     public partial class VegvisrLocation
     {
         public string m_locationName = "";
@@ -532,6 +534,7 @@ public partial class Room : MonoBehaviour
     }
 }
 
+[Serializable]
 public partial class EnvSetup
 {
     public string m_name = "Clear";

@@ -18,6 +18,7 @@ namespace Jotunn.Managers
         {
             get
             {
+                Main.EnsureStarted();
                 if (s_instance == null)
                 {
                     s_instance = new CommandManager();
@@ -25,6 +26,10 @@ namespace Jotunn.Managers
                 return s_instance;
             }
         }
+
+        /// <summary>
+        /// Forgets everything after the engine has destroyed all objects.
+        /// </summary>
 
         private readonly List<ConsoleCommand> m_commands = new List<ConsoleCommand>();
         private readonly Dictionary<string, Terminal.ConsoleCommand> m_gameCommands = new Dictionary<string, Terminal.ConsoleCommand>();

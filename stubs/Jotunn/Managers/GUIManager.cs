@@ -18,6 +18,7 @@ namespace Jotunn.Managers
         {
             get
             {
+                Main.EnsureStarted();
                 if (s_instance == null)
                 {
                     s_instance = new GUIManager();
@@ -25,6 +26,10 @@ namespace Jotunn.Managers
                 return s_instance;
             }
         }
+
+        /// <summary>
+        /// Forgets everything after the engine has destroyed all objects.
+        /// </summary>
 
         /// <summary>Fired when the custom GUI canvases have been made.</summary>
         public static event Action OnCustomGUIAvailable;
@@ -38,6 +43,7 @@ namespace Jotunn.Managers
         {
             get
             {
+                Main.EnsureStarted();
                 EnsureCanvases();
                 return s_customGUIFront;
             }
@@ -48,6 +54,7 @@ namespace Jotunn.Managers
         {
             get
             {
+                Main.EnsureStarted();
                 EnsureCanvases();
                 return s_customGUIBack;
             }
@@ -56,7 +63,11 @@ namespace Jotunn.Managers
         /// <summary>True while at least one caller blocks the game's input.</summary>
         public static bool IsInputBlocked
         {
-            get { return s_inputBlocks > 0; }
+            get
+            {
+                Main.EnsureStarted();
+                return s_inputBlocks > 0;
+            }
         }
 
         public Font AveriaSerif { get; private set; }
@@ -88,6 +99,7 @@ namespace Jotunn.Managers
         /// </summary>
         public static void BlockInput(bool block)
         {
+            Main.EnsureStarted();
             if (block)
             {
                 s_inputBlocks++;

@@ -19,6 +19,7 @@ namespace Jotunn.Managers
         {
             get
             {
+                Main.EnsureStarted();
                 if (s_instance == null)
                 {
                     s_instance = new ItemManager();
@@ -26,6 +27,10 @@ namespace Jotunn.Managers
                 return s_instance;
             }
         }
+
+        /// <summary>
+        /// Forgets everything after the engine has destroyed all objects.
+        /// </summary>
 
         /// <summary>Fired each time the custom items are in the running game's ObjectDB.</summary>
         public static event Action OnItemsRegistered;

@@ -17,6 +17,7 @@ namespace Jotunn.Managers
         {
             get
             {
+                Main.EnsureStarted();
                 if (s_instance == null)
                 {
                     s_instance = new LocalizationManager();
@@ -24,6 +25,10 @@ namespace Jotunn.Managers
                 return s_instance;
             }
         }
+
+        /// <summary>
+        /// Forgets everything after the engine has destroyed all objects.
+        /// </summary>
 
         private readonly CustomLocalization m_localization = new CustomLocalization();
 

@@ -19,6 +19,7 @@ namespace Jotunn.Managers
         {
             get
             {
+                Main.EnsureStarted();
                 if (s_instance == null)
                 {
                     s_instance = new PieceManager();
@@ -26,6 +27,10 @@ namespace Jotunn.Managers
                 return s_instance;
             }
         }
+
+        /// <summary>
+        /// Forgets everything after the engine has destroyed all objects.
+        /// </summary>
 
         /// <summary>Fired each time the custom pieces are in their piece tables.</summary>
         public static event Action OnPiecesRegistered;

@@ -18,6 +18,7 @@ namespace Jotunn.Managers
         {
             get
             {
+                Main.EnsureStarted();
                 if (s_instance == null)
                 {
                     s_instance = new PrefabManager();
@@ -25,6 +26,10 @@ namespace Jotunn.Managers
                 return s_instance;
             }
         }
+
+        /// <summary>
+        /// Forgets everything after the engine has destroyed all objects.
+        /// </summary>
 
         /// <summary>Fired once, when the game's vanilla prefabs are first loaded.</summary>
         public static event Action OnVanillaPrefabsAvailable;

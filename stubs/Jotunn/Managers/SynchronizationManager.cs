@@ -16,6 +16,7 @@ namespace Jotunn.Managers
         {
             get
             {
+                Main.EnsureStarted();
                 if (s_instance == null)
                 {
                     s_instance = new SynchronizationManager();
@@ -23,6 +24,10 @@ namespace Jotunn.Managers
                 return s_instance;
             }
         }
+
+        /// <summary>
+        /// Forgets everything after the engine has destroyed all objects.
+        /// </summary>
 
         /// <summary>
         /// Fired when the server's admin-only settings have been received; the local game is

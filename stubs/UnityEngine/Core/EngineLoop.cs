@@ -112,26 +112,20 @@ namespace UnityEngine
             }
         }
 
-        // Destroys every GameObject (with its components) and every ScriptableObject, drops timers and
-        // coroutines, and sets time back to zero. Plain assets (meshes, textures, materials...) are kept.
+        // Destroys every GameObject (with its components) that is not kept with DontDestroyOnLoad, as
+        // a new scene does; drops timers and coroutines, and sets time back to zero. ScriptableObjects
+        // and plain assets are kept.
         public static void Reset()
         {
             foreach (Object o in Object.SnapshotLive())
             {
                 GameObject go = o as GameObject;
-                if (go != null && !go.m_destroyed && go.m_transform.m_parent == null)
+                if (go != null && !go.m_destroyed && go.m_transform.m_parent == null && !go.m_dontDestroyOnLoad)
                 {
                     DestroyNow(go);
                 }
             }
-            foreach (Object o in Object.SnapshotLive())
-            {
-                if (!o.m_destroyed && (o is GameObject || o is Component || o is ScriptableObject))
-                {
-                    DestroyNow(o);
-                }
-            }
-            s_behaviours.Clear();
+            s_behaviours.RemoveAll(b => b.m_destroyed);
             s_invokes.Clear();
             s_coroutines.Clear();
             s_pendingDestroy.Clear();
