@@ -184,10 +184,9 @@ namespace PelmeTec
 
         public override void ModifyArmorMods(ref float armor)
         {
-            float penaltyMult = Mathf.Clamp(EnemyOverhaulConfig.ArmorSunderPenalty.Value, 0f, 0.9f);
-            // With the cap at 0.9, at least 10% of armour remains. Example: penalty 0.4 gives
-            // armour × 0.6.
-            armor *= (1f - penaltyMult);
+            // The cut (capped at 0.9, so at least 10% of armour remains) is applied once, by the
+            // Player.GetBodyArmor postfix; the game calls this hook inside GetBodyArmor too, so
+            // cutting here as well would apply the penalty twice.
         }
 
         public override string GetTooltipString()

@@ -525,6 +525,9 @@ public static partial class VanillaPrefabs
     private static void AddCreature(string name, string token, F faction, bool boss, float health, bool humanoid, string trophy)
     {
         GameObject go = NewTemplate(name);
+        go.layer = LayerMask.NameToLayer("character");
+        CapsuleCollider body = go.AddComponent<CapsuleCollider>();
+        body.center = new Vector3(0f, 1f, 0f);
         go.AddComponent<ZNetView>();
         Character character = humanoid ? go.AddComponent<Humanoid>() : go.AddComponent<Character>();
         character.m_name = token;

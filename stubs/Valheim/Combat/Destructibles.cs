@@ -37,6 +37,36 @@ internal static class StaticDamage
         }
         return total;
     }
+
+    // Takes the hit off the object's health; at zero the object breaks with its effect and drops.
+    public static void Hit(MonoBehaviour target, HitData hit, ref float currentHealth, float health, HitData.DamageModifiers mods, int minToolTier, EffectList hitEffect, EffectList destroyedEffect, DropTable drops)
+    {
+        if (currentHealth < 0f)
+        {
+            currentHealth = health;
+        }
+        float damage = Apply(hit, mods, minToolTier, true);
+        if (damage <= 0f)
+        {
+            return;
+        }
+        currentHealth -= damage;
+        Transform t = target.transform;
+        hitEffect.Create(hit.m_point, Quaternion.identity, t);
+        if (currentHealth > 0f)
+        {
+            return;
+        }
+        destroyedEffect.Create(t.position, t.rotation, t);
+        foreach (GameObject go in drops.GetDropList())
+        {
+            if (go != null)
+            {
+                UnityEngine.Object.Instantiate(go, t.position + Vector3.up, Quaternion.identity);
+            }
+        }
+        UnityEngine.Object.Destroy(target.gameObject);
+    }
 }
 
 public partial class Destructible : MonoBehaviour, IDestructible
@@ -246,29 +276,7 @@ public partial class TreeLog : MonoBehaviour, IDestructible
 
     public void Damage(HitData hit)
     {
-        if (m_currentHealth < 0f)
-        {
-            m_currentHealth = m_health;
-        }
-        float damage = StaticDamage.Apply(hit, m_damages, m_minToolTier, true);
-        if (damage <= 0f)
-        {
-            return;
-        }
-        m_currentHealth -= damage;
-        m_hitEffect.Create(hit.m_point, Quaternion.identity, transform);
-        if (m_currentHealth <= 0f)
-        {
-            m_destroyedEffect.Create(transform.position, transform.rotation, transform);
-            foreach (GameObject go in m_dropWhenDestroyed.GetDropList())
-            {
-                if (go != null)
-                {
-                    UnityEngine.Object.Instantiate(go, transform.position + Vector3.up, Quaternion.identity);
-                }
-            }
-            UnityEngine.Object.Destroy(gameObject);
-        }
+        StaticDamage.Hit(this, hit, ref m_currentHealth, m_health, m_damages, m_minToolTier, m_hitEffect, m_destroyedEffect, m_dropWhenDestroyed);
     }
 }
 
@@ -290,29 +298,7 @@ public partial class MineRock : MonoBehaviour, IDestructible
 
     public void Damage(HitData hit)
     {
-        if (m_currentHealth < 0f)
-        {
-            m_currentHealth = m_health;
-        }
-        float damage = StaticDamage.Apply(hit, m_damageModifiers, m_minToolTier, true);
-        if (damage <= 0f)
-        {
-            return;
-        }
-        m_currentHealth -= damage;
-        m_hitEffect.Create(hit.m_point, Quaternion.identity, transform);
-        if (m_currentHealth <= 0f)
-        {
-            m_destroyedEffect.Create(transform.position, transform.rotation, transform);
-            foreach (GameObject go in m_dropItems.GetDropList())
-            {
-                if (go != null)
-                {
-                    UnityEngine.Object.Instantiate(go, transform.position + Vector3.up, Quaternion.identity);
-                }
-            }
-            UnityEngine.Object.Destroy(gameObject);
-        }
+        StaticDamage.Hit(this, hit, ref m_currentHealth, m_health, m_damageModifiers, m_minToolTier, m_hitEffect, m_destroyedEffect, m_dropItems);
     }
 }
 
@@ -334,29 +320,7 @@ public partial class MineRock5 : MonoBehaviour, IDestructible
 
     public void Damage(HitData hit)
     {
-        if (m_currentHealth < 0f)
-        {
-            m_currentHealth = m_health;
-        }
-        float damage = StaticDamage.Apply(hit, m_damageModifiers, m_minToolTier, true);
-        if (damage <= 0f)
-        {
-            return;
-        }
-        m_currentHealth -= damage;
-        m_hitEffect.Create(hit.m_point, Quaternion.identity, transform);
-        if (m_currentHealth <= 0f)
-        {
-            m_destroyedEffect.Create(transform.position, transform.rotation, transform);
-            foreach (GameObject go in m_dropItems.GetDropList())
-            {
-                if (go != null)
-                {
-                    UnityEngine.Object.Instantiate(go, transform.position + Vector3.up, Quaternion.identity);
-                }
-            }
-            UnityEngine.Object.Destroy(gameObject);
-        }
+        StaticDamage.Hit(this, hit, ref m_currentHealth, m_health, m_damageModifiers, m_minToolTier, m_hitEffect, m_destroyedEffect, m_dropItems);
     }
 }
 

@@ -175,6 +175,7 @@ public partial class Humanoid : Character
         {
             m_seman.AddStatusEffect(item.m_shared.m_equipStatusEffect);
         }
+        UpdateSetStatusEffect(item.m_shared);
         return true;
     }
 
@@ -197,6 +198,33 @@ public partial class Humanoid : Character
         if (item.m_shared != null && item.m_shared.m_equipStatusEffect != null)
         {
             m_seman.RemoveStatusEffect(item.m_shared.m_equipStatusEffect, true);
+        }
+        UpdateSetStatusEffect(item.m_shared);
+    }
+
+    // As the game's UpdateEquipmentStatusEffects: a set's effect is on while at least its set size of pieces
+    // with its set name are worn.
+    private void UpdateSetStatusEffect(ItemDrop.ItemData.SharedData shared)
+    {
+        if (shared == null || shared.m_setStatusEffect == null || string.IsNullOrEmpty(shared.m_setName) || shared.m_setSize <= 1)
+        {
+            return;
+        }
+        int count = 0;
+        foreach (ItemDrop.ItemData worn in new[] { m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_trinketItem })
+        {
+            if (worn != null && worn.m_shared != null && worn.m_shared.m_setName == shared.m_setName)
+            {
+                count++;
+            }
+        }
+        if (count < shared.m_setSize)
+        {
+            m_seman.RemoveStatusEffect(shared.m_setStatusEffect.NameHash(), true);
+        }
+        else if (!m_seman.HaveStatusEffect(shared.m_setStatusEffect.NameHash()))
+        {
+            m_seman.AddStatusEffect(shared.m_setStatusEffect);
         }
     }
 
@@ -225,10 +253,11 @@ public partial class Humanoid : Character
             return false;
         }
         Attack attack = template.Clone();
+        // Start triggers at once here, so the flag the game sets before its trigger is set first.
+        m_currentAttackIsSecondary = secondaryAttack;
         if (attack.Start(this, m_body, m_zanim, m_animEvent, m_visEquipment, weapon, m_previousAttack, m_timeSinceLastAttack, GetAttackDrawPercentage()))
         {
             m_currentAttack = attack;
-            m_currentAttackIsSecondary = secondaryAttack;
             m_previousAttack = attack;
             m_timeSinceLastAttack = 0f;
             return true;

@@ -379,14 +379,14 @@ public partial class Player : Humanoid
         }
         if (m_attackHold && !InAttack())
         {
-            float drain = weapon.m_shared.m_attack.m_drawStaminaDrain * dt;
+            float drain = weapon.GetDrawStaminaDrain() * dt;
             if (drain > 0f && !HaveStamina(drain))
             {
                 m_attackDrawTime = 0f;
                 return;
             }
             UseStamina(drain);
-            float eitrDrain = weapon.m_shared.m_attack.m_drawEitrDrain * dt;
+            float eitrDrain = weapon.GetDrawEitrDrain() * dt;
             if (eitrDrain > 0f)
             {
                 if (!HaveEitr(eitrDrain))
@@ -610,7 +610,7 @@ public partial class Player : Humanoid
 
     public void GetTotalFoodValue(out float hp, out float stamina, out float eitr)
     {
-        hp = GetBaseFoodHP();
+        hp = m_baseHP;
         stamina = m_baseStamina;
         eitr = 0f;
         foreach (Food food in m_foods)

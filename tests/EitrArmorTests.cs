@@ -1,0 +1,163 @@
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Jotunn.Configs;
+using TorreZa;
+using UnityEngine;
+using Xunit;
+
+namespace PathOfTheFallen.Tests
+{
+    // The armour is registered once per process, when the vanilla prefabs first become available
+    // (as in the game, where a new world keeps the registered items): the recipes and values
+    // checked here are the defaults of the config.
+    public class EitrArmorTests
+    {
+        private static CraftingStation OpenForge(PluginHost host, int level)
+        {
+            GameObject prefab = ZNetScene.instance.GetPrefab("forge");
+            GameObject forge = ZNetScene.instance.SpawnObject(host.Player.transform.position, Quaternion.identity, prefab);
+            GameHost.RunFrames(1);
+            CraftingStation station = forge.GetComponent<CraftingStation>();
+            station.SetLevel(level);
+            station.Interact(host.Player, false, false);
+            return station;
+        }
+
+        private static void Give(Player player, params (string Name, int Amount)[] items)
+        {
+            foreach (var (name, amount) in items)
+            {
+                player.GetInventory().AddItem(name, amount, 1, 0, 0L, "");
+            }
+        }
+
+        private static int Count(Player player, string prefab)
+        {
+            return player.GetInventory().GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
+        }
+
+        /// <summary>Selects the listed recipe for the prefab (for an upgrade, the listed item) and crafts it.</summary>
+        private static bool Craft(string prefab, ItemDrop.ItemData upgrade = null)
+        {
+            InventoryGui gui = InventoryGui.instance;
+            if (upgrade != null)
+            {
+                gui.OnTabUpgradePressed();
+            }
+            var pair = gui.GetAvailableRecipes().FirstOrDefault(p => p.Recipe.m_item.name == prefab && p.ItemData == upgrade);
+            if (pair == null)
+            {
+                return false;
+            }
+            gui.SelectRecipe(pair.Recipe, upgrade);
+            gui.OnCraftPressed();
+            GameHost.RunFrames(150);
+            return true;
+        }
+
+        [Fact]
+        public void ForgeCraft_BlackForestHood_TakesItsConfiguredRecipe_AndGivesTheBaseArmourHood()
+        {
+            using var host = new PluginHost();
+            Player player = host.Player;
+            Give(player, ("Copper", 10), ("TrollHide", 10), ("SurtlingCore", 10), ("Thistle", 10));
+            OpenForge(host, 1);
+
+            Assert.True(Craft(QuabenixEitrArmorPlugin.BFHoodPrefab));
+
+            ItemDrop.ItemData hood = player.GetInventory().GetAllItems().Single(i => i.m_dropPrefab != null && i.m_dropPrefab.name == QuabenixEitrArmorPlugin.BFHoodPrefab);
+            Assert.Equal("$item_forestshaman_hood", hood.m_shared.m_name);
+            Assert.Equal(1, hood.m_quality);
+            Assert.Equal(5f, hood.GetArmor());
+            Assert.Equal(0.10f, hood.m_shared.m_eitrRegenModifier, 3);
+            // "Copper:4:2,TrollHide:4:2,SurtlingCore:1:1,Thistle:4:2"
+            Assert.Equal(6, Count(player, "Copper"));
+            Assert.Equal(6, Count(player, "TrollHide"));
+            Assert.Equal(9, Count(player, "SurtlingCore"));
+            Assert.Equal(6, Count(player, "Thistle"));
+        }
+
+        [Fact]
+        public void ForgeUpgrade_RaisesArmourByArmorPerLevel_AndCostsThePerLevelAmounts()
+        {
+            using var host = new PluginHost();
+            Player player = host.Player;
+            ItemDrop.ItemData robe = player.GetInventory().AddItem(QuabenixEitrArmorPlugin.MTChestPrefab, 1, 1, 0, 0L, "");
+            Give(player, ("Silver", 10), ("WolfPelt", 10), ("Obsidian", 10), ("Crystal", 10));
+            OpenForge(host, 3);
+
+            Assert.True(Craft(QuabenixEitrArmorPlugin.MTChestPrefab, robe));
+
+            Assert.Equal(2, robe.m_quality);
+            Assert.Equal(8f + 2f, robe.GetArmor());
+            Assert.Equal(4, robe.m_shared.m_maxQuality);
+            // "Silver:8:3,WolfPelt:6:3,Obsidian:6:3,Crystal:4:2": the per-level amounts only.
+            Assert.Equal(7, Count(player, "Silver"));
+            Assert.Equal(7, Count(player, "WolfPelt"));
+            Assert.Equal(7, Count(player, "Obsidian"));
+            Assert.Equal(8, Count(player, "Crystal"));
+        }
+
+        [Fact]
+        public void FullSetWorn_AddsTheSetBonusEffect_WhichRaisesEitrRegen_AndTwoPiecesDoNot()
+        {
+            using var host = new PluginHost();
+            Player player = host.Player;
+            Inventory inventory = player.GetInventory();
+            ItemDrop.ItemData hood = inventory.AddItem(QuabenixEitrArmorPlugin.BFHoodPrefab, 1, 1, 0, 0L, "");
+            ItemDrop.ItemData robe = inventory.AddItem(QuabenixEitrArmorPlugin.BFChestPrefab, 1, 1, 0, 0L, "");
+            ItemDrop.ItemData legs = inventory.AddItem(QuabenixEitrArmorPlugin.BFLegsPrefab, 1, 1, 0, 0L, "");
+            int setHash = QuabenixEitrArmorPlugin.BFSetEffectName.GetStableHashCode();
+
+            player.EquipItem(hood);
+            player.EquipItem(robe);
+            Assert.False(player.GetSEMan().HaveStatusEffect(setHash));
+
+            player.EquipItem(legs);
+            Assert.True(player.GetSEMan().HaveStatusEffect(setHash));
+            Assert.Equal(0.10f + 0.15f + 0.15f, player.GetEquipmentEitrRegenModifier(), 3);
+            float mult = 1f;
+            player.GetSEMan().ModifyEitrRegen(ref mult);
+            Assert.Equal(1.20f, mult, 3);
+
+            player.UnequipItem(robe);
+            Assert.False(player.GetSEMan().HaveStatusEffect(setHash));
+        }
+
+        [Fact]
+        public void LegacyWolfHairAndFenrisHair_AreStrippedFromMountainRecipes_AndTheConfigFileIsRewritten()
+        {
+            using var host = new PluginHost(
+                "[04. Eitr Armor - 2. Mountain Set]\n" +
+                "HoodRecipe = Silver:5:2, FenrisHair:3:1,Crystal:2:1\n" +
+                "ChestRecipe = WolfHairBundle:2:1,Silver:8:3\n" +
+                "LegsRecipe = Silver:6:2\n");
+
+            Assert.Equal("Silver:5:2,Crystal:2:1", QuabenixEitrArmorPlugin.MTHoodRecipe.Value);
+            Assert.Equal("Silver:8:3", QuabenixEitrArmorPlugin.MTChestRecipe.Value);
+            Assert.Equal("Silver:6:2", QuabenixEitrArmorPlugin.MTLegsRecipe.Value);
+            string saved = File.ReadAllText(host.ConfigPath);
+            Assert.Contains("HoodRecipe = Silver:5:2,Crystal:2:1", saved);
+            Assert.Contains("ChestRecipe = Silver:8:3", saved);
+            Assert.DoesNotContain("FenrisHair", saved);
+            Assert.DoesNotContain("WolfHairBundle", saved);
+        }
+
+        [Fact]
+        public void RecipeString_SkipsEntriesWithOneField_DropsEntriesWithNoAmounts_AndKeepsPerLevelOnlyEntries()
+        {
+            // The strings are read once per process at registration; the rule is checked on the
+            // parser the registration calls.
+            using var host = new PluginHost();
+            var config = new ItemConfig();
+            MethodInfo parse = typeof(QuabenixEitrArmorPlugin).GetMethod("ParseAndAddRequirements", BindingFlags.NonPublic | BindingFlags.Static);
+
+            parse.Invoke(null, new object[] { config, " Iron:2:1 ,Wood,Stone:0:0,Crystal:0:1,Resin:x:3,,Flint:3" });
+
+            Assert.Equal(
+                new[] { "Iron:2:1", "Crystal:0:1", "Resin:0:3", "Flint:3:0" },
+                config.Requirements.Select(r => r.Item + ":" + r.Amount + ":" + r.AmountPerLevel).ToArray());
+        }
+    }
+}

@@ -1,0 +1,317 @@
+using System.Collections;
+using System.Linq;
+using System.Reflection;
+using PelroNix;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace PathOfTheFallen.Tests
+{
+    public class RPClassesTests
+    {
+        private const string NoProgression = "[01. RP Classes - 0b. Class Evolution]\nEnableClassProgression = false\n";
+
+        private static bool Has(Character c, string effect)
+        {
+            return c.GetSEMan().HaveStatusEffect(effect.GetStableHashCode());
+        }
+
+        private static Character Spawn(string prefab, Vector3 pos)
+        {
+            return Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), pos, Quaternion.identity).GetComponent<Character>();
+        }
+
+        private static float HitFor(Character target, Player attacker, float damage)
+        {
+            float before = target.GetHealth();
+            var hit = new HitData();
+            hit.m_damage.m_damage = damage;
+            hit.m_point = target.GetCenterPoint();
+            hit.SetAttacker(attacker);
+            target.Damage(hit);
+            return before - target.GetHealth();
+        }
+
+        private static void Press(KeyCode key)
+        {
+            Input.SetKey(key, true);
+            GameHost.RunFrames(1);
+            Input.SetKey(key, false);
+            GameHost.RunFrames(1);
+        }
+
+        private static T TreeField<T>(string name)
+        {
+            return (T)typeof(RPClassTreeUI).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        }
+
+        /// <summary>Opens the class tree with its hotkey, clicks each node card then Learn, and closes it.</summary>
+        private static void Learn(params string[] nodes)
+        {
+            Press(KeyCode.K);
+            var widgets = TreeField<IDictionary>("s_nodeWidgets");
+            foreach (string id in nodes)
+            {
+                object widget = widgets[id];
+                var card = (Component)widget.GetType().GetField("RootRt").GetValue(widget);
+                card.GetComponent<Button>().onClick.Invoke();
+                TreeField<Button>("s_learnBtn").onClick.Invoke();
+                GameHost.RunFrames(20);
+            }
+            Press(KeyCode.K);
+        }
+
+        /// <summary>Picks a class card on the open class selection screen and confirms it.</summary>
+        private static void Choose(RPClassType cls)
+        {
+            const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Static;
+            GameHost.RunFrames(1);
+            Assert.True(RPClassSelectionUI.IsOpen);
+            foreach (object card in (IList)typeof(RPClassSelectionUI).GetField("s_cards", flags).GetValue(null))
+            {
+                if ((RPClassType)card.GetType().GetField("ClassType").GetValue(card) == cls)
+                {
+                    ((Image)card.GetType().GetField("OuterBorder").GetValue(card)).GetComponent<Button>().onClick.Invoke();
+                }
+            }
+            ((Button)typeof(RPClassSelectionUI).GetField("s_confirmButton", flags).GetValue(null)).onClick.Invoke();
+            GameHost.RunFrames(1);
+            Assert.False(RPClassSelectionUI.IsOpen);
+        }
+
+        private static string Tree(Player p, RPClassType cls)
+        {
+            p.m_customData.TryGetValue(RPClassEvolutionManager.GetCustomDataKeyForClass(cls), out string raw);
+            return raw ?? "";
+        }
+
+        [Fact]
+        public void RpclassSet_IsRefusedWithoutDevcommands_ThenSetsClassMarkerAndSwapsEffects()
+        {
+            using var host = new PluginHost();
+            Player p = host.Player;
+
+            host.Run("rpclass set warrior");
+            Assert.False(p.m_customData.ContainsKey(RPPlayerClassManager.CustomDataClassKey));
+
+            host.Run("devcommands");
+            Assert.Contains("Unknown class: paladin", host.Run("rpclass set paladin"));
+            Assert.Contains("RP class set to: Warrior", host.Run("rpclass set воин"));
+            Assert.Equal("1", p.m_customData[RPPlayerClassManager.CustomDataClassKey]);
+            Assert.True(Has(p, "SE_RPClass_Warrior"));
+            // The passive needs the tree's root node, except the Beggar's, which holds until a3.
+            Assert.False(Has(p, "SE_RP_BraveHeart"));
+
+            host.Run("rpclass set beggar");
+            Assert.False(Has(p, "SE_RPClass_Warrior"));
+            Assert.True(Has(p, "SE_RPClass_Beggar"));
+            Assert.True(Has(p, "SE_RP_Ineptitude"));
+            Assert.Equal(RPClassType.Beggar, RPPlayerClassManager.GetPlayerClass(p));
+        }
+
+        [Fact]
+        public void ClassBaseBonus_RaisesMaxHealthStaminaAndEitrOnce()
+        {
+            using var host = new PluginHost();
+            Player p = host.Player;
+            float hp = p.GetMaxHealth(), st = p.GetMaxStamina(), ei = p.GetMaxEitr();
+
+            Choose(RPClassType.Beggar);
+
+            Assert.Equal(hp + 10f, p.GetMaxHealth(), 3);
+            Assert.Equal(st + 10f, p.GetMaxStamina(), 3);
+            Assert.Equal(ei + 10f, p.GetMaxEitr(), 3);
+            // Setting a class refills the pools.
+            Assert.Equal(p.GetMaxHealth(), p.GetHealth(), 3);
+        }
+
+        [Fact]
+        public void Warrior_DealsBonusDamageOnlyToEnemiesAtFullHealth()
+        {
+            using var host = new PluginHost();
+            Player p = host.Player;
+            Choose(RPClassType.Warrior);
+            Character troll = Spawn("Troll", p.transform.position + new Vector3(0f, 0f, 1f));
+
+            Assert.Equal(12.5f, HitFor(troll, p, 10f), 3);
+            Assert.Equal(10f, HitFor(troll, p, 10f), 3);
+        }
+
+        [Fact]
+        public void KillingAnEnemy_GrantsClassXp_CappedUntilTheTrophyBreakthrough()
+        {
+            using var host = new PluginHost();
+            Player p = host.Player;
+            Choose(RPClassType.Warrior);
+            Character skeleton = Spawn("Skeleton", p.transform.position + new Vector3(0f, 0f, 1f));
+
+            HitFor(skeleton, p, 1000f);
+            GameHost.RunFrames(1);
+            Assert.True(skeleton.IsDead());
+            int xp = RPClassProgressionManager.GetCurrentXp(p);
+            Assert.True(xp > 0);
+
+            // XP stops at the level's cap; the level waits for the trophy.
+            host.Run("devcommands");
+            Assert.Contains("Class XP is now: 250 / 250", host.Run("rpclass xp 100000"));
+            Assert.Equal(0, RPClassProgressionManager.GetClassLevel(p));
+            Assert.Equal(0, RPClassEvolutionManager.GetTotalMaxPoints(p));
+        }
+
+        [Fact]
+        public void EvolutionTree_NeedsParentAndFreePoint_RootUnlocksPassive_ClassChangeWipesTree()
+        {
+            using var host = new PluginHost(NoProgression + "DefaultEvolutionPointsV2 = 3\n");
+            Player p = host.Player;
+            Choose(RPClassType.Warrior);
+
+            Learn("a1");
+            Assert.Equal("", Tree(p, RPClassType.Warrior));
+
+            Learn("root", "relic1", "b1", "a1");
+            Assert.Equal("b1,relic1,root", Tree(p, RPClassType.Warrior));
+            Assert.True(Has(p, "SE_RP_BraveHeart"));
+
+            host.Run("devcommands");
+            host.Run("rpclass set knight");
+            host.Run("rpclass set warrior");
+            Assert.Equal("", Tree(p, RPClassType.Warrior));
+            Assert.False(Has(p, "SE_RP_BraveHeart"));
+        }
+
+        [Fact]
+        public void TreeRespec_ChargesCoins_OrIsRefusedWithoutThem()
+        {
+            using var host = new PluginHost(NoProgression);
+            Player p = host.Player;
+            Choose(RPClassType.Warrior);
+            Learn("root", "a1");
+
+            Press(KeyCode.K);
+            TreeField<Button>("s_respecBtn").onClick.Invoke();
+            Assert.Equal("a1,root", Tree(p, RPClassType.Warrior));
+
+            p.GetInventory().AddItem("Coins", 300, 1, 0, 0, "");
+            TreeField<Button>("s_respecBtn").onClick.Invoke();
+            Press(KeyCode.K);
+            Assert.Equal("", Tree(p, RPClassType.Warrior));
+            Assert.Equal(50, p.GetInventory().CountItems("$item_coins"));
+            Assert.False(Has(p, "SE_RP_BraveHeart"));
+        }
+
+        [Fact]
+        public void WarriorBattleHorn_OnRelicKey_BuffsSelfAndNearbyAlly_SecondPressEnds_ThenCooldown()
+        {
+            using var host = new PluginHost(NoProgression);
+            Player p = host.Player;
+            Choose(RPClassType.Warrior);
+            Press(KeyCode.Z);
+            Assert.False(Has(p, RPWarriorEvolutionCombat.BattleHornEffectName));
+
+            Learn("root", "relic1");
+            Player ally = Spawn("Player", p.transform.position + new Vector3(3f, 0f, 0f)) as Player;
+            Player far = Spawn("Player", p.transform.position + new Vector3(30f, 0f, 0f)) as Player;
+            Press(KeyCode.Z);
+            Assert.True(Has(p, RPWarriorEvolutionCombat.BattleHornEffectName));
+            Assert.True(Has(ally, RPWarriorEvolutionCombat.BattleHornEffectName));
+            Assert.False(Has(far, RPWarriorEvolutionCombat.BattleHornEffectName));
+
+            Press(KeyCode.Z);
+            Assert.False(Has(p, RPWarriorEvolutionCombat.BattleHornEffectName));
+            Press(KeyCode.Z);
+            Assert.False(Has(p, RPWarriorEvolutionCombat.BattleHornEffectName));
+        }
+
+        [Fact]
+        public void BeggarRest_OnRelicKey_RestoresHalfAndRests_CooldownBlocks_LongRestRestoresAll()
+        {
+            using var host = new PluginHost(NoProgression + "BeggarRelicCooldown = 10\n");
+            Player p = host.Player;
+            Choose(RPClassType.Beggar);
+            Learn("root", "relic1");
+            float max = p.GetMaxHealth();
+
+            p.SetHealth(10f);
+            Press(KeyCode.Z);
+            Assert.Equal(10f + max * 0.5f, p.GetHealth(), 2);
+            Assert.True(Has(p, "Rested"));
+            Assert.True(Has(p, RPBeggarEvolutionCombat.ShortRestEffectName));
+
+            p.SetHealth(10f);
+            Press(KeyCode.Z);
+            Assert.Equal(10f, p.GetHealth(), 2);
+
+            Learn("relic2");
+            GameHost.RunFrames(11, 1f);
+            p.SetHealth(10f);
+            Press(KeyCode.Z);
+            Assert.Equal(p.GetMaxHealth(), p.GetHealth(), 2);
+            Assert.True(Has(p, RPBeggarEvolutionCombat.LongRestEffectName));
+        }
+
+        [Fact]
+        public void WarriorFissure_SundersHitEnemy_WhichThenTakes15PercentMore_AlsoFromTheZdoMark()
+        {
+            using var host = new PluginHost(NoProgression);
+            Player p = host.Player;
+            Choose(RPClassType.Warrior);
+            Learn("root", "b1", "b2");
+            ItemDrop.ItemData atgeir = p.GetInventory().AddItem("AtgeirHimminAfl", 1, 1, 0, 0, "");
+            p.EquipItem(atgeir);
+            Character troll = Spawn("Troll", p.transform.position + new Vector3(0f, 0f, 1f));
+            HitFor(troll, p, 1f);
+
+            Assert.Equal(10f, HitFor(troll, p, 10f), 3);
+            Assert.True(p.StartAttack(null, true));
+            GameHost.RunFrames(1);
+            Assert.NotNull(troll.GetComponent<WarriorValhallaSunderComponent>());
+            Assert.Equal(11.5f, HitFor(troll, p, 10f), 3);
+
+            Object.Destroy(troll.GetComponent<WarriorValhallaSunderComponent>());
+            GameHost.RunFrames(1);
+            Assert.Equal(11.5f, HitFor(troll, p, 10f), 3);
+        }
+
+        [Fact]
+        public void Hildir_SellsRebirthScroll_WhichReopensClassChoice_AndIsSpentOnTheNewClass()
+        {
+            using var host = new PluginHost();
+            Player p = host.Player;
+            Choose(RPClassType.Warrior);
+
+            Trader hildir = Object.Instantiate(ZNetScene.instance.GetPrefab("Hildir")).GetComponent<Trader>();
+            Trader.TradeItem scroll = hildir.GetAvailableItems().Single(t => t.m_prefab != null && t.m_prefab.name == RPPlayerClassManager.RebirthScrollPrefabName);
+            Assert.Equal(1000, scroll.m_price);
+            Trader haldor = Object.Instantiate(ZNetScene.instance.GetPrefab("Haldor")).GetComponent<Trader>();
+            Assert.DoesNotContain(haldor.GetAvailableItems(), t => t.m_prefab == scroll.m_prefab);
+
+            ItemDrop.ItemData item = p.GetInventory().AddItem(RPPlayerClassManager.RebirthScrollPrefabName, 1, 1, 0, 0, "");
+            Assert.False(p.ConsumeItem(p.GetInventory(), item));
+            Assert.Equal(1, p.GetInventory().CountItems("$item_rp_rebirth_scroll"));
+            Choose(RPClassType.Knight);
+            Assert.Equal(RPClassType.Knight, RPPlayerClassManager.GetPlayerClass(p));
+            Assert.Equal(0, p.GetInventory().CountItems("$item_rp_rebirth_scroll"));
+        }
+
+        [Fact]
+        public void BeggarIronStomach_RaisesFoodValuesAndDuration_AndCarryWeight()
+        {
+            using var host = new PluginHost(NoProgression);
+            Player p = host.Player;
+            Choose(RPClassType.Beggar);
+            Learn("root");
+            float hp = p.GetMaxHealth(), st = p.GetMaxStamina();
+
+            ItemDrop.ItemData meat = p.GetInventory().AddItem("CookedMeat", 1, 1, 0, 0, "");
+            Assert.True(p.ConsumeItem(p.GetInventory(), meat));
+            Assert.Equal(hp + 30f * 1.15f, p.GetMaxHealth(), 2);
+            Assert.Equal(st + 20f * 1.15f, p.GetMaxStamina(), 2);
+            Assert.Equal(1200f * 1.3f, p.GetFoods()[0].m_time, 2);
+
+            float limit = 300f;
+            p.GetSEMan().ModifyMaxCarryWeight(300f, ref limit);
+            Assert.Equal(400f, limit, 2);
+        }
+    }
+}
