@@ -31,7 +31,7 @@ namespace PathOfTheFallen.Tests
             return character;
         }
 
-        /// <summary>The local player with 200 health, hit from the front by the attacker.</summary>
+        /// <summary>A slash hit on the player from the front, dealt by the attacker through Character.Damage.</summary>
         private static void Hit(Player player, Character attacker, float slash, bool blockable = false)
         {
             HitData hit = new HitData();

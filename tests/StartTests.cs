@@ -65,5 +65,17 @@ namespace PathOfTheFallen.Tests
             Assert.Contains("RPClasses module initialized.", host.Output);
             Assert.Contains("PelroNix", PatchedNamespaces());
         }
+
+        [Fact]
+        public void ConfigValueThatDoesNotParseOrLiesOutsideItsRange_FallsBackToTheDefault()
+        {
+            using var host = new PluginHost(
+                "[00. Modules]\nEnableRPClasses = maybe\n\n" +
+                "[01. RP Classes - 0b. Class Evolution]\nClassXpMultiplier = 50\n");
+
+            Assert.Contains("RPClasses module initialized.", host.Output);
+            Assert.Equal(1f, PelroNix.RPClassConfig.ClassXpMultiplier.Value);
+            Assert.Contains("ClassXpMultiplier = 1", File.ReadAllText(host.ConfigPath));
+        }
     }
 }

@@ -118,6 +118,25 @@ namespace PathOfTheFallen.Tests
             Craft(host, "Recipe_Enchant_MaceIron__eikthyr__lvl2", enchanted);
             Assert.Equal("1", enchanted.m_customData[LevelKey]);
             Assert.Equal(5, Count(host, "TrophyDeer"));
+            Assert.Contains("$msg_toofewstationlevel", host.Output);
+        }
+
+        [Fact]
+        public void StationExtension_BuiltNextToTheTable_RaisesItsLevel_UnlockingThePlus2Upgrade()
+        {
+            using var host = new PluginHost();
+            var sword = Enchant(Give(host, "SwordIron"), "eikthyr", "lightning", 1);
+            Give(host, "TrophyDeer", 5);
+            CraftingStation table = UseStation(host, "piece_enchanting_table", level: 1);
+            Object.Instantiate(ZNetScene.instance.GetPrefab("piece_enchant_ext_elder"), table.transform.position + Vector3.right * 2f, Quaternion.identity);
+            GameHost.RunFrames(1);
+
+            Assert.Equal(2, table.GetLevel(true));
+            InventoryGui.instance.OnTabUpgradePressed();
+            Craft(host, "Recipe_Enchant_SwordIron__eikthyr__lvl2", sword);
+
+            Assert.Equal("2", sword.m_customData[LevelKey]);
+            Assert.Equal(0, Count(host, "TrophyDeer"));
         }
 
         [Fact]
@@ -265,6 +284,24 @@ namespace PathOfTheFallen.Tests
             // Levels 1 and 2 took 1 + 5 deer trophies; half of 6 comes back.
             Assert.Equal(3, Count(host, "TrophyDeer"));
             Assert.Equal(bossTrophies, Count(host, "TrophyEikthyr"));
+        }
+
+        [Theory]
+        [InlineData(100, 1)]
+        [InlineData(0, 0)]
+        public void SlainMainBoss_DropsAnIdolOfDestruction_OfItsTier_ByTheConfiguredChance(int chance, int idols)
+        {
+            using var host = new PluginHost("[02. Weapon Attributes]\nBossDestructionIdolDropChance = " + chance + "\n");
+            Character boss = Object.Instantiate(ZNetScene.instance.GetPrefab("Eikthyr"), new Vector3(20f, 30f, 0f), Quaternion.identity).GetComponent<Character>();
+            GameHost.RunFrames(1);
+
+            var hit = new HitData();
+            hit.m_damage.m_damage = 10000f;
+            boss.Damage(hit);
+            GameHost.RunFrames(1);
+
+            Assert.True(boss.IsDead());
+            Assert.Equal(idols, ItemDrop.s_instances.Count(d => d != null && d.name.StartsWith("DestructionUpgrader0")));
         }
     }
 }

@@ -22,7 +22,7 @@ namespace PathOfTheFallen.Tests
         }
 
         [Fact]
-        public void SwampDualAxes_AreRegisteredWithConfiguredDamage_AndCraftedAtForgeFromTheirRecipe()
+        public void SwampDualAxes_AreRegisteredWithTheirDamage_AndCraftedAtForgeFromTheirRecipe()
         {
             using var host = new PluginHost();
             Player player = host.Player;

@@ -97,7 +97,7 @@ namespace NoVegvisir
 
             // Passing true also finds stones on inactive children, which would otherwise be
             // skipped and survive.
-            var vegs = go.GetComponentsInChildren<Vegvisir>(false);
+            var vegs = go.GetComponentsInChildren<Vegvisir>(true);
             if (vegs == null || vegs.Length == 0) return;
 
             for (int i = 0; i < vegs.Length; i++)
@@ -114,7 +114,7 @@ namespace NoVegvisir
                     if (ZNetScene.instance != null &&
                         veg.gameObject.GetComponent<ZNetView>() != null)
                     {
-                        UnityEngine.Object.Destroy(veg.gameObject);
+                        ZNetScene.instance.Destroy(veg.gameObject);
                     }
                     else
                     {

@@ -212,6 +212,10 @@ public partial class CraftingStation : MonoBehaviour, Hoverable, Interactable
 
     public int GetLevel(bool checkExtensions = true)
     {
+        if (checkExtensions)
+        {
+            return m_level + StationExtension.CountExtensions(this);
+        }
         return m_level;
     }
 

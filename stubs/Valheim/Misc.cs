@@ -12,9 +12,45 @@ public partial class Feast : MonoBehaviour
 
 public partial class StationExtension : MonoBehaviour
 {
+    public static List<StationExtension> m_allExtensions = new List<StationExtension>();
+
     public CraftingStation m_craftingStation;
     public float m_maxStationDistance = 5f;
     public bool m_stack;
+
+    public virtual void Awake()
+    {
+        m_allExtensions.Add(this);
+    }
+
+    public virtual void OnDestroy()
+    {
+        m_allExtensions.Remove(this);
+    }
+
+    // As in the game: extensions in range whose station has the same name, one per piece name unless m_stack.
+    public static int CountExtensions(CraftingStation station)
+    {
+        List<string> seen = new List<string>();
+        int count = 0;
+        foreach (StationExtension ext in m_allExtensions)
+        {
+            if (ext == null || ext.m_craftingStation == null || ext.m_craftingStation.m_name != station.m_name
+                || Vector3.Distance(ext.transform.position, station.transform.position) > ext.m_maxStationDistance)
+            {
+                continue;
+            }
+            Piece piece = ext.GetComponent<Piece>();
+            string name = piece != null ? piece.m_name : ext.name;
+            if (!ext.m_stack && seen.Contains(name))
+            {
+                continue;
+            }
+            seen.Add(name);
+            count++;
+        }
+        return count;
+    }
 }
 
 public partial class EffectArea : MonoBehaviour
