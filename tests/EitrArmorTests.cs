@@ -13,30 +13,6 @@ namespace PathOfTheFallen.Tests
     // checked here are the defaults of the config.
     public class EitrArmorTests
     {
-        private static CraftingStation OpenForge(PluginHost host, int level)
-        {
-            GameObject prefab = ZNetScene.instance.GetPrefab("forge");
-            GameObject forge = ZNetScene.instance.SpawnObject(host.Player.transform.position, Quaternion.identity, prefab);
-            GameHost.RunFrames(1);
-            CraftingStation station = forge.GetComponent<CraftingStation>();
-            station.SetLevel(level);
-            station.Interact(host.Player, false, false);
-            return station;
-        }
-
-        private static void Give(Player player, params (string Name, int Amount)[] items)
-        {
-            foreach (var (name, amount) in items)
-            {
-                player.GetInventory().AddItem(name, amount, 1, 0, 0L, "");
-            }
-        }
-
-        private static int Count(Player player, string prefab)
-        {
-            return player.GetInventory().GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
-        }
-
         /// <summary>Selects the listed recipe for the prefab (for an upgrade, the listed item) and crafts it.</summary>
         private static bool Craft(string prefab, ItemDrop.ItemData upgrade = null)
         {
@@ -61,8 +37,11 @@ namespace PathOfTheFallen.Tests
         {
             using var host = new PluginHost();
             Player player = host.Player;
-            Give(player, ("Copper", 10), ("TrollHide", 10), ("SurtlingCore", 10), ("Thistle", 10));
-            OpenForge(host, 1);
+            host.Give("Copper", 10);
+            host.Give("TrollHide", 10);
+            host.Give("SurtlingCore", 10);
+            host.Give("Thistle", 10);
+            host.UseStation("forge", 1);
 
             Assert.True(Craft(QuabenixEitrArmorPlugin.BFHoodPrefab));
 
@@ -72,10 +51,10 @@ namespace PathOfTheFallen.Tests
             Assert.Equal(5f, hood.GetArmor());
             Assert.Equal(0.10f, hood.m_shared.m_eitrRegenModifier, 3);
             // "Copper:4:2,TrollHide:4:2,SurtlingCore:1:1,Thistle:4:2"
-            Assert.Equal(6, Count(player, "Copper"));
-            Assert.Equal(6, Count(player, "TrollHide"));
-            Assert.Equal(9, Count(player, "SurtlingCore"));
-            Assert.Equal(6, Count(player, "Thistle"));
+            Assert.Equal(6, host.Count("Copper"));
+            Assert.Equal(6, host.Count("TrollHide"));
+            Assert.Equal(9, host.Count("SurtlingCore"));
+            Assert.Equal(6, host.Count("Thistle"));
         }
 
         [Fact]
@@ -84,8 +63,11 @@ namespace PathOfTheFallen.Tests
             using var host = new PluginHost();
             Player player = host.Player;
             ItemDrop.ItemData robe = player.GetInventory().AddItem(QuabenixEitrArmorPlugin.MTChestPrefab, 1, 1, 0, 0L, "");
-            Give(player, ("Silver", 10), ("WolfPelt", 10), ("Obsidian", 10), ("Crystal", 10));
-            OpenForge(host, 3);
+            host.Give("Silver", 10);
+            host.Give("WolfPelt", 10);
+            host.Give("Obsidian", 10);
+            host.Give("Crystal", 10);
+            host.UseStation("forge", 3);
 
             Assert.True(Craft(QuabenixEitrArmorPlugin.MTChestPrefab, robe));
 
@@ -93,10 +75,10 @@ namespace PathOfTheFallen.Tests
             Assert.Equal(8f + 2f, robe.GetArmor());
             Assert.Equal(4, robe.m_shared.m_maxQuality);
             // "Silver:8:3,WolfPelt:6:3,Obsidian:6:3,Crystal:4:2": the per-level amounts only.
-            Assert.Equal(7, Count(player, "Silver"));
-            Assert.Equal(7, Count(player, "WolfPelt"));
-            Assert.Equal(7, Count(player, "Obsidian"));
-            Assert.Equal(8, Count(player, "Crystal"));
+            Assert.Equal(7, host.Count("Silver"));
+            Assert.Equal(7, host.Count("WolfPelt"));
+            Assert.Equal(7, host.Count("Obsidian"));
+            Assert.Equal(8, host.Count("Crystal"));
         }
 
         [Fact]

@@ -24,8 +24,7 @@ namespace PathOfTheFallen.Tests
         /// <summary>Places a creature of a vanilla prefab as the game does, optionally with stars.</summary>
         private static Character Spawn(string prefab, Vector3 position, int level = 1, bool boss = false)
         {
-            GameObject go = ZNetScene.instance.SpawnObject(position, Quaternion.identity, ZNetScene.instance.GetPrefab(prefab));
-            Character character = go.GetComponent<Character>();
+            Character character = PluginHost.Spawn(prefab, position).GetComponent<Character>();
             if (level > 1) character.SetLevel(level);
             character.m_boss = boss;
             return character;

@@ -7,7 +7,7 @@ namespace PathOfTheFallen.Tests
     {
         private static GameObject Spawn(string prefab)
         {
-            GameObject go = ZNetScene.instance.SpawnObject(new Vector3(10f, 30f, 10f), Quaternion.identity, ZNetScene.instance.GetPrefab(prefab));
+            GameObject go = PluginHost.Spawn(prefab, new Vector3(10f, 30f, 10f));
             GameHost.RunFrames(1);
             return go;
         }

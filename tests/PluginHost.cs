@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
 using UnityEngine;
@@ -53,6 +54,36 @@ namespace PathOfTheFallen.Tests
             GameHost.RunConsoleLine(line);
             GameHost.RunFrames(1);
             return m_output.ToString().Substring(start);
+        }
+
+        /// <summary>Adds items of a prefab to the local player's inventory; returns the added item.</summary>
+        public ItemDrop.ItemData Give(string prefab, int amount = 1, int quality = 1)
+        {
+            return Player.GetInventory().AddItem(prefab, amount, quality, 0, 0L, "");
+        }
+
+        /// <summary>How many items of a prefab the local player carries, stacks summed.</summary>
+        public int Count(string prefab)
+        {
+            return Player.GetInventory().GetAllItems()
+                .Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab)
+                .Sum(i => i.m_stack);
+        }
+
+        /// <summary>Places a vanilla prefab at a position as the game does, with its own network object.</summary>
+        public static GameObject Spawn(string prefab, Vector3 position)
+        {
+            return ZNetScene.instance.SpawnObject(position, Quaternion.identity, ZNetScene.instance.GetPrefab(prefab));
+        }
+
+        /// <summary>Places a station next to the player and uses it, as pressing E on it does.</summary>
+        public CraftingStation UseStation(string prefab, int level = 1)
+        {
+            CraftingStation station = Spawn(prefab, Player.transform.position + Vector3.forward).GetComponent<CraftingStation>();
+            station.SetLevel(level);
+            GameHost.RunFrames(1);
+            station.Interact(Player, false, false);
+            return station;
         }
 
         /// <summary>Destroys the plugin as quitting the game does, so its OnDestroy runs.</summary>

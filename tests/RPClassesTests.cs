@@ -17,11 +17,6 @@ namespace PathOfTheFallen.Tests
             return c.GetSEMan().HaveStatusEffect(effect.GetStableHashCode());
         }
 
-        private static Character Spawn(string prefab, Vector3 pos)
-        {
-            return Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), pos, Quaternion.identity).GetComponent<Character>();
-        }
-
         private static float HitFor(Character target, Player attacker, float damage)
         {
             float before = target.GetHealth();
@@ -132,7 +127,7 @@ namespace PathOfTheFallen.Tests
             using var host = new PluginHost();
             Player p = host.Player;
             Choose(RPClassType.Warrior);
-            Character troll = Spawn("Troll", p.transform.position + new Vector3(0f, 0f, 1f));
+            Character troll = PluginHost.Spawn("Troll", p.transform.position + new Vector3(0f, 0f, 1f)).GetComponent<Character>();
 
             Assert.Equal(12.5f, HitFor(troll, p, 10f), 3);
             Assert.Equal(10f, HitFor(troll, p, 10f), 3);
@@ -144,7 +139,7 @@ namespace PathOfTheFallen.Tests
             using var host = new PluginHost();
             Player p = host.Player;
             Choose(RPClassType.Warrior);
-            Character skeleton = Spawn("Skeleton", p.transform.position + new Vector3(0f, 0f, 1f));
+            Character skeleton = PluginHost.Spawn("Skeleton", p.transform.position + new Vector3(0f, 0f, 1f)).GetComponent<Character>();
 
             HitFor(skeleton, p, 1000f);
             GameHost.RunFrames(1);
@@ -210,8 +205,8 @@ namespace PathOfTheFallen.Tests
             Assert.False(Has(p, RPWarriorEvolutionCombat.BattleHornEffectName));
 
             Learn("root", "relic1");
-            Player ally = Spawn("Player", p.transform.position + new Vector3(3f, 0f, 0f)) as Player;
-            Player far = Spawn("Player", p.transform.position + new Vector3(30f, 0f, 0f)) as Player;
+            Player ally = PluginHost.Spawn("Player", p.transform.position + new Vector3(3f, 0f, 0f)).GetComponent<Player>();
+            Player far = PluginHost.Spawn("Player", p.transform.position + new Vector3(30f, 0f, 0f)).GetComponent<Player>();
             Press(KeyCode.Z);
             Assert.True(Has(p, RPWarriorEvolutionCombat.BattleHornEffectName));
             Assert.True(Has(ally, RPWarriorEvolutionCombat.BattleHornEffectName));
@@ -259,7 +254,7 @@ namespace PathOfTheFallen.Tests
             Learn("root", "b1", "b2");
             ItemDrop.ItemData atgeir = p.GetInventory().AddItem("AtgeirHimminAfl", 1, 1, 0, 0, "");
             p.EquipItem(atgeir);
-            Character troll = Spawn("Troll", p.transform.position + new Vector3(0f, 0f, 1f));
+            Character troll = PluginHost.Spawn("Troll", p.transform.position + new Vector3(0f, 0f, 1f)).GetComponent<Character>();
             HitFor(troll, p, 1f);
 
             Assert.Equal(10f, HitFor(troll, p, 10f), 3);

@@ -10,35 +10,12 @@ namespace PathOfTheFallen.Tests
         private const string BossKey = "WeaponAttributes_Boss";
         private const string LevelKey = "WeaponAttributes_Level";
 
-        private static ItemDrop.ItemData Give(PluginHost host, string prefab, int stack = 1)
-        {
-            return host.Player.GetInventory().AddItem(prefab, stack, 1, 0, 0L, "");
-        }
-
-        private static int Count(PluginHost host, string prefab)
-        {
-            return host.Player.GetInventory().GetAllItems()
-                .Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab)
-                .Sum(i => i.m_stack);
-        }
-
         private static ItemDrop.ItemData Enchant(ItemDrop.ItemData weapon, string boss, string attrs, int level)
         {
             weapon.m_customData[EnchantKey] = attrs;
             weapon.m_customData[BossKey] = boss;
             weapon.m_customData[LevelKey] = level.ToString();
             return weapon;
-        }
-
-        /// <summary>Places a registered piece next to the player and uses it, as pressing E on it does.</summary>
-        private static CraftingStation UseStation(PluginHost host, string prefab, int level = 1)
-        {
-            GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), host.Player.transform.position + Vector3.forward, Quaternion.identity);
-            CraftingStation station = go.GetComponent<CraftingStation>();
-            station.m_level = level;
-            GameHost.RunFrames(1);
-            station.Interact(host.Player, false, false);
-            return station;
         }
 
         /// <summary>Selects the listed recipe row whose recipe name matches, presses Craft and waits out the craft time.</summary>
@@ -81,19 +58,19 @@ namespace PathOfTheFallen.Tests
         public void EnchantingTable_CraftingScreen_EnchantsWeaponWithBossSoul_SpendingBossAndMobTrophy()
         {
             using var host = new PluginHost();
-            var sword = Give(host, "SwordIron");
-            Give(host, "TrophyEikthyr");
-            Give(host, "TrophyDeer", 2);
+            var sword = host.Give("SwordIron");
+            host.Give("TrophyEikthyr");
+            host.Give("TrophyDeer", 2);
 
-            UseStation(host, "piece_enchanting_table");
+            host.UseStation("piece_enchanting_table");
             Craft(host, "Recipe_Enchant_SwordIron__TrophyEikthyr__lvl1", sword);
 
             Assert.Equal("lightning", sword.m_customData[EnchantKey]);
             Assert.Equal("eikthyr", sword.m_customData[BossKey]);
             Assert.Equal("1", sword.m_customData[LevelKey]);
-            Assert.Equal(0, Count(host, "TrophyEikthyr"));
-            Assert.Equal(1, Count(host, "TrophyDeer"));
-            Assert.Equal(1, Count(host, "SwordIron"));
+            Assert.Equal(0, host.Count("TrophyEikthyr"));
+            Assert.Equal(1, host.Count("TrophyDeer"));
+            Assert.Equal(1, host.Count("SwordIron"));
             Assert.Contains("enchanted!", host.Output);
         }
 
@@ -101,23 +78,23 @@ namespace PathOfTheFallen.Tests
         public void EnchantingTable_Refuses_WithoutMobTrophy_AndUpgradeAboveTheStationLevel()
         {
             using var host = new PluginHost();
-            var plain = Give(host, "SwordIron");
-            var enchanted = Enchant(Give(host, "MaceIron"), "eikthyr", "lightning", 1);
-            Give(host, "TrophyEikthyr");
+            var plain = host.Give("SwordIron");
+            var enchanted = Enchant(host.Give("MaceIron"), "eikthyr", "lightning", 1);
+            host.Give("TrophyEikthyr");
 
-            UseStation(host, "piece_enchanting_table", level: 1);
+            host.UseStation("piece_enchanting_table", level: 1);
             var row = InventoryGui.instance.GetAvailableRecipes().Single(p => p.ItemData == plain);
             Assert.False(row.CanCraft);
             Craft(host, "Recipe_Enchant_SwordIron__TrophyEikthyr__lvl1", plain);
             Assert.False(plain.m_customData.ContainsKey(EnchantKey));
-            Assert.Equal(1, Count(host, "TrophyEikthyr"));
+            Assert.Equal(1, host.Count("TrophyEikthyr"));
 
             // +2 needs 5 deer trophies and a level 2 table.
-            Give(host, "TrophyDeer", 5);
+            host.Give("TrophyDeer", 5);
             InventoryGui.instance.OnTabUpgradePressed();
             Craft(host, "Recipe_Enchant_MaceIron__eikthyr__lvl2", enchanted);
             Assert.Equal("1", enchanted.m_customData[LevelKey]);
-            Assert.Equal(5, Count(host, "TrophyDeer"));
+            Assert.Equal(5, host.Count("TrophyDeer"));
             Assert.Contains("$msg_toofewstationlevel", host.Output);
         }
 
@@ -125,9 +102,9 @@ namespace PathOfTheFallen.Tests
         public void StationExtension_BuiltNextToTheTable_RaisesItsLevel_UnlockingThePlus2Upgrade()
         {
             using var host = new PluginHost();
-            var sword = Enchant(Give(host, "SwordIron"), "eikthyr", "lightning", 1);
-            Give(host, "TrophyDeer", 5);
-            CraftingStation table = UseStation(host, "piece_enchanting_table", level: 1);
+            var sword = Enchant(host.Give("SwordIron"), "eikthyr", "lightning", 1);
+            host.Give("TrophyDeer", 5);
+            CraftingStation table = host.UseStation("piece_enchanting_table", level: 1);
             Object.Instantiate(ZNetScene.instance.GetPrefab("piece_enchant_ext_elder"), table.transform.position + Vector3.right * 2f, Quaternion.identity);
             GameHost.RunFrames(1);
 
@@ -136,35 +113,35 @@ namespace PathOfTheFallen.Tests
             Craft(host, "Recipe_Enchant_SwordIron__eikthyr__lvl2", sword);
 
             Assert.Equal("2", sword.m_customData[LevelKey]);
-            Assert.Equal(0, Count(host, "TrophyDeer"));
+            Assert.Equal(0, host.Count("TrophyDeer"));
         }
 
         [Fact]
         public void EnchantUpgrade_CostsTheLevelsTrophyCount_ElderTakingOwnTrophiesBeforeFrostTroll()
         {
             using var host = new PluginHost();
-            var sword = Enchant(Give(host, "SwordIron"), "elder", "physical", 1);
-            Give(host, "TrophyForestTroll", 2);
-            Give(host, "TrophyFrostTroll", 2);
+            var sword = Enchant(host.Give("SwordIron"), "elder", "physical", 1);
+            host.Give("TrophyForestTroll", 2);
+            host.Give("TrophyFrostTroll", 2);
 
-            UseStation(host, "piece_enchanting_table", level: 2);
+            host.UseStation("piece_enchanting_table", level: 2);
             InventoryGui.instance.OnTabUpgradePressed();
             Craft(host, "Recipe_Enchant_SwordIron__elder__lvl2", sword);
             Assert.Equal("1", sword.m_customData[LevelKey]);
 
-            Give(host, "TrophyFrostTroll", 2);
+            host.Give("TrophyFrostTroll", 2);
             Craft(host, "Recipe_Enchant_SwordIron__elder__lvl2", sword);
             Assert.Equal("2", sword.m_customData[LevelKey]);
             Assert.Equal("physical", sword.m_customData[EnchantKey]);
-            Assert.Equal(0, Count(host, "TrophyForestTroll"));
-            Assert.Equal(1, Count(host, "TrophyFrostTroll"));
+            Assert.Equal(0, host.Count("TrophyForestTroll"));
+            Assert.Equal(1, host.Count("TrophyFrostTroll"));
         }
 
         [Fact]
         public void EnchantedWeapon_MeleeHit_CarriesTheBossElement()
         {
             using var host = new PluginHost();
-            var sword = Enchant(Give(host, "SwordIron"), "eikthyr", "lightning", 1);
+            var sword = Enchant(host.Give("SwordIron"), "eikthyr", "lightning", 1);
             host.Player.EquipItem(sword);
             Transform me = host.Player.transform;
             GameObject troll = Object.Instantiate(ZNetScene.instance.GetPrefab("Troll"), me.position + me.forward * 1.2f, Quaternion.identity);
@@ -187,7 +164,7 @@ namespace PathOfTheFallen.Tests
         public void EnchantBonus_ScalesWithLevelArchetypeAndDualSoul(string weapon, string boss, string attrs, int level, float poison, float lightning)
         {
             using var host = new PluginHost();
-            var item = Enchant(Give(host, weapon), boss, attrs, level);
+            var item = Enchant(host.Give(weapon), boss, attrs, level);
 
             HitData.DamageTypes damage = item.GetDamage();
 
@@ -208,18 +185,18 @@ namespace PathOfTheFallen.Tests
             Trader.TradeItem offer = StoreGui.instance.GetItems().Single(t => t.m_prefab.name == "SoulCrystalEmpty");
             Assert.Equal(250, offer.m_price);
 
-            Give(host, "Coins", 250);
+            host.Give("Coins", 250);
             Assert.True(StoreGui.instance.BuyItem(offer));
-            Assert.Equal(1, Count(host, "SoulCrystalEmpty"));
-            Assert.Equal(0, Count(host, "Coins"));
+            Assert.Equal(1, host.Count("SoulCrystalEmpty"));
+            Assert.Equal(0, host.Count("Coins"));
         }
 
         [Fact]
         public void EmptySoulCrystal_Use_ConfirmSealsWeaponSoulInFilledCrystal_BreaksWeapon_AndBacklashes()
         {
             using var host = new PluginHost();
-            var sword = Enchant(Give(host, "SwordIron"), "eikthyr", "lightning", 3);
-            var crystal = Give(host, "SoulCrystalEmpty", 2);
+            var sword = Enchant(host.Give("SwordIron"), "eikthyr", "lightning", 3);
+            var crystal = host.Give("SoulCrystalEmpty", 2);
 
             Assert.False(UseEmptyCrystal(host, crystal));
             GameObject screen = ExtractionScreen();
@@ -227,7 +204,7 @@ namespace PathOfTheFallen.Tests
             Click(screen, b => b.name == "WeaponCard");
             Click(screen, IsConfirm);
 
-            Assert.Equal(1, Count(host, "SoulCrystalEmpty"));
+            Assert.Equal(1, host.Count("SoulCrystalEmpty"));
             ItemDrop.ItemData filled = host.Player.GetInventory().GetAllItems().Single(i => i.m_dropPrefab.name == "SoulCrystalFilled");
             Assert.Equal("eikthyr", filled.m_customData["SoulCrystal_Boss"]);
             Assert.Equal("3", filled.m_customData["SoulCrystal_Level"]);
@@ -246,14 +223,14 @@ namespace PathOfTheFallen.Tests
         public void EmptySoulCrystal_Use_WithoutEnchantedWeapon_OrOnceTheCrystalIsGone_OnlySaysSo()
         {
             using var host = new PluginHost();
-            var crystal = Give(host, "SoulCrystalEmpty");
+            var crystal = host.Give("SoulCrystalEmpty");
 
             Assert.False(UseEmptyCrystal(host, crystal));
             Assert.Null(ExtractionScreen());
             Assert.Contains("You have no enchanted weapons in your inventory!", host.Output);
-            Assert.Equal(1, Count(host, "SoulCrystalEmpty"));
+            Assert.Equal(1, host.Count("SoulCrystalEmpty"));
 
-            var sword = Enchant(Give(host, "SwordIron"), "eikthyr", "lightning", 2);
+            var sword = Enchant(host.Give("SwordIron"), "eikthyr", "lightning", 2);
             UseEmptyCrystal(host, crystal);
             GameObject screen = ExtractionScreen();
             Click(screen, b => b.name == "WeaponCard");
@@ -262,7 +239,7 @@ namespace PathOfTheFallen.Tests
 
             Assert.Contains("Empty Soul Crystal not found in inventory!", host.Output);
             Assert.Equal("2", sword.m_customData[LevelKey]);
-            Assert.Equal(0, Count(host, "SoulCrystalFilled"));
+            Assert.Equal(0, host.Count("SoulCrystalFilled"));
         }
 
         [Theory]
@@ -271,19 +248,19 @@ namespace PathOfTheFallen.Tests
         public void SoulCauldron_DissolvesFilledCrystal_ReturningHalfTheMobTrophies_AndBossTrophyByChance(int bossChance, int bossTrophies)
         {
             using var host = new PluginHost("[02. Weapon Attributes]\nSoulCauldronBossReturnChance = " + bossChance + "\n");
-            var sword = Enchant(Give(host, "SwordIron"), "eikthyr", "lightning", 2);
-            UseEmptyCrystal(host, Give(host, "SoulCrystalEmpty"));
+            var sword = Enchant(host.Give("SwordIron"), "eikthyr", "lightning", 2);
+            UseEmptyCrystal(host, host.Give("SoulCrystalEmpty"));
             Click(ExtractionScreen(), b => b.name == "WeaponCard");
             Click(ExtractionScreen(), IsConfirm);
             var filled = host.Player.GetInventory().GetAllItems().Single(i => i.m_dropPrefab.name == "SoulCrystalFilled");
 
-            UseStation(host, "piece_soul_cauldron");
+            host.UseStation("piece_soul_cauldron");
             Craft(host, "Recipe_SoulCauldron_eikthyr__lvl2", filled);
 
-            Assert.Equal(0, Count(host, "SoulCrystalFilled"));
+            Assert.Equal(0, host.Count("SoulCrystalFilled"));
             // Levels 1 and 2 took 1 + 5 deer trophies; half of 6 comes back.
-            Assert.Equal(3, Count(host, "TrophyDeer"));
-            Assert.Equal(bossTrophies, Count(host, "TrophyEikthyr"));
+            Assert.Equal(3, host.Count("TrophyDeer"));
+            Assert.Equal(bossTrophies, host.Count("TrophyEikthyr"));
         }
 
         [Theory]

@@ -6,16 +6,6 @@ namespace PathOfTheFallen.Tests
 {
     public class WeaponPackTests
     {
-        private static ItemDrop.ItemData Give(Player player, string prefab, int amount = 1, int quality = 1)
-        {
-            return player.GetInventory().AddItem(prefab, amount, quality, 0, 0, "");
-        }
-
-        private static Character Spawn(string prefab, Vector3 position)
-        {
-            return Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), position, Quaternion.identity).GetComponent<Character>();
-        }
-
         private static Recipe RecipeFor(string prefab)
         {
             return ObjectDB.instance.m_recipes.Single(r => r != null && r.m_item != null && r.m_item.name == prefab);
@@ -28,10 +18,10 @@ namespace PathOfTheFallen.Tests
             Player player = host.Player;
             GameObject forge = Object.Instantiate(ZNetScene.instance.GetPrefab("forge"), player.transform.position, Quaternion.identity);
             player.SetCraftingStation(forge.GetComponent<CraftingStation>());
-            Give(player, "Iron", 25);
-            Give(player, "ElderBark", 12);
-            Give(player, "Root", 2);
-            Give(player, "Guck", 6);
+            host.Give("Iron", 25);
+            host.Give("ElderBark", 12);
+            host.Give("Root", 2);
+            host.Give("Guck", 6);
 
             InventoryGui gui = InventoryGui.instance;
             gui.Show(null);
@@ -53,10 +43,10 @@ namespace PathOfTheFallen.Tests
             Player player = host.Player;
             player.SetMaxEitr(200f);
             player.AddEitr(200f);
-            Assert.True(player.EquipItem(Give(player, "StaffSwamp")));
+            Assert.True(player.EquipItem(host.Give("StaffSwamp")));
             Vector3 ahead = player.transform.position + player.GetLookDir() * 6f;
-            Character enemy = Spawn("Skeleton", ahead);
-            Character friend = Spawn("Skeleton_Friendly", ahead + Vector3.right * 2f);
+            Character enemy = PluginHost.Spawn("Skeleton", ahead).GetComponent<Character>();
+            Character friend = PluginHost.Spawn("Skeleton_Friendly", ahead + Vector3.right * 2f).GetComponent<Character>();
             GameHost.RunFrames(1);
 
             Assert.True(player.StartAttack(null, false));
@@ -77,7 +67,7 @@ namespace PathOfTheFallen.Tests
             Player player = host.Player;
             player.SetMaxEitr(100f);
             player.AddEitr(100f);
-            Assert.True(player.EquipItem(Give(player, "StaffMountain", quality: 3)));
+            Assert.True(player.EquipItem(host.Give("StaffMountain", quality: 3)));
 
             player.SetControls(Vector3.zero, false, true, false, false, false, false, false, false, false, false);
             float start = Time.time;
@@ -94,7 +84,7 @@ namespace PathOfTheFallen.Tests
             Player player = host.Player;
             Assert.Equal(0f, player.GetMaxEitr());
 
-            Assert.True(player.ConsumeItem(player.GetInventory(), Give(player, "FoodNecroSoup")));
+            Assert.True(player.ConsumeItem(player.GetInventory(), host.Give("FoodNecroSoup")));
 
             Assert.Equal(50f, player.GetMaxEitr(), 1);
         }
@@ -105,7 +95,7 @@ namespace PathOfTheFallen.Tests
             using var host = new PluginHost("[03. Weapon Pack - 9. Eitr Foods (Vanilla Boosts)]\nNeckTailGrilledEitr = 12\n");
             Player player = host.Player;
 
-            Assert.True(player.ConsumeItem(player.GetInventory(), Give(player, "NeckTailGrilled")));
+            Assert.True(player.ConsumeItem(player.GetInventory(), host.Give("NeckTailGrilled")));
 
             Assert.Equal(12f, player.GetMaxEitr(), 1);
         }
