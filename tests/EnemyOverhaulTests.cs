@@ -150,7 +150,7 @@ namespace PathOfTheFallen.Tests
         }
 
         [Fact]
-        public void RotHalvesHeals_AndBleedingTicksHealthAway()
+        public void RotHalvesHealsAndFoodRegen_AndBleedingTicksHealthAway()
         {
             using var host = new PluginHost(Injuries + "RotHealingPenalty = 0.5\nBleedingBaseDPS = 3\n");
             Player player = ToughPlayer(host);
@@ -166,6 +166,15 @@ namespace PathOfTheFallen.Tests
             GameHost.RunFrames(50);
             // One tick landed: base 3 + 1.2% of 200 max health.
             Assert.Equal(110f - 5.4f, player.GetHealth(), 3);
+
+            // Food regen is healing too, and is cut once.
+            host.Run("enemyoverhaul injury clear");
+            host.Run("enemyoverhaul injury rot");
+            ItemDrop.ItemData meat = host.Give("CookedMeat");
+            player.ConsumeItem(player.GetInventory(), meat);
+            player.SetHealth(20f);
+            for (int i = 0; i < 600 && player.GetHealth() == 20f; i++) GameHost.RunFrames(1);
+            Assert.Equal(20f + meat.m_shared.m_foodRegen * 0.5f, player.GetHealth(), 3);
         }
 
         [Fact]

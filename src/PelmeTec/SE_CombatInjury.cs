@@ -257,10 +257,9 @@ namespace PelmeTec
 
         public override void ModifyHealthRegen(ref float regenMultiplier)
         {
-            float penaltyMult = Mathf.Clamp(EnemyOverhaulConfig.RotHealingPenalty.Value, 0f, 0.95f);
-            // This scales the healing multiplier. With the cap at 0.95, at least 5% of healing
-            // remains.
-            regenMultiplier *= (1f - penaltyMult);
+            // The cut (capped at 0.95, so at least 5% of healing remains) is applied once, by the
+            // Character.Heal prefix; regen heals through Heal too, so cutting here as well would
+            // apply the penalty twice.
         }
 
         public override string GetTooltipString()
