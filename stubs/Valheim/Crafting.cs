@@ -9,29 +9,11 @@ public partial class Recipe : ScriptableObject
     public int m_amount = 1;
     public bool m_enabled = true;
     public float m_qualityResultAmountMultiplier = 1f;
-    public int m_listSortWeight = 100;
     public CraftingStation m_craftingStation;
     public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;
     public bool m_requireOnlyOneIngredient;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
-
-    public int GetRequiredStationLevel(int quality)
-    {
-        return Mathf.Max(1, m_minStationLevel) + (quality - 1);
-    }
-
-    public CraftingStation GetRequiredStation(int quality)
-    {
-        return m_craftingStation != null ? m_craftingStation : m_repairStation;
-    }
-
-    public int GetAmount(int quality, out int need, out ItemDrop.ItemData singleReqItem, int craftMultiplier = 1)
-    {
-        need = 0;
-        singleReqItem = null;
-        return m_amount * craftMultiplier;
-    }
 }
 
 public partial class Piece : MonoBehaviour, Hoverable
@@ -57,17 +39,6 @@ public partial class Piece : MonoBehaviour, Hoverable
         Food = 1,
         Meads = 2,
         Misc = 4
-    }
-
-    public enum ComfortGroup
-    {
-        None,
-        Fire,
-        Bed,
-        Banner,
-        Chair,
-        Table,
-        Carpet
     }
 
     [Serializable]
@@ -99,34 +70,22 @@ public partial class Piece : MonoBehaviour, Hoverable
     public string m_dlc = "";
     public PieceCategory m_category;
     public UsageTagFlags m_usage;
-    public ComfortGroup m_comfortGroup;
-    public int m_comfort;
     public bool m_groundPiece;
-    public bool m_allowAltGroundPlacement;
     public bool m_groundOnly;
     public bool m_cultivatedGroundOnly;
     public bool m_waterPiece;
-    public bool m_clipGround;
     public bool m_clipEverything;
     public bool m_noInWater;
     public bool m_notOnWood;
     public bool m_notOnTiltingSurface;
     public bool m_inCeilingOnly;
     public bool m_notOnFloor;
-    public bool m_noClipping;
     public bool m_onlyInTeleportArea;
     public bool m_allowedInDungeons;
-    public float m_spaceRequirement;
-    public bool m_repairPiece;
     public bool m_canBeRemoved = true;
-    public bool m_allowRotatedOverlap;
-    public bool m_vegetationGroundOnly;
     public bool m_randomInitBuildRotation;
-    public Heightmap.Biome m_onlyInBiome;
     public CraftingStation m_craftingStation;
-    public EffectList m_placeEffect = new EffectList();
     public Requirement[] m_resources = new Requirement[0];
-    public long m_creator;
 
     public virtual void Awake()
     {
@@ -147,30 +106,11 @@ public partial class Piece : MonoBehaviour, Hoverable
     {
         return Localization.instance != null ? Localization.instance.Localize(m_name) : m_name;
     }
-
-    public long GetCreator()
-    {
-        return m_creator;
-    }
-
-    public void SetCreator(long uid)
-    {
-        m_creator = uid;
-    }
-
-    public bool IsPlacedByPlayer()
-    {
-        return m_creator != 0L;
-    }
 }
 
 public partial class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
-    public List<Piece.PieceCategory> m_categories = new List<Piece.PieceCategory>();
-    public List<string> m_categoryLabels = new List<string>();
-    public bool m_useCategories = true;
-    public bool m_canRemovePieces = true;
     public ItemDrop.ItemData.SharedData m_skill;
 }
 
@@ -185,15 +125,9 @@ public partial class CraftingStation : MonoBehaviour, Hoverable, Interactable
     public float m_useDistance = 2f;
     public bool m_craftRequireRoof = true;
     public bool m_craftRequireFire = true;
-    public bool m_showBasicRecipies;
-    public int m_useAnimation;
-    public GameObject m_areaMarker;
-    public GameObject m_inUseObject;
-    public GameObject m_haveFireObject;
     public EffectList m_craftItemEffects = new EffectList();
     public EffectList m_craftItemDoneEffects = new EffectList();
     public EffectList m_craftItemDoneFailEffects = new EffectList();
-    public EffectList m_repairItemDoneEffects = new EffectList();
     public bool m_upgrader;
     public int m_level = 1;
 
@@ -243,45 +177,5 @@ public partial class CraftingStation : MonoBehaviour, Hoverable, Interactable
             InventoryGui.instance.Show(null);
         }
         return true;
-    }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
-    {
-        return false;
-    }
-
-    public bool InUseDistance(Humanoid human)
-    {
-        return Vector3.Distance(human.transform.position, transform.position) < m_useDistance;
-    }
-
-    public bool CheckUsable(Player player, bool showMessage)
-    {
-        return true;
-    }
-
-    public static CraftingStation HaveBuildStationInRange(string name, Vector3 point)
-    {
-        foreach (CraftingStation station in m_allStations)
-        {
-            if (station != null && station.m_name == name
-                && Vector3.Distance(station.transform.position, point) < station.m_rangeBuild)
-            {
-                return station;
-            }
-        }
-        return null;
-    }
-
-    public static CraftingStation GetCraftingStation(Vector3 point)
-    {
-        foreach (CraftingStation station in m_allStations)
-        {
-            if (station != null && Vector3.Distance(station.transform.position, point) < station.m_discoverRange)
-            {
-                return station;
-            }
-        }
-        return null;
     }
 }

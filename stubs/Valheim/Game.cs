@@ -63,11 +63,6 @@ public partial class Game : MonoBehaviour
             UnityEngine.Object.Destroy(Player.m_localPlayer.gameObject);
         }
     }
-
-    public bool IsShuttingDown()
-    {
-        return false;
-    }
 }
 
 public static partial class GameHost
@@ -151,16 +146,6 @@ public static partial class ZInput
         return s_state.m_held.Contains(name);
     }
 
-    public static bool GetButtonDown(string name)
-    {
-        return s_state.m_held.Contains(name);
-    }
-
-    public static bool GetButtonUp(string name)
-    {
-        return false;
-    }
-
     public static bool GetKey(KeyCode key, bool logWarning = true)
     {
         return false;
@@ -212,8 +197,6 @@ public partial class Terminal : MonoBehaviour
         }
     }
 
-    public delegate void ConsoleEvent(ConsoleEventArgs args);
-
     public delegate List<string> ConsoleOptionsFetcher();
 
     public partial class ConsoleCommand
@@ -257,11 +240,6 @@ public partial class Terminal : MonoBehaviour
             {
                 m_action(args);
             }
-        }
-
-        public List<string> GetTabOptions()
-        {
-            return m_tabOptionsFetcher != null ? m_tabOptionsFetcher() : null;
         }
     }
 
@@ -334,11 +312,6 @@ public partial class Terminal : MonoBehaviour
         m_history.Add(text);
         System.Console.WriteLine(text);
     }
-
-    public virtual void AddString(string user, string text, Talker.Type type, bool timestamp = false)
-    {
-        AddString(user + ": " + text);
-    }
 }
 
 public partial class Console : Terminal
@@ -356,11 +329,6 @@ public partial class Console : Terminal
     public static bool IsVisible()
     {
         return instance != null && instance.m_visible;
-    }
-
-    public void SetVisible(bool visible)
-    {
-        m_visible = visible;
     }
 
     public void Print(string text)

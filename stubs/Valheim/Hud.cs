@@ -98,23 +98,12 @@ public partial class Hud : MonoBehaviour
     {
         m_eitrFlashTimer = 1f;
     }
-
-    public static bool IsPieceSelectionVisible()
-    {
-        return false;
-    }
-
-    public static bool InRadial()
-    {
-        return false;
-    }
 }
 
 public partial class HotkeyBar : MonoBehaviour
 {
     private partial class ElementData
     {
-        public bool m_used;
         public GameObject m_go;
         public Image m_icon;
         public TMP_Text m_amount;
@@ -185,11 +174,6 @@ public partial class TextsDialog : MonoBehaviour
         }
         m_texts.Insert(0, new TextInfo("$inventory_activeeffects", sb.ToString()));
     }
-
-    public List<TextInfo> GetTexts()
-    {
-        return m_texts;
-    }
 }
 
 public partial class MessageHud : MonoBehaviour
@@ -216,17 +200,6 @@ public partial class MessageHud : MonoBehaviour
         }
         System.Console.WriteLine("[Message " + type + "] " + shown);
     }
-
-    public void ShowBiomeFoundMsg(string text, bool playStinger)
-    {
-        string shown = Localization.instance != null ? Localization.instance.Localize(text) : text;
-        System.Console.WriteLine("[Biome] " + shown);
-    }
-
-    public void QueueUnlockMsg(Sprite icon, string topic, string description)
-    {
-        System.Console.WriteLine("[Unlock] " + topic + " " + description);
-    }
 }
 
 public partial class Chat : Terminal
@@ -244,17 +217,6 @@ public partial class Chat : Terminal
     public bool HasFocus()
     {
         return m_hasFocus;
-    }
-
-    public bool IsChatDialogWindowVisible()
-    {
-        return false;
-    }
-
-    public void SendText(Talker.Type type, string text)
-    {
-        string name = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerName() : "";
-        System.Console.WriteLine("[Chat] " + name + ": " + text);
     }
 }
 
@@ -309,8 +271,6 @@ public partial class Minimap : MonoBehaviour
         public bool m_checked;
         public long m_ownerID;
         public Splatform.PlatformUserID m_author;
-        public bool m_doubleSize;
-        public bool m_animate;
     }
 
     public static Minimap instance;
@@ -353,13 +313,6 @@ public partial class Minimap : MonoBehaviour
         return instance != null && instance.m_mode == MapMode.Large;
     }
 
-    public void SetMapMode(MapMode mode)
-    {
-        m_mode = mode;
-        m_smallRoot.SetActive(mode == MapMode.Small);
-        m_largeRoot.SetActive(mode == MapMode.Large);
-    }
-
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L, Splatform.PlatformUserID author = default(Splatform.PlatformUserID))
     {
         PinData pin = new PinData();
@@ -388,15 +341,6 @@ public partial class Minimap : MonoBehaviour
         }
         m_pins.Remove(pin);
         return true;
-    }
-
-    public List<PinData> GetPins()
-    {
-        return m_pins;
-    }
-
-    public void Explore(Vector3 p, float radius)
-    {
     }
 
     public void DiscoverLocation(Vector3 pos, PinType type, string name, bool showMap)

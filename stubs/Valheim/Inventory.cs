@@ -21,11 +21,6 @@ public partial class Inventory
         m_height = h;
     }
 
-    public string GetName()
-    {
-        return m_name;
-    }
-
     public int GetWidth()
     {
         return m_width;
@@ -41,11 +36,6 @@ public partial class Inventory
         return m_inventory;
     }
 
-    public int NrOfItems()
-    {
-        return m_inventory.Count;
-    }
-
     public ItemDrop.ItemData GetItemAt(int x, int y)
     {
         foreach (ItemDrop.ItemData item in m_inventory)
@@ -56,11 +46,6 @@ public partial class Inventory
             }
         }
         return null;
-    }
-
-    public List<ItemDrop.ItemData> GetEquippedItems()
-    {
-        return m_inventory.FindAll(i => i.m_equipped);
     }
 
     public float GetTotalWeight()
@@ -82,11 +67,6 @@ public partial class Inventory
     public int GetEmptySlots()
     {
         return m_width * m_height - m_inventory.Count;
-    }
-
-    public bool HaveEmptySlot()
-    {
-        return GetEmptySlots() > 0;
     }
 
     public Vector2i FindEmptySlot(bool topFirst = true)
@@ -343,11 +323,6 @@ public partial class Inventory
             }
         }
         return count;
-    }
-
-    public bool HaveItem(string name, bool matchWorldLevel = true)
-    {
-        return CountItems(name) > 0;
     }
 
     public ItemDrop.ItemData GetItem(string name, int quality = -1, bool isPrefabName = false)

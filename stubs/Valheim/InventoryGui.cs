@@ -44,7 +44,6 @@ public partial class InventoryGui : MonoBehaviour
     public Button m_craftCancelButton;
     public GameObject CraftingVibration;
     public EffectList m_craftItemEffects = new EffectList();
-    public EffectList m_craftUpgradeItemEffects = new EffectList();
     public EffectList m_craftItemDoneEffects = new EffectList();
     public float m_craftDuration = 2f;
     public InventoryGrid m_playerGrid;
@@ -137,11 +136,6 @@ public partial class InventoryGui : MonoBehaviour
         return instance != null && instance.m_visible;
     }
 
-    public bool IsContainerOpen()
-    {
-        return m_currentContainer != null;
-    }
-
     public void Show(Container container, int activeGroup = 1)
     {
         m_visible = true;
@@ -165,12 +159,6 @@ public partial class InventoryGui : MonoBehaviour
     public bool InUpradeTab()
     {
         return m_upgradeTab;
-    }
-
-    public void OnTabCraftPressed()
-    {
-        m_upgradeTab = false;
-        UpdateCraftingPanel(false);
     }
 
     public void OnTabUpgradePressed()
@@ -301,11 +289,6 @@ public partial class InventoryGui : MonoBehaviour
         return m_availableRecipes;
     }
 
-    public void SetRecipe(int index, bool center)
-    {
-        m_selectedRecipe = index >= 0 && index < m_availableRecipes.Count ? m_availableRecipes[index] : null;
-    }
-
     public void SelectRecipe(Recipe recipe, ItemDrop.ItemData item = null)
     {
         m_selectedRecipe = m_availableRecipes.Find(p => p.Recipe == recipe && (item == null || p.ItemData == item));
@@ -374,17 +357,6 @@ public partial class InventoryGui : MonoBehaviour
         m_craftVariant = 0;
         m_multiCrafting = false;
         m_craftTimer = 0f;
-    }
-
-    public void OnCraftCancelPressed()
-    {
-        m_craftTimer = -1f;
-        m_craftRecipe = null;
-    }
-
-    public bool IsCrafting()
-    {
-        return m_craftTimer >= 0f;
     }
 
     public void DoCrafting(Player player)
@@ -483,8 +455,6 @@ public partial class InventoryGui : MonoBehaviour
 
 public partial class InventoryGrid : MonoBehaviour
 {
-    public RectTransform m_gridRoot;
-    public float m_elementSpace = 70f;
     public Inventory m_inventory;
 
     private List<InventoryElement> m_elements = new List<InventoryElement>();
@@ -562,8 +532,6 @@ public partial class InventoryElement
     public Image m_icon;
     public TMP_Text m_amount;
     public TMP_Text m_quality;
-    public Image m_equiped;
-    public GameObject m_selected;
     public UITooltip m_tooltip;
     public GuiBar m_durability;
     public bool m_used;
@@ -585,7 +553,6 @@ public partial class UITooltip : MonoBehaviour
 
     public string m_topic = "";
     public string m_text = "";
-    public GameObject m_tooltipPrefab;
     public RectTransform m_anchor;
 
     public void Set(string topic, string text, RectTransform anchor = null, Vector2 fixedPosition = default(Vector2))

@@ -9,8 +9,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
     public static List<ItemDrop> s_instances = new List<ItemDrop>();
 
     public ItemData m_itemData = new ItemData();
-    public bool m_autoPickup = true;
-    public bool m_autoDestroy = true;
     public ZNetView m_nview;
     public GameObject m_pieceEnableObj;
     public GameObject m_pieceDisabledObj;
@@ -66,13 +64,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             DualAxes
         }
 
-        public enum AiTarget
-        {
-            Enemy,
-            FriendHurt,
-            Friend
-        }
-
         [Serializable]
         public partial class SharedData
         {
@@ -90,26 +81,13 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_scaleWeightByQuality;
             public int m_value;
             public bool m_teleportable = true;
-            public bool m_questItem;
-            public float m_equipDuration = 1f;
-            public int m_variants;
             public PieceTable m_buildPieces;
-            public bool m_centerCamera;
             public string m_setName = "";
             public int m_setSize;
             public StatusEffect m_setStatusEffect;
             public StatusEffect m_equipStatusEffect;
             public float m_eitrRegenModifier;
             public float m_movementModifier;
-            public float m_homeItemsStaminaModifier;
-            public float m_heatResistanceModifier;
-            public float m_jumpStaminaModifier;
-            public float m_attackStaminaModifier;
-            public float m_blockStaminaModifier;
-            public float m_dodgeStaminaModifier;
-            public float m_swimStaminaModifier;
-            public float m_sneakStaminaModifier;
-            public float m_runStaminaModifier;
             public float m_food;
             public float m_foodStamina;
             public float m_foodEitr;
@@ -131,7 +109,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_deflectionForce;
             public float m_deflectionForcePerLevel;
             public float m_timedBlockBonus = 1.5f;
-            public float m_perfectBlockStaminaRegen;
             public AnimationState m_animationState = AnimationState.OneHanded;
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
             public int m_toolTier;
@@ -139,53 +116,21 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public HitData.DamageTypes m_damagesPerLevel;
             public float m_attackForce = 30f;
             public float m_backstabBonus = 4f;
-            public bool m_dodgeable;
             public bool m_blockable;
             public bool m_tamedOnly;
-            public bool m_alwaysRotate;
             public StatusEffect m_attackStatusEffect;
             public float m_attackStatusEffectChance = 1f;
-            public GameObject m_spawnOnHit;
-            public GameObject m_spawnOnHitTerrain;
             public bool m_projectileToolTip = true;
             public bool m_useDurability;
-            public bool m_destroyBroken = true;
-            public bool m_canBeReparied = true;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
-            public float m_useDurabilityDrain = 1f;
-            public float m_durabilityDrain;
-            public float m_aiAttackRange = 2f;
-            public float m_aiAttackRangeMin;
-            public float m_aiAttackInterval = 2f;
-            public float m_aiAttackMaxAngle = 5f;
-            public bool m_aiInvertAngleCheck;
-            public bool m_aiWhenFlying = true;
-            public float m_aiWhenFlyingAltitudeMin;
-            public float m_aiWhenFlyingAltitudeMax = 999999f;
-            public bool m_aiWhenWalking = true;
-            public bool m_aiWhenSwiming = true;
-            public bool m_aiPrioritized;
-            public bool m_aiInDungeonOnly;
-            public bool m_aiInMistOnly;
-            public float m_aiMaxHealthPercentage = 1f;
-            public float m_aiMinHealthPercentage;
-            public AiTarget m_aiTargetType;
             public EffectList m_hitEffect = new EffectList();
-            public EffectList m_hitTerrainEffect = new EffectList();
             public EffectList m_blockEffect = new EffectList();
             public EffectList m_startEffect = new EffectList();
-            public EffectList m_holdStartEffect = new EffectList();
-            public EffectList m_equipEffect = new EffectList();
-            public EffectList m_unequipEffect = new EffectList();
             public EffectList m_triggerEffect = new EffectList();
-            public EffectList m_trailStartEffect = new EffectList();
             public Attack m_attack;
             public Attack m_secondaryAttack;
             public string m_ammoType = "";
-            public ItemDrop m_appendToolTip;
-            public bool m_helmetHideHair;
-            public bool m_helmetHideBeard;
 
             public SharedData Clone()
             {
@@ -206,23 +151,12 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public long m_crafterID;
         public string m_crafterName = "";
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
-        public float m_lastAttackTime;
-        public GameObject m_lastProjectile;
 
         public ItemData Clone()
         {
             ItemData copy = (ItemData)MemberwiseClone();
             copy.m_customData = new Dictionary<string, string>(m_customData);
             return copy;
-        }
-
-        public bool IsEquipable()
-        {
-            ItemType t = m_shared.m_itemType;
-            return t == ItemType.Tool || t == ItemType.OneHandedWeapon || t == ItemType.TwoHandedWeapon
-                || t == ItemType.TwoHandedWeaponLeft || t == ItemType.Bow || t == ItemType.Shield
-                || t == ItemType.Helmet || t == ItemType.Chest || t == ItemType.Legs || t == ItemType.Shoulder
-                || t == ItemType.Ammo || t == ItemType.Torch || t == ItemType.Utility || t == ItemType.Trinket;
         }
 
         public bool IsWeapon()
@@ -232,31 +166,10 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
                 || t == ItemType.TwoHandedWeaponLeft || t == ItemType.Torch;
         }
 
-        public bool IsTwoHanded()
-        {
-            ItemType t = m_shared.m_itemType;
-            return t == ItemType.TwoHandedWeapon || t == ItemType.TwoHandedWeaponLeft || t == ItemType.Bow;
-        }
-
-        public bool HavePrimaryAttack()
-        {
-            return m_shared.m_attack != null;
-        }
-
-        public bool HaveSecondaryAttack()
-        {
-            return m_shared.m_secondaryAttack != null;
-        }
-
         public float GetWeight(int stackOverride = -1)
         {
             int stack = stackOverride >= 0 ? stackOverride : m_stack;
             return (m_shared.m_weight + m_shared.m_scaleWeightByQuality * (m_quality - 1)) * stack;
-        }
-
-        public float GetNonStackedWeight()
-        {
-            return m_shared.m_weight + m_shared.m_scaleWeightByQuality * (m_quality - 1);
         }
 
         public float GetMaxDurability()
@@ -294,11 +207,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             return result;
         }
 
-        public float GetBaseBlockPower()
-        {
-            return GetBaseBlockPower(m_quality);
-        }
-
         public float GetBaseBlockPower(int quality)
         {
             return m_shared.m_blockPower + Mathf.Max(0, quality - 1) * m_shared.m_blockPowerPerLevel;
@@ -315,21 +223,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             return basePower + basePower * skillFactor * 0.5f;
         }
 
-        public float GetBlockPowerTooltip(int quality)
-        {
-            return GetBlockPower(quality, 0f);
-        }
-
-        public float GetDeflectionForce()
-        {
-            return GetDeflectionForce(m_quality);
-        }
-
-        public float GetDeflectionForce(int quality)
-        {
-            return m_shared.m_deflectionForce + Mathf.Max(0, quality - 1) * m_shared.m_deflectionForcePerLevel;
-        }
-
         public float GetDrawStaminaDrain()
         {
             Attack attack = m_shared.m_attack;
@@ -340,11 +233,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         {
             Attack attack = m_shared.m_attack;
             return attack != null ? attack.m_drawEitrDrain : 0f;
-        }
-
-        public float GetWeaponLoadingTime()
-        {
-            return 0f;
         }
 
         public Sprite GetIcon()
@@ -431,11 +319,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         return Pickup(character);
     }
 
-    public bool UseItem(Humanoid user, ItemData item)
-    {
-        return false;
-    }
-
     public bool Pickup(Humanoid character)
     {
         if (character == null)
@@ -456,11 +339,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         {
             UnityEngine.Object.Destroy(gameObject);
         }
-        return true;
-    }
-
-    public bool CanPickup(bool autoPickupDelay = true)
-    {
         return true;
     }
 
@@ -493,9 +371,5 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             drop.m_itemData.m_stack = amount;
         }
         return drop;
-    }
-
-    public static void OnCreateNew(GameObject go)
-    {
     }
 }

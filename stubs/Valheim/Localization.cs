@@ -37,11 +37,6 @@ public partial class Localization
         m_language = language;
     }
 
-    public List<string> GetLanguages()
-    {
-        return new List<string> { "English" };
-    }
-
     public void AddWord(string key, string value)
     {
         if (key == null)
@@ -49,27 +44,6 @@ public partial class Localization
             return;
         }
         m_translations[key.TrimStart('$')] = value;
-    }
-
-    public Dictionary<string, string> GetStrings()
-    {
-        return m_translations;
-    }
-
-    public bool TryTranslate(string word, out string translated)
-    {
-        if (word == null)
-        {
-            translated = null;
-            return false;
-        }
-        return m_translations.TryGetValue(word.TrimStart('$'), out translated);
-    }
-
-    public string Translate(string word)
-    {
-        string translated;
-        return TryTranslate(word, out translated) ? translated : "[" + word + "]";
     }
 
     public string Localize(string text, params string[] words)

@@ -7,9 +7,7 @@ using UnityEngine;
 public partial class ZNet : MonoBehaviour
 {
     public static ZNet instance;
-    public static bool m_isServer = true;
 
-    private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
     private double m_netTime = 2040.0;
 
     public virtual void Awake()
@@ -32,29 +30,9 @@ public partial class ZNet : MonoBehaviour
         return false;
     }
 
-    public static long GetUID()
-    {
-        return ZDOMan.GetLocalPeerID();
-    }
-
     public double GetTimeSeconds()
     {
         return m_netTime;
-    }
-
-    public DateTime GetTime()
-    {
-        return new DateTime(2000, 1, 1).AddSeconds(m_netTime);
-    }
-
-    public float GetWrappedDayTimeSeconds()
-    {
-        return (float)(m_netTime % 1800.0);
-    }
-
-    public void SetNetTime(double time)
-    {
-        m_netTime = time;
     }
 
     public void GetNetStats(out float localQuality, out float remoteQuality, out int ping, out float outByteSec, out float inByteSec)
@@ -66,11 +44,6 @@ public partial class ZNet : MonoBehaviour
         inByteSec = 0f;
     }
 
-    public List<ZNetPeer> GetPeers()
-    {
-        return m_peers;
-    }
-
     public ZNetPeer GetServerPeer()
     {
         return null;
@@ -80,43 +53,11 @@ public partial class ZNet : MonoBehaviour
     {
         return null;
     }
-
-    public ZNetPeer GetPeer(long uid)
-    {
-        foreach (ZNetPeer peer in m_peers)
-        {
-            if (peer.m_uid == uid)
-            {
-                return peer;
-            }
-        }
-        return null;
-    }
-
-    public int GetNrOfPlayers()
-    {
-        return 1;
-    }
-
-    public string GetWorldName()
-    {
-        return "LocalWorld";
-    }
-
-    public bool IsConnected(long uid)
-    {
-        return uid == ZDOMan.GetLocalPeerID();
-    }
 }
 
 public partial class ZNetPeer
 {
     public long m_uid;
-    public ZRpc m_rpc;
-    public string m_playerName = "";
-    public ZDOID m_characterID;
-    public Vector3 m_refPos;
-    public bool m_server;
 }
 
 public partial class ZRpc
@@ -138,11 +79,6 @@ public partial class ZRpc
     public void ReceivePing(ZPackage package)
     {
         m_timeSinceLastPing = 0f;
-    }
-
-    public float GetTimeSinceLastPing()
-    {
-        return m_timeSinceLastPing;
     }
 
     public void Invoke(string method, params object[] parameters)
@@ -250,11 +186,6 @@ public partial class ZDO
         m_rotation = rot;
     }
 
-    public long GetOwner()
-    {
-        return m_owner;
-    }
-
     public void SetOwner(long uid)
     {
         m_owner = uid;
@@ -265,24 +196,9 @@ public partial class ZDO
         return true;
     }
 
-    public bool HasOwner()
-    {
-        return m_owner != 0L;
-    }
-
     public bool IsValid()
     {
         return true;
-    }
-
-    public void SetType(ObjectType type)
-    {
-        Type = type;
-    }
-
-    public void SetPersistent(bool persistent)
-    {
-        Persistent = persistent;
     }
 
     private void SetValue(int hash, object value)
@@ -324,17 +240,12 @@ public partial class ZDO
     public string GetString(string name, string defaultValue = "") { return GetValue(name.GetStableHashCode(), defaultValue); }
     public long GetLong(string name, long defaultValue = 0L) { return GetValue(name.GetStableHashCode(), defaultValue); }
     public Vector3 GetVec3(string name, Vector3 defaultValue) { return GetValue(name.GetStableHashCode(), defaultValue); }
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) { return GetValue(name.GetStableHashCode(), defaultValue); }
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) { return GetValue(name.GetStableHashCode(), defaultValue); }
-    public ZDOID GetZDOID(string name) { return GetValue(name.GetStableHashCode(), ZDOID.None); }
     public int GetInt(int hash, int defaultValue = 0) { return GetValue(hash, defaultValue); }
     public float GetFloat(int hash, float defaultValue = 0f) { return GetValue(hash, defaultValue); }
     public bool GetBool(int hash, bool defaultValue = false) { return GetValue(hash, defaultValue); }
     public string GetString(int hash, string defaultValue = "") { return GetValue(hash, defaultValue); }
     public long GetLong(int hash, long defaultValue = 0L) { return GetValue(hash, defaultValue); }
     public Vector3 GetVec3(int hash, Vector3 defaultValue) { return GetValue(hash, defaultValue); }
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) { return GetValue(hash, defaultValue); }
-    public byte[] GetByteArray(int hash, byte[] defaultValue = null) { return GetValue(hash, defaultValue); }
 }
 
 public partial class ZDOMan
@@ -362,11 +273,6 @@ public partial class ZDOMan
         return s_localPeerID;
     }
 
-    public static void ResetAll()
-    {
-        s_instance = null;
-    }
-
     public ZDO CreateNewZDO(Vector3 position, int prefabHash = 0)
     {
         ZDO zdo = new ZDO();
@@ -391,24 +297,6 @@ public partial class ZDOMan
             m_objectsByID.Remove(zdo.m_uid);
         }
     }
-
-    public void ForceSendZDO(ZDOID id)
-    {
-    }
-
-    public List<ZDO> GetAllZDOsWithPrefab(string prefab)
-    {
-        int hash = prefab.GetStableHashCode();
-        List<ZDO> result = new List<ZDO>();
-        foreach (ZDO zdo in m_objectsByID.Values)
-        {
-            if (zdo.GetPrefab() == hash)
-            {
-                result.Add(zdo);
-            }
-        }
-        return result;
-    }
 }
 
 public partial class ZNetView : MonoBehaviour
@@ -418,7 +306,6 @@ public partial class ZNetView : MonoBehaviour
     public bool m_persistent;
     public bool m_distant;
     public ZDO.ObjectType m_type;
-    public bool m_syncInitialScale;
 
     private ZDO m_zdo;
     private Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
@@ -477,30 +364,9 @@ public partial class ZNetView : MonoBehaviour
         return true;
     }
 
-    public bool HasOwner()
-    {
-        return true;
-    }
-
     public void ClaimOwnership()
     {
         GetZDO().SetOwner(ZDOMan.GetLocalPeerID());
-    }
-
-    public void ResetZDO()
-    {
-        m_zdo = null;
-    }
-
-    public void SetLocalScale(Vector3 scale)
-    {
-        transform.localScale = scale;
-    }
-
-    public void SetPersistent(bool persistent)
-    {
-        m_persistent = persistent;
-        GetZDO().Persistent = persistent;
     }
 
     public void Destroy()
@@ -520,11 +386,6 @@ public partial class ZNetView : MonoBehaviour
     public void Register<T, U>(string name, Action<long, T, U> f) { m_functions[name.GetStableHashCode()] = f; }
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) { m_functions[name.GetStableHashCode()] = f; }
     public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) { m_functions[name.GetStableHashCode()] = f; }
-
-    public void Unregister(string name)
-    {
-        m_functions.Remove(name.GetStableHashCode());
-    }
 
     public void InvokeRPC(string method, params object[] parameters)
     {
@@ -549,8 +410,6 @@ public partial class ZRoutedRpc
     public static long Everybody = 0L;
 
     private readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
-
-    public Action<long> m_onNewPeer;
 
     public ZRoutedRpc(bool server = true)
     {
@@ -641,10 +500,6 @@ public partial class ZPackage
         m_stream.Position = 0;
     }
 
-    public ZPackage(string base64) : this(Convert.FromBase64String(base64 ?? ""))
-    {
-    }
-
     public void Write(int v) { m_writer.Write(v); }
     public void Write(uint v) { m_writer.Write(v); }
     public void Write(long v) { m_writer.Write(v); }
@@ -661,46 +516,13 @@ public partial class ZPackage
     public void Write(ZDOID v) { m_writer.Write(v.UserID); m_writer.Write(v.ID); }
     public void Write(ZPackage pkg) { Write(pkg.GetArray()); }
 
-    public int ReadInt() { return m_reader.ReadInt32(); }
-    public uint ReadUInt() { return m_reader.ReadUInt32(); }
-    public long ReadLong() { return m_reader.ReadInt64(); }
-    public ulong ReadULong() { return m_reader.ReadUInt64(); }
     public float ReadSingle() { return m_reader.ReadSingle(); }
-    public double ReadDouble() { return m_reader.ReadDouble(); }
-    public bool ReadBool() { return m_reader.ReadBoolean(); }
     public byte ReadByte() { return m_reader.ReadByte(); }
-    public char ReadChar() { return m_reader.ReadChar(); }
-    public string ReadString() { return m_reader.ReadString(); }
-    public byte[] ReadByteArray() { int n = m_reader.ReadInt32(); return m_reader.ReadBytes(n); }
-    public Vector3 ReadVector3() { return new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle()); }
-    public Quaternion ReadQuaternion() { return new Quaternion(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle()); }
-    public ZDOID ReadZDOID() { return new ZDOID(m_reader.ReadInt64(), m_reader.ReadUInt32()); }
-    public ZPackage ReadPackage() { return new ZPackage(ReadByteArray()); }
 
     public byte[] GetArray()
     {
         m_writer.Flush();
         return m_stream.ToArray();
-    }
-
-    public string GetBase64()
-    {
-        return Convert.ToBase64String(GetArray());
-    }
-
-    public void SetPos(int pos)
-    {
-        m_stream.Position = pos;
-    }
-
-    public int GetPos()
-    {
-        return (int)m_stream.Position;
-    }
-
-    public int Size()
-    {
-        return (int)m_stream.Length;
     }
 
     public void Clear()

@@ -79,19 +79,6 @@ public partial class ObjectDB : MonoBehaviour
         return result;
     }
 
-    public Recipe GetRecipe(ItemDrop.ItemData item)
-    {
-        foreach (Recipe recipe in m_recipes)
-        {
-            if (recipe != null && recipe.m_item != null && item != null
-                && recipe.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name)
-            {
-                return recipe;
-            }
-        }
-        return null;
-    }
-
     public StatusEffect GetStatusEffect(int nameHash)
     {
         foreach (StatusEffect se in m_StatusEffects)
@@ -168,40 +155,10 @@ public partial class ZNetScene : MonoBehaviour
         return Utils.GetPrefabName(go).GetStableHashCode();
     }
 
-    public List<string> GetPrefabNames()
-    {
-        List<string> names = new List<string>();
-        foreach (GameObject prefab in m_namedPrefabs.Values)
-        {
-            if (prefab != null)
-            {
-                names.Add(prefab.name);
-            }
-        }
-        return names;
-    }
-
-    public bool IsAreaReady(Vector3 point)
-    {
-        return true;
-    }
-
     public ZNetView FindInstance(ZDO zdo)
     {
         ZNetView view;
         return zdo != null && m_instances.TryGetValue(zdo, out view) ? view : null;
-    }
-
-    public GameObject FindInstance(ZDOID id)
-    {
-        foreach (KeyValuePair<ZDO, ZNetView> pair in m_instances)
-        {
-            if (pair.Key.m_uid == id && pair.Value != null)
-            {
-                return pair.Value.gameObject;
-            }
-        }
-        return null;
     }
 
     public GameObject CreateObject(ZDO zdo)
@@ -238,9 +195,5 @@ public partial class ZNetScene : MonoBehaviour
             ZDOMan.instance.DestroyZDO(view.GetZDO());
         }
         UnityEngine.Object.Destroy(go);
-    }
-
-    public void RemoveObjects(List<ZDO> currentNearObjects, List<ZDO> currentDistantObjects)
-    {
     }
 }

@@ -22,7 +22,6 @@ public partial class Trader : MonoBehaviour, Hoverable, Interactable
 
     public string m_name = "Haldor";
     public List<TradeItem> m_items = new List<TradeItem>();
-    public float m_standRange = 15f;
 
     public List<TradeItem> GetAvailableItems()
     {
@@ -61,16 +60,7 @@ public partial class Trader : MonoBehaviour, Hoverable, Interactable
         return true;
     }
 
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
-    {
-        return false;
-    }
-
     public void OnBought(TradeItem item)
-    {
-    }
-
-    public void OnSold()
     {
     }
 }
@@ -144,7 +134,6 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
     public int m_width = 3;
     public int m_height = 2;
     public DropTable m_defaultItems = new DropTable();
-    public bool m_autoDestroyEmpty;
 
     private Inventory m_inventory;
     private ZNetView m_nview;
@@ -207,10 +196,5 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
             InventoryGui.instance.Show(this);
         }
         return true;
-    }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
-    {
-        return false;
     }
 }

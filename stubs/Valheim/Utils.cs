@@ -35,50 +35,6 @@ public static partial class Utils
         float dz = a.z - b.z;
         return Mathf.Sqrt(dx * dx + dz * dz);
     }
-
-    public static float LengthXZ(Vector3 v)
-    {
-        return Mathf.Sqrt(v.x * v.x + v.z * v.z);
-    }
-
-    public static Vector3 DirectionXZ(Vector3 dir)
-    {
-        dir.y = 0f;
-        return dir.normalized;
-    }
-
-    public static Transform FindChild(Transform parent, string name, IterativeSearchType searchType = IterativeSearchType.DepthFirst)
-    {
-        if (parent == null)
-        {
-            return null;
-        }
-        for (int i = 0; i < parent.childCount; i++)
-        {
-            Transform child = parent.GetChild(i);
-            if (child.name == name)
-            {
-                return child;
-            }
-            Transform found = FindChild(child, name, searchType);
-            if (found != null)
-            {
-                return found;
-            }
-        }
-        return null;
-    }
-
-    public static double GetNowTime()
-    {
-        return ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : Time.timeAsDouble;
-    }
-}
-
-public enum IterativeSearchType
-{
-    DepthFirst,
-    BreadthFirst
 }
 
 public static partial class StringExtensionMethods
@@ -187,7 +143,6 @@ public partial interface Hoverable
 public partial interface Interactable
 {
     bool Interact(Humanoid user, bool hold, bool alt);
-    bool UseItem(Humanoid user, ItemDrop.ItemData item);
 }
 
 namespace Splatform

@@ -21,15 +21,7 @@ public partial class Heightmap : MonoBehaviour
         All = 895
     }
 
-    public enum BiomeArea
-    {
-        Edge = 1,
-        Median = 2,
-        Everything = 3
-    }
-
     public static Biome s_defaultBiome = Biome.Meadows;
-    public static List<Heightmap> s_heightmaps = new List<Heightmap>();
 
     public Biome m_biome = Biome.Meadows;
 
@@ -40,11 +32,6 @@ public partial class Heightmap : MonoBehaviour
             return WorldGenerator.instance.GetBiome(point);
         }
         return s_defaultBiome;
-    }
-
-    public static Heightmap FindHeightmap(Vector3 point)
-    {
-        return null;
     }
 
     public Biome GetBiome(Vector3 point, float oceanLevel = 0.02f, bool waterAlwaysOcean = false)
@@ -79,11 +66,6 @@ public partial class WorldGenerator
     public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel = 0.02f, bool waterAlwaysOcean = false)
     {
         return m_biome;
-    }
-
-    public float GetHeight(float wx, float wy)
-    {
-        return 30f;
     }
 }
 
@@ -161,17 +143,9 @@ public partial class ZoneSystem : MonoBehaviour
     [Serializable]
     public partial class ZoneLocation
     {
-        public bool m_enable = true;
         public string m_prefabName = "";
         public SoftReference<GameObject> m_prefab;
         public Heightmap.Biome m_biome;
-        public int m_quantity;
-        public bool m_unique;
-        public string m_group = "";
-        public bool m_iconAlways;
-        public bool m_iconPlaced;
-        public float m_exteriorRadius = 10f;
-        public float m_interiorRadius = 10f;
     }
 
     public partial struct LocationInstance
@@ -207,20 +181,10 @@ public partial class ZoneSystem : MonoBehaviour
         return new Vector2s(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
     }
 
-    public static Vector3 GetZonePos(Vector2s zone)
-    {
-        return new Vector3(zone.x * c_ZoneSize, 0f, zone.y * c_ZoneSize);
-    }
-
     public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000)
     {
         height = m_waterLevel;
         return true;
-    }
-
-    public float GetGroundHeight(Vector3 p)
-    {
-        return m_waterLevel;
     }
 
     public bool GetGlobalKey(string name)
@@ -256,11 +220,6 @@ public partial class ZoneSystem : MonoBehaviour
     public List<string> GetGlobalKeys()
     {
         return new List<string>(m_globalKeys);
-    }
-
-    public bool IsZoneLoaded(Vector3 point)
-    {
-        return true;
     }
 
     public ZoneLocation GetLocation(string name)
@@ -300,9 +259,6 @@ public partial class Location : MonoBehaviour
 
     public bool m_hasInterior;
     public DungeonGenerator m_generator;
-    public float m_exteriorRadius = 20f;
-    public bool m_noBuild = true;
-    public bool m_clearArea = true;
     public Heightmap.Biome m_biome;
 
     public virtual void Awake()
@@ -319,18 +275,6 @@ public partial class Location : MonoBehaviour
         s_allLocations.Remove(this);
     }
 
-    public static Location GetLocation(Vector3 point, bool checkDungeons = true)
-    {
-        foreach (Location loc in s_allLocations)
-        {
-            if (loc != null && Utils.DistanceXZ(loc.transform.position, point) < loc.m_exteriorRadius)
-            {
-                return loc;
-            }
-        }
-        return null;
-    }
-
     public static Location GetZoneLocation(Vector3 point)
     {
         Vector2s zone = ZoneSystem.GetZone(point);
@@ -343,11 +287,6 @@ public partial class Location : MonoBehaviour
         }
         return null;
     }
-
-    public static bool IsInsideNoBuildLocation(Vector3 point)
-    {
-        return false;
-    }
 }
 
 public partial class Vegvisir : MonoBehaviour, Hoverable, Interactable
@@ -358,15 +297,12 @@ public partial class Vegvisir : MonoBehaviour, Hoverable, Interactable
         public string m_locationName = "";
         public string m_pinName = "Pin";
         public Minimap.PinType m_pinType = Minimap.PinType.Boss;
-        public bool m_discoverAll;
         public bool m_showMap;
     }
 
     public string m_name = "$piece_vegvisir";
     public string m_useText = "$piece_register_location";
     public string m_hoverName = "Pin";
-    public string m_setsGlobalKey = "";
-    public string m_setsPlayerKey = "";
     public List<VegvisrLocation> m_locations = new List<VegvisrLocation>();
 
     public string GetHoverText()
@@ -398,17 +334,11 @@ public partial class Vegvisir : MonoBehaviour, Hoverable, Interactable
         }
         return true;
     }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
-    {
-        return false;
-    }
 }
 
 public partial class Teleport : MonoBehaviour, Hoverable, Interactable
 {
     public string m_hoverText = "$location_enter";
-    public GameObject m_enterObject;
     public Teleport m_targetPoint;
 
     public string GetHoverText()
@@ -446,11 +376,6 @@ public partial class Teleport : MonoBehaviour, Hoverable, Interactable
         player.TeleportTo(target, m_targetPoint.transform.rotation, false);
         return true;
     }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
-    {
-        return false;
-    }
 }
 
 public partial class DungeonGenerator : MonoBehaviour
@@ -477,9 +402,6 @@ public partial class DungeonGenerator : MonoBehaviour
 
     public static List<DungeonGenerator> m_instances = new List<DungeonGenerator>();
 
-    public Vector3 m_zoneCenter;
-    public Vector3 m_zoneSize = new Vector3(64f, 64f, 64f);
-    public bool m_useCustomInteriorTransform;
     public ZNetView m_nview;
     private RoomPlacementData[] m_loadedRooms = new RoomPlacementData[0];
 
@@ -538,12 +460,7 @@ public partial class Room : MonoBehaviour
 public partial class EnvSetup
 {
     public string m_name = "Clear";
-    public bool m_default = true;
     public bool m_isWet;
-    public bool m_isFreezing;
-    public bool m_isFreezingAtNight;
-    public bool m_isCold;
-    public bool m_isColdAtNight;
 }
 
 public partial class EnvMan : MonoBehaviour
@@ -577,21 +494,6 @@ public partial class EnvMan : MonoBehaviour
         float dayFraction = (float)(ZNet.instance.GetTimeSeconds() % instance.m_dayLengthSec) / instance.m_dayLengthSec;
         return dayFraction < 0.25f || dayFraction > 0.75f;
     }
-
-    public static bool IsDay()
-    {
-        return !IsNight();
-    }
-
-    public static bool IsCold()
-    {
-        return instance != null && instance.m_currentEnv.m_isCold;
-    }
-
-    public static bool IsFreezing()
-    {
-        return instance != null && instance.m_currentEnv.m_isFreezing;
-    }
 }
 
 public partial class GameCamera : MonoBehaviour
@@ -609,25 +511,10 @@ public partial class GameCamera : MonoBehaviour
     {
         m_shakeIntensity = Mathf.Max(m_shakeIntensity, strength);
     }
-
-    public static bool InFreeFly()
-    {
-        return false;
-    }
 }
 
 public partial class Sign : MonoBehaviour
 {
     public string m_name = "Sign";
     public string m_text = "";
-
-    public string GetText()
-    {
-        return m_text;
-    }
-
-    public void SetText(string text)
-    {
-        m_text = text;
-    }
 }

@@ -60,16 +60,6 @@ namespace Jotunn.Managers
             }
         }
 
-        /// <summary>True while at least one caller blocks the game's input.</summary>
-        public static bool IsInputBlocked
-        {
-            get
-            {
-                Main.EnsureStarted();
-                return s_inputBlocks > 0;
-            }
-        }
-
         public Font AveriaSerif { get; private set; }
         public Font AveriaSerifBold { get; private set; }
         public Font NorseBold { get; private set; }

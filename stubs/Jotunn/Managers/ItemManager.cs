@@ -186,10 +186,5 @@ namespace Jotunn.Managers
         {
             Main.SafeInvoke(OnItemsRegistered, "OnItemsRegistered");
         }
-
-        internal static void FireItemsRegisteredFejd()
-        {
-            Main.SafeInvoke(OnItemsRegisteredFejd, "OnItemsRegisteredFejd");
-        }
     }
 }

@@ -131,11 +131,6 @@ namespace Jotunn.Managers
             return null;
         }
 
-        internal IEnumerable<GameObject> CustomPrefabs
-        {
-            get { return m_prefabs.Values; }
-        }
-
         internal void RegisterAll()
         {
             foreach (GameObject prefab in new List<GameObject>(m_prefabs.Values))

@@ -35,8 +35,6 @@ namespace UnityEngine
 
         public Shader shader { get; set; }
 
-        public bool enableInstancing { get; set; }
-
         public int renderQueue
         {
             get { return m_renderQueue >= 0 ? m_renderQueue : (shader != null ? shader.renderQueue : 2000); }
@@ -59,28 +57,6 @@ namespace UnityEngine
         {
             get { return GetTextureOffset("_MainTex"); }
             set { SetTextureOffset("_MainTex", value); }
-        }
-
-        public Vector2 mainTextureScale
-        {
-            get { return GetTextureScale("_MainTex"); }
-            set { SetTextureScale("_MainTex", value); }
-        }
-
-        public string[] shaderKeywords
-        {
-            get { return new List<string>(m_keywords).ToArray(); }
-            set
-            {
-                m_keywords.Clear();
-                if (value != null)
-                {
-                    foreach (string k in value)
-                    {
-                        m_keywords.Add(k);
-                    }
-                }
-            }
         }
 
         public bool HasProperty(string name)
@@ -140,7 +116,6 @@ namespace UnityEngine
 
         public void SetInt(string name, int value) { m_ints[name] = value; m_floats[name] = value; }
         public void SetInt(int nameID, int value) { SetInt(Shader.NameOfID(nameID), value); }
-        public void SetInteger(string name, int value) { SetInt(name, value); }
 
         public int GetInt(string name)
         {
@@ -150,25 +125,6 @@ namespace UnityEngine
                 return i;
             }
             return (int)GetFloat(name);
-        }
-
-        public int GetInteger(string name) { return GetInt(name); }
-
-        public void SetVector(string name, Vector4 value) { m_vectors[name] = value; }
-
-        public Vector4 GetVector(string name)
-        {
-            Vector4 v;
-            if (m_vectors.TryGetValue(name, out v))
-            {
-                return v;
-            }
-            Color c;
-            if (m_colors.TryGetValue(name, out c))
-            {
-                return c;
-            }
-            return Vector4.zero;
         }
 
         public void SetTexture(string name, Texture value) { m_textures[name] = value; }
@@ -190,35 +146,8 @@ namespace UnityEngine
             return m_textureOffsets.TryGetValue(name, out v) ? v : Vector2.zero;
         }
 
-        public void SetTextureScale(string name, Vector2 value) { m_textureScales[name] = value; }
-
-        public Vector2 GetTextureScale(string name)
-        {
-            Vector2 v;
-            return m_textureScales.TryGetValue(name, out v) ? v : Vector2.one;
-        }
-
-        public string[] GetTexturePropertyNames()
-        {
-            List<string> names = new List<string>(m_textures.Keys);
-            if (!names.Contains("_MainTex"))
-            {
-                names.Insert(0, "_MainTex");
-            }
-            return names.ToArray();
-        }
-
         public void EnableKeyword(string keyword) { m_keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { m_keywords.Remove(keyword); }
-        public bool IsKeywordEnabled(string keyword) { return m_keywords.Contains(keyword); }
-
-        public void SetOverrideTag(string tag, string val) { m_tags[tag] = val; }
-
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "")
-        {
-            string v;
-            return m_tags.TryGetValue(tag, out v) ? v : defaultValue;
-        }
 
         public void CopyPropertiesFromMaterial(Material mat)
         {

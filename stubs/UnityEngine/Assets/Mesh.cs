@@ -186,34 +186,6 @@ namespace UnityEngine
             SetTriangles(triangles != null ? triangles.ToArray() : null, submesh, calculateBounds, baseVertex);
         }
 
-        public void SetVertices(List<Vector3> inVertices)
-        {
-            vertices = inVertices != null ? inVertices.ToArray() : null;
-        }
-
-        public void SetNormals(List<Vector3> inNormals)
-        {
-            normals = inNormals != null ? inNormals.ToArray() : null;
-        }
-
-        public void SetUVs(int channel, List<Vector2> uvs)
-        {
-            if (channel == 0)
-            {
-                uv = uvs != null ? uvs.ToArray() : null;
-            }
-            else if (channel == 1)
-            {
-                uv2 = uvs != null ? uvs.ToArray() : null;
-            }
-        }
-
-        public void GetVertices(List<Vector3> result)
-        {
-            result.Clear();
-            result.AddRange(m_vertices);
-        }
-
         public void GetBoneWeights(List<BoneWeight> boneWeights)
         {
             boneWeights.Clear();
@@ -281,34 +253,6 @@ namespace UnityEngine
             bounds = b;
         }
 
-        // Area-weighted face normals summed per vertex.
-        public void RecalculateNormals()
-        {
-            Vector3[] n = new Vector3[m_vertices.Length];
-            foreach (int[] sm in m_subMeshes)
-            {
-                for (int i = 0; i + 2 < sm.Length; i += 3)
-                {
-                    int a = sm[i];
-                    int b = sm[i + 1];
-                    int c = sm[i + 2];
-                    if (a >= n.Length || b >= n.Length || c >= n.Length)
-                    {
-                        continue;
-                    }
-                    Vector3 face = Vector3.Cross(m_vertices[b] - m_vertices[a], m_vertices[c] - m_vertices[a]);
-                    n[a] += face;
-                    n[b] += face;
-                    n[c] += face;
-                }
-            }
-            for (int i = 0; i < n.Length; i++)
-            {
-                n[i] = n[i].normalized;
-            }
-            m_normals = n;
-        }
-
         // A tangent perpendicular to each normal, pointing along the UV's u direction where it can.
         public void RecalculateTangents()
         {
@@ -325,18 +269,6 @@ namespace UnityEngine
                 t[i] = new Vector4(tangent.x, tangent.y, tangent.z, 1f);
             }
             m_tangents = t;
-        }
-
-        public void MarkDynamic()
-        {
-        }
-
-        public void UploadMeshData(bool markNoLongerReadable)
-        {
-        }
-
-        public void Optimize()
-        {
         }
     }
 }

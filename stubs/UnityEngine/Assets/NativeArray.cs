@@ -23,11 +23,6 @@ namespace Unity.Collections
             m_items = array != null ? (T[])array.Clone() : new T[0];
         }
 
-        public NativeArray(int length, Allocator allocator)
-        {
-            m_items = new T[length];
-        }
-
         public bool IsCreated { get { return m_items != null; } }
         public int Length { get { return m_items != null ? m_items.Length : 0; } }
 

@@ -28,8 +28,6 @@ namespace UnityEngine
 
         public int renderQueue { get; set; } = 2000;
 
-        public bool isSupported { get { return true; } }
-
         public static Shader Find(string name)
         {
             if (string.IsNullOrEmpty(name))
@@ -43,17 +41,6 @@ namespace UnityEngine
                 s_byName[name] = shader;
             }
             return shader;
-        }
-
-        public static int PropertyToID(string name)
-        {
-            int id;
-            if (!s_propertyIds.TryGetValue(name, out id))
-            {
-                id = s_propertyIds.Count + 1;
-                s_propertyIds[name] = id;
-            }
-            return id;
         }
 
         internal static string NameOfID(int id)

@@ -70,10 +70,6 @@ namespace UnityEngine
 
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public TextureWrapMode wrapModeU { get { return wrapMode; } set { wrapMode = value; } }
-        public TextureWrapMode wrapModeV { get { return wrapMode; } set { wrapMode = value; } }
-        public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
         public virtual bool isReadable { get { return true; } }
 
         // The pixel buffer, shared by Graphics.Blit and ReadPixels.
@@ -137,34 +133,6 @@ namespace UnityEngine
 
         public override bool isReadable { get { return m_readable; } }
 
-        public static Texture2D whiteTexture
-        {
-            get
-            {
-                Texture2D t = new Texture2D(4, 4, TextureFormat.RGBA32, false);
-                Color[] px = t.Pixels;
-                for (int i = 0; i < px.Length; i++)
-                {
-                    px[i] = Color.white;
-                }
-                return t;
-            }
-        }
-
-        public static Texture2D blackTexture
-        {
-            get
-            {
-                Texture2D t = new Texture2D(4, 4, TextureFormat.RGBA32, false);
-                Color[] px = t.Pixels;
-                for (int i = 0; i < px.Length; i++)
-                {
-                    px[i] = Color.black;
-                }
-                return t;
-            }
-        }
-
         private static int MipCount(int w, int h)
         {
             int n = 1;
@@ -195,48 +163,6 @@ namespace UnityEngine
             Pixels[y * m_width + x] = color;
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            CheckReadable();
-            if (m_width <= 0 || m_height <= 0)
-            {
-                return Color.clear;
-            }
-            x = WrapCoord(x, m_width);
-            y = WrapCoord(y, m_height);
-            return Pixels[y * m_width + x];
-        }
-
-        private int WrapCoord(int c, int size)
-        {
-            if (wrapMode == TextureWrapMode.Repeat)
-            {
-                c %= size;
-                return c < 0 ? c + size : c;
-            }
-            return Mathf.Clamp(c, 0, size - 1);
-        }
-
-        public Color GetPixelBilinear(float u, float v)
-        {
-            CheckReadable();
-            if (m_width <= 0 || m_height <= 0)
-            {
-                return Color.clear;
-            }
-            float fx = u * m_width - 0.5f;
-            float fy = v * m_height - 0.5f;
-            int x0 = (int)Math.Floor(fx);
-            int y0 = (int)Math.Floor(fy);
-            float tx = fx - x0;
-            float ty = fy - y0;
-            Color c00 = GetPixel(x0, y0);
-            Color c10 = GetPixel(x0 + 1, y0);
-            Color c01 = GetPixel(x0, y0 + 1);
-            Color c11 = GetPixel(x0 + 1, y0 + 1);
-            return Color.LerpUnclamped(Color.LerpUnclamped(c00, c10, tx), Color.LerpUnclamped(c01, c11, tx), ty);
-        }
-
         public Color[] GetPixels()
         {
             CheckReadable();
@@ -264,17 +190,6 @@ namespace UnityEngine
                         result[j * blockWidth + i] = px[sy * m_width + sx];
                     }
                 }
-            }
-            return result;
-        }
-
-        public Color32[] GetPixels32()
-        {
-            Color[] px = GetPixels();
-            Color32[] result = new Color32[px.Length];
-            for (int i = 0; i < px.Length; i++)
-            {
-                result[i] = px[i];
             }
             return result;
         }
@@ -317,42 +232,12 @@ namespace UnityEngine
             }
         }
 
-        public void SetPixels32(Color32[] colors)
-        {
-            Color[] c = new Color[colors.Length];
-            for (int i = 0; i < colors.Length; i++)
-            {
-                c[i] = colors[i];
-            }
-            SetPixels(c);
-        }
-
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
             if (makeNoLongerReadable)
             {
                 m_readable = false;
             }
-        }
-
-        public bool Reinitialize(int width, int height)
-        {
-            m_width = Math.Max(0, width);
-            m_height = Math.Max(0, height);
-            m_pixels = new Color[m_width * m_height];
-            return true;
-        }
-
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
-        {
-            this.format = format;
-            mipmapCount = hasMipMap ? MipCount(width, height) : 1;
-            return Reinitialize(width, height);
-        }
-
-        public bool Resize(int width, int height)
-        {
-            return Reinitialize(width, height);
         }
 
         // Copies from the active render texture, as the engine does.
@@ -421,10 +306,6 @@ namespace UnityEngine
         public bool Create()
         {
             return true;
-        }
-
-        public void Release()
-        {
         }
 
         public bool IsCreated()

@@ -3,56 +3,11 @@ using System;
 
 namespace UnityEngine
 {
-    public enum ForceMode
-    {
-        Force = 0,
-        Impulse = 1,
-        VelocityChange = 2,
-        Acceleration = 5
-    }
-
-    [Flags]
-    public enum RigidbodyConstraints
-    {
-        None = 0,
-        FreezePositionX = 2,
-        FreezePositionY = 4,
-        FreezePositionZ = 8,
-        FreezeRotationX = 16,
-        FreezeRotationY = 32,
-        FreezeRotationZ = 64,
-        FreezePosition = 14,
-        FreezeRotation = 112,
-        FreezeAll = 126
-    }
-
-    public enum RigidbodyInterpolation
-    {
-        None = 0,
-        Interpolate = 1,
-        Extrapolate = 2
-    }
-
-    public enum CollisionDetectionMode
-    {
-        Discrete = 0,
-        Continuous = 1,
-        ContinuousDynamic = 2,
-        ContinuousSpeculative = 3
-    }
-
     public partial class Collider : Component
     {
         public bool enabled { get; set; } = true;
 
         public bool isTrigger { get; set; }
-
-        public float contactOffset { get; set; } = 0.01f;
-
-        public Rigidbody attachedRigidbody
-        {
-            get { return gameObject != null ? gameObject.GetComponentInParent<Rigidbody>(true) : null; }
-        }
 
         // World-space axis-aligned box around the shape.
         internal virtual void GetWorldBox(out Vector3 center, out Vector3 half)
@@ -95,11 +50,6 @@ namespace UnityEngine
                 Math.Max(c.x - h.x, Math.Min(position.x, c.x + h.x)),
                 Math.Max(c.y - h.y, Math.Min(position.y, c.y + h.y)),
                 Math.Max(c.z - h.z, Math.Min(position.z, c.z + h.z)));
-        }
-
-        public Vector3 ClosestPointOnBounds(Vector3 position)
-        {
-            return ClosestPoint(position);
         }
 
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
@@ -206,71 +156,6 @@ namespace UnityEngine
         }
     }
 
-    public partial class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; } = Vector3.zero;
-
-        public float radius { get; set; } = 0.5f;
-
-        private float WorldRadius
-        {
-            get
-            {
-                Vector3 s = transform.lossyScale;
-                return radius * Math.Max(Math.Abs(s.x), Math.Max(Math.Abs(s.y), Math.Abs(s.z)));
-            }
-        }
-
-        internal override void GetWorldBox(out Vector3 c, out Vector3 half)
-        {
-            c = transform.TransformPoint(center);
-            float r = WorldRadius;
-            half = new Vector3(r, r, r);
-        }
-
-        public override Vector3 ClosestPoint(Vector3 position)
-        {
-            Vector3 c = transform.TransformPoint(center);
-            Vector3 d = position - c;
-            float r = WorldRadius;
-            float len = d.magnitude;
-            return len <= r ? position : c + d * (r / len);
-        }
-
-        internal override bool IntersectRay(Vector3 origin, Vector3 dir, float inflate, float maxDistance, out float distance, out Vector3 normal)
-        {
-            Vector3 c = transform.TransformPoint(center);
-            float r = WorldRadius + inflate;
-            Vector3 oc = origin - c;
-            float b = Vector3.Dot(oc, dir);
-            float cc = oc.sqrMagnitude - r * r;
-            distance = 0f;
-            normal = Vector3.up;
-            if (cc <= 0f)
-            {
-                if (inflate <= 0f)
-                {
-                    return false;
-                }
-                normal = -dir;
-                return true;
-            }
-            float disc = b * b - cc;
-            if (disc < 0f)
-            {
-                return false;
-            }
-            float t = -b - (float)Math.Sqrt(disc);
-            if (t < 0f || t > maxDistance)
-            {
-                return false;
-            }
-            distance = t;
-            normal = (origin + dir * t - c).normalized;
-            return true;
-        }
-    }
-
     public partial class CapsuleCollider : Collider
     {
         public Vector3 center { get; set; } = Vector3.zero;
@@ -291,25 +176,6 @@ namespace UnityEngine
         }
     }
 
-    public partial class MeshCollider : Collider
-    {
-        public Mesh sharedMesh { get; set; }
-
-        public bool convex { get; set; }
-
-        internal override void GetWorldBox(out Vector3 c, out Vector3 half)
-        {
-            if (sharedMesh == null)
-            {
-                base.GetWorldBox(out c, out half);
-                return;
-            }
-            Bounds b = sharedMesh.bounds;
-            c = transform.TransformPoint(b.center);
-            half = RotatedHalf(transform, b.extents);
-        }
-    }
-
     public partial class Rigidbody : Component
     {
         public Vector3 linearVelocity { get; set; }
@@ -319,42 +185,6 @@ namespace UnityEngine
             get { return linearVelocity; }
             set { linearVelocity = value; }
         }
-
-        public Vector3 angularVelocity { get; set; }
-
-        public float mass { get; set; } = 1f;
-
-        public float linearDamping { get; set; }
-
-        public float drag
-        {
-            get { return linearDamping; }
-            set { linearDamping = value; }
-        }
-
-        public float angularDamping { get; set; } = 0.05f;
-
-        public float angularDrag
-        {
-            get { return angularDamping; }
-            set { angularDamping = value; }
-        }
-
-        public bool isKinematic { get; set; }
-
-        public bool useGravity { get; set; } = true;
-
-        public bool detectCollisions { get; set; } = true;
-
-        public float maxAngularVelocity { get; set; } = 7f;
-
-        public RigidbodyConstraints constraints { get; set; }
-
-        public RigidbodyInterpolation interpolation { get; set; }
-
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
-
-        public Vector3 centerOfMass { get; set; }
 
         public Vector3 position
         {
@@ -366,80 +196,6 @@ namespace UnityEngine
         {
             get { return transform.rotation; }
             set { transform.rotation = value; }
-        }
-
-        private bool m_sleeping;
-
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
-        {
-            if (isKinematic)
-            {
-                return;
-            }
-            float m = mass > 0f ? mass : 1f;
-            switch (mode)
-            {
-                case ForceMode.Impulse:
-                    linearVelocity += force / m;
-                    break;
-                case ForceMode.VelocityChange:
-                    linearVelocity += force;
-                    break;
-                case ForceMode.Acceleration:
-                    linearVelocity += force * Time.fixedDeltaTime;
-                    break;
-                default:
-                    linearVelocity += force * (Time.fixedDeltaTime / m);
-                    break;
-            }
-        }
-
-        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force)
-        {
-            AddForce(new Vector3(x, y, z), mode);
-        }
-
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
-        {
-        }
-
-        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force)
-        {
-            AddForce(force, mode);
-        }
-
-        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier = 0f, ForceMode mode = ForceMode.Force)
-        {
-        }
-
-        public void MovePosition(Vector3 position)
-        {
-            transform.position = position;
-        }
-
-        public void MoveRotation(Quaternion rot)
-        {
-            transform.rotation = rot;
-        }
-
-        public Vector3 GetPointVelocity(Vector3 worldPoint)
-        {
-            return linearVelocity;
-        }
-
-        public void Sleep()
-        {
-            m_sleeping = true;
-        }
-
-        public void WakeUp()
-        {
-            m_sleeping = false;
-        }
-
-        public bool IsSleeping()
-        {
-            return m_sleeping;
         }
     }
 }

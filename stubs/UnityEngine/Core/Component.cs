@@ -1,7 +1,6 @@
 // Stand-in for the engine's Component, Behaviour and MonoBehaviour: component lookups forwarded to the
 // owning GameObject, enabled state, Invoke timers and coroutines (run by EngineLoop).
 using System;
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -42,11 +41,6 @@ namespace UnityEngine
             set { m_gameObject.tag = value; }
         }
 
-        public bool CompareTag(string tag)
-        {
-            return m_gameObject.CompareTag(tag);
-        }
-
         public Component GetComponent(Type type)
         {
             return m_gameObject.GetComponent(type);
@@ -60,26 +54,6 @@ namespace UnityEngine
         public Component GetComponent(string type)
         {
             return m_gameObject.GetComponent(type);
-        }
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            return m_gameObject.TryGetComponent(out component);
-        }
-
-        public Component[] GetComponents(Type type)
-        {
-            return m_gameObject.GetComponents(type);
-        }
-
-        public T[] GetComponents<T>()
-        {
-            return m_gameObject.GetComponents<T>();
-        }
-
-        public void GetComponents<T>(List<T> results)
-        {
-            m_gameObject.GetComponents(results);
         }
 
         public Component GetComponentInChildren(Type t)
@@ -151,26 +125,6 @@ namespace UnityEngine
         {
             return m_gameObject.GetComponentInParent<T>(includeInactive);
         }
-
-        public T[] GetComponentsInParent<T>()
-        {
-            return m_gameObject.GetComponentsInParent<T>(false);
-        }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive)
-        {
-            return m_gameObject.GetComponentsInParent<T>(includeInactive);
-        }
-
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            m_gameObject.SendMessage(methodName, value, options);
-        }
-
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            m_gameObject.BroadcastMessage(methodName, parameter, options);
-        }
     }
 
     public partial class Behaviour : Component
@@ -194,11 +148,6 @@ namespace UnityEngine
                 }
             }
         }
-
-        public bool isActiveAndEnabled
-        {
-            get { return m_enabled && m_gameObject != null && m_gameObject.activeInHierarchy; }
-        }
     }
 
     public partial class MonoBehaviour : Behaviour
@@ -208,8 +157,6 @@ namespace UnityEngine
         internal bool m_started;
         internal bool m_enableCalled;
         internal readonly List<Coroutine> m_coroutines = new List<Coroutine>();
-
-        public bool useGUILayout { get; set; } = true;
 
         public static void print(object message)
         {
@@ -221,94 +168,6 @@ namespace UnityEngine
         public void Invoke(string methodName, float time)
         {
             EngineLoop.AddInvoke(this, methodName, time, -1f);
-        }
-
-        public void InvokeRepeating(string methodName, float time, float repeatRate)
-        {
-            EngineLoop.AddInvoke(this, methodName, time, repeatRate);
-        }
-
-        public void CancelInvoke()
-        {
-            EngineLoop.CancelInvokes(this, null);
-        }
-
-        public void CancelInvoke(string methodName)
-        {
-            EngineLoop.CancelInvokes(this, methodName);
-        }
-
-        public bool IsInvoking()
-        {
-            return EngineLoop.IsInvoking(this, null);
-        }
-
-        public bool IsInvoking(string methodName)
-        {
-            return EngineLoop.IsInvoking(this, methodName);
-        }
-
-        // ---- Coroutines ----
-
-        public Coroutine StartCoroutine(IEnumerator routine)
-        {
-            return EngineLoop.StartCoroutine(this, routine);
-        }
-
-        public Coroutine StartCoroutine(string methodName)
-        {
-            return StartCoroutine(methodName, null);
-        }
-
-        public Coroutine StartCoroutine(string methodName, object value)
-        {
-            object result = EngineLoop.CallMessage(this, methodName, value);
-            IEnumerator routine = result as IEnumerator;
-            Coroutine co = routine != null ? StartCoroutine(routine) : null;
-            if (co != null)
-            {
-                co.m_methodName = methodName;
-            }
-            return co;
-        }
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null)
-            {
-                routine.m_stopped = true;
-            }
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine c in m_coroutines.ToArray())
-            {
-                if (c.m_root == routine)
-                {
-                    c.m_stopped = true;
-                }
-            }
-        }
-
-        public void StopCoroutine(string methodName)
-        {
-            foreach (Coroutine c in m_coroutines.ToArray())
-            {
-                if (c.m_methodName == methodName)
-                {
-                    c.m_stopped = true;
-                }
-            }
-        }
-
-        public void StopAllCoroutines()
-        {
-            foreach (Coroutine c in m_coroutines.ToArray())
-            {
-                c.m_stopped = true;
-            }
-            m_coroutines.Clear();
         }
     }
 }

@@ -37,7 +37,6 @@ namespace UnityEngine
             public float Due;
         }
 
-        private static readonly object s_noWait = new object();
         private static readonly object s_waitFrame = new object();
         private static readonly object s_waitEndOfFrame = new object();
         private static readonly object s_waitFixed = new object();
@@ -194,22 +193,6 @@ namespace UnityEngine
                 Debug.LogException(inner);
                 return null;
             }
-        }
-
-        // Calls a method by name (no parameter, or one parameter when a value is given) on a behaviour.
-        internal static object CallMessage(MonoBehaviour mb, string methodName, object value)
-        {
-            MethodInfo m = FindNamed(mb.GetType(), methodName, value != null);
-            if (m == null && value != null)
-            {
-                m = FindNamed(mb.GetType(), methodName, false);
-                return m == null ? null : Call(m, mb);
-            }
-            if (m == null)
-            {
-                return null;
-            }
-            return Call(m, mb, m.GetParameters().Length == 1 ? new[] { value } : null);
         }
 
         private static MethodInfo FindNamed(Type type, string name, bool oneParameter)
@@ -384,18 +367,6 @@ namespace UnityEngine
                 }
             }
             s_invokes.RemoveAll(e => e.Cancelled);
-        }
-
-        internal static bool IsInvoking(MonoBehaviour mb, string methodName)
-        {
-            foreach (InvokeEntry e in s_invokes)
-            {
-                if (!e.Cancelled && ReferenceEquals(e.Owner, mb) && (methodName == null || e.Method == methodName))
-                {
-                    return true;
-                }
-            }
-            return false;
         }
 
         private static void RunInvokes()

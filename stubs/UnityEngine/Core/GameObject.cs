@@ -4,12 +4,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum SendMessageOptions
-    {
-        RequireReceiver = 0,
-        DontRequireReceiver = 1
-    }
-
     public partial class GameObject : Object
     {
         internal readonly List<Component> m_components = new List<Component>();
@@ -104,11 +98,6 @@ namespace UnityEngine
             EngineLoop.RefreshActivation(this);
         }
 
-        public bool CompareTag(string tag)
-        {
-            return this.tag == tag;
-        }
-
         // ---- Components ----
 
         public T AddComponent<T>() where T : Component
@@ -195,18 +184,6 @@ namespace UnityEngine
             return null;
         }
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
-        public bool TryGetComponent(Type type, out Component component)
-        {
-            component = GetComponent(type);
-            return component != null;
-        }
-
         internal void CollectComponents(Type type, List<Component> into)
         {
             foreach (Component c in m_components)
@@ -226,26 +203,6 @@ namespace UnityEngine
                 arr[i] = (T)(object)list[i];
             }
             return arr;
-        }
-
-        public Component[] GetComponents(Type type)
-        {
-            var list = new List<Component>();
-            CollectComponents(type, list);
-            return list.ToArray();
-        }
-
-        public T[] GetComponents<T>()
-        {
-            var list = new List<Component>();
-            CollectComponents(typeof(T), list);
-            return Cast<T>(list);
-        }
-
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            results.AddRange(GetComponents<T>());
         }
 
         internal void CollectInChildren(Type type, bool includeInactive, List<Component> into, bool firstOnly)
@@ -362,64 +319,6 @@ namespace UnityEngine
             return c == null ? default(T) : (T)c;
         }
 
-        public T[] GetComponentsInParent<T>()
-        {
-            return GetComponentsInParent<T>(false);
-        }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive)
-        {
-            var list = new List<Component>();
-            Transform t = m_transform;
-            while (t != null)
-            {
-                if (includeInactive || t.gameObject.activeInHierarchy)
-                {
-                    t.gameObject.CollectComponents(typeof(T), list);
-                }
-                t = t.m_parent;
-            }
-            return Cast<T>(list);
-        }
-
-        // ---- Messages ----
-
-        public void SendMessage(string methodName)
-        {
-            SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-        }
-
-        public void SendMessage(string methodName, object value)
-        {
-            SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-        }
-
-        public void SendMessage(string methodName, SendMessageOptions options)
-        {
-            SendMessage(methodName, null, options);
-        }
-
-        public void SendMessage(string methodName, object value, SendMessageOptions options)
-        {
-            foreach (Component c in m_components.ToArray())
-            {
-                MonoBehaviour mb = c as MonoBehaviour;
-                if (mb != null && !mb.m_destroyed)
-                {
-                    EngineLoop.CallMessage(mb, methodName, value);
-                }
-            }
-        }
-
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            SendMessage(methodName, parameter, options);
-            foreach (Transform child in m_transform.m_children.ToArray())
-            {
-                child.gameObject.BroadcastMessage(methodName, parameter, options);
-            }
-        }
-
         // ---- Find ----
 
         public static GameObject Find(string name)
@@ -462,31 +361,6 @@ namespace UnityEngine
                 }
             }
             return null;
-        }
-
-        public static GameObject FindWithTag(string tag)
-        {
-            GameObject[] all = FindGameObjectsWithTag(tag);
-            return all.Length > 0 ? all[0] : null;
-        }
-
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            return FindWithTag(tag);
-        }
-
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            var list = new List<GameObject>();
-            foreach (Object o in LiveObjects())
-            {
-                GameObject go = o as GameObject;
-                if (go != null && !go.m_destroyed && go.activeInHierarchy && go.tag == tag)
-                {
-                    list.Add(go);
-                }
-            }
-            return list.ToArray();
         }
     }
 

@@ -53,11 +53,6 @@ namespace UnityEngine
 
         public static string inputString { get; set; } = string.Empty;
 
-        public static bool mousePresent
-        {
-            get { return false; }
-        }
-
         // ---- Test controls ----
 
         // Presses (true) or releases (false) a key; the down/up edge is seen until the end of the next frame.
@@ -74,26 +69,6 @@ namespace UnityEngine
             {
                 s_up.Add(key);
             }
-        }
-
-        public static void SetButton(string buttonName, bool pressed)
-        {
-            if (pressed)
-            {
-                if (s_buttonsHeld.Add(buttonName))
-                {
-                    s_buttonsDown.Add(buttonName);
-                }
-            }
-            else if (s_buttonsHeld.Remove(buttonName))
-            {
-                s_buttonsUp.Add(buttonName);
-            }
-        }
-
-        public static void SetAxis(string axisName, float value)
-        {
-            s_axes[axisName] = value;
         }
 
         internal static void EndFrame()
@@ -127,11 +102,6 @@ namespace UnityEngine
             return s_down.Contains(key);
         }
 
-        public static bool GetKeyUp(KeyCode key)
-        {
-            return s_up.Contains(key);
-        }
-
         private static KeyCode Parse(string name)
         {
             KeyCode k;
@@ -152,65 +122,9 @@ namespace UnityEngine
             return GetKeyDown(Parse(name));
         }
 
-        public static bool GetKeyUp(string name)
-        {
-            return GetKeyUp(Parse(name));
-        }
-
-        public static bool GetMouseButton(int button)
-        {
-            return GetKey(KeyCode.Mouse0 + button);
-        }
-
-        public static bool GetMouseButtonDown(int button)
-        {
-            return GetKeyDown(KeyCode.Mouse0 + button);
-        }
-
-        public static bool GetMouseButtonUp(int button)
-        {
-            return GetKeyUp(KeyCode.Mouse0 + button);
-        }
-
         public static bool GetButton(string buttonName)
         {
             return s_buttonsHeld.Contains(buttonName);
-        }
-
-        public static bool GetButtonDown(string buttonName)
-        {
-            return s_buttonsDown.Contains(buttonName);
-        }
-
-        public static bool GetButtonUp(string buttonName)
-        {
-            return s_buttonsUp.Contains(buttonName);
-        }
-
-        public static float GetAxis(string axisName)
-        {
-            float v;
-            return s_axes.TryGetValue(axisName, out v) ? v : 0f;
-        }
-
-        public static float GetAxisRaw(string axisName)
-        {
-            return GetAxis(axisName);
-        }
-
-        public static bool anyKey
-        {
-            get { return s_held.Count > 0 || s_buttonsHeld.Count > 0; }
-        }
-
-        public static bool anyKeyDown
-        {
-            get { return s_down.Count > 0 || s_buttonsDown.Count > 0; }
-        }
-
-        public static void ResetInputAxes()
-        {
-            ResetAll();
         }
     }
 }

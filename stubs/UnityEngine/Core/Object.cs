@@ -291,43 +291,6 @@ namespace UnityEngine
             return result;
         }
 
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            return FindObjectOfType<T>(false);
-        }
-
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object
-        {
-            List<T> all = FindAll<T>(typeof(T), includeInactive);
-            return all.Count > 0 ? all[0] : null;
-        }
-
-        public static Object FindObjectOfType(Type type)
-        {
-            List<Object> all = FindAll<Object>(type, false);
-            return all.Count > 0 ? all[0] : null;
-        }
-
-        public static T[] FindObjectsOfType<T>() where T : Object
-        {
-            return FindAll<T>(typeof(T), false).ToArray();
-        }
-
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
-        {
-            return FindAll<T>(typeof(T), includeInactive).ToArray();
-        }
-
-        public static Object[] FindObjectsOfType(Type type)
-        {
-            return FindAll<Object>(type, false).ToArray();
-        }
-
-        public static Object[] FindObjectsOfType(Type type, bool includeInactive)
-        {
-            return FindAll<Object>(type, includeInactive).ToArray();
-        }
-
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
         {
             return FindAll<T>(typeof(T), false).ToArray();
@@ -336,26 +299,6 @@ namespace UnityEngine
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
         {
             return FindAll<T>(typeof(T), findObjectsInactive == FindObjectsInactive.Include).ToArray();
-        }
-
-        public static T FindFirstObjectByType<T>() where T : Object
-        {
-            return FindObjectOfType<T>(false);
-        }
-
-        public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object
-        {
-            return FindObjectOfType<T>(findObjectsInactive == FindObjectsInactive.Include);
-        }
-
-        public static T FindAnyObjectByType<T>() where T : Object
-        {
-            return FindObjectOfType<T>(false);
-        }
-
-        public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object
-        {
-            return FindObjectOfType<T>(findObjectsInactive == FindObjectsInactive.Include);
         }
     }
 }

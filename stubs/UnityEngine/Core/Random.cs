@@ -1,6 +1,4 @@
 // Stand-in for the engine's Random: seeded generator (fixed seed, InitState to change it).
-using System;
-
 namespace UnityEngine
 {
     public static partial class Random
@@ -39,22 +37,6 @@ namespace UnityEngine
             return s_rng.Next(minInclusive, maxExclusive);
         }
 
-        public static Vector3 onUnitSphere
-        {
-            get
-            {
-                while (true)
-                {
-                    Vector3 v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f));
-                    float sq = v.sqrMagnitude;
-                    if (sq > 1e-6f && sq <= 1f)
-                    {
-                        return v / (float)Math.Sqrt(sq);
-                    }
-                }
-            }
-        }
-
         public static Vector3 insideUnitSphere
         {
             get
@@ -88,11 +70,6 @@ namespace UnityEngine
         public static Quaternion rotation
         {
             get { return Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f)); }
-        }
-
-        public static Quaternion rotationUniform
-        {
-            get { return rotation; }
         }
     }
 }

@@ -44,44 +44,5 @@ namespace UnityEngine
         {
             return null;
         }
-
-        public static T[] LoadAll<T>(string path) where T : Object
-        {
-            return new T[0];
-        }
-
-        public static T[] FindObjectsOfTypeAll<T>() where T : Object
-        {
-            return Object.FindAll<T>(typeof(T), true).ToArray();
-        }
-
-        public static Object[] FindObjectsOfTypeAll(Type type)
-        {
-            return Object.FindAll<Object>(type, true).ToArray();
-        }
-
-        public static AsyncOperation UnloadUnusedAssets()
-        {
-            return new AsyncOperation();
-        }
-
-        public static void UnloadAsset(Object assetToUnload)
-        {
-        }
-    }
-
-    public partial class AsyncOperation : YieldInstruction
-    {
-        public bool isDone
-        {
-            get { return true; }
-        }
-
-        public float progress
-        {
-            get { return 1f; }
-        }
-
-        public bool allowSceneActivation { get; set; } = true;
     }
 }

@@ -20,11 +20,6 @@ namespace UnityEngine
             get { return s_inFixedStep ? s_fixedTime : s_time; }
         }
 
-        public static double timeAsDouble
-        {
-            get { return time; }
-        }
-
         public static float deltaTime
         {
             get { return s_inFixedStep ? fixedDeltaTime : s_deltaTime; }
@@ -35,34 +30,7 @@ namespace UnityEngine
             get { return s_unscaledTime; }
         }
 
-        public static double unscaledTimeAsDouble
-        {
-            get { return s_unscaledTime; }
-        }
-
-        public static float unscaledDeltaTime
-        {
-            get { return s_unscaledDeltaTime; }
-        }
-
-        public static float smoothDeltaTime
-        {
-            get { return s_deltaTime; }
-        }
-
         public static float fixedDeltaTime { get; set; } = 0.02f;
-
-        public static float fixedUnscaledDeltaTime
-        {
-            get { return fixedDeltaTime; }
-        }
-
-        public static float fixedTime
-        {
-            get { return s_fixedTime; }
-        }
-
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
 
         public static float timeScale { get; set; } = 1f;
 
@@ -71,24 +39,9 @@ namespace UnityEngine
             get { return s_frameCount; }
         }
 
-        public static float timeSinceLevelLoad
-        {
-            get { return s_timeSinceLevelLoad; }
-        }
-
-        public static bool inFixedTimeStep
-        {
-            get { return s_inFixedStep; }
-        }
-
         public static float realtimeSinceStartup
         {
             get { return (float)s_realtime.Elapsed.TotalSeconds; }
-        }
-
-        public static double realtimeSinceStartupAsDouble
-        {
-            get { return s_realtime.Elapsed.TotalSeconds; }
         }
 
         internal static void BeginFrame(float unscaledDelta)

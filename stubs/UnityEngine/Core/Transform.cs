@@ -67,12 +67,6 @@ namespace UnityEngine
             set { m_localScale = value; }
         }
 
-        public Vector3 localEulerAngles
-        {
-            get { return m_localRotation.eulerAngles; }
-            set { m_localRotation = Quaternion.Euler(value); }
-        }
-
         // ---- World values ----
 
         public Vector3 position
@@ -97,12 +91,6 @@ namespace UnityEngine
             {
                 m_localRotation = m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value;
             }
-        }
-
-        public Vector3 eulerAngles
-        {
-            get { return rotation.eulerAngles; }
-            set { rotation = Quaternion.Euler(value); }
         }
 
         public Vector3 lossyScale
@@ -145,18 +133,6 @@ namespace UnityEngine
             get { return localToWorldMatrix.inverse; }
         }
 
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
-        {
-            this.position = position;
-            this.rotation = rotation;
-        }
-
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation)
-        {
-            m_localPosition = localPosition;
-            m_localRotation = localRotation;
-        }
-
         // ---- Conversions ----
 
         private static Vector3 DivideSafe(Vector3 v, Vector3 s)
@@ -173,11 +149,6 @@ namespace UnityEngine
             return m_parent == null ? p : m_parent.TransformPoint(p);
         }
 
-        public Vector3 TransformPoint(float x, float y, float z)
-        {
-            return TransformPoint(new Vector3(x, y, z));
-        }
-
         public Vector3 InverseTransformPoint(Vector3 position)
         {
             Vector3 p = m_parent == null ? position : m_parent.InverseTransformPoint(position);
@@ -189,61 +160,7 @@ namespace UnityEngine
             return InverseTransformPoint(new Vector3(x, y, z));
         }
 
-        public Vector3 TransformDirection(Vector3 direction)
-        {
-            return rotation * direction;
-        }
-
-        public Vector3 TransformDirection(float x, float y, float z)
-        {
-            return TransformDirection(new Vector3(x, y, z));
-        }
-
-        public Vector3 InverseTransformDirection(Vector3 direction)
-        {
-            return Quaternion.Inverse(rotation) * direction;
-        }
-
-        public Vector3 InverseTransformDirection(float x, float y, float z)
-        {
-            return InverseTransformDirection(new Vector3(x, y, z));
-        }
-
-        public Vector3 TransformVector(Vector3 vector)
-        {
-            Vector3 v = m_localRotation * Vector3.Scale(m_localScale, vector);
-            return m_parent == null ? v : m_parent.TransformVector(v);
-        }
-
-        public Vector3 InverseTransformVector(Vector3 vector)
-        {
-            Vector3 v = m_parent == null ? vector : m_parent.InverseTransformVector(vector);
-            return DivideSafe(Quaternion.Inverse(m_localRotation) * v, m_localScale);
-        }
-
         // ---- Movement ----
-
-        public void Translate(Vector3 translation)
-        {
-            Translate(translation, Space.Self);
-        }
-
-        public void Translate(Vector3 translation, Space relativeTo)
-        {
-            if (relativeTo == Space.World)
-            {
-                position = position + translation;
-            }
-            else
-            {
-                position = position + TransformDirection(translation);
-            }
-        }
-
-        public void Translate(float x, float y, float z, Space relativeTo = Space.Self)
-        {
-            Translate(new Vector3(x, y, z), relativeTo);
-        }
 
         public void Rotate(Vector3 eulers)
         {
@@ -292,37 +209,6 @@ namespace UnityEngine
             }
         }
 
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            Quaternion q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
-
-        public void LookAt(Transform target)
-        {
-            LookAt(target.position, Vector3.up);
-        }
-
-        public void LookAt(Transform target, Vector3 worldUp)
-        {
-            LookAt(target.position, worldUp);
-        }
-
-        public void LookAt(Vector3 worldPosition)
-        {
-            LookAt(worldPosition, Vector3.up);
-        }
-
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            Vector3 dir = worldPosition - position;
-            if (dir.sqrMagnitude > 1e-12f)
-            {
-                rotation = Quaternion.LookRotation(dir, worldUp);
-            }
-        }
-
         // ---- Hierarchy ----
 
         public Transform parent
@@ -348,21 +234,6 @@ namespace UnityEngine
         {
             get { return m_children.Count; }
         }
-
-        public int hierarchyCount
-        {
-            get
-            {
-                int n = 1;
-                foreach (Transform c in m_children)
-                {
-                    n += c.hierarchyCount;
-                }
-                return n;
-            }
-        }
-
-        public bool hasChanged { get; set; }
 
         public void SetParent(Transform p)
         {
@@ -458,11 +329,6 @@ namespace UnityEngine
             return t;
         }
 
-        public Transform FindChild(string n)
-        {
-            return Find(n);
-        }
-
         public bool IsChildOf(Transform parent)
         {
             Transform t = this;
@@ -480,43 +346,6 @@ namespace UnityEngine
         public int GetSiblingIndex()
         {
             return m_parent == null ? 0 : m_parent.m_children.IndexOf(this);
-        }
-
-        public void SetSiblingIndex(int index)
-        {
-            if (m_parent == null)
-            {
-                return;
-            }
-            List<Transform> list = m_parent.m_children;
-            list.Remove(this);
-            if (index < 0)
-            {
-                index = 0;
-            }
-            if (index > list.Count)
-            {
-                index = list.Count;
-            }
-            list.Insert(index, this);
-        }
-
-        public void SetAsFirstSibling()
-        {
-            SetSiblingIndex(0);
-        }
-
-        public void SetAsLastSibling()
-        {
-            SetSiblingIndex(int.MaxValue);
-        }
-
-        public void DetachChildren()
-        {
-            foreach (Transform c in m_children.ToArray())
-            {
-                c.SetParent(null, true);
-            }
         }
 
         public IEnumerator GetEnumerator()

@@ -66,11 +66,9 @@ namespace UnityEngine
         public static Color grey { get { return new Color(0.5f, 0.5f, 0.5f, 1f); } }
         public static Color clear { get { return new Color(0f, 0f, 0f, 0f); } }
 
-        public float grayscale { get { return 0.299f * r + 0.587f * g + 0.114f * b; } }
         public float maxColorComponent { get { return Math.Max(Math.Max(r, g), b); } }
 
         public Color linear { get { return new Color(ToLinear(r), ToLinear(g), ToLinear(b), a); } }
-        public Color gamma { get { return new Color(ToGamma(r), ToGamma(g), ToGamma(b), a); } }
 
         private static float ToLinear(float c)
         {
@@ -79,15 +77,6 @@ namespace UnityEngine
                 return c / 12.92f;
             }
             return (float)Math.Pow((c + 0.055f) / 1.055f, 2.4f);
-        }
-
-        private static float ToGamma(float c)
-        {
-            if (c <= 0.0031308f)
-            {
-                return c * 12.92f;
-            }
-            return 1.055f * (float)Math.Pow(c, 1f / 2.4f) - 0.055f;
         }
 
         public static Color Lerp(Color a, Color b, float t)

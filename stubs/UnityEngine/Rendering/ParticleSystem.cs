@@ -116,9 +116,6 @@ namespace UnityEngine
         internal ParticleSystemSimulationSpace m_velocitySpace = ParticleSystemSimulationSpace.Local;
 
         public bool isPlaying { get { return m_playing; } }
-        public bool isStopped { get { return !m_playing; } }
-        public bool isEmitting { get { return m_playing && m_emissionEnabled; } }
-        public int particleCount { get { return 0; } }
 
         public MainModule main { get { return new MainModule(this); } }
         public EmissionModule emission { get { return new EmissionModule(this); } }
@@ -158,10 +155,6 @@ namespace UnityEngine
         }
 
         public void Emit(int count)
-        {
-        }
-
-        public void Simulate(float t, bool withChildren = true, bool restart = true)
         {
         }
 
@@ -241,19 +234,6 @@ namespace UnityEngine
                 this.curve = curve;
             }
 
-            public float Evaluate(float time, float lerpFactor = 0.5f)
-            {
-                switch (mode)
-                {
-                    case ParticleSystemCurveMode.TwoConstants:
-                        return Mathf.Lerp(constantMin, constantMax, lerpFactor);
-                    case ParticleSystemCurveMode.Curve:
-                        return curve != null ? curve.Evaluate(time) * curveMultiplier : curveMultiplier;
-                    default:
-                        return constant;
-                }
-            }
-
             public static implicit operator MinMaxCurve(float constant)
             {
                 return new MinMaxCurve(constant);
@@ -294,19 +274,6 @@ namespace UnityEngine
                 colorMin = Color.white;
                 colorMax = Color.white;
                 this.gradient = gradient;
-            }
-
-            public Color Evaluate(float time, float lerpFactor = 0.5f)
-            {
-                switch (mode)
-                {
-                    case ParticleSystemGradientMode.TwoColors:
-                        return Color.Lerp(colorMin, colorMax, lerpFactor);
-                    case ParticleSystemGradientMode.Gradient:
-                        return gradient != null ? gradient.Evaluate(time) : Color.white;
-                    default:
-                        return color;
-                }
             }
 
             public static implicit operator MinMaxGradient(Color color)
@@ -354,18 +321,10 @@ namespace UnityEngine
 
             public bool enabled { get { return m_ps.m_emissionEnabled; } set { m_ps.m_emissionEnabled = value; } }
             public MinMaxCurve rateOverTime { get { return m_ps.m_rateOverTime; } set { m_ps.m_rateOverTime = value; } }
-            public int burstCount { get { return m_ps.m_bursts.Length; } }
 
             public void SetBursts(Burst[] bursts)
             {
                 m_ps.m_bursts = bursts != null ? (Burst[])bursts.Clone() : new Burst[0];
-            }
-
-            public int GetBursts(Burst[] bursts)
-            {
-                int n = Math.Min(bursts.Length, m_ps.m_bursts.Length);
-                Array.Copy(m_ps.m_bursts, bursts, n);
-                return n;
             }
         }
 
@@ -449,8 +408,6 @@ namespace UnityEngine
         public ParticleSystemSortMode sortMode { get; set; } = ParticleSystemSortMode.None;
         public float velocityScale { get; set; }
         public float lengthScale { get; set; } = 2f;
-        public float minParticleSize { get; set; }
-        public float maxParticleSize { get; set; } = 0.5f;
         public Mesh mesh { get; set; }
     }
 }

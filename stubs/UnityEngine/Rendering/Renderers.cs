@@ -27,14 +27,6 @@ namespace UnityEngine
         ForceVertex = 2
     }
 
-    public enum LineTextureMode
-    {
-        Stretch = 0,
-        Tile = 1,
-        DistributePerSegment = 2,
-        RepeatPerSegment = 3
-    }
-
     public enum LineAlignment
     {
         View = 0,
@@ -50,7 +42,6 @@ namespace UnityEngine
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public int sortingOrder { get; set; }
-        public bool isVisible { get { return enabled && gameObject != null && gameObject.activeInHierarchy; } }
 
         public Bounds bounds
         {
@@ -138,9 +129,6 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get; set; }
         public Transform[] bones { get; set; } = new Transform[0];
-        public Transform rootBone { get; set; }
-        public Bounds localBounds { get; set; }
-        public bool updateWhenOffscreen { get; set; }
 
         // No skinning runs here: the baked mesh is the shared mesh in its bind pose.
         public void BakeMesh(Mesh mesh, bool useScale = false)
@@ -240,10 +228,7 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
         public LightShadows shadows { get; set; } = LightShadows.None;
-        public float shadowStrength { get; set; } = 1f;
-        public float bounceIntensity { get; set; } = 1f;
         public LightRenderMode renderMode { get; set; } = LightRenderMode.Auto;
     }
 
@@ -271,32 +256,14 @@ namespace UnityEngine
             m_positions[index] = position;
         }
 
-        public Vector3 GetPosition(int index)
-        {
-            return m_positions[index];
-        }
-
-        public void SetPositions(Vector3[] positions)
-        {
-            if (positions == null)
-            {
-                return;
-            }
-            Array.Copy(positions, m_positions, Math.Min(positions.Length, m_positions.Length));
-        }
-
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
         public AnimationCurve widthCurve { get; set; } = new AnimationCurve(new Keyframe(0f, 1f));
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public Gradient colorGradient { get; set; } = new Gradient();
-        public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
-        public LineTextureMode textureMode { get; set; }
         public LineAlignment alignment { get; set; }
     }
 
@@ -343,19 +310,6 @@ namespace UnityEngine.Rendering
         Off = 0,
         Front = 1,
         Back = 2
-    }
-
-    public enum CompareFunction
-    {
-        Disabled = 0,
-        Never = 1,
-        Less = 2,
-        Equal = 3,
-        LessEqual = 4,
-        Greater = 5,
-        NotEqual = 6,
-        GreaterEqual = 7,
-        Always = 8
     }
 
     public enum GraphicsDeviceType

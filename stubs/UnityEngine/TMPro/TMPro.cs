@@ -33,14 +33,6 @@ namespace TMPro
         PreserveWhitespaceNoWrap = 3
     }
 
-    public enum FontStyles
-    {
-        Normal = 0,
-        Bold = 1,
-        Italic = 2,
-        Underline = 4
-    }
-
     public partial class TMP_FontAsset : ScriptableObject
     {
     }
@@ -49,14 +41,11 @@ namespace TMPro
     {
         public virtual string text { get; set; } = string.Empty;
         public float fontSize { get; set; } = 36f;
-        public float fontSizeMin { get; set; } = 18f;
-        public float fontSizeMax { get; set; } = 72f;
         public bool enableAutoSizing { get; set; }
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public TextOverflowModes overflowMode { get; set; } = TextOverflowModes.Overflow;
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
         public bool richText { get; set; } = true;
-        public FontStyles fontStyle { get; set; } = FontStyles.Normal;
         public TMP_FontAsset font { get; set; }
     }
 

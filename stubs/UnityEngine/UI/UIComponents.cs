@@ -35,8 +35,6 @@ namespace UnityEngine.UI
         public ScaleMode uiScaleMode { get; set; } = ScaleMode.ConstantPixelSize;
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
         public ScreenMatchMode screenMatchMode { get; set; } = ScreenMatchMode.MatchWidthOrHeight;
-        public float matchWidthOrHeight { get; set; }
-        public float scaleFactor { get; set; } = 1f;
     }
 
     public partial class GraphicRaycaster : BaseRaycaster
@@ -58,15 +56,10 @@ namespace UnityEngine.UI
         {
             get { return GetComponentInParent<Canvas>(); }
         }
-
-        public virtual void SetAllDirty()
-        {
-        }
     }
 
     public partial class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     public partial class Text : MaskableGraphic
@@ -74,7 +67,6 @@ namespace UnityEngine.UI
         public virtual string text { get; set; } = string.Empty;
         public Font font { get; set; }
         public int fontSize { get; set; } = 14;
-        public FontStyle fontStyle { get; set; } = FontStyle.Normal;
         public TextAnchor alignment { get; set; } = TextAnchor.UpperLeft;
         public bool supportRichText { get; set; } = true;
         public HorizontalWrapMode horizontalOverflow { get; set; } = HorizontalWrapMode.Wrap;
@@ -98,7 +90,6 @@ namespace UnityEngine.UI
         public Sprite sprite { get; set; }
         public bool preserveAspect { get; set; }
         public Type type { get; set; } = Type.Simple;
-        public float fillAmount { get; set; } = 1f;
     }
 
     public partial class Selectable : UIBehaviour
@@ -113,7 +104,6 @@ namespace UnityEngine.UI
 
         public bool interactable { get; set; } = true;
         public Transition transition { get; set; } = Transition.ColorTint;
-        public Graphic targetGraphic { get; set; }
     }
 
     public partial class Button : Selectable
@@ -133,7 +123,6 @@ namespace UnityEngine.UI
     {
         public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
         public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
-        public bool useGraphicAlpha { get; set; } = true;
     }
 
     public partial class Outline : Shadow

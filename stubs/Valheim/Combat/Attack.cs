@@ -22,8 +22,6 @@ public partial class Attack
     public int m_attackRandomAnimations;
     public int m_attackChainLevels;
     public bool m_loopingAttack;
-    public bool m_consumeItem;
-    public bool m_hitTerrain = true;
     public float m_attackStamina = 20f;
     public float m_attackEitr;
     public float m_attackHealth;
@@ -32,20 +30,12 @@ public partial class Attack
     public string m_chargeAnimationBool = "";
     public float m_speedFactor = 0.2f;
     public float m_speedFactorRotation = 0.2f;
-    public float m_attackStartNoise = 10f;
     public float m_attackHitNoise = 30f;
     public float m_damageMultiplier = 1f;
     public float m_forceMultiplier = 1f;
     public float m_staggerMultiplier = 1f;
-    public float m_recoilPushback;
-    public float m_selfDamage;
     public float m_attackRange = 1.5f;
-    public float m_attackHeight = 0.6f;
-    public float m_attackOffset;
     public float m_attackAngle = 90f;
-    public float m_attackRayWidth;
-    public float m_maxYAngle;
-    public bool m_lowerDamagePerHit = true;
     public float m_raiseSkillAmount = 1f;
     public bool m_bowDraw;
     public float m_drawDurationMin;
@@ -62,18 +52,13 @@ public partial class Attack
     public float m_projectileVelMin = 2f;
     public float m_projectileAccuracy = 10f;
     public float m_projectileAccuracyMin = 20f;
-    public bool m_useCharacterFacing;
     public float m_launchAngle;
     public int m_projectiles = 1;
     public int m_projectileBursts = 1;
-    public float m_burstInterval;
-    public bool m_destroyPreviousProjectile;
     public GameObject m_spawnOnTrigger;
     public EffectList m_hitEffect = new EffectList();
     public EffectList m_startEffect = new EffectList();
     public EffectList m_triggerEffect = new EffectList();
-    public EffectList m_trailStartEffect = new EffectList();
-    public float m_lastChainDamageMultiplier = 2f;
 
     protected Humanoid m_character;
     protected ItemDrop.ItemData m_weapon;
@@ -86,16 +71,10 @@ public partial class Attack
     protected float m_time;
     protected bool m_attackDone;
     protected bool m_wasTriggered;
-    protected int m_currentAttackCainLevel;
 
     public Attack Clone()
     {
         return (Attack)MemberwiseClone();
-    }
-
-    public ItemDrop.ItemData GetWeapon()
-    {
-        return m_weapon;
     }
 
     public bool Start(Humanoid character, Rigidbody body, ZSyncAnimation zanim, CharacterAnimEvent animEvent, VisEquipment visEquipment, ItemDrop.ItemData weapon, Attack previousAttack, float timeSinceLastAttack, float attackDrawPercentage)
@@ -272,11 +251,6 @@ public partial class Attack
     public void Stop()
     {
         m_attackDone = true;
-    }
-
-    public bool CanStartChainAttack()
-    {
-        return false;
     }
 
     public void OnAttackTrigger()

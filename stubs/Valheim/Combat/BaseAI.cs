@@ -1,4 +1,4 @@
-// Stand-ins for the game's creature brains: BaseAI (faction rules, alert state), MonsterAI (targets), AnimalAI, StaticTarget and Tameable: plain, only what src/ calls.
+// Stand-ins for the game's creature brains: BaseAI (faction rules, alert state), MonsterAI (targets) and StaticTarget: plain, only what src/ calls.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -7,19 +7,11 @@ public partial class BaseAI : MonoBehaviour
     protected static readonly List<BaseAI> m_instances = new List<BaseAI>();
 
     public float m_viewRange = 50f;
-    public float m_viewAngle = 90f;
-    public float m_hearRange = 9999f;
-    public bool m_passiveAggresive;
-    public bool m_afraidOfFire;
-    public bool m_avoidFire;
-    public bool m_aggravatable;
-    public EffectList m_alertedEffects = new EffectList();
 
     protected Character m_character;
     protected ZNetView m_nview;
     protected bool m_alerted;
     protected bool m_huntPlayer;
-    protected bool m_aggravated;
     protected Vector3 m_patrolPoint = Vector3.zero;
     protected bool m_patrol;
     protected Vector3 m_spawnPoint = Vector3.zero;
@@ -120,11 +112,6 @@ public partial class BaseAI : MonoBehaviour
         m_huntPlayer = hunt;
     }
 
-    public bool HuntPlayer()
-    {
-        return m_huntPlayer;
-    }
-
     public void SetPatrolPoint()
     {
         SetPatrolPoint(transform.position);
@@ -136,21 +123,6 @@ public partial class BaseAI : MonoBehaviour
         m_patrolPoint = point;
     }
 
-    public void ResetPatrolPoint()
-    {
-        m_patrol = false;
-    }
-
-    public bool IsAggravated()
-    {
-        return m_aggravated;
-    }
-
-    public void SetAggravated(bool aggravated)
-    {
-        m_aggravated = aggravated;
-    }
-
     public virtual Character GetTargetCreature()
     {
         return null;
@@ -159,18 +131,6 @@ public partial class BaseAI : MonoBehaviour
 
 public partial class MonsterAI : BaseAI
 {
-    public float m_alertRange = 9999f;
-    public bool m_fleeIfHurtWhenTargetCantBeReached = true;
-    public bool m_fleeIfNotAlerted;
-    public float m_fleeIfLowHealth;
-    public bool m_circulateWhileCharging;
-    public bool m_enableHuntPlayer;
-    public bool m_attackPlayerObjects = true;
-    public float m_interceptTimeMax;
-    public float m_interceptTimeMin;
-    public float m_maxChaseDistance;
-    public float m_minAttackInterval;
-
     protected Character m_targetCreature;
     protected StaticTarget m_targetStatic;
     protected float m_updateTargetTimer;
@@ -234,11 +194,6 @@ public partial class MonsterAI : BaseAI
         return m_targetCreature;
     }
 
-    public StaticTarget GetStaticTarget()
-    {
-        return m_targetStatic;
-    }
-
     public void SetTarget(Character attacker)
     {
         if (attacker != null && attacker != m_character)
@@ -257,47 +212,8 @@ public partial class MonsterAI : BaseAI
             SetTarget(attacker);
         }
     }
-
-    public void SetDespawnInDay(bool despawn)
-    {
-    }
-
-    public void SetFollowTarget(GameObject go)
-    {
-    }
-}
-
-public partial class AnimalAI : BaseAI
-{
 }
 
 public partial class StaticTarget : MonoBehaviour
 {
-}
-
-public partial class Tameable : MonoBehaviour
-{
-    public float m_tamingTime = 1800f;
-    public bool m_commandable;
-    public EffectList m_tamedEffect = new EffectList();
-
-    protected Character m_character;
-
-    protected virtual void Awake()
-    {
-        m_character = GetComponent<Character>();
-    }
-
-    public bool IsTamed()
-    {
-        return m_character != null && m_character.IsTamed();
-    }
-
-    public void Tame()
-    {
-        if (m_character != null)
-        {
-            m_character.SetTamed(true);
-        }
-    }
 }

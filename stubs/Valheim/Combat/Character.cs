@@ -26,29 +26,19 @@ public partial class Character : MonoBehaviour, IDestructible
     protected static readonly List<Character> s_characters = new List<Character>();
 
     public string m_name = "";
-    public string m_group = "";
     public Faction m_faction = Faction.AnimalsVeg;
     public bool m_boss;
-    public string m_bossEvent = "";
     public string m_defeatSetGlobalKey = "";
     public float m_health = 10f;
     public HitData.DamageModifiers m_damageModifiers;
     public EffectList m_hitEffects = new EffectList();
-    public EffectList m_critHitEffects = new EffectList();
-    public EffectList m_backstabHitEffects = new EffectList();
     public EffectList m_deathEffects = new EffectList();
     public float m_walkSpeed = 1f;
     public float m_speed = 4f;
     public float m_runSpeed = 7f;
     public float m_jumpForce = 10f;
-    public bool m_staggerWhenBlocked = true;
     public float m_staggerDamageFactor;
-    public bool m_tolerateWater = true;
-    public bool m_tolerateFire;
-    public bool m_tolerateSmoke = true;
-    public bool m_tolerateTar;
     public Transform m_eye;
-    public Transform m_head;
     public Action<float, Character> m_onDamaged;
     public Action m_onDeath;
     public Action<int> m_onLevelSet;
@@ -82,17 +72,6 @@ public partial class Character : MonoBehaviour, IDestructible
     {
         s_characters.RemoveAll(c => c == null);
         return s_characters;
-    }
-
-    public static void GetCharactersInRange(Vector3 point, float radius, List<Character> characters)
-    {
-        foreach (Character c in GetAllCharacters())
-        {
-            if (Vector3.Distance(c.transform.position, point) < radius)
-            {
-                characters.Add(c);
-            }
-        }
     }
 
     protected virtual void Awake()
@@ -159,11 +138,6 @@ public partial class Character : MonoBehaviour, IDestructible
         }
     }
 
-    public ZNetView GetNview()
-    {
-        return m_nview;
-    }
-
     public SEMan GetSEMan()
     {
         return m_seman;
@@ -174,11 +148,6 @@ public partial class Character : MonoBehaviour, IDestructible
         return m_baseAI;
     }
 
-    public ZSyncAnimation GetZAnim()
-    {
-        return m_zanim;
-    }
-
     public virtual bool IsPlayer()
     {
         return false;
@@ -187,11 +156,6 @@ public partial class Character : MonoBehaviour, IDestructible
     public virtual Faction GetFaction()
     {
         return m_faction;
-    }
-
-    public string GetGroup()
-    {
-        return m_group;
     }
 
     public virtual string GetHoverName()
@@ -263,39 +227,9 @@ public partial class Character : MonoBehaviour, IDestructible
         return 0.5f;
     }
 
-    public float GetHeight()
-    {
-        return 2f;
-    }
-
     public Vector3 GetLookDir()
     {
         return m_lookDir;
-    }
-
-    public Vector3 GetMoveDir()
-    {
-        return m_moveDir;
-    }
-
-    public void SetMoveDir(Vector3 dir)
-    {
-        m_moveDir = dir;
-    }
-
-    public void SetLookDir(Vector3 dir, float transitionTime = 0f)
-    {
-        m_lookDir = dir;
-    }
-
-    public Vector3 GetVelocity()
-    {
-        return m_body != null ? m_body.velocity : Vector3.zero;
-    }
-
-    public bool IsOnGround()
-    {
-        return true;
     }
 
     public bool IsSwimming()
@@ -303,34 +237,9 @@ public partial class Character : MonoBehaviour, IDestructible
         return false;
     }
 
-    public bool InWater()
-    {
-        return false;
-    }
-
     public virtual bool IsRunning()
     {
         return m_run;
-    }
-
-    public void SetRun(bool run)
-    {
-        m_run = run;
-    }
-
-    public void SetWalk(bool walk)
-    {
-        m_walk = walk;
-    }
-
-    public bool IsCrouching()
-    {
-        return m_crouchToggled;
-    }
-
-    public virtual bool IsSneaking()
-    {
-        return m_crouchToggled;
     }
 
     public virtual bool InAttack()
@@ -358,11 +267,6 @@ public partial class Character : MonoBehaviour, IDestructible
         return m_staggerTimer > 0f;
     }
 
-    public virtual bool IsDebugFlying()
-    {
-        return false;
-    }
-
     public virtual bool InGodMode()
     {
         return false;
@@ -384,11 +288,6 @@ public partial class Character : MonoBehaviour, IDestructible
     }
 
     public virtual bool IsEncumbered()
-    {
-        return false;
-    }
-
-    public virtual bool HaveRider()
     {
         return false;
     }
@@ -758,18 +657,9 @@ public partial class Character : MonoBehaviour, IDestructible
         }
     }
 
-    public void FreezeFrame(float duration)
-    {
-    }
-
     public HitData GetLastHit()
     {
         return m_lastHit;
-    }
-
-    public float GetTimeSinceLastDamage()
-    {
-        return Time.time - m_lastDamageTime;
     }
 
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool logOnly = false)
@@ -785,16 +675,7 @@ public partial class Character : MonoBehaviour, IDestructible
         return 0f;
     }
 
-    public virtual Skills GetSkills()
-    {
-        return null;
-    }
-
     public virtual void OnAttackTrigger()
-    {
-    }
-
-    public virtual void OnStopMoving()
     {
     }
 }

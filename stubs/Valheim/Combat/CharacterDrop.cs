@@ -12,7 +12,6 @@ public partial class CharacterDrop : MonoBehaviour
         public int m_amountMin = 1;
         public int m_amountMax = 1;
         public float m_chance = 1f;
-        public bool m_onePerPlayer;
         public bool m_levelMultiplier = true;
         public bool m_dontScale;
     }
@@ -26,11 +25,6 @@ public partial class CharacterDrop : MonoBehaviour
     protected virtual void Awake()
     {
         m_character = GetComponent<Character>();
-    }
-
-    public void SetDropsEnabled(bool enabled)
-    {
-        m_dropsEnabled = enabled;
     }
 
     public void OnDeath()
@@ -125,11 +119,6 @@ public partial class DropTable
         return copy;
     }
 
-    public bool IsEmpty()
-    {
-        return m_drops.Count == 0;
-    }
-
     public List<GameObject> GetDropList()
     {
         int amount = UnityEngine.Random.Range(m_dropMin, Mathf.Max(m_dropMin, m_dropMax) + 1);
@@ -155,20 +144,6 @@ public partial class DropTable
             if (m_oneOfEach)
             {
                 pool.Remove(data);
-            }
-        }
-        return result;
-    }
-
-    public List<ItemDrop.ItemData> GetDropListItems()
-    {
-        List<ItemDrop.ItemData> result = new List<ItemDrop.ItemData>();
-        foreach (GameObject go in GetDropList())
-        {
-            ItemDrop drop = go != null ? go.GetComponent<ItemDrop>() : null;
-            if (drop != null && drop.m_itemData != null)
-            {
-                result.Add(drop.m_itemData.Clone());
             }
         }
         return result;

@@ -1,4 +1,4 @@
-// Stand-ins for the game's character helpers: CharacterAnimEvent, ZSyncAnimation, VisEquipment, EnemyHud, DamageText, CreatureSpawner, Smoke and Ragdoll: plain, only what src/ calls.
+// Stand-ins for the game's character helpers: CharacterAnimEvent, ZSyncAnimation, VisEquipment, EnemyHud, DamageText, CreatureSpawner and Smoke: plain, only what src/ calls.
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
@@ -30,11 +30,6 @@ public partial class CharacterAnimEvent : MonoBehaviour
             m_character.OnAttackTrigger();
         }
     }
-
-    public void Pause(float pauseDuration)
-    {
-        m_pauseTimer = pauseDuration;
-    }
 }
 
 public partial class ZSyncAnimation : MonoBehaviour
@@ -63,26 +58,11 @@ public partial class ZSyncAnimation : MonoBehaviour
     {
         m_floats[name] = value;
     }
-
-    public void SetSpeed(float speed)
-    {
-        m_floats["speed"] = speed;
-    }
 }
 
 public partial class VisEquipment : MonoBehaviour
 {
     public SkinnedMeshRenderer m_bodyModel;
-    public Transform m_leftHand;
-    public Transform m_rightHand;
-    public Transform m_helmet;
-    public Transform m_backShield;
-    public Transform m_backMelee;
-    public Transform m_backTwohandedMelee;
-    public Transform m_backBow;
-    public Transform m_backTool;
-    public Transform m_backAtgeir;
-    public bool m_isPlayer;
 }
 
 public partial class EnemyHud : MonoBehaviour
@@ -92,15 +72,12 @@ public partial class EnemyHud : MonoBehaviour
         public Character m_character;
         public BaseAI m_ai;
         public GameObject m_gui;
-        public GameObject m_healthRoot;
         public TextMeshProUGUI m_name;
-        public float m_hoverTimer = 99999f;
     }
 
     public static EnemyHud instance;
 
     public float m_maxShowDistance = 10f;
-    public float m_hoverShowDuration = 60f;
 
     protected readonly Dictionary<Character, HudData> m_huds = new Dictionary<Character, HudData>();
 
@@ -150,18 +127,6 @@ public partial class EnemyHud : MonoBehaviour
         m_huds[c] = hud;
     }
 
-    public bool ShowingBossHud()
-    {
-        foreach (KeyValuePair<Character, HudData> pair in m_huds)
-        {
-            if (pair.Key != null && pair.Key.IsBoss())
-            {
-                return true;
-            }
-        }
-        return false;
-    }
-
     private void UpdateHuds(Player player, float dt)
     {
         List<Character> remove = new List<Character>();
@@ -200,8 +165,6 @@ public partial class DamageText : MonoBehaviour
     }
 
     public static DamageText instance;
-
-    public float m_maxTextDistance = 30f;
 
     protected virtual void Awake()
     {
@@ -243,24 +206,10 @@ public partial class DamageText : MonoBehaviour
 public partial class CreatureSpawner : MonoBehaviour
 {
     public GameObject m_creaturePrefab;
-    public int m_minLevel = 1;
-    public int m_maxLevel = 1;
-    public float m_levelupChance = 10f;
     public float m_respawnTimeMinuts = 20f;
-    public float m_triggerDistance = 60f;
-    public bool m_setPatrolSpawnPoint;
-    public bool m_spawnAtNight = true;
-    public bool m_spawnAtDay = true;
-    public string m_requireSpawnArea = "";
 }
 
 public partial class Smoke : MonoBehaviour
 {
     public float m_ttl = 10f;
-}
-
-public partial class Ragdoll : MonoBehaviour
-{
-    public float m_ttl = 8f;
-    public EffectList m_removeEffect = new EffectList();
 }

@@ -149,16 +149,12 @@ public partial class WearNTear : MonoBehaviour, IDestructible
     public float m_health = 100f;
     public HitData.DamageModifiers m_damages;
     public int m_minToolTier;
-    public float m_hitNoise;
-    public float m_destroyNoise;
     public bool m_noRoofWear = true;
     public bool m_noSupportWear = true;
     public bool m_supports = true;
-    public bool m_triggerPrivateArea = true;
     public GameObject m_new;
     public GameObject m_worn;
     public GameObject m_broken;
-    public GameObject m_wet;
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
 
@@ -216,10 +212,8 @@ public partial class TreeBase : MonoBehaviour, IDestructible
     public int m_minToolTier;
     public EffectList m_hitEffect = new EffectList();
     public EffectList m_destroyedEffect = new EffectList();
-    public GameObject m_trunk;
     public GameObject m_stubPrefab;
     public GameObject m_logPrefab;
-    public DropTable m_dropWhenDestroyed = new DropTable();
 
     protected float m_currentHealth = -1f;
 
@@ -265,7 +259,6 @@ public partial class TreeLog : MonoBehaviour, IDestructible
     public EffectList m_hitEffect = new EffectList();
     public EffectList m_destroyedEffect = new EffectList();
     public DropTable m_dropWhenDestroyed = new DropTable();
-    public GameObject m_subLogPrefab;
 
     protected float m_currentHealth = -1f;
 
@@ -326,9 +319,6 @@ public partial class MineRock5 : MonoBehaviour, IDestructible
 
 public partial class Trap : MonoBehaviour
 {
-    public bool m_triggeredByPlayers = true;
-    public bool m_triggeredByEnemies;
-    public float m_rearmCooldown = 60f;
 }
 
 public partial class Pickable : MonoBehaviour
@@ -336,8 +326,6 @@ public partial class Pickable : MonoBehaviour
     public GameObject m_itemPrefab;
     public int m_amount = 1;
     public bool m_picked;
-    public string m_overrideName = "";
-    public EffectList m_pickEffector = new EffectList();
 
     public bool Interact(Humanoid character, bool repeat, bool alt)
     {
@@ -354,10 +342,5 @@ public partial class Pickable : MonoBehaviour
             }
         }
         return true;
-    }
-
-    public bool CanBePicked()
-    {
-        return !m_picked;
     }
 }

@@ -104,11 +104,6 @@ public partial class HitData
             return m_fire + m_frost + m_lightning;
         }
 
-        public float GetTotalStrongDamage()
-        {
-            return GetTotalPhysicalDamage() + GetTotalElementalDamage() + m_damage;
-        }
-
         public float GetTotalDamage()
         {
             return m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
@@ -271,24 +266,6 @@ public partial class HitData
             }
         }
 
-        public DamageModifier GetModifier(DamageType type)
-        {
-            switch (type)
-            {
-                case DamageType.Blunt: return m_blunt;
-                case DamageType.Slash: return m_slash;
-                case DamageType.Pierce: return m_pierce;
-                case DamageType.Chop: return m_chop;
-                case DamageType.Pickaxe: return m_pickaxe;
-                case DamageType.Fire: return m_fire;
-                case DamageType.Frost: return m_frost;
-                case DamageType.Lightning: return m_lightning;
-                case DamageType.Poison: return m_poison;
-                case DamageType.Spirit: return m_spirit;
-                default: return DamageModifier.Normal;
-            }
-        }
-
         public void SetModifier(DamageType type, DamageModifier mod)
         {
             switch (type)
@@ -341,12 +318,10 @@ public partial class HitData
     public Skills.SkillType m_skill;
     public float m_skillLevel;
     public float m_skillRaiseAmount = 1f;
-    public short m_itemLevel;
     public byte m_itemWorldLevel;
     public float m_healthReturn;
     public HitType m_hitType;
     public Collider m_hitCollider;
-    public short m_weakSpot = -1;
 
     private Character m_attackerCharacter;
 
@@ -374,11 +349,6 @@ public partial class HitData
     public float GetTotalPhysicalDamage()
     {
         return m_damage.GetTotalPhysicalDamage();
-    }
-
-    public float GetTotalElementalDamage()
-    {
-        return m_damage.GetTotalElementalDamage();
     }
 
     public void ApplyArmor(float ac)
@@ -424,11 +394,6 @@ public partial class HitData
             return null;
         }
         return m_attackerCharacter;
-    }
-
-    public bool HaveAttacker()
-    {
-        return m_attackerCharacter != null;
     }
 
     public override string ToString()

@@ -5,13 +5,9 @@ using UnityEngine;
 public partial class Humanoid : Character
 {
     public ItemDrop.ItemData m_unarmedWeapon;
-    public EffectList m_pickupEffects = new EffectList();
-    public EffectList m_dropEffects = new EffectList();
     public EffectList m_consumeItemEffects = new EffectList();
-    public EffectList m_equipEffects = new EffectList();
     public EffectList m_perfectBlockEffect = new EffectList();
     public GameObject[] m_defaultItems = new GameObject[0];
-    public GameObject[] m_randomWeapon = new GameObject[0];
 
     protected Inventory m_inventory;
     protected VisEquipment m_visEquipment;
@@ -31,8 +27,6 @@ public partial class Humanoid : Character
     protected ItemDrop.ItemData m_utilityItem;
     protected ItemDrop.ItemData m_trinketItem;
     protected ItemDrop.ItemData m_ammoItem;
-    protected ItemDrop.ItemData m_hiddenLeftItem;
-    protected ItemDrop.ItemData m_hiddenRightItem;
 
     protected override void Awake()
     {
@@ -47,26 +41,6 @@ public partial class Humanoid : Character
     public Inventory GetInventory()
     {
         return m_inventory;
-    }
-
-    public VisEquipment GetVisEquipment()
-    {
-        return m_visEquipment;
-    }
-
-    public Attack GetCurrentAttack()
-    {
-        return m_currentAttack;
-    }
-
-    public ItemDrop.ItemData GetRightItem()
-    {
-        return m_rightItem;
-    }
-
-    public ItemDrop.ItemData GetLeftItem()
-    {
-        return m_leftItem;
     }
 
     public ItemDrop.ItemData GetAmmoItem()
@@ -94,16 +68,6 @@ public partial class Humanoid : Character
             return m_leftItem;
         }
         return GetCurrentWeapon();
-    }
-
-    public bool IsItemEquiped(ItemDrop.ItemData item)
-    {
-        if (item == null)
-        {
-            return false;
-        }
-        return item == m_rightItem || item == m_leftItem || item == m_chestItem || item == m_legItem || item == m_helmetItem
-            || item == m_shoulderItem || item == m_utilityItem || item == m_trinketItem || item == m_ammoItem;
     }
 
     public virtual bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
@@ -225,14 +189,6 @@ public partial class Humanoid : Character
         else if (!m_seman.HaveStatusEffect(shared.m_setStatusEffect.NameHash()))
         {
             m_seman.AddStatusEffect(shared.m_setStatusEffect);
-        }
-    }
-
-    public void UnequipAllItems()
-    {
-        foreach (ItemDrop.ItemData item in new[] { m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_trinketItem, m_ammoItem })
-        {
-            UnequipItem(item, false);
         }
     }
 

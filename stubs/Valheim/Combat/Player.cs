@@ -37,19 +37,14 @@ public partial class Player : Humanoid
         public float m_time;
         public float m_duration;
         public string m_animation = "";
-        public string m_doneAnimation = "";
-        public float m_staminaDrain;
-        public float m_eitrDrain;
         public EffectList m_startEffect;
     }
 
     public static Player m_localPlayer;
     public static readonly List<Player> s_players = new List<Player>();
-    public static bool m_debugMode;
 
     public float m_baseHP = 25f;
     public float m_baseStamina = 75f;
-    public float m_maxCarryWeight = 300f;
     public float m_staminaRegen = 6f;
     public float m_staminaRegenDelay = 1f;
     public float m_eitrRegen = 2f;
@@ -57,7 +52,6 @@ public partial class Player : Humanoid
     public float m_dodgeStaminaUsage = 10f;
     public float m_guardianPowerCooldown;
     public StatusEffect m_guardianSE;
-    public string m_guardianPower = "";
     public int m_maxFoods = 3;
 
     protected Skills m_skills;
@@ -65,7 +59,6 @@ public partial class Player : Humanoid
     protected readonly List<MinorActionData> m_actionQueue = new List<MinorActionData>();
     protected readonly HashSet<string> m_trophies = new HashSet<string>();
     protected readonly HashSet<string> m_knownMaterial = new HashSet<string>();
-    protected readonly HashSet<string> m_knownRecipes = new HashSet<string>();
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     protected string m_playerName = "Stranger";
     protected long m_playerID = 1L;
@@ -148,18 +141,6 @@ public partial class Player : Humanoid
         }
     }
 
-    public static bool IsPlayerInRange(Vector3 point, float range)
-    {
-        foreach (Player p in GetAllPlayers())
-        {
-            if (Vector3.Distance(p.transform.position, point) < range)
-            {
-                return true;
-            }
-        }
-        return false;
-    }
-
     public static Player GetClosestPlayer(Vector3 point, float maxRange)
     {
         Player best = null;
@@ -176,18 +157,6 @@ public partial class Player : Humanoid
         return best;
     }
 
-    public static Player GetPlayer(long playerID)
-    {
-        foreach (Player p in GetAllPlayers())
-        {
-            if (p.GetPlayerID() == playerID)
-            {
-                return p;
-            }
-        }
-        return null;
-    }
-
     public override bool IsPlayer()
     {
         return true;
@@ -198,20 +167,9 @@ public partial class Player : Humanoid
         return m_playerName;
     }
 
-    public void SetPlayerName(string name)
-    {
-        m_playerName = name;
-    }
-
     public long GetPlayerID()
     {
         return m_playerID;
-    }
-
-    public void SetPlayerID(long playerID, string name)
-    {
-        m_playerID = playerID;
-        m_playerName = name;
     }
 
     public override string GetHoverName()
@@ -219,19 +177,9 @@ public partial class Player : Humanoid
         return m_playerName;
     }
 
-    public override Skills GetSkills()
-    {
-        return m_skills;
-    }
-
     public override float GetSkillFactor(Skills.SkillType skill)
     {
         return m_skills != null ? m_skills.GetSkillFactor(skill) : 0f;
-    }
-
-    public float GetSkillLevel(Skills.SkillType skill)
-    {
-        return m_skills != null ? m_skills.GetSkillLevel(skill) : 0f;
     }
 
     public override void RaiseSkill(Skills.SkillType skill, float value = 1f)
@@ -470,11 +418,6 @@ public partial class Player : Humanoid
         return m_godMode;
     }
 
-    public void SetGodMode(bool godMode)
-    {
-        m_godMode = godMode;
-    }
-
     public override bool InGhostMode()
     {
         return m_ghostMode;
@@ -483,11 +426,6 @@ public partial class Player : Humanoid
     public override bool IsPVPEnabled()
     {
         return m_pvp;
-    }
-
-    public void SetPVP(bool enabled)
-    {
-        m_pvp = enabled;
     }
 
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
@@ -839,18 +777,6 @@ public partial class Player : Humanoid
 
     // Guardian power
 
-    public void SetGuardianPower(string name)
-    {
-        m_guardianPower = name;
-        m_guardianSE = ObjectDB.instance != null ? ObjectDB.instance.GetStatusEffect(name.GetStableHashCode()) : null;
-    }
-
-    public void GetGuardianPowerHUD(out StatusEffect se, out float cooldown)
-    {
-        se = m_guardianSE;
-        cooldown = m_guardianPowerCooldown;
-    }
-
     public bool ActivateGuardianPower()
     {
         if (m_guardianPowerCooldown > 0f || m_guardianSE == null)
@@ -869,43 +795,14 @@ public partial class Player : Humanoid
 
     // Trophies and known things
 
-    public void AddTrophy(ItemDrop.ItemData item)
-    {
-        if (item != null && item.m_dropPrefab != null)
-        {
-            m_trophies.Add(item.m_dropPrefab.name);
-        }
-    }
-
     public List<string> GetTrophies()
     {
         return new List<string>(m_trophies);
     }
 
-    public bool IsRecipeKnown(string name)
-    {
-        return m_knownRecipes.Contains(name);
-    }
-
-    public void AddKnownRecipe(Recipe recipe)
-    {
-        if (recipe != null && recipe.m_item != null)
-        {
-            m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name);
-        }
-    }
-
     public bool IsKnownMaterial(string name)
     {
         return m_knownMaterial.Contains(name);
-    }
-
-    public void AddKnownItem(ItemDrop.ItemData item)
-    {
-        if (item != null && item.m_shared != null)
-        {
-            m_knownMaterial.Add(item.m_shared.m_name);
-        }
     }
 
     // Requirements

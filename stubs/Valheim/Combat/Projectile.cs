@@ -20,20 +20,15 @@ public partial class Projectile : MonoBehaviour, IProjectile
     public float m_backstabBonus = 4f;
     public string m_statusEffect = "";
     public float m_healthReturn;
-    public bool m_canHitWater;
     public float m_ttl = 4f;
     public float m_gravity;
-    public float m_drag;
     public float m_rayRadius;
     public float m_hitNoise = 50f;
-    public bool m_stayAfterHitStatic;
-    public bool m_stayAfterHitDynamic;
     public bool m_respawnItemOnHit = true;
     public bool m_spawnOnTtl;
     public GameObject m_spawnOnHit;
     public float m_spawnOnHitChance = 1f;
     public int m_spawnCount = 1;
-    public bool m_showBreakMessage;
     public EffectList m_hitEffects = new EffectList();
     public EffectList m_hitWaterEffects = new EffectList();
     public Skills.SkillType m_skill;
@@ -90,16 +85,6 @@ public partial class Projectile : MonoBehaviour, IProjectile
     public string GetTooltipString(int itemQuality)
     {
         return "";
-    }
-
-    public Character GetOwner()
-    {
-        return m_owner;
-    }
-
-    public Vector3 GetVelocity()
-    {
-        return m_vel;
     }
 
     protected virtual void FixedUpdate()
@@ -373,18 +358,10 @@ public partial class Aoe : MonoBehaviour, IProjectile
 public partial class SpawnAbility : MonoBehaviour, IProjectile
 {
     public GameObject[] m_spawnPrefab = new GameObject[0];
-    public bool m_alertSpawnedCreature = true;
-    public bool m_spawnAtTarget = true;
     public int m_minToSpawn = 1;
     public int m_maxToSpawn = 1;
     public int m_maxSpawned = 3;
     public float m_spawnRadius = 3f;
-    public float m_initialSpawnDelay;
-    public bool m_setMaxInstancesFromWeaponLevel;
-    public bool m_copySkill;
-    public float m_copySkillToRandomFactor;
-    public float m_levelUpSettings;
-    public bool m_randomDirection;
     public float m_projectileVelocity = 10f;
     public float m_projectileAccuracy = 10f;
     public EffectList m_spawnEffects = new EffectList();

@@ -10,8 +10,6 @@ public partial class SEMan
     public static readonly int s_statusEffectPoison = "Poison".GetStableHashCode();
     public static readonly int s_statusEffectSpirit = "Spirit".GetStableHashCode();
     public static readonly int s_statusEffectTared = "Tared".GetStableHashCode();
-    public static readonly int s_statusEffectWet = "Wet".GetStableHashCode();
-    public static readonly int s_statusEffectRested = "Rested".GetStableHashCode();
 
     protected readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
     private readonly List<StatusEffect> m_removeStatusEffects = new List<StatusEffect>();
@@ -145,34 +143,6 @@ public partial class SEMan
     public bool HaveStatusEffect(string name)
     {
         return HaveStatusEffect(name.GetStableHashCode());
-    }
-
-    public bool HaveStatusEffectCategory(string cat)
-    {
-        if (string.IsNullOrEmpty(cat))
-        {
-            return false;
-        }
-        foreach (StatusEffect se in m_statusEffects)
-        {
-            if (se.m_category == cat)
-            {
-                return true;
-            }
-        }
-        return false;
-    }
-
-    public bool HaveStatusAttribute(StatusEffect.StatusAttribute value)
-    {
-        foreach (StatusEffect se in m_statusEffects)
-        {
-            if ((se.m_attributes & value) != 0)
-            {
-                return true;
-            }
-        }
-        return false;
     }
 
     public StatusEffect GetStatusEffect(int nameHash)

@@ -9,7 +9,6 @@ public partial class SE_Stats : StatusEffect
     public float m_healthPerTick;
     public float m_healthOverTime;
     public float m_healthOverTimeDuration;
-    public float m_healthOverTimeInterval = 5f;
     public float m_staminaOverTime;
     public float m_staminaOverTimeDuration;
     public float m_eitrOverTime;
@@ -34,9 +33,6 @@ public partial class SE_Stats : StatusEffect
     public float m_addMaxCarryWeight;
     public float m_speedModifier;
     public float m_swimSpeedModifier;
-    public float m_maxMaxFallSpeed;
-    public float m_fallDamageModifier;
-    public float m_jumpModifierMultiplier = 1f;
     public float m_runStaminaDrainModifier;
     public float m_jumpStaminaUseModifier;
     public float m_attackStaminaUseModifier;
@@ -45,7 +41,6 @@ public partial class SE_Stats : StatusEffect
     public float m_swimStaminaUseModifier;
     public float m_homeItemStaminaUseModifier;
     public float m_sneakStaminaUseModifier;
-    public float m_runStaminaUseModifier;
 
     private float m_tickTimer;
 

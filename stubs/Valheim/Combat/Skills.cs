@@ -45,11 +45,6 @@ public partial class Skills : MonoBehaviour
         {
             m_type = type;
         }
-
-        public float GetLevelPercentage()
-        {
-            return Mathf.Clamp01(m_level / 100f);
-        }
     }
 
     public float m_DeathLowerFactor = 0.25f;
@@ -70,11 +65,6 @@ public partial class Skills : MonoBehaviour
             m_skillData[skillType] = skill;
         }
         return skill;
-    }
-
-    public List<Skill> GetSkillList()
-    {
-        return new List<Skill>(m_skillData.Values);
     }
 
     public float GetSkillLevel(SkillType skillType)
@@ -118,25 +108,6 @@ public partial class Skills : MonoBehaviour
     private static float GetNextLevelRequirement(float level)
     {
         return Mathf.Pow(Mathf.Floor(level + 1f), 1.5f) * 0.5f + 0.5f;
-    }
-
-    public void CheatRaiseSkill(string name, float value, bool showMessage = true)
-    {
-        SkillType type;
-        if (Enum.TryParse(name, true, out type))
-        {
-            Skill skill = GetSkill(type);
-            skill.m_level = Mathf.Clamp(skill.m_level + value, 0f, 100f);
-        }
-    }
-
-    public void CheatResetSkill(string name)
-    {
-        SkillType type;
-        if (Enum.TryParse(name, true, out type))
-        {
-            GetSkill(type).m_level = 0f;
-        }
     }
 
     public void OnDeath()

@@ -16,21 +16,14 @@ public partial class StatusEffect : ScriptableObject
     public string m_name = "";
     public string m_category = "";
     public Sprite m_icon;
-    public bool m_flashIcon;
-    public bool m_cooldownIcon;
     public string m_tooltip = "";
     public string m_startMessage = "";
     public string m_stopMessage = "";
-    public string m_repeatMessage = "";
-    public float m_repeatInterval;
     public MessageHud.MessageType m_startMessageType = MessageHud.MessageType.TopLeft;
     public MessageHud.MessageType m_stopMessageType = MessageHud.MessageType.TopLeft;
     public float m_cooldown;
     public float m_ttl;
     public EffectList m_startEffects = new EffectList();
-    public EffectList m_stopEffects = new EffectList();
-    public string m_activationAnimation = "gpower";
-    public StatusAttribute m_attributes;
     public bool m_hidden;
 
     [NonSerialized]
@@ -89,11 +82,6 @@ public partial class StatusEffect : ScriptableObject
     public virtual void ResetTime()
     {
         m_time = 0f;
-    }
-
-    public float GetDuration()
-    {
-        return m_time;
     }
 
     public float GetRemaningTime()
