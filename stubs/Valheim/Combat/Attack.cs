@@ -99,7 +99,7 @@ public partial class Attack
             return false;
         }
         float eitr = GetAttackEitr();
-        if (eitr > 0f && !character.HaveEitr(eitr + 0.1f))
+        if (!character.TryUseEitr(eitr))
         {
             return false;
         }
