@@ -111,7 +111,7 @@ namespace BepInEx.Configuration
     public partial class ConfigFile
     {
         private readonly BepInPlugin m_owner;
-        private readonly List<ConfigEntryBase> m_entries = new List<ConfigEntryBase>();
+        private readonly Dictionary<(string, string), ConfigEntryBase> m_entries = new Dictionary<(string, string), ConfigEntryBase>();
         private readonly Dictionary<(string, string), string> m_saved = new Dictionary<(string, string), string>();
 
         public string ConfigFilePath { get; }
@@ -143,25 +143,24 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
-            ConfigEntry<T> entry = m_entries.OfType<ConfigEntry<T>>().FirstOrDefault(e => e.Section == section && e.Key == key);
-            if (entry != null)
+            if (m_entries.TryGetValue((section, key), out ConfigEntryBase bound) && bound is ConfigEntry<T> existing)
             {
-                return entry;
+                return existing;
             }
 
-            entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
+            var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
             if (m_saved.TryGetValue((section, key), out string text))
             {
                 entry.Load(text);
             }
-            m_entries.Add(entry);
+            m_entries[(section, key)] = entry;
             Save();
             return entry;
         }
 
         public void Save()
         {
-            foreach (ConfigEntryBase e in m_entries)
+            foreach (ConfigEntryBase e in m_entries.Values)
             {
                 m_saved[(e.Section, e.Key)] = Format(e.BoxedValue);
             }
@@ -177,7 +176,7 @@ namespace BepInEx.Configuration
                 text.AppendLine().AppendLine($"[{group.Key}]");
                 foreach ((string section, string key) in group)
                 {
-                    ConfigEntryBase e = m_entries.FirstOrDefault(x => x.Section == section && x.Key == key);
+                    m_entries.TryGetValue((section, key), out ConfigEntryBase e);
                     text.AppendLine();
                     if (e != null)
                     {
