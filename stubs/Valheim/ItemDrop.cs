@@ -286,9 +286,11 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
     public virtual void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        if (m_itemData.m_dropPrefab == null && ObjectDB.instance != null)
+        // A copy's reference to its own prefab points at the copy: the game sets it back to the prefab.
+        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject)) : null;
+        if (prefab != null)
         {
-            m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject));
+            m_itemData.m_dropPrefab = prefab;
         }
         s_instances.Add(this);
     }
