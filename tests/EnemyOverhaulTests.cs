@@ -1,5 +1,6 @@
 using System.Linq;
 using PelmeTec;
+using TMPro;
 using UnityEngine;
 using Xunit;
 
@@ -199,6 +200,29 @@ namespace PathOfTheFallen.Tests
         }
 
         [Fact]
+        public void HuntChampion_AmbushesOnTheConfiguredKill_PassiveKillsUncounted_KillsLeftOnTheMinimap()
+        {
+            using var host = new PluginHost("[05. Enemy Overhaul - 1. Hunt Champions]\nHuntChampionMinKillsV2 = 5\nHuntChampionMaxKillsV2 = 5\n");
+            Player player = host.Player;
+            host.Run("devcommands");
+            Vector3 near = player.transform.position + Vector3.forward * 2f;
+
+            HitDown(player, Spawn("Deer", near), 0f);
+            HitDown(player, Spawn("Greydwarf", near), 0f);
+            Assert.Contains("kill counter: 1 / 5 (window 5..5)", host.Run("enemyoverhaul kills"));
+            Assert.Contains("<b>4</b>", GameObject.Find("CEO_MinimapChampionCounter").GetComponent<TMP_Text>().text);
+
+            Assert.Contains("counter to: 4 / 5", host.Run("enemyoverhaul kills 4"));
+            Assert.DoesNotContain(Character.GetAllCharacters(), c => !c.IsPlayer());
+            HitDown(player, Spawn("Greydwarf", near), 0f);
+
+            Character champion = Character.GetAllCharacters().Single(c => !c.IsPlayer());
+            Assert.Equal("Greydwarf", Utils.GetPrefabName(champion.gameObject));
+            Assert.True(ChampionSystem.IsChampion(champion));
+            Assert.Contains("kill counter: 0 / 5", host.Run("enemyoverhaul kills"));
+        }
+
+        [Fact]
         public void ChampionCommand_SpawnsAFlaggedChampion_WithMultipliedHealth()
         {
             using var host = new PluginHost("[05. Enemy Overhaul - 1. Hunt Champions]\nChampionHPMultiplierV3 = 3\n");
@@ -271,6 +295,25 @@ namespace PathOfTheFallen.Tests
             Assert.Equal(2, guards.Length);
             Assert.All(guards, g => Assert.True(g.GetComponent<ZNetView>().GetZDO().GetBool("CEO_ChampMinion", false)));
             Assert.True(champion.GetComponent<ZNetView>().GetZDO().GetBool("CEO_PackUsed", false));
+        }
+
+        [Fact]
+        public void SlainChampion_DropsItsTrophies_CoinsForItsBiome_AndABlessedIdolOfItsTier()
+        {
+            using var host = new PluginHost("[05. Enemy Overhaul - 1. Hunt Champions]\nChampionMinCoins = 20\nChampionMaxCoins = 20\n"
+                + "[02. Weapon Attributes]\nChampionBlessedIdolDropChance = 100\n");
+            Player player = host.Player;
+            host.Run("devcommands");
+            host.Run("enemyoverhaul champion BlobElite");
+
+            HitDown(player, Character.GetAllCharacters().Single(c => !c.IsPlayer()), 0f);
+            foreach (ItemDrop drop in ItemDrop.s_instances.Where(d => d != null).ToArray()) drop.Interact(player, false, false);
+
+            // An oozer drops no trophy of its own: the champion's three are blob trophies.
+            Assert.Equal(3, host.Count("TrophyBlob"));
+            // 20 coins x 0.75 in the Meadows, whose idols are of tier 0.
+            Assert.Equal(15, host.Count("Coins"));
+            Assert.Single(player.GetInventory().GetAllItems(), i => i.m_dropPrefab.name.StartsWith("BlessedUpgrader0"));
         }
 
         [Fact]
