@@ -341,6 +341,7 @@ namespace PathOfTheFallen.Tests
 
             Assert.Contains("is now CURSED & SEALED", host.Run("enemyoverhaul cursedungeon"));
             Character warden = Character.GetAllCharacters().Single(c => c.GetComponent<ZNetView>()?.GetZDO().GetBool("CEO_IsWarden", false) == true);
+            Assert.Contains("CurseState=1, LiveWarden=" + warden.name, host.Run("enemyoverhaul status"));
             Assert.False(exit.Interact(player, false, false));
             Assert.True(player.transform.position.y > 3000f);
 
@@ -349,6 +350,7 @@ namespace PathOfTheFallen.Tests
             kill.SetAttacker(player);
             warden.Damage(kill);
             GameHost.RunFrames(2);
+            Assert.Contains("CurseState=2, LiveWarden=NONE", host.Run("enemyoverhaul status"));
 
             Assert.True(exit.Interact(player, false, false));
             Assert.True(player.transform.position.y < 3000f);
