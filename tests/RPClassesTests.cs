@@ -2,6 +2,7 @@ using System.Collections;
 using System.Linq;
 using System.Reflection;
 using PelroNix;
+using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -134,7 +135,7 @@ namespace PathOfTheFallen.Tests
         }
 
         [Fact]
-        public void KillingAnEnemy_GrantsClassXp_CappedUntilTheTrophyBreakthrough()
+        public void KillingAnEnemy_GrantsClassXp_CappedUntilTheBreakthrough_WhichTakesTheTrophyForALevel()
         {
             using var host = new PluginHost();
             Player p = host.Player;
@@ -152,6 +153,17 @@ namespace PathOfTheFallen.Tests
             Assert.Contains("Class XP is now: 250 / 250", host.Run("rpclass xp 100000"));
             Assert.Equal(0, RPClassProgressionManager.GetClassLevel(p));
             Assert.Equal(0, RPClassEvolutionManager.GetTotalMaxPoints(p));
+
+            // The breakthrough is a click on the class tree's XP bar.
+            Press(KeyCode.K);
+            TreeField<Button>("s_progBreakthroughBtn").onClick.Invoke();
+            Assert.Equal(0, RPClassProgressionManager.GetClassLevel(p));
+            ItemDrop.ItemData trophy = p.GetInventory().AddItem("TrophyGreydwarfBrute", 2, 1, 0, 0, "");
+            TreeField<Button>("s_progBreakthroughBtn").onClick.Invoke();
+            Press(KeyCode.K);
+            Assert.Equal(1, RPClassProgressionManager.GetClassLevel(p));
+            Assert.Equal(0, RPClassProgressionManager.GetCurrentXp(p));
+            Assert.Equal(1, trophy.m_stack);
         }
 
         [Fact]
@@ -243,6 +255,27 @@ namespace PathOfTheFallen.Tests
             Press(KeyCode.Z);
             Assert.Equal(p.GetMaxHealth(), p.GetHealth(), 2);
             Assert.True(Has(p, RPBeggarEvolutionCombat.LongRestEffectName));
+        }
+
+        [Fact]
+        public void RelicHudSlot_ShowsTheRelicKey_ReadyUntilUsed_ThenTheCooldownLeft()
+        {
+            using var host = new PluginHost(NoProgression + "BeggarRelicCooldown = 10\n");
+            Choose(RPClassType.Beggar);
+            Assert.Null(GameObject.Find("Ixdatix_HudClassRelicRoot"));
+            Learn("root", "relic1");
+            // The cooldown runs on from game to game in one process: wait out any an earlier one left.
+            GameHost.RunFrames(1, 600f);
+            TMP_Text timer = GameObject.Find("Ixdatix_HudClassRelicRoot/TimeText").GetComponent<TMP_Text>();
+
+            Assert.Equal("[Z] Short Rest", GameObject.Find("Ixdatix_HudClassRelicRoot/Name").GetComponent<TMP_Text>().text);
+            Assert.Equal("Ready", timer.text);
+            Press(KeyCode.Z);
+            Assert.Equal("10", timer.text);
+            GameHost.RunFrames(9, 0.5f);
+            Assert.Equal("6", timer.text);
+            GameHost.RunFrames(7, 1f);
+            Assert.Equal("Ready", timer.text);
         }
 
         [Fact]
