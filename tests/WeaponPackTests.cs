@@ -36,6 +36,61 @@ namespace PathOfTheFallen.Tests
             Assert.Equal(0, player.GetInventory().CountItems("$item_guck"));
         }
 
+        /// <summary>Equips a staff of the given quality on a player with eitr to spare and casts it with the attack control.</summary>
+        private static void Cast(PluginHost host, string staff, int quality)
+        {
+            Player player = host.Player;
+            player.SetMaxEitr(100f);
+            player.AddEitr(100f);
+            Assert.True(player.EquipItem(host.Give(staff, quality: quality)));
+            GameHost.RunFrames(1);
+            player.SetControls(Vector3.zero, true, false, false, false, false, false, false, false, false, false);
+        }
+
+        [Fact]
+        public void WhisperingWind_BladeCutsEachEnemyInItsPathOnce_WithinItsRange_ForTheLevelsSlash()
+        {
+            using var host = new PluginHost();
+            Player player = host.Player;
+            Vector3 look = player.GetLookDir();
+            Character[] trolls = new[] { 4f, 14f, 25f }.Select(d => PluginHost.Spawn("Troll", player.transform.position + look * d).GetComponent<Character>()).ToArray();
+
+            Cast(host, "StaffMeadows", 2);
+            Assert.Equal(100f - 18f, player.GetEitr(), 1);
+            GameHost.RunFrames(60);
+
+            // 25 slash and 15 for the second level, pushed by the knockback force.
+            Assert.Equal(600f - 40f, trolls[0].GetHealth(), 1);
+            Assert.Equal(100f, trolls[0].GetLastHit().m_pushForce);
+            Assert.Equal(600f - 40f, trolls[1].GetHealth(), 1);
+            Assert.Equal(600f, trolls[2].GetHealth());
+        }
+
+        [Fact]
+        public void Purification_CleansesAndHealsPlayersWithinItsRadius_ByTheStaffsLevel()
+        {
+            using var host = new PluginHost();
+            Player player = host.Player;
+            host.Run("devcommands");
+            host.Run("enemyoverhaul injury bleed");
+            Player ally = PluginHost.Spawn("Player", player.transform.position + Vector3.right * 8f).GetComponent<Player>();
+            Player far = PluginHost.Spawn("Player", player.transform.position + Vector3.right * 12f).GetComponent<Player>();
+            foreach (Player p in new[] { player, ally, far })
+            {
+                p.SetMaxHealth(100f);
+                p.SetHealth(10f);
+                p.GetSEMan().AddStatusEffect(SEMan.s_statusEffectPoison);
+            }
+
+            Cast(host, "StaffBlackForest", 2);
+
+            Assert.Equal(100f - 50f, player.GetEitr(), 1);
+            Assert.Equal(new[] { 50f, 50f, 10f }, new[] { player, ally, far }.Select(p => Mathf.Round(p.GetHealth())));
+            Assert.False(player.GetSEMan().HaveStatusEffect("SE_CEO_Injury_Bleeding".GetStableHashCode()));
+            Assert.False(ally.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectPoison));
+            Assert.True(far.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectPoison));
+        }
+
         [Fact]
         public void SwampCenser_ShotBurstsIntoMiasmaCloud_ThatDamagesEnemiesEachTick_ButSparesFriendlies()
         {
