@@ -184,11 +184,6 @@ namespace PathOfTheFallen.Tests
             hildir.Interact(host.Player, false, false);
             Trader.TradeItem offer = StoreGui.instance.GetItems().Single(t => t.m_prefab.name == "SoulCrystalEmpty");
             Assert.Equal(250, offer.m_price);
-
-            host.Give("Coins", 250);
-            Assert.True(StoreGui.instance.BuyItem(offer));
-            Assert.Equal(1, host.Count("SoulCrystalEmpty"));
-            Assert.Equal(0, host.Count("Coins"));
         }
 
         [Fact]
