@@ -84,7 +84,7 @@ namespace PathOfTheFallen.Tests
             GameHost.RunFrames(1);
 
             Assert.True(hidden == null);
-            Assert.True(roomObject != null);
+            Assert.Empty(roomObject.GetComponentsInChildren<Vegvisir>(true));
         }
     }
 }
