@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace PelmeTec
 {
-    public enum ChampionPerk { None, ElementalInfusion, BerserkFury, PackCaller, BruteForce, RageBooster = BerserkFury, BloodlustBonus = PackCaller }
+    public enum ChampionPerk { None, ElementalInfusion, BerserkFury, PackCaller, BruteForce = ElementalInfusion, RageBooster = BerserkFury, BloodlustBonus = PackCaller }
 
     public static class PelmeTecPlugin
     {
