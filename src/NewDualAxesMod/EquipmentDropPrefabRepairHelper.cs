@@ -98,7 +98,7 @@ namespace NewDualAxesMod
 
             if ((addedCount > 0 || repairedCount > 0) && NewDualAxesPlugin.ModLogger != null)
             {
-                NewDualAxesPlugin.ModLogger.LogInfo("[WeaponPack] ObjectDB repair: added " + addedCount + " custom item prefabs, repaired " + repairedCount + " drop prefab/recipe links.");
+                NewDualAxesPlugin.ModLogger.LogInfo("[NewDualAxes] ObjectDB repair: added " + addedCount + " custom item prefabs, repaired " + repairedCount + " drop prefab/recipe links.");
             }
         }
 

@@ -477,7 +477,10 @@ namespace PelroNix
             foreach (var ally in allies)
             {
                 var allyNv = ally != caster ? RPPlayerClassManager.GetNetView(ally) : null;
-                if (allyNv != null && allyNv.IsValid()) allyNv.InvokeRPC(RpcApplyBattleHorn, RelicDuration);
+                if (allyNv != null && allyNv.IsValid())
+                {
+                    allyNv.InvokeRPC(RpcApplyBattleHorn, RelicDuration);
+                }
             }
         }
 
@@ -762,11 +765,16 @@ namespace PelroNix
                 // The fissure sunders the armour of each enemy it hits for 8 s (+15% physical
                 // damage taken), kept locally and in the ZDO for the other clients.
                 var sunder = c.GetComponent<WarriorValhallaSunderComponent>();
-                if (sunder == null) sunder = c.gameObject.AddComponent<WarriorValhallaSunderComponent>();
+                if (sunder == null)
+                {
+                    sunder = c.gameObject.AddComponent<WarriorValhallaSunderComponent>();
+                }
                 sunder.ExpireTime = Time.time + 8f;
                 var cnv = RPPlayerClassManager.GetNetView(c);
                 if (cnv != null && cnv.IsValid() && cnv.GetZDO() != null && ZNet.instance != null)
+                {
                     cnv.GetZDO().Set(ZdoValhallaSunderUntil, (float)(ZNet.instance.GetTimeSeconds() + 8.0));
+                }
             }
         }
 

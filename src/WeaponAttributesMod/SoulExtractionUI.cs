@@ -37,8 +37,6 @@ namespace WeaponAttributesMod
         private const float CardGap = 10f;
 
         private static GameObject s_canvasRootObj;
-        private static Canvas s_dedicatedCanvas;
-        private static CanvasScaler s_canvasScaler;
         private static GameObject s_rootOverlay;
         private static RectTransform s_listRt;
         private static Text s_headerTitle;
@@ -46,7 +44,6 @@ namespace WeaponAttributesMod
         private static Text s_warningText;
         private static Button s_confirmButton;
         private static Text s_confirmButtonText;
-        private static Button s_cancelButton;
         private static Text s_cancelButtonText;
         private static Font s_bodyFont;
         private static Font s_boldFont;
@@ -169,8 +166,6 @@ namespace WeaponAttributesMod
             {
                 UnityEngine.Object.Destroy(s_canvasRootObj);
                 s_canvasRootObj = null;
-                s_dedicatedCanvas = null;
-                s_canvasScaler = null;
                 s_rootOverlay = null;
                 s_listRt = null;
             }
@@ -256,15 +251,15 @@ namespace WeaponAttributesMod
                 s_canvasRootObj.layer = GUIManager.CustomGUIFront.layer;
             }
 
-            s_dedicatedCanvas = s_canvasRootObj.GetComponent<Canvas>();
-            s_dedicatedCanvas.renderMode = RenderMode.ScreenSpaceOverlay;
-            s_dedicatedCanvas.pixelPerfect = true;
-            s_dedicatedCanvas.sortingOrder = 2500;
+            Canvas canvas = s_canvasRootObj.GetComponent<Canvas>();
+            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+            canvas.pixelPerfect = true;
+            canvas.sortingOrder = 2500;
 
-            s_canvasScaler = s_canvasRootObj.GetComponent<CanvasScaler>();
-            s_canvasScaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            s_canvasScaler.referenceResolution = new Vector2(1920f, 1080f);
-            s_canvasScaler.screenMatchMode = CanvasScaler.ScreenMatchMode.Shrink;
+            CanvasScaler scaler = s_canvasRootObj.GetComponent<CanvasScaler>();
+            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
+            scaler.referenceResolution = new Vector2(1920f, 1080f);
+            scaler.screenMatchMode = CanvasScaler.ScreenMatchMode.Shrink;
 
             s_rootOverlay = new GameObject("Ixdatix_SoulExtractionOverlay", typeof(RectTransform), typeof(Image));
             s_rootOverlay.transform.SetParent(s_canvasRootObj.transform, false);
@@ -360,9 +355,8 @@ namespace WeaponAttributesMod
             s_confirmButton.onClick.AddListener(OnConfirmClicked);
 
             GameObject cancelBtnObj = GUIManager.Instance.CreateButton("Cancel", mainPanelObj.transform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(130f, 44f), 200f, 46f);
-            s_cancelButton = cancelBtnObj.GetComponent<Button>();
             s_cancelButtonText = cancelBtnObj.GetComponentInChildren<Text>();
-            s_cancelButton.onClick.AddListener(Close);
+            cancelBtnObj.GetComponent<Button>().onClick.AddListener(Close);
 
             // Built hidden. Only OpenForPlayer makes it visible.
             s_rootOverlay.SetActive(false);
