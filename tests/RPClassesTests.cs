@@ -28,6 +28,19 @@ namespace PathOfTheFallen.Tests
             return before - target.GetHealth();
         }
 
+        /// <summary>An enemy's hit on the player from the front, through Character.Damage; an arrow is ranged and blockable.</summary>
+        private static void EnemyHit(Player p, Character enemy, float slash, float arrowPierce = 0f)
+        {
+            var hit = new HitData();
+            hit.m_damage.m_slash = slash;
+            hit.m_damage.m_pierce = arrowPierce;
+            hit.m_ranged = hit.m_blockable = arrowPierce > 0f;
+            hit.m_dir = -p.transform.forward;
+            hit.m_point = p.GetCenterPoint();
+            hit.SetAttacker(enemy);
+            p.Damage(hit);
+        }
+
         private static void Press(KeyCode key)
         {
             Input.SetKey(key, true);
@@ -307,6 +320,24 @@ namespace PathOfTheFallen.Tests
             float limit = 300f;
             p.GetSEMan().ModifyMaxCarryWeight(300f, ref limit);
             Assert.Equal(400f, limit, 2);
+        }
+
+        [Fact]
+        public void KnightReflectionDome_BlockedArrow_SendsHalfItsDamageAsItCameIn_Back()
+        {
+            using var host = new PluginHost(NoProgression);
+            Player p = host.Player;
+            Choose(RPClassType.Knight);
+            Learn("root", "a1");
+            p.EquipItem(host.Give("ShieldWood"));
+            Character skeleton = PluginHost.Spawn("Skeleton", p.transform.position + Vector3.forward * 10f).GetComponent<Character>();
+            float health = skeleton.GetHealth();
+
+            // Held past the parry window, so the block does not stagger the archer.
+            p.SetControls(Vector3.zero, false, false, false, false, false, true, false, false, false, false);
+            GameHost.RunFrames(20);
+            EnemyHit(p, skeleton, 0f, 30f);
+            Assert.Equal(15f, health - skeleton.GetHealth(), 3);
         }
     }
 }

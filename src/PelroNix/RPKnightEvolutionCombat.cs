@@ -304,7 +304,7 @@ namespace PelroNix
         // ================================================================
         // SHIELD BLOCK LIFECYCLE BRIDGE
         // ================================================================
-        public static void OnSuccessfulKnightShieldBlock(Player knight, HitData hit, Character attacker, bool wasPerfectParry, bool forcedTowerParry)
+        public static void OnSuccessfulKnightShieldBlock(Player knight, HitData hit, Character attacker, bool wasPerfectParry, bool forcedTowerParry, float incomingDamage)
         {
             if (knight == null || knight.IsDead()) return;
 
@@ -314,9 +314,10 @@ namespace PelroNix
             {
                 if (safeAttacker != null && safeAttacker != knight && !safeAttacker.IsDead())
                 {
-                    // Half of the blocked ranged hit's total damage is sent back as pierce. For
-                    // example, a 30-damage arrow returns 15, and results under 0.5 are dropped.
-                    float reflectDmg = hit.GetTotalDamage() * 0.5f;
+                    // Half of the ranged hit's total damage as it came in, before the block cut
+                    // it, is sent back as pierce. For example, a 30-damage arrow returns 15, and
+                    // results under 0.5 are dropped.
+                    float reflectDmg = incomingDamage * 0.5f;
                     if (reflectDmg >= 0.5f)
                     {
                         Vector3 dir = safeAttacker.transform.position - knight.transform.position;
@@ -703,6 +704,7 @@ namespace PelroNix
             public float OrigTimedBlockBonus;
             public bool WasParryWindow;
             public bool ForcedTowerParry;
+            public float IncomingDamage;
         }
 
         [HarmonyPatch(typeof(Humanoid), "BlockAttack")]
@@ -713,9 +715,10 @@ namespace PelroNix
             /// call. The Finalizer puts the saved value back even if BlockAttack throws, so the
             /// item never keeps the raised bonus.
             /// </summary>
-            public static void Prefix(Humanoid __instance, float ___m_blockTimer, out KnightBlockParryState __state)
+            public static void Prefix(Humanoid __instance, HitData hit, float ___m_blockTimer, out KnightBlockParryState __state)
             {
                 __state = default;
+                __state.IncomingDamage = hit != null ? hit.GetTotalDamage() : 0f;
                 Player player = __instance as Player;
                 if (player == null || player.IsDead()) return;
                 if (RPPlayerClassManager.GetPlayerClass(player) != RPClassType.Knight) return;
@@ -754,7 +757,7 @@ namespace PelroNix
                 if (RPPlayerClassManager.GetPlayerClass(player) != RPClassType.Knight) return;
                 if (!SE_RPClass.HasShieldEquipped(player)) return;
 
-                OnSuccessfulKnightShieldBlock(player, hit, attacker, __state.WasParryWindow, __state.ForcedTowerParry);
+                OnSuccessfulKnightShieldBlock(player, hit, attacker, __state.WasParryWindow, __state.ForcedTowerParry, __state.IncomingDamage);
             }
 
             /// <summary>
