@@ -116,6 +116,10 @@ public partial class Attack
                 return false;
             }
         }
+        if (m_weapon.m_shared.m_useDurability && m_character.IsPlayer())
+        {
+            m_weapon.m_durability -= m_weapon.m_shared.m_useDurabilityDrain;
+        }
         character.UseStamina(stamina);
         character.UseEitr(eitr);
         character.UseHealth(health);
