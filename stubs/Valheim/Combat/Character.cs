@@ -505,6 +505,10 @@ public partial class Character : MonoBehaviour, IDestructible
         return false;
     }
 
+    protected virtual void DamageArmorDurability(HitData hit)
+    {
+    }
+
     private void RPC_Damage(long sender, HitData hit)
     {
         if (hit == null || m_dead || GetHealth() <= 0f)
@@ -544,6 +548,7 @@ public partial class Character : MonoBehaviour, IDestructible
         {
             float armor = GetBodyArmor();
             hit.ApplyArmor(armor);
+            DamageArmorDurability(hit);
         }
         float staggerBefore = hit.m_damage.GetTotalPhysicalDamage() + hit.m_damage.m_lightning;
         ApplyDamage(hit, true, true, mod);

@@ -765,6 +765,26 @@ public partial class Player : Humanoid
         }
     }
 
+    // As the game: a hit taken wears one worn armour piece, picked at random, by its physical and elemental damage.
+    protected override void DamageArmorDurability(HitData hit)
+    {
+        List<ItemDrop.ItemData> worn = new List<ItemDrop.ItemData>();
+        foreach (ItemDrop.ItemData item in new[] { m_chestItem, m_legItem, m_helmetItem, m_shoulderItem })
+        {
+            if (item != null)
+            {
+                worn.Add(item);
+            }
+        }
+        float damage = hit.m_damage.GetTotalPhysicalDamage() + hit.m_damage.GetTotalElementalDamage();
+        if (worn.Count == 0 || damage <= 0f)
+        {
+            return;
+        }
+        ItemDrop.ItemData piece = worn[UnityEngine.Random.Range(0, worn.Count)];
+        piece.m_durability = Mathf.Max(0f, piece.m_durability - damage);
+    }
+
     public override float GetJogSpeedFactor()
     {
         return 1f + GetEquipmentMovementModifier();
