@@ -74,7 +74,8 @@ namespace PathOfTheFallen.Tests
         private static void Choose(RPClassType cls)
         {
             const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Static;
-            GameHost.RunFrames(1);
+            // After a death the screen opens 0.65 s later, as for a player back from the dead.
+            GameHost.RunFrames(40);
             Assert.True(RPClassSelectionUI.IsOpen);
             foreach (object card in (IList)typeof(RPClassSelectionUI).GetField("s_cards", flags).GetValue(null))
             {
@@ -320,6 +321,42 @@ namespace PathOfTheFallen.Tests
             float limit = 300f;
             p.GetSEMan().ModifyMaxCarryWeight(300f, ref limit);
             Assert.Equal(400f, limit, 2);
+        }
+
+        [Fact]
+        public void BeggarNodes_KeepFoodWhole_WearGear35PercentLess_AndHalveSkillLossOnDeath()
+        {
+            using var host = new PluginHost(NoProgression);
+            Player p = host.Player;
+            Choose(RPClassType.Beggar);
+            Learn("root", "a1", "a2", "a3", "b1");
+
+            // Campfire Stew (a1): a meal keeps its full stats as it runs down.
+            Assert.True(p.ConsumeItem(p.GetInventory(), host.Give("CookedMeat")));
+            float fed = p.GetMaxHealth();
+            GameHost.RunFrames(100, 10f);
+            Assert.Equal(30f, p.GetFoods()[0].m_health, 2);
+            Assert.Equal(fed, p.GetMaxHealth(), 2);
+
+            // Treasure Instinct (b1): a swing drains 0.65 of the usual 1; a hit wears the armour by 65% of its damage.
+            ItemDrop.ItemData sword = host.Give("SwordIron");
+            ItemDrop.ItemData chest = host.Give("ArmorMageChest");
+            p.EquipItem(sword);
+            p.EquipItem(chest);
+            Assert.True(p.StartAttack(null, false));
+            Assert.Equal(99.35f, sword.m_durability, 3);
+            Character greydwarf = PluginHost.Spawn("Greydwarf", p.transform.position + Vector3.forward * 2f).GetComponent<Character>();
+            float health = p.GetHealth();
+            EnemyHit(p, greydwarf, 20f);
+            Assert.Equal(100f - (health - p.GetHealth()) * 0.65f, chest.m_durability, 3);
+
+            // Talent Awakening (a3): death takes an eighth of each skill, not a quarter.
+            p.RaiseSkill(Skills.SkillType.Swords, 1000f);
+            Skills.Skill swords = p.GetComponent<Skills>().GetSkill(Skills.SkillType.Swords);
+            float level = swords.m_level;
+            EnemyHit(p, greydwarf, 10000f);
+            Assert.True(p.IsDead());
+            Assert.Equal(level * 0.875f, swords.m_level, 3);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Reflection;
 using HarmonyLib;
 using Jotunn.Entities;
 using Jotunn.Managers;
@@ -8,8 +9,9 @@ namespace PelroNix
 {
     /// <summary>
     /// Beggar evolution effects: the Short Rest / Long Rest relic, Iron Stomach food scaling,
-    /// Feast of Three Essences, Treasure Instinct, Fortune's Favorite, Gold Rush and the two
-    /// ultimates. SE_RPClass and the Harmony patches ask this class for the bonuses.
+    /// Campfire Stew, Feast of Three Essences, Talent Awakening, Treasure Instinct, Fortune's
+    /// Favorite, Gold Rush and the two ultimates. SE_RPClass and the Harmony patches ask this
+    /// class for the bonuses.
     /// </summary>
     public static class RPBeggarEvolutionCombat
     {
@@ -249,6 +251,38 @@ namespace PelroNix
         }
 
         /// <summary>
+        /// Treasure Instinct (b1): the durability of each worn item that wears, taken before a
+        /// place where the game drains it; null for anyone without the node.
+        /// </summary>
+        private static List<KeyValuePair<ItemDrop.ItemData, float>> TakeGearDurability(Character character)
+        {
+            Player player = character as Player;
+            if (!RPClassEvolutionManager.HasBeggarNode(player, "b1") || player.GetInventory() == null) return null;
+            List<KeyValuePair<ItemDrop.ItemData, float>> worn = new List<KeyValuePair<ItemDrop.ItemData, float>>();
+            foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems())
+            {
+                if (item != null && item.m_equipped && item.m_shared != null && item.m_shared.m_useDurability)
+                    worn.Add(new KeyValuePair<ItemDrop.ItemData, float>(item, item.m_durability));
+            }
+            return worn;
+        }
+
+        /// <summary>
+        /// Treasure Instinct (b1): weapon, tool, shield and armour durability loss -35%. Each item
+        /// gets back 35% of what it lost since TakeGearDurability, so a swing that drains 1 costs
+        /// 0.65.
+        /// </summary>
+        private static void GiveBackGearDurability(List<KeyValuePair<ItemDrop.ItemData, float>> worn)
+        {
+            if (worn == null) return;
+            for (int i = 0; i < worn.Count; i++)
+            {
+                float lost = worn[i].Value - worn[i].Key.m_durability;
+                if (lost > 0f) worn[i].Key.m_durability += lost * 0.35f;
+            }
+        }
+
+        /// <summary>
         /// Relic King (ultB): 35% chance that an idol upgrade consumes no idol.
         /// </summary>
         public static bool RollIdolPreservation(Player player)
@@ -307,6 +341,94 @@ namespace PelroNix
                 if (hit.GetTotalDamage() >= 40000f) return;
                 if (RPClassEvolutionManager.HasBeggarNode(__instance as Player, "ultA"))
                     SE_RPClass.ScaleCombatDamageOnly(ref hit.m_damage, 0.88f);
+            }
+        }
+
+        [HarmonyPatch(typeof(Player), "GetTotalFoodValue")]
+        public static class Patch_Player_GetTotalFoodValue_BeggarCampfireStew
+        {
+            /// <summary>
+            /// Campfire Stew (a1): active foods keep 100% of their stats. UpdateFood lowers them as
+            /// a food runs out and then sums them here, so they are put back to full before the sum.
+            /// </summary>
+            public static void Prefix(Player __instance)
+            {
+                if (!RPClassEvolutionManager.HasBeggarNode(__instance, "a1")) return;
+                foreach (Player.Food food in __instance.GetFoods())
+                {
+                    if (food == null || food.m_item == null || food.m_item.m_shared == null) continue;
+                    food.m_health = food.m_item.m_shared.m_food;
+                    food.m_stamina = food.m_item.m_shared.m_foodStamina;
+                    food.m_eitr = food.m_item.m_shared.m_foodEitr;
+                }
+            }
+        }
+
+        [HarmonyPatch(typeof(Player), "ConsumeItem")]
+        public static class Patch_Player_ConsumeItem_BeggarCampfireStew
+        {
+            /// <summary>
+            /// Campfire Stew (a1): mead and potion cooldowns -25%. A mead's cooldown is the life of
+            /// its effect, since no other effect of its category can be taken while it runs. The
+            /// cut is taken from the prefab's time, so a mead taken again is not cut twice.
+            /// </summary>
+            public static void Postfix(Player __instance, ItemDrop.ItemData item, bool __result)
+            {
+                if (!__result || item == null || item.m_shared == null) return;
+                StatusEffect prefab = item.m_shared.m_consumeStatusEffect;
+                if (prefab == null || string.IsNullOrEmpty(prefab.m_category)) return;
+                if (!RPClassEvolutionManager.HasBeggarNode(__instance, "a1")) return;
+                StatusEffect active = __instance.GetSEMan().GetStatusEffect(prefab.NameHash());
+                if (active != null) active.m_ttl = prefab.m_ttl * 0.75f;
+            }
+        }
+
+        [HarmonyPatch(typeof(Skills), "OnDeath")]
+        public static class Patch_Skills_OnDeath_BeggarTalentAwakening
+        {
+            /// <summary>
+            /// Talent Awakening (a3): skill level loss on death -50%. The death's loss factor is
+            /// halved only for this call; the Finalizer puts it back.
+            /// </summary>
+            public static void Prefix(Skills __instance, Player ___m_player, out float __state)
+            {
+                __state = __instance.m_DeathLowerFactor;
+                if (RPClassEvolutionManager.HasBeggarNode(___m_player, "a3")) __instance.m_DeathLowerFactor = __state * 0.5f;
+            }
+
+            public static void Finalizer(Skills __instance, float __state)
+            {
+                __instance.m_DeathLowerFactor = __state;
+            }
+        }
+
+        [HarmonyPatch]
+        public static class Patch_GearDurability_BeggarTreasureInstinct
+        {
+            /// <summary>
+            /// Treasure Instinct (b1): the places where the game drains durability. A swing wears
+            /// the weapon or tool, a block the shield (or the weapon blocking), a hit taken one
+            /// armour piece.
+            /// </summary>
+            public static IEnumerable<MethodBase> TargetMethods()
+            {
+                yield return AccessTools.Method(typeof(Attack), "Start");
+                yield return AccessTools.Method(typeof(Humanoid), "BlockAttack");
+                yield return AccessTools.Method(typeof(Player), "DamageArmorDurability");
+            }
+
+            /// <summary>
+            /// Attack.Start is handed its attacker as the first argument; the other two run on the
+            /// character itself.
+            /// </summary>
+            public static void Prefix(object __instance, object[] __args, out List<KeyValuePair<ItemDrop.ItemData, float>> __state)
+            {
+                __state = TakeGearDurability(__instance as Character ?? __args[0] as Character);
+            }
+
+            public static void Postfix(List<KeyValuePair<ItemDrop.ItemData, float>> __state)
+            {
+                GiveBackGearDurability(__state);
             }
         }
     }
