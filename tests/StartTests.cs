@@ -67,15 +67,16 @@ namespace PathOfTheFallen.Tests
         }
 
         [Fact]
-        public void ConfigValueThatDoesNotParseOrLiesOutsideItsRange_FallsBackToTheDefault()
+        public void ConfigValueThatDoesNotParse_FallsBackToTheDefault_AndOneOutsideItsRange_IsClampedToItsEnd()
         {
             using var host = new PluginHost(
                 "[00. Modules]\nEnableRPClasses = maybe\n\n" +
                 "[01. RP Classes - 0b. Class Evolution]\nClassXpMultiplier = 50\n");
 
             Assert.Contains("RPClasses module initialized.", host.Output);
-            Assert.Equal(1f, PelroNix.RPClassConfig.ClassXpMultiplier.Value);
-            Assert.Contains("ClassXpMultiplier = 1", File.ReadAllText(host.ConfigPath));
+            Assert.Contains("EnableRPClasses = true", File.ReadAllText(host.ConfigPath));
+            Assert.Equal(10f, PelroNix.RPClassConfig.ClassXpMultiplier.Value);
+            Assert.Contains("ClassXpMultiplier = 10", File.ReadAllText(host.ConfigPath));
         }
     }
 }

@@ -1,7 +1,7 @@
 // Replacement of BepInEx's configuration: entries bound by section and key, kept in one text file
 // grouped by section with each entry's description. A value saved in the file wins over the
-// default at Bind; one that does not parse, or lies outside its acceptable range, falls back to the
-// default. Setting an entry's Value saves the file.
+// default at Bind; one that does not parse falls back to the default, and one outside its acceptable
+// range is clamped to the range's nearest end. Setting an entry's Value saves the file.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -15,7 +15,7 @@ namespace BepInEx.Configuration
 {
     public abstract partial class AcceptableValueBase
     {
-        public abstract bool IsValid(object value);
+        public abstract object Clamp(object value);
 
         public abstract string ToDescriptionString();
     }
@@ -31,7 +31,14 @@ namespace BepInEx.Configuration
             MaxValue = maxValue;
         }
 
-        public override bool IsValid(object value) => value is T v && v.CompareTo(MinValue) >= 0 && v.CompareTo(MaxValue) <= 0;
+        public override object Clamp(object value)
+        {
+            if (MinValue.CompareTo(value) > 0)
+            {
+                return MinValue;
+            }
+            return MaxValue.CompareTo(value) < 0 ? MaxValue : value;
+        }
 
         public override string ToDescriptionString() => $"# Acceptable value range: From {ConfigFile.Format(MinValue)} to {ConfigFile.Format(MaxValue)}";
     }
@@ -68,11 +75,11 @@ namespace BepInEx.Configuration
             Description = description ?? new ConfigDescription("");
         }
 
-        /// <summary>The value itself when it is valid, else the default.</summary>
+        /// <summary>The default when there is no value, else the value clamped to the acceptable range.</summary>
         protected object Accept(object value)
         {
             AcceptableValueBase range = Description.AcceptableValues;
-            return value == null || (range != null && !range.IsValid(value)) ? DefaultValue : value;
+            return value == null ? DefaultValue : range != null ? range.Clamp(value) : value;
         }
     }
 
