@@ -159,8 +159,8 @@ namespace PathOfTheFallen.Tests
         [Theory]
         [InlineData("SwordIron", "eikthyr", "lightning", 3, 0f, 12f)]      // 55 x 7% x 3 = 11.55 -> whole 12
         [InlineData("SwordIron", "queen", "poison,lightning", 1, 2.5f, 2.5f)] // 3.85 x 0.65 per element
-        [InlineData("Knife", "eikthyr", "lightning", 2, 0f, 1f)]           // 10 x 7% x 0.75 x 2 = 1.05 -> 1
-        [InlineData("Knife", "eikthyr", "lightning", 1, 0f, 0.5f)]         // 0.525 -> floor of 0.5 per level
+        [InlineData("KnifeFlint", "eikthyr", "lightning", 2, 0f, 1f)]           // 10 x 7% x 0.75 x 2 = 1.05 -> 1
+        [InlineData("KnifeFlint", "eikthyr", "lightning", 1, 0f, 0.5f)]         // 0.525 -> floor of 0.5 per level
         public void EnchantBonus_ScalesWithLevelArchetypeAndDualSoul(string weapon, string boss, string attrs, int level, float poison, float lightning)
         {
             using var host = new PluginHost();

@@ -111,7 +111,6 @@ public static partial class VanillaPrefabs
         new object[] { "AxeBerzerkr", IT.TwoHandedWeapon, SK.Axes, "slash", 110f, "$item_axe_berzerkr" },
         new object[] { "SwordIron", IT.OneHandedWeapon, SK.Swords, "slash", 55f, "$item_sword_iron" },
         new object[] { "MaceIron", IT.OneHandedWeapon, SK.Clubs, "blunt", 55f, "$item_mace_iron" },
-        new object[] { "Knife", IT.OneHandedWeapon, SK.Knives, "pierce", 10f, "" },
         new object[] { "KnifeFlint", IT.OneHandedWeapon, SK.Knives, "pierce", 10f, "" },
         new object[] { "KnifeButcher", IT.OneHandedWeapon, SK.Knives, "slash", 12f, "$item_knife_butcher" },
         new object[] { "AtgeirHimminAfl", IT.TwoHandedWeapon, SK.Polearms, "pierce", 90f, "$item_atgeir_himminafl" },
