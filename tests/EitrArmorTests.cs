@@ -41,7 +41,7 @@ namespace PathOfTheFallen.Tests
             host.Give("TrollHide", 10);
             host.Give("SurtlingCore", 10);
             host.Give("Thistle", 10);
-            host.UseStation("forge", 1);
+            host.UseStation("forge");
 
             Assert.True(Craft(QuabenixEitrArmorPlugin.BFHoodPrefab));
 
@@ -67,7 +67,7 @@ namespace PathOfTheFallen.Tests
             host.Give("WolfPelt", 10);
             host.Give("Obsidian", 10);
             host.Give("Crystal", 10);
-            host.UseStation("forge", 3);
+            host.UseStation("forge", "forge_ext1", "forge_ext2");
 
             Assert.True(Craft(QuabenixEitrArmorPlugin.MTChestPrefab, robe));
 

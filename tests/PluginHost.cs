@@ -76,11 +76,14 @@ namespace PathOfTheFallen.Tests
             return ZNetScene.instance.SpawnObject(position, Quaternion.identity, ZNetScene.instance.GetPrefab(prefab));
         }
 
-        /// <summary>Places a station next to the player and uses it, as pressing E on it does.</summary>
-        public CraftingStation UseStation(string prefab, int level = 1)
+        /// <summary>Places a station next to the player, with each extension built beside it, and uses it, as pressing E on it does.</summary>
+        public CraftingStation UseStation(string prefab, params string[] extensions)
         {
             CraftingStation station = Spawn(prefab, Player.transform.position + Vector3.forward).GetComponent<CraftingStation>();
-            station.SetLevel(level);
+            for (int i = 0; i < extensions.Length; i++)
+            {
+                Spawn(extensions[i], station.transform.position + Vector3.right * (i + 1));
+            }
             GameHost.RunFrames(1);
             station.Interact(Player, false, false);
             return station;

@@ -82,7 +82,7 @@ namespace PathOfTheFallen.Tests
             var enchanted = Enchant(host.Give("MaceIron"), "eikthyr", "lightning", 1);
             host.Give("TrophyEikthyr");
 
-            host.UseStation("piece_enchanting_table", level: 1);
+            host.UseStation("piece_enchanting_table");
             var row = InventoryGui.instance.GetAvailableRecipes().Single(p => p.ItemData == plain);
             Assert.False(row.CanCraft);
             Craft(host, "Recipe_Enchant_SwordIron__TrophyEikthyr__lvl1", plain);
@@ -104,7 +104,7 @@ namespace PathOfTheFallen.Tests
             using var host = new PluginHost();
             var sword = Enchant(host.Give("SwordIron"), "eikthyr", "lightning", 1);
             host.Give("TrophyDeer", 5);
-            CraftingStation table = host.UseStation("piece_enchanting_table", level: 1);
+            CraftingStation table = host.UseStation("piece_enchanting_table");
             Object.Instantiate(ZNetScene.instance.GetPrefab("piece_enchant_ext_elder"), table.transform.position + Vector3.right * 2f, Quaternion.identity);
             GameHost.RunFrames(1);
 
@@ -124,7 +124,7 @@ namespace PathOfTheFallen.Tests
             host.Give("TrophyForestTroll", 2);
             host.Give("TrophyFrostTroll", 2);
 
-            host.UseStation("piece_enchanting_table", level: 2);
+            host.UseStation("piece_enchanting_table", "piece_enchant_ext_elder");
             InventoryGui.instance.OnTabUpgradePressed();
             Craft(host, "Recipe_Enchant_SwordIron__elder__lvl2", sword);
             Assert.Equal("1", sword.m_customData[LevelKey]);

@@ -12,19 +12,25 @@ namespace PathOfTheFallen.Tests
         }
 
         [Fact]
-        public void SwampDualAxes_AreRegisteredWithTheirDamage_AndCraftedAtForgeFromTheirRecipe()
+        public void SwampDualAxes_AreRegisteredWithTheirDamage_RefusedBelowForgeLevel2_AndCraftedThereFromTheirRecipe()
         {
             using var host = new PluginHost();
             Player player = host.Player;
-            GameObject forge = Object.Instantiate(ZNetScene.instance.GetPrefab("forge"), player.transform.position, Quaternion.identity);
-            player.SetCraftingStation(forge.GetComponent<CraftingStation>());
             host.Give("Iron", 25);
             host.Give("ElderBark", 12);
             host.Give("Root", 2);
             host.Give("Guck", 6);
+            CraftingStation forge = host.UseStation("forge");
 
             InventoryGui gui = InventoryGui.instance;
-            gui.Show(null);
+            gui.SelectRecipe(RecipeFor("AxeDualSwamp"));
+            gui.OnCraftPressed();
+            GameHost.RunFrames(200);
+            Assert.Equal(0, host.Count("AxeDualSwamp"));
+            Assert.Equal(25, host.Count("Iron"));
+
+            PluginHost.Spawn("forge_ext1", forge.transform.position + Vector3.right);
+            forge.Interact(player, false, false);
             gui.SelectRecipe(RecipeFor("AxeDualSwamp"));
             gui.OnCraftPressed();
             GameHost.RunFrames(200);

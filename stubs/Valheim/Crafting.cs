@@ -14,6 +14,21 @@ public partial class Recipe : ScriptableObject
     public int m_minStationLevel = 1;
     public bool m_requireOnlyOneIngredient;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
+
+    public CraftingStation GetRequiredStation(int quality)
+    {
+        if (m_craftingStation != null)
+        {
+            return m_craftingStation;
+        }
+        return quality > 1 ? m_repairStation : null;
+    }
+
+    // Each quality above 1 needs one station level more.
+    public int GetRequiredStationLevel(int quality)
+    {
+        return Mathf.Max(1, m_minStationLevel) + quality - 1;
+    }
 }
 
 public partial class Piece : MonoBehaviour, Hoverable
@@ -129,7 +144,6 @@ public partial class CraftingStation : MonoBehaviour, Hoverable, Interactable
     public EffectList m_craftItemDoneEffects = new EffectList();
     public EffectList m_craftItemDoneFailEffects = new EffectList();
     public bool m_upgrader;
-    public int m_level = 1;
 
     public virtual void Start()
     {
@@ -144,18 +158,10 @@ public partial class CraftingStation : MonoBehaviour, Hoverable, Interactable
         m_allStations.Remove(this);
     }
 
+    // As in the game: level 1, plus one for each extension built next to the station.
     public int GetLevel(bool checkExtensions = true)
     {
-        if (checkExtensions)
-        {
-            return m_level + StationExtension.CountExtensions(this);
-        }
-        return m_level;
-    }
-
-    public void SetLevel(int level)
-    {
-        m_level = level;
+        return 1 + StationExtension.CountExtensions(this);
     }
 
     public string GetHoverText()

@@ -228,7 +228,7 @@ public static partial class VanillaPrefabs
         { "Fader", "defeated_fader" }
     };
 
-    // name, station token ("" = plain piece), $token
+    // name, station token ("" = plain piece), $token[, station that the piece extends]
     private static readonly string[][] s_pieces =
     {
         new[] { "piece_workbench", "$piece_workbench", "$piece_workbench" },
@@ -239,8 +239,9 @@ public static partial class VanillaPrefabs
         new[] { "blackforge", "$piece_blackforge", "$piece_blackforge" },
         new[] { "piece_magetable", "$piece_magetable", "$piece_magetable" },
         new[] { "piece_upgrader", "$piece_upgrader", "$piece_upgrader" },
-        new[] { "piece_workbench_ext1", "", "$piece_workbench_ext1" },
-        new[] { "forge_ext1", "", "$piece_forge_ext1" },
+        new[] { "piece_workbench_ext1", "", "$piece_workbench_ext1", "piece_workbench" },
+        new[] { "forge_ext1", "", "$piece_forge_ext1", "forge" },
+        new[] { "forge_ext2", "", "$piece_forge_ext2", "forge" },
         new[] { "piece_groundtorch", "", "$piece_groundtorch" },
         new[] { "piece_groundtorch_wood", "", "$piece_groundtorchwood" },
         new[] { "fire_pit", "", "$piece_firepit" },
@@ -422,7 +423,7 @@ public static partial class VanillaPrefabs
         }
         foreach (string[] row in s_pieces)
         {
-            AddPiece(row[0], row[1], row[2]);
+            AddPiece(row[0], row[1], row[2], row.Length > 3 ? row[3] : "");
         }
         foreach (string[] row in s_places)
         {
@@ -551,7 +552,7 @@ public static partial class VanillaPrefabs
         s_netPrefabs.Add(go);
     }
 
-    private static void AddPiece(string name, string stationToken, string token)
+    private static void AddPiece(string name, string stationToken, string token, string extends)
     {
         GameObject go = NewTemplate(name);
         go.AddComponent<ZNetView>();
@@ -566,6 +567,10 @@ public static partial class VanillaPrefabs
             station.m_upgrader = name == "piece_upgrader";
             station.m_craftRequireRoof = false;
             station.m_craftRequireFire = false;
+        }
+        if (!string.IsNullOrEmpty(extends))
+        {
+            go.AddComponent<StationExtension>().m_craftingStation = s_netPrefabs.Find(p => p.name == extends).GetComponent<CraftingStation>();
         }
         s_netPrefabs.Add(go);
     }

@@ -817,7 +817,27 @@ public partial class Player : Humanoid
         {
             return true;
         }
+        if (!discover && !RequiredCraftingStation(recipe, qualityLevel))
+        {
+            return false;
+        }
         return HaveRequirementItems(recipe, discover, qualityLevel, amount);
+    }
+
+    // At a station of the recipe's kind, of the level the quality needs. An upgrader station
+    // (the Forge of Potential) has no levels: its idols decide what it can upgrade.
+    private bool RequiredCraftingStation(Recipe recipe, int qualityLevel)
+    {
+        CraftingStation required = recipe.GetRequiredStation(qualityLevel);
+        if (required == null)
+        {
+            return true;
+        }
+        if (m_currentStation == null || m_currentStation.m_name != required.m_name)
+        {
+            return false;
+        }
+        return m_currentStation.m_upgrader || m_currentStation.GetLevel() >= recipe.GetRequiredStationLevel(qualityLevel);
     }
 
     public bool HaveRequirementItems(Recipe piece, bool discover, int qualityLevel, int amount = 1)
