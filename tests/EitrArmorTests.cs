@@ -71,9 +71,10 @@ namespace PathOfTheFallen.Tests
 
             Assert.True(Craft(QuabenixEitrArmorPlugin.MTChestPrefab, robe));
 
-            Assert.Equal(2, robe.m_quality);
-            Assert.Equal(8f + 2f, robe.GetArmor());
-            Assert.Equal(4, robe.m_shared.m_maxQuality);
+            ItemDrop.ItemData upgraded = player.GetInventory().GetAllItems().Single(i => i.m_dropPrefab != null && i.m_dropPrefab.name == QuabenixEitrArmorPlugin.MTChestPrefab);
+            Assert.Equal(2, upgraded.m_quality);
+            Assert.Equal(8f + 2f, upgraded.GetArmor());
+            Assert.Equal(4, upgraded.m_shared.m_maxQuality);
             // "Silver:8:3,WolfPelt:6:3,Obsidian:6:3,Crystal:4:2": the per-level amounts only.
             Assert.Equal(7, host.Count("Silver"));
             Assert.Equal(7, host.Count("WolfPelt"));

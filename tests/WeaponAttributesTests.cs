@@ -138,6 +138,26 @@ namespace PathOfTheFallen.Tests
         }
 
         [Fact]
+        public void EnchantedSword_UpgradedAtTheForge_KeepsItsEnchant_AndNoOtherItemGainsOne()
+        {
+            using var host = new PluginHost();
+            var sword = Enchant(host.Give("SwordIron"), "eikthyr", "lightning", 2);
+            host.Give("MaceIron");
+            host.Give("Wood", 1);
+            host.Give("Iron", 10);
+
+            host.UseStation("forge", "forge_ext1");
+            InventoryGui.instance.OnTabUpgradePressed();
+            Craft(host, "Recipe_SwordIron", sword);
+
+            var upgraded = host.Player.GetInventory().GetAllItems().Single(i => i.m_dropPrefab.name == "SwordIron");
+            Assert.Equal(2, upgraded.m_quality);
+            Assert.Equal(new[] { upgraded }, host.Player.GetInventory().GetAllItems().Where(i => i.m_customData.ContainsKey(EnchantKey)));
+            Assert.Equal("lightning", upgraded.m_customData[EnchantKey]);
+            Assert.Equal("2", upgraded.m_customData[LevelKey]);
+        }
+
+        [Fact]
         public void EnchantedWeapon_MeleeHit_CarriesTheBossElement()
         {
             using var host = new PluginHost();

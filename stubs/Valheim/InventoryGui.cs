@@ -253,9 +253,14 @@ public partial class InventoryGui : MonoBehaviour
             float size = Mathf.Max(m_recipeListBaseSize, m_availableRecipes.Count * m_recipeListSpace);
             m_recipeListRoot.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, size);
         }
-        if (m_selectedRecipe == null || !m_availableRecipes.Contains(m_selectedRecipe))
+        // The selected recipe stays selected, on its item if that is still listed.
+        RecipeDataPair selected = m_selectedRecipe;
+        m_selectedRecipe = selected == null ? null
+            : m_availableRecipes.Find(p => p.Recipe == selected.Recipe && p.ItemData == selected.ItemData)
+            ?? m_availableRecipes.Find(p => p.Recipe == selected.Recipe);
+        if (m_selectedRecipe == null && m_availableRecipes.Count > 0)
         {
-            m_selectedRecipe = m_availableRecipes.Count > 0 ? m_availableRecipes[0] : null;
+            m_selectedRecipe = m_availableRecipes[0];
         }
     }
 
@@ -371,39 +376,32 @@ public partial class InventoryGui : MonoBehaviour
         bool free = player.NoCostCheat();
         if (!free && !player.HaveRequirements(recipe, false, quality, 1))
         {
-            m_craftRecipe = null;
             return;
         }
         Inventory inventory = player.GetInventory();
+        int variant = m_craftVariant;
         if (upgrade != null)
         {
+            // As in the game, an upgrade takes the old item away and makes a new one of the next quality.
             if (!inventory.ContainsItem(upgrade))
             {
-                m_craftRecipe = null;
                 return;
             }
-            upgrade.m_quality = quality;
-            upgrade.m_durability = upgrade.GetMaxDurability();
-            upgrade.m_crafterID = player.GetPlayerID();
-            upgrade.m_crafterName = player.GetPlayerName();
-            inventory.Changed();
+            variant = upgrade.m_variant;
+            player.UnequipItem(upgrade);
+            inventory.RemoveItem(upgrade);
         }
-        else
+        string prefabName = recipe.m_item.gameObject.name;
+        ItemDrop.ItemData crafted = inventory.AddItem(prefabName, recipe.m_amount, quality, variant, player.GetPlayerID(), player.GetPlayerName(), false, 0);
+        if (crafted == null)
         {
-            string prefabName = recipe.m_item.gameObject.name;
-            ItemDrop.ItemData crafted = inventory.AddItem(prefabName, recipe.m_amount, quality, m_craftVariant, player.GetPlayerID(), player.GetPlayerName(), false, 0);
-            if (crafted == null)
-            {
-                m_craftRecipe = null;
-                return;
-            }
+            return;
         }
         if (!free)
         {
             player.ConsumeResources(recipe.m_resources, quality, -1, 1);
         }
         player.Message(MessageHud.MessageType.TopLeft, "$msg_crafted " + Localization.instance.Localize(recipe.m_item.m_itemData.m_shared.m_name), 0, null);
-        m_craftRecipe = null;
         m_craftUpgradeItem = null;
         UpdateCraftingPanel(false);
     }
