@@ -158,6 +158,23 @@ namespace PathOfTheFallen.Tests
         }
 
         [Fact]
+        public void BlessedIdol_AtTheForgeOfPotential_UpgradesTheSword_SpendingTheIdol_AndWithoutOneIsRefused()
+        {
+            using var host = new PluginHost();
+            var sword = host.Give("SwordIron");
+            host.UseStation("piece_upgrader");
+            InventoryGui.instance.OnTabUpgradePressed();
+            Assert.DoesNotContain(InventoryGui.instance.GetAvailableRecipes(), p => p.Recipe.name.StartsWith("Recipe_PotF_Idol"));
+
+            host.Give("BlessedUpgrader2Weapon");
+            InventoryGui.instance.OnTabUpgradePressed();
+            Craft(host, "Recipe_PotF_IdolBlessed__Recipe_SwordIron_Upgrader__BlessedUpgrader2Weapon", sword);
+
+            Assert.Equal(2, sword.m_quality);
+            Assert.Equal(0, host.Count("BlessedUpgrader2Weapon"));
+        }
+
+        [Fact]
         public void EnchantedWeapon_MeleeHit_CarriesTheBossElement()
         {
             using var host = new PluginHost();

@@ -66,9 +66,10 @@ public partial class Piece : MonoBehaviour, Hoverable
         public bool m_recover = true;
         public bool m_upgraderResource;
 
+        // An upgrader resource (an idol) costs its flat amount at any quality.
         public int GetAmount(int qualityLevel)
         {
-            if (qualityLevel <= 1)
+            if (qualityLevel <= 1 || m_upgraderResource)
             {
                 return m_amount;
             }

@@ -631,10 +631,13 @@ public static partial class VanillaPrefabs
     }
 
     // A few vanilla recipes, so that crafting has something to make: item, station, then pairs of (resource, amount).
+    // At an upgrader station (the Forge of Potential) a recipe upgrades its item with an idol of the item's tier.
     private static readonly object[][] s_recipeRows =
     {
         new object[] { "AxeIron", "forge", "Wood", 4, "Iron", 20 },
+        new object[] { "AxeIron", "piece_upgrader", "Upgrader2Weapon", 1 },
         new object[] { "SwordIron", "forge", "Wood", 2, "Iron", 20 },
+        new object[] { "SwordIron", "piece_upgrader", "Upgrader2Weapon", 1 },
         new object[] { "MaceIron", "forge", "Wood", 4, "Iron", 20 },
         new object[] { "KnifeFlint", "piece_workbench", "Wood", 2, "Flint", 4 },
         new object[] { "Torch", "", "Wood", 1, "Resin", 1 },
@@ -655,12 +658,13 @@ public static partial class VanillaPrefabs
                 continue;
             }
             Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
-            recipe.name = "Recipe_" + itemName;
             recipe.m_item = item.GetComponent<ItemDrop>();
             string stationName = (string)row[1];
             GameObject station = string.IsNullOrEmpty(stationName) ? null : s_netPrefabs.Find(p => p.name == stationName);
             recipe.m_craftingStation = station != null ? station.GetComponent<CraftingStation>() : null;
             recipe.m_repairStation = recipe.m_craftingStation;
+            bool upgrader = recipe.m_craftingStation != null && recipe.m_craftingStation.m_upgrader;
+            recipe.name = "Recipe_" + itemName + (upgrader ? "_Upgrader" : "");
             List<Piece.Requirement> reqs = new List<Piece.Requirement>();
             for (int i = 2; i + 1 < row.Length; i += 2)
             {
@@ -674,6 +678,7 @@ public static partial class VanillaPrefabs
                 req.m_resItem = res.GetComponent<ItemDrop>();
                 req.m_amount = (int)row[i + 1];
                 req.m_amountPerLevel = Mathf.Max(1, (int)row[i + 1] / 2);
+                req.m_upgraderResource = upgrader;
                 reqs.Add(req);
             }
             recipe.m_resources = reqs.ToArray();
