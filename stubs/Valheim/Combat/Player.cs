@@ -59,6 +59,7 @@ public partial class Player : Humanoid
     protected readonly List<MinorActionData> m_actionQueue = new List<MinorActionData>();
     protected readonly HashSet<string> m_trophies = new HashSet<string>();
     protected readonly HashSet<string> m_knownMaterial = new HashSet<string>();
+    protected readonly HashSet<string> m_knownRecipes = new HashSet<string>();
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     protected string m_playerName = "Stranger";
     protected long m_playerID = 1L;
@@ -92,6 +93,7 @@ public partial class Player : Humanoid
             m_skills = gameObject.AddComponent<Skills>();
         }
         m_skills.m_player = this;
+        m_inventory.m_onChanged += OnInventoryChanged;
         float hp;
         float stamina;
         float eitr;
@@ -803,6 +805,27 @@ public partial class Player : Humanoid
     public bool IsKnownMaterial(string name)
     {
         return m_knownMaterial.Contains(name);
+    }
+
+    // As in the game: what enters the inventory becomes a known material, and each recipe not yet
+    // known is checked in discover mode.
+    private void OnInventoryChanged()
+    {
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems())
+        {
+            m_knownMaterial.Add(item.m_shared.m_name);
+        }
+        if (ObjectDB.instance == null)
+        {
+            return;
+        }
+        foreach (Recipe recipe in ObjectDB.instance.m_recipes)
+        {
+            if (recipe != null && recipe.m_enabled && recipe.m_item != null && !m_knownRecipes.Contains(recipe.m_item.m_itemData.m_shared.m_name) && HaveRequirements(recipe, true, 0))
+            {
+                m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name);
+            }
+        }
     }
 
     // Requirements
