@@ -96,6 +96,21 @@ namespace PathOfTheFallen.Tests
         }
 
         [Fact]
+        public void NecromancerSoupServingTray_Used_ServesOneSoup_RaisingMaxEitr_AndIsEatenUp()
+        {
+            using var host = new PluginHost();
+            Player player = host.Player;
+            GameObject tray = PluginHost.Spawn(NewDualAxesMod.EitrFoodsModule.NecroSoupPiecePrefab, player.transform.position + Vector3.forward);
+            GameHost.RunFrames(1);
+
+            Assert.True(tray.GetComponent<Feast>().Interact(player, false, false));
+            GameHost.RunFrames(1);
+
+            Assert.Equal(50f, player.GetMaxEitr(), 1);
+            Assert.True(tray == null);
+        }
+
+        [Fact]
         public void VanillaNeckTailGrilled_GetsConfiguredEitrBoost_WhenEaten()
         {
             using var host = new PluginHost("[03. Weapon Pack - 9. Eitr Foods (Vanilla Boosts)]\nNeckTailGrilledEitr = 12\n");

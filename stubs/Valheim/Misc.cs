@@ -1,13 +1,36 @@
-// Stand-ins for small game components that src/ adds or looks up (Feast, StationExtension, EffectArea, ZSyncTransform, DisableInPlacementGhost, UIInputHandler): plain fields.
+// Stand-ins for small game components that src/ adds or looks up (Feast, StationExtension, EffectArea, ZSyncTransform, DisableInPlacementGhost, UIInputHandler): plain fields; a feast serves its food when used.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public partial class Feast : MonoBehaviour
+public partial class Feast : MonoBehaviour, Interactable
 {
     public ItemDrop m_foodItem;
     public int m_eatStacks = 1;
     public List<GameObject> m_feastParts = new List<GameObject>();
+
+    // As in the game: the piece's network object keeps the servings left; using the piece eats one
+    // by the game's food rules, and the last one takes the piece away.
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        Player player = user as Player;
+        ZNetView nview = GetComponent<ZNetView>();
+        if (hold || player == null || nview == null || m_foodItem == null || !player.CanEat(m_foodItem.m_itemData, true))
+        {
+            return false;
+        }
+        int servings = nview.GetZDO().GetInt("stack", m_eatStacks);
+        if (servings <= 0 || !player.EatFood(m_foodItem.m_itemData))
+        {
+            return false;
+        }
+        nview.GetZDO().Set("stack", servings - 1);
+        if (servings <= 1)
+        {
+            nview.Destroy();
+        }
+        return true;
+    }
 }
 
 public partial class StationExtension : MonoBehaviour
