@@ -122,6 +122,7 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_attackStatusEffectChance = 1f;
             public bool m_projectileToolTip = true;
             public bool m_useDurability;
+            public float m_useDurabilityDrain = 1f;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
             public EffectList m_hitEffect = new EffectList();

@@ -119,6 +119,10 @@ public partial class Attack
         character.UseStamina(stamina);
         character.UseEitr(eitr);
         character.UseHealth(health);
+        if (weapon.m_shared.m_useDurability && character.IsPlayer())
+        {
+            weapon.m_durability -= weapon.m_shared.m_useDurabilityDrain;
+        }
         if (m_startEffect != null)
         {
             m_startEffect.Create(character.transform.position, character.transform.rotation, character.transform);
