@@ -42,6 +42,31 @@ namespace PathOfTheFallen.Tests
             Assert.Equal(0, player.GetInventory().CountItems("$item_guck"));
         }
 
+        /// <summary>The centre of the right axe (the first sub-mesh) in a shown pair's skinned mesh.</summary>
+        private static Vector3 RightAxeCentre(GameObject axes)
+        {
+            Mesh mesh = axes.transform.Find("attach_skin").GetComponentsInChildren<SkinnedMeshRenderer>().Single(r => r.enabled).sharedMesh;
+            Vector3[] vertices = mesh.vertices;
+            int[] right = mesh.GetTriangles(0).Distinct().ToArray();
+            return right.Aggregate(Vector3.zero, (sum, i) => sum + vertices[i]) / right.Length;
+        }
+
+        [Fact]
+        public void SwampDualAxes_AreSkinnedOnTheVanillaPair_AndTheGripOffsetSetInPlayMovesTheAxesInTheHand()
+        {
+            using var host = new PluginHost();
+            Vector3 ahead = host.Player.transform.position + Vector3.forward * 3f;
+            GameObject first = PluginHost.Spawn("AxeDualSwamp", ahead);
+            GameHost.RunFrames(1);
+            Assert.NotNull(first.GetComponentInChildren<NewDualAxesMod.DualAxeSkinScaler>());
+
+            NewDualAxesMod.NewDualAxesPlugin.GripPositionOffset.Value = new Vector3(0f, 0.1f, 0f);
+            GameObject second = PluginHost.Spawn("AxeDualSwamp", ahead);
+            GameHost.RunFrames(1);
+
+            Assert.Equal(0.1f, Vector3.Distance(RightAxeCentre(first), RightAxeCentre(second)), 3);
+        }
+
         [Fact]
         public void SwampCenser_ShotBurstsIntoMiasmaCloud_ThatDamagesEnemiesEachTick_ButSparesFriendlies()
         {

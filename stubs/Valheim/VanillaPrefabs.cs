@@ -152,6 +152,10 @@ public static partial class VanillaPrefabs
         "TrophyTheElder", "TrophyTick", "TrophyUlv", "TrophyWolf", "TrophyWraith", "TrophyBoar", "TrophyNeck", "TrophyGhost"
     };
 
+    // Weapons wielded as a pair: the game builds their model as attach_skin, one skinned mesh of both
+    // weapons bound to the two hand bones.
+    private static readonly string[] s_dualWeapons = { "AxeBerzerkr" };
+
     // name, $token, faction, boss, health, humanoid, trophy drop
     private static readonly object[][] s_creatures =
     {
@@ -399,6 +403,10 @@ public static partial class VanillaPrefabs
         {
             AddItem((string)row[0], (IT)row[1], (SK)row[2], (string)row[3], (float)row[4], (string)row[5]);
         }
+        foreach (string dual in s_dualWeapons)
+        {
+            AddDualSkin(s_itemPrefabs.Find(p => p.name == dual));
+        }
         foreach (string trophy in s_trophies)
         {
             AddItem(trophy, IT.Trophy, SK.None, "", 0f, "");
@@ -520,6 +528,57 @@ public static partial class VanillaPrefabs
         drop.m_itemData.m_durability = shared.m_maxDurability;
         s_itemPrefabs.Add(go);
         s_netPrefabs.Add(go);
+    }
+
+    // attach_skin: a right and a left hand bone, and one skinned mesh holding a weapon in each hand
+    // (a handle and a head block), each weapon bound wholly to its hand.
+    private static void AddDualSkin(GameObject item)
+    {
+        GameObject skin = new GameObject("attach_skin");
+        skin.transform.SetParent(item.transform, false);
+        Transform[] hands = { new GameObject("RightHand").transform, new GameObject("LeftHand").transform };
+        GameObject body = new GameObject("model");
+        body.transform.SetParent(skin.transform, false);
+        List<Vector3> vertices = new List<Vector3>();
+        List<int> triangles = new List<int>();
+        List<BoneWeight> weights = new List<BoneWeight>();
+        Matrix4x4[] bindposes = new Matrix4x4[hands.Length];
+        for (int bone = 0; bone < hands.Length; bone++)
+        {
+            Vector3 hand = new Vector3(bone == 0 ? 0.3f : -0.3f, 1f, 0.2f);
+            hands[bone].SetParent(skin.transform, false);
+            hands[bone].localPosition = hand;
+            bindposes[bone] = hands[bone].worldToLocalMatrix * body.transform.localToWorldMatrix;
+            AddBox(vertices, triangles, hand + new Vector3(0f, 0.2f, 0f), new Vector3(0.04f, 0.7f, 0.04f));
+            AddBox(vertices, triangles, hand + new Vector3(0f, 0.45f, 0.1f), new Vector3(0.02f, 0.2f, 0.2f));
+            while (weights.Count < vertices.Count)
+            {
+                weights.Add(new BoneWeight { boneIndex0 = bone, weight0 = 1f });
+            }
+        }
+        Mesh mesh = new Mesh();
+        mesh.name = item.name + "_skin";
+        mesh.vertices = vertices.ToArray();
+        mesh.triangles = triangles.ToArray();
+        mesh.boneWeights = weights.ToArray();
+        mesh.bindposes = bindposes;
+        SkinnedMeshRenderer renderer = body.AddComponent<SkinnedMeshRenderer>();
+        renderer.sharedMesh = mesh;
+        renderer.bones = hands;
+    }
+
+    private static void AddBox(List<Vector3> vertices, List<int> triangles, Vector3 center, Vector3 size)
+    {
+        int first = vertices.Count;
+        for (int corner = 0; corner < 8; corner++)
+        {
+            vertices.Add(center + Vector3.Scale(size * 0.5f, new Vector3((corner & 1) == 0 ? -1f : 1f, (corner & 2) == 0 ? -1f : 1f, (corner & 4) == 0 ? -1f : 1f)));
+        }
+        int[] faces = { 0, 2, 3, 0, 3, 1, 4, 5, 7, 4, 7, 6, 0, 1, 5, 0, 5, 4, 2, 6, 7, 2, 7, 3, 0, 4, 6, 0, 6, 2, 1, 3, 7, 1, 7, 5 };
+        foreach (int index in faces)
+        {
+            triangles.Add(first + index);
+        }
     }
 
     private static void AddCreature(string name, string token, F faction, bool boss, float health, bool humanoid, string trophy)
