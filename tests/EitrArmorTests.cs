@@ -41,7 +41,7 @@ namespace PathOfTheFallen.Tests
             host.Give("TrollHide", 10);
             host.Give("SurtlingCore", 10);
             host.Give("Thistle", 10);
-            host.UseStation("forge", 1);
+            host.UseStation("forge");
 
             Assert.True(Craft(QuabenixEitrArmorPlugin.BFHoodPrefab));
 
@@ -67,13 +67,14 @@ namespace PathOfTheFallen.Tests
             host.Give("WolfPelt", 10);
             host.Give("Obsidian", 10);
             host.Give("Crystal", 10);
-            host.UseStation("forge", 3);
+            host.UseStation("forge", "forge_ext1", "forge_ext2");
 
             Assert.True(Craft(QuabenixEitrArmorPlugin.MTChestPrefab, robe));
 
-            Assert.Equal(2, robe.m_quality);
-            Assert.Equal(8f + 2f, robe.GetArmor());
-            Assert.Equal(4, robe.m_shared.m_maxQuality);
+            ItemDrop.ItemData upgraded = player.GetInventory().GetAllItems().Single(i => i.m_dropPrefab != null && i.m_dropPrefab.name == QuabenixEitrArmorPlugin.MTChestPrefab);
+            Assert.Equal(2, upgraded.m_quality);
+            Assert.Equal(8f + 2f, upgraded.GetArmor());
+            Assert.Equal(4, upgraded.m_shared.m_maxQuality);
             // "Silver:8:3,WolfPelt:6:3,Obsidian:6:3,Crystal:4:2": the per-level amounts only.
             Assert.Equal(7, host.Count("Silver"));
             Assert.Equal(7, host.Count("WolfPelt"));

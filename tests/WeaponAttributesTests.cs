@@ -82,7 +82,7 @@ namespace PathOfTheFallen.Tests
             var enchanted = Enchant(host.Give("MaceIron"), "eikthyr", "lightning", 1);
             host.Give("TrophyEikthyr");
 
-            host.UseStation("piece_enchanting_table", level: 1);
+            host.UseStation("piece_enchanting_table");
             var row = InventoryGui.instance.GetAvailableRecipes().Single(p => p.ItemData == plain);
             Assert.False(row.CanCraft);
             Craft(host, "Recipe_Enchant_SwordIron__TrophyEikthyr__lvl1", plain);
@@ -104,7 +104,7 @@ namespace PathOfTheFallen.Tests
             using var host = new PluginHost();
             var sword = Enchant(host.Give("SwordIron"), "eikthyr", "lightning", 1);
             host.Give("TrophyDeer", 5);
-            CraftingStation table = host.UseStation("piece_enchanting_table", level: 1);
+            CraftingStation table = host.UseStation("piece_enchanting_table");
             Object.Instantiate(ZNetScene.instance.GetPrefab("piece_enchant_ext_elder"), table.transform.position + Vector3.right * 2f, Quaternion.identity);
             GameHost.RunFrames(1);
 
@@ -124,7 +124,7 @@ namespace PathOfTheFallen.Tests
             host.Give("TrophyForestTroll", 2);
             host.Give("TrophyFrostTroll", 2);
 
-            host.UseStation("piece_enchanting_table", level: 2);
+            host.UseStation("piece_enchanting_table", "piece_enchant_ext_elder");
             InventoryGui.instance.OnTabUpgradePressed();
             Craft(host, "Recipe_Enchant_SwordIron__elder__lvl2", sword);
             Assert.Equal("1", sword.m_customData[LevelKey]);
@@ -135,6 +135,43 @@ namespace PathOfTheFallen.Tests
             Assert.Equal("physical", sword.m_customData[EnchantKey]);
             Assert.Equal(0, host.Count("TrophyForestTroll"));
             Assert.Equal(1, host.Count("TrophyFrostTroll"));
+        }
+
+        [Fact]
+        public void EnchantedSword_UpgradedAtTheForge_KeepsItsEnchant_AndNoOtherItemGainsOne()
+        {
+            using var host = new PluginHost();
+            var sword = Enchant(host.Give("SwordIron"), "eikthyr", "lightning", 2);
+            host.Give("MaceIron");
+            host.Give("Wood", 1);
+            host.Give("Iron", 10);
+
+            host.UseStation("forge", "forge_ext1");
+            InventoryGui.instance.OnTabUpgradePressed();
+            Craft(host, "Recipe_SwordIron", sword);
+
+            var upgraded = host.Player.GetInventory().GetAllItems().Single(i => i.m_dropPrefab.name == "SwordIron");
+            Assert.Equal(2, upgraded.m_quality);
+            Assert.Equal(new[] { upgraded }, host.Player.GetInventory().GetAllItems().Where(i => i.m_customData.ContainsKey(EnchantKey)));
+            Assert.Equal("lightning", upgraded.m_customData[EnchantKey]);
+            Assert.Equal("2", upgraded.m_customData[LevelKey]);
+        }
+
+        [Fact]
+        public void BlessedIdol_AtTheForgeOfPotential_UpgradesTheSword_SpendingTheIdol_AndWithoutOneIsRefused()
+        {
+            using var host = new PluginHost();
+            var sword = host.Give("SwordIron");
+            host.UseStation("piece_upgrader");
+            InventoryGui.instance.OnTabUpgradePressed();
+            Assert.DoesNotContain(InventoryGui.instance.GetAvailableRecipes(), p => p.Recipe.name.StartsWith("Recipe_PotF_Idol"));
+
+            host.Give("BlessedUpgrader2Weapon");
+            InventoryGui.instance.OnTabUpgradePressed();
+            Craft(host, "Recipe_PotF_IdolBlessed__Recipe_SwordIron_Upgrader__BlessedUpgrader2Weapon", sword);
+
+            Assert.Equal(2, sword.m_quality);
+            Assert.Equal(0, host.Count("BlessedUpgrader2Weapon"));
         }
 
         [Fact]
@@ -159,8 +196,8 @@ namespace PathOfTheFallen.Tests
         [Theory]
         [InlineData("SwordIron", "eikthyr", "lightning", 3, 0f, 12f)]      // 55 x 7% x 3 = 11.55 -> whole 12
         [InlineData("SwordIron", "queen", "poison,lightning", 1, 2.5f, 2.5f)] // 3.85 x 0.65 per element
-        [InlineData("Knife", "eikthyr", "lightning", 2, 0f, 1f)]           // 10 x 7% x 0.75 x 2 = 1.05 -> 1
-        [InlineData("Knife", "eikthyr", "lightning", 1, 0f, 0.5f)]         // 0.525 -> floor of 0.5 per level
+        [InlineData("KnifeFlint", "eikthyr", "lightning", 2, 0f, 1f)]           // 10 x 7% x 0.75 x 2 = 1.05 -> 1
+        [InlineData("KnifeFlint", "eikthyr", "lightning", 1, 0f, 0.5f)]         // 0.525 -> floor of 0.5 per level
         public void EnchantBonus_ScalesWithLevelArchetypeAndDualSoul(string weapon, string boss, string attrs, int level, float poison, float lightning)
         {
             using var host = new PluginHost();

@@ -12,19 +12,25 @@ namespace PathOfTheFallen.Tests
         }
 
         [Fact]
-        public void SwampDualAxes_AreRegisteredWithTheirDamage_AndCraftedAtForgeFromTheirRecipe()
+        public void SwampDualAxes_AreRegisteredWithTheirDamage_RefusedBelowForgeLevel2_AndCraftedThereFromTheirRecipe()
         {
             using var host = new PluginHost();
             Player player = host.Player;
-            GameObject forge = Object.Instantiate(ZNetScene.instance.GetPrefab("forge"), player.transform.position, Quaternion.identity);
-            player.SetCraftingStation(forge.GetComponent<CraftingStation>());
             host.Give("Iron", 25);
             host.Give("ElderBark", 12);
             host.Give("Root", 2);
             host.Give("Guck", 6);
+            CraftingStation forge = host.UseStation("forge");
 
             InventoryGui gui = InventoryGui.instance;
-            gui.Show(null);
+            gui.SelectRecipe(RecipeFor("AxeDualSwamp"));
+            gui.OnCraftPressed();
+            GameHost.RunFrames(200);
+            Assert.Equal(0, host.Count("AxeDualSwamp"));
+            Assert.Equal(25, host.Count("Iron"));
+
+            PluginHost.Spawn("forge_ext1", forge.transform.position + Vector3.right);
+            forge.Interact(player, false, false);
             gui.SelectRecipe(RecipeFor("AxeDualSwamp"));
             gui.OnCraftPressed();
             GameHost.RunFrames(200);
@@ -91,6 +97,31 @@ namespace PathOfTheFallen.Tests
             Assert.True(far.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectPoison));
         }
 
+        /// <summary>The centre of the right axe (the first sub-mesh) in a shown pair's skinned mesh.</summary>
+        private static Vector3 RightAxeCentre(GameObject axes)
+        {
+            Mesh mesh = axes.transform.Find("attach_skin").GetComponentsInChildren<SkinnedMeshRenderer>().Single(r => r.enabled).sharedMesh;
+            Vector3[] vertices = mesh.vertices;
+            int[] right = mesh.GetTriangles(0).Distinct().ToArray();
+            return right.Aggregate(Vector3.zero, (sum, i) => sum + vertices[i]) / right.Length;
+        }
+
+        [Fact]
+        public void SwampDualAxes_AreSkinnedOnTheVanillaPair_AndTheGripOffsetSetInPlayMovesTheAxesInTheHand()
+        {
+            using var host = new PluginHost();
+            Vector3 ahead = host.Player.transform.position + Vector3.forward * 3f;
+            GameObject first = PluginHost.Spawn("AxeDualSwamp", ahead);
+            GameHost.RunFrames(1);
+            Assert.NotNull(first.GetComponentInChildren<NewDualAxesMod.DualAxeSkinScaler>());
+
+            NewDualAxesMod.NewDualAxesPlugin.GripPositionOffset.Value = new Vector3(0f, 0.1f, 0f);
+            GameObject second = PluginHost.Spawn("AxeDualSwamp", ahead);
+            GameHost.RunFrames(1);
+
+            Assert.Equal(0.1f, Vector3.Distance(RightAxeCentre(first), RightAxeCentre(second)), 3);
+        }
+
         [Fact]
         public void SwampCenser_ShotBurstsIntoMiasmaCloud_ThatDamagesEnemiesEachTick_ButSparesFriendlies()
         {
@@ -142,6 +173,21 @@ namespace PathOfTheFallen.Tests
             Assert.True(player.ConsumeItem(player.GetInventory(), host.Give("FoodNecroSoup")));
 
             Assert.Equal(50f, player.GetMaxEitr(), 1);
+        }
+
+        [Fact]
+        public void NecromancerSoupServingTray_Used_ServesOneSoup_RaisingMaxEitr_AndIsEatenUp()
+        {
+            using var host = new PluginHost();
+            Player player = host.Player;
+            GameObject tray = PluginHost.Spawn(NewDualAxesMod.EitrFoodsModule.NecroSoupPiecePrefab, player.transform.position + Vector3.forward);
+            GameHost.RunFrames(1);
+
+            Assert.True(tray.GetComponent<Feast>().Interact(player, false, false));
+            GameHost.RunFrames(1);
+
+            Assert.Equal(50f, player.GetMaxEitr(), 1);
+            Assert.True(tray == null);
         }
 
         [Fact]

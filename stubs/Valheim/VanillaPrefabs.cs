@@ -111,7 +111,6 @@ public static partial class VanillaPrefabs
         new object[] { "AxeBerzerkr", IT.TwoHandedWeapon, SK.Axes, "slash", 110f, "$item_axe_berzerkr" },
         new object[] { "SwordIron", IT.OneHandedWeapon, SK.Swords, "slash", 55f, "$item_sword_iron" },
         new object[] { "MaceIron", IT.OneHandedWeapon, SK.Clubs, "blunt", 55f, "$item_mace_iron" },
-        new object[] { "Knife", IT.OneHandedWeapon, SK.Knives, "pierce", 10f, "" },
         new object[] { "KnifeFlint", IT.OneHandedWeapon, SK.Knives, "pierce", 10f, "" },
         new object[] { "KnifeButcher", IT.OneHandedWeapon, SK.Knives, "slash", 12f, "$item_knife_butcher" },
         new object[] { "AtgeirHimminAfl", IT.TwoHandedWeapon, SK.Polearms, "pierce", 90f, "$item_atgeir_himminafl" },
@@ -152,6 +151,10 @@ public static partial class VanillaPrefabs
         "TrophySeekerBrute", "TrophySeekerQueen", "TrophySkeleton", "TrophySkeletonPoison", "TrophySurtling",
         "TrophyTheElder", "TrophyTick", "TrophyUlv", "TrophyWolf", "TrophyWraith", "TrophyBoar", "TrophyNeck", "TrophyGhost"
     };
+
+    // Weapons wielded as a pair: the game builds their model as attach_skin, one skinned mesh of both
+    // weapons bound to the two hand bones.
+    private static readonly string[] s_dualWeapons = { "AxeBerzerkr" };
 
     // name, $token, faction, boss, health, humanoid, trophy drop
     private static readonly object[][] s_creatures =
@@ -229,7 +232,7 @@ public static partial class VanillaPrefabs
         { "Fader", "defeated_fader" }
     };
 
-    // name, station token ("" = plain piece), $token
+    // name, station token ("" = plain piece), $token[, station that the piece extends]
     private static readonly string[][] s_pieces =
     {
         new[] { "piece_workbench", "$piece_workbench", "$piece_workbench" },
@@ -240,8 +243,9 @@ public static partial class VanillaPrefabs
         new[] { "blackforge", "$piece_blackforge", "$piece_blackforge" },
         new[] { "piece_magetable", "$piece_magetable", "$piece_magetable" },
         new[] { "piece_upgrader", "$piece_upgrader", "$piece_upgrader" },
-        new[] { "piece_workbench_ext1", "", "$piece_workbench_ext1" },
-        new[] { "forge_ext1", "", "$piece_forge_ext1" },
+        new[] { "piece_workbench_ext1", "", "$piece_workbench_ext1", "piece_workbench" },
+        new[] { "forge_ext1", "", "$piece_forge_ext1", "forge" },
+        new[] { "forge_ext2", "", "$piece_forge_ext2", "forge" },
         new[] { "piece_groundtorch", "", "$piece_groundtorch" },
         new[] { "piece_groundtorch_wood", "", "$piece_groundtorchwood" },
         new[] { "fire_pit", "", "$piece_firepit" },
@@ -399,6 +403,10 @@ public static partial class VanillaPrefabs
         {
             AddItem((string)row[0], (IT)row[1], (SK)row[2], (string)row[3], (float)row[4], (string)row[5]);
         }
+        foreach (string dual in s_dualWeapons)
+        {
+            AddDualSkin(s_itemPrefabs.Find(p => p.name == dual));
+        }
         foreach (string trophy in s_trophies)
         {
             AddItem(trophy, IT.Trophy, SK.None, "", 0f, "");
@@ -423,7 +431,7 @@ public static partial class VanillaPrefabs
         }
         foreach (string[] row in s_pieces)
         {
-            AddPiece(row[0], row[1], row[2]);
+            AddPiece(row[0], row[1], row[2], row.Length > 3 ? row[3] : "");
         }
         foreach (string[] row in s_places)
         {
@@ -522,6 +530,57 @@ public static partial class VanillaPrefabs
         s_netPrefabs.Add(go);
     }
 
+    // attach_skin: a right and a left hand bone, and one skinned mesh holding a weapon in each hand
+    // (a handle and a head block), each weapon bound wholly to its hand.
+    private static void AddDualSkin(GameObject item)
+    {
+        GameObject skin = new GameObject("attach_skin");
+        skin.transform.SetParent(item.transform, false);
+        Transform[] hands = { new GameObject("RightHand").transform, new GameObject("LeftHand").transform };
+        GameObject body = new GameObject("model");
+        body.transform.SetParent(skin.transform, false);
+        List<Vector3> vertices = new List<Vector3>();
+        List<int> triangles = new List<int>();
+        List<BoneWeight> weights = new List<BoneWeight>();
+        Matrix4x4[] bindposes = new Matrix4x4[hands.Length];
+        for (int bone = 0; bone < hands.Length; bone++)
+        {
+            Vector3 hand = new Vector3(bone == 0 ? 0.3f : -0.3f, 1f, 0.2f);
+            hands[bone].SetParent(skin.transform, false);
+            hands[bone].localPosition = hand;
+            bindposes[bone] = hands[bone].worldToLocalMatrix * body.transform.localToWorldMatrix;
+            AddBox(vertices, triangles, hand + new Vector3(0f, 0.2f, 0f), new Vector3(0.04f, 0.7f, 0.04f));
+            AddBox(vertices, triangles, hand + new Vector3(0f, 0.45f, 0.1f), new Vector3(0.02f, 0.2f, 0.2f));
+            while (weights.Count < vertices.Count)
+            {
+                weights.Add(new BoneWeight { boneIndex0 = bone, weight0 = 1f });
+            }
+        }
+        Mesh mesh = new Mesh();
+        mesh.name = item.name + "_skin";
+        mesh.vertices = vertices.ToArray();
+        mesh.triangles = triangles.ToArray();
+        mesh.boneWeights = weights.ToArray();
+        mesh.bindposes = bindposes;
+        SkinnedMeshRenderer renderer = body.AddComponent<SkinnedMeshRenderer>();
+        renderer.sharedMesh = mesh;
+        renderer.bones = hands;
+    }
+
+    private static void AddBox(List<Vector3> vertices, List<int> triangles, Vector3 center, Vector3 size)
+    {
+        int first = vertices.Count;
+        for (int corner = 0; corner < 8; corner++)
+        {
+            vertices.Add(center + Vector3.Scale(size * 0.5f, new Vector3((corner & 1) == 0 ? -1f : 1f, (corner & 2) == 0 ? -1f : 1f, (corner & 4) == 0 ? -1f : 1f)));
+        }
+        int[] faces = { 0, 2, 3, 0, 3, 1, 4, 5, 7, 4, 7, 6, 0, 1, 5, 0, 5, 4, 2, 6, 7, 2, 7, 3, 0, 4, 6, 0, 6, 2, 1, 3, 7, 1, 7, 5 };
+        foreach (int index in faces)
+        {
+            triangles.Add(first + index);
+        }
+    }
+
     private static void AddCreature(string name, string token, F faction, bool boss, float health, bool humanoid, string trophy)
     {
         GameObject go = NewTemplate(name);
@@ -552,7 +611,7 @@ public static partial class VanillaPrefabs
         s_netPrefabs.Add(go);
     }
 
-    private static void AddPiece(string name, string stationToken, string token)
+    private static void AddPiece(string name, string stationToken, string token, string extends)
     {
         GameObject go = NewTemplate(name);
         go.AddComponent<ZNetView>();
@@ -567,6 +626,10 @@ public static partial class VanillaPrefabs
             station.m_upgrader = name == "piece_upgrader";
             station.m_craftRequireRoof = false;
             station.m_craftRequireFire = false;
+        }
+        if (!string.IsNullOrEmpty(extends))
+        {
+            go.AddComponent<StationExtension>().m_craftingStation = s_netPrefabs.Find(p => p.name == extends).GetComponent<CraftingStation>();
         }
         s_netPrefabs.Add(go);
     }
@@ -627,10 +690,13 @@ public static partial class VanillaPrefabs
     }
 
     // A few vanilla recipes, so that crafting has something to make: item, station, then pairs of (resource, amount).
+    // At an upgrader station (the Forge of Potential) a recipe upgrades its item with an idol of the item's tier.
     private static readonly object[][] s_recipeRows =
     {
         new object[] { "AxeIron", "forge", "Wood", 4, "Iron", 20 },
+        new object[] { "AxeIron", "piece_upgrader", "Upgrader2Weapon", 1 },
         new object[] { "SwordIron", "forge", "Wood", 2, "Iron", 20 },
+        new object[] { "SwordIron", "piece_upgrader", "Upgrader2Weapon", 1 },
         new object[] { "MaceIron", "forge", "Wood", 4, "Iron", 20 },
         new object[] { "KnifeFlint", "piece_workbench", "Wood", 2, "Flint", 4 },
         new object[] { "Torch", "", "Wood", 1, "Resin", 1 },
@@ -651,12 +717,13 @@ public static partial class VanillaPrefabs
                 continue;
             }
             Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
-            recipe.name = "Recipe_" + itemName;
             recipe.m_item = item.GetComponent<ItemDrop>();
             string stationName = (string)row[1];
             GameObject station = string.IsNullOrEmpty(stationName) ? null : s_netPrefabs.Find(p => p.name == stationName);
             recipe.m_craftingStation = station != null ? station.GetComponent<CraftingStation>() : null;
             recipe.m_repairStation = recipe.m_craftingStation;
+            bool upgrader = recipe.m_craftingStation != null && recipe.m_craftingStation.m_upgrader;
+            recipe.name = "Recipe_" + itemName + (upgrader ? "_Upgrader" : "");
             List<Piece.Requirement> reqs = new List<Piece.Requirement>();
             for (int i = 2; i + 1 < row.Length; i += 2)
             {
@@ -670,6 +737,7 @@ public static partial class VanillaPrefabs
                 req.m_resItem = res.GetComponent<ItemDrop>();
                 req.m_amount = (int)row[i + 1];
                 req.m_amountPerLevel = Mathf.Max(1, (int)row[i + 1] / 2);
+                req.m_upgraderResource = upgrader;
                 reqs.Add(req);
             }
             recipe.m_resources = reqs.ToArray();
