@@ -1,4 +1,4 @@
-// Stand-ins for the game's world classes (Heightmap, WorldGenerator, ZoneSystem, Location, Vegvisir, Teleport, DungeonGenerator, Room, EnvMan, GameCamera, Sign): plain, a flat world of meadows.
+// Stand-ins for the game's world classes (Heightmap, WorldGenerator, ZoneSystem, Location, Vegvisir, Teleport, DungeonGenerator, Room, EnvMan, GameCamera, Sign): plain, a flat world whose biomes lie in rings around its centre.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -44,8 +44,16 @@ public partial class WorldGenerator
 {
     public static WorldGenerator instance;
 
+    // The biomes outwards from the world's centre, one ring each, in the order the game's world
+    // grows harder; past the last ring lies ocean.
+    private static readonly Heightmap.Biome[] s_rings =
+    {
+        Heightmap.Biome.Meadows, Heightmap.Biome.BlackForest, Heightmap.Biome.Swamp, Heightmap.Biome.Mountain,
+        Heightmap.Biome.Plains, Heightmap.Biome.Mistlands, Heightmap.Biome.AshLands, Heightmap.Biome.DeepNorth
+    };
+    private const float c_ringWidth = 1000f;
+
     private readonly int m_seed;
-    public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
 
     public WorldGenerator(int seed = 1337)
     {
@@ -60,12 +68,13 @@ public partial class WorldGenerator
 
     public Heightmap.Biome GetBiome(Vector3 point)
     {
-        return m_biome;
+        return GetBiome(point.x, point.z);
     }
 
     public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel = 0.02f, bool waterAlwaysOcean = false)
     {
-        return m_biome;
+        int ring = Mathf.FloorToInt(new Vector2(wx, wy).magnitude / c_ringWidth);
+        return ring < s_rings.Length ? s_rings[ring] : Heightmap.Biome.Ocean;
     }
 }
 
