@@ -281,18 +281,6 @@ namespace PathOfTheFallen.Tests
             host.Run("devcommands");
             GameObject crypt = ZoneSystem.instance.SpawnLocation("Crypt2", new Vector3(640f, 30f, 640f));
             Teleport exit = crypt.GetComponentsInChildren<Teleport>().Single(t => t.transform.position.y > 3000f);
-            // A hall 20 m in, with a floor and a ceiling, where the warden can stand.
-            GameObject hall = new GameObject("Room_Hall");
-            hall.transform.SetParent(crypt.GetComponentInChildren<DungeonGenerator>().transform, false);
-            hall.transform.localPosition = new Vector3(20f, 0f, 0f);
-            hall.AddComponent<Room>();
-            foreach (float y in new[] { -0.5f, 5.5f })
-            {
-                GameObject slab = new GameObject("Slab");
-                slab.transform.SetParent(hall.transform, false);
-                slab.transform.localPosition = new Vector3(0f, y, 0f);
-                slab.AddComponent<BoxCollider>().size = new Vector3(10f, 1f, 10f);
-            }
             player.TeleportTo(exit.transform.position + Vector3.forward * 3f, Quaternion.identity, false);
             GameHost.RunFrames(2);
 

@@ -596,6 +596,18 @@ public static partial class VanillaPrefabs
                 GameObject room = new GameObject("Room_Entrance");
                 room.transform.SetParent(interior.transform, false);
                 room.AddComponent<Room>().m_entrance = true;
+                // A hall past the entrance, with a floor and a ceiling, as the game's rooms have.
+                GameObject hall = new GameObject("Room_Hall");
+                hall.transform.SetParent(interior.transform, false);
+                hall.transform.localPosition = new Vector3(20f, 0f, 0f);
+                hall.AddComponent<Room>();
+                foreach (float y in new[] { -0.5f, 5.5f })
+                {
+                    GameObject slab = new GameObject(y < 0f ? "Floor" : "Ceiling");
+                    slab.transform.SetParent(hall.transform, false);
+                    slab.transform.localPosition = new Vector3(0f, y, 0f);
+                    slab.AddComponent<BoxCollider>().size = new Vector3(10f, 1f, 10f);
+                }
                 GameObject entrance = new GameObject("Entrance");
                 entrance.transform.SetParent(go.transform, false);
                 GameObject exit = new GameObject("Exit");
