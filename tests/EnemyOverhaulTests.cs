@@ -228,6 +228,17 @@ namespace PathOfTheFallen.Tests
             return champion;
         }
 
+        [Fact]
+        public void ChampionNearThePlayer_ShowsItsChampionLabel_OnTheEnemyHud()
+        {
+            using var host = new PluginHost();
+            WakeChampion(host.Player, ChampionPerk.RageBooster);
+            GameHost.RunFrames(1);
+
+            string[] labels = EnemyHud.instance.GetComponentsInChildren<TMPro.TextMeshProUGUI>().Select(t => t.text).ToArray();
+            Assert.Single(labels, l => l.Contains("★★★"));
+        }
+
         private static void HitDown(Player player, Character champion, float toFraction)
         {
             HitData hit = new HitData();

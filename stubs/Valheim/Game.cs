@@ -86,6 +86,7 @@ public static partial class GameHost
         GameObject gui = new GameObject("_GUI");
         gui.AddComponent<MessageHud>();
         gui.AddComponent<Hud>();
+        gui.AddComponent<EnemyHud>();
         gui.AddComponent<InventoryGui>();
         gui.AddComponent<Minimap>();
         gui.AddComponent<StoreGui>();
