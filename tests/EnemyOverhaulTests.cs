@@ -108,17 +108,28 @@ namespace PathOfTheFallen.Tests
         [Fact]
         public void HamstrungAndArmorSunder_CutMoveSpeedAndBodyArmorByTheirPenalties()
         {
-            using var host = new PluginHost(Injuries + "HamstrungMoveSpeedPenalty = 0.25\nArmorSunderPenalty = 0.3\n");
+            // No class (whose choice screen would hold the controls) and no class speed.
+            using var host = new PluginHost("[00. Modules]\nEnableRPClasses = false\n" + Injuries + "HamstrungMoveSpeedPenalty = 0.25\nArmorSunderPenalty = 0.3\n");
             Player player = host.Player;
             player.EquipItem(player.GetInventory().AddItem("ArmorMageChest", 1, 1, 0, 0L, ""));
-            float speed = player.GetSpeed();
+            float WalkForward()
+            {
+                Vector3 start = player.transform.position;
+                Input.SetKey(KeyCode.W, true);
+                GameHost.RunFrames(50);
+                Input.SetKey(KeyCode.W, false);
+                GameHost.RunFrames(1);
+                return Vector3.Distance(start, player.transform.position);
+            }
+            float distance = WalkForward();
             float armor = player.GetBodyArmor();
             host.Run("devcommands");
 
             Assert.Contains("Applied Hamstrung", host.Run("enemyoverhaul injury hamstring"));
             host.Run("enemyoverhaul injury sunder");
 
-            Assert.Equal(speed * 0.75f, player.GetSpeed(), 3);
+            Assert.True(distance > 1f);
+            Assert.Equal(distance * 0.75f, WalkForward(), 3);
             Assert.Equal(armor * 0.7f, player.GetBodyArmor(), 3);
         }
 

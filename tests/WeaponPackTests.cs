@@ -63,13 +63,13 @@ namespace PathOfTheFallen.Tests
         [Fact]
         public void MountainRailgun_DrawingDrainsEitrAtItsQualityRate()
         {
-            using var host = new PluginHost("[03. Weapon Pack - 7. Mountain Staff (Thor Tuning Railgun)]\nDrawEitrDrainPerSecond = 10\nDrawEitrDrainExtraPerLevel = 5\n");
+            using var host = new PluginHost("[00. Modules]\nEnableRPClasses = false\n[03. Weapon Pack - 7. Mountain Staff (Thor Tuning Railgun)]\nDrawEitrDrainPerSecond = 10\nDrawEitrDrainExtraPerLevel = 5\n");
             Player player = host.Player;
             player.SetMaxEitr(100f);
             player.AddEitr(100f);
             Assert.True(player.EquipItem(host.Give("StaffMountain", quality: 3)));
 
-            player.SetControls(Vector3.zero, false, true, false, false, false, false, false, false, false, false);
+            Input.SetKey(KeyCode.Mouse0, true);
             float start = Time.time;
             GameHost.RunFrames(50);
             float held = Time.time - start;

@@ -133,18 +133,26 @@ public partial class Menu : MonoBehaviour
     }
 }
 
+// The game's buttons on their default keys and mouse buttons.
 public static partial class ZInput
 {
-    public static ZInput.InputState s_state = new ZInput.InputState();
-
-    public partial class InputState
+    private static readonly Dictionary<string, KeyCode> s_buttons = new Dictionary<string, KeyCode>
     {
-        public HashSet<string> m_held = new HashSet<string>();
-    }
+        { "Forward", KeyCode.W }, { "Backward", KeyCode.S }, { "Left", KeyCode.A }, { "Right", KeyCode.D },
+        { "Attack", KeyCode.Mouse0 }, { "SecondaryAttack", KeyCode.Mouse2 }, { "Block", KeyCode.Mouse1 },
+        { "Jump", KeyCode.Space }, { "Crouch", KeyCode.LeftControl }, { "Run", KeyCode.LeftShift }
+    };
 
     public static bool GetButton(string name)
     {
-        return s_state.m_held.Contains(name);
+        KeyCode key;
+        return s_buttons.TryGetValue(name, out key) && Input.GetKey(key);
+    }
+
+    public static bool GetButtonDown(string name)
+    {
+        KeyCode key;
+        return s_buttons.TryGetValue(name, out key) && Input.GetKeyDown(key);
     }
 
     public static bool GetKey(KeyCode key, bool logWarning = true)

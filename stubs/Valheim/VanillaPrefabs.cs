@@ -508,6 +508,10 @@ public static partial class VanillaPrefabs
         {
             shared.m_attack = new Attack();
             shared.m_secondaryAttack = new Attack();
+            if (skill == SK.Knives)
+            {
+                shared.m_secondaryAttack.m_attackAnimation = "knife_secondary";
+            }
             shared.m_animationState = type == IT.Bow ? (skill == SK.Crossbows ? ItemDrop.ItemData.AnimationState.Crossbow : ItemDrop.ItemData.AnimationState.Bow)
                 : skill == SK.ElementalMagic || skill == SK.BloodMagic ? ItemDrop.ItemData.AnimationState.Staves
                 : type == IT.TwoHandedWeapon ? ItemDrop.ItemData.AnimationState.TwoHandedAxe : ItemDrop.ItemData.AnimationState.OneHanded;
@@ -633,8 +637,20 @@ public static partial class VanillaPrefabs
     private static void AddPlayer()
     {
         GameObject go = NewTemplate("Player");
+        go.layer = LayerMask.NameToLayer("character");
+        go.AddComponent<CapsuleCollider>().center = new Vector3(0f, 1f, 0f);
+        go.AddComponent<Rigidbody>();
+        // The model: its animator, whose clips give the root motion of the lunging attacks, and the events of its animations.
+        GameObject visual = new GameObject("Visual");
+        visual.transform.SetParent(go.transform, false);
+        RuntimeAnimatorController controller = new RuntimeAnimatorController();
+        controller.animationClips = new[] { new AnimationClip("knife_secondary", 0.5f, new Vector3(0f, 0f, 6f)) };
+        visual.AddComponent<Animator>().runtimeAnimatorController = controller;
+        visual.AddComponent<CharacterAnimEvent>();
         go.AddComponent<ZNetView>().m_persistent = true;
+        go.AddComponent<ZSyncAnimation>();
         go.AddComponent<Player>();
+        go.AddComponent<PlayerController>();
         s_netPrefabs.Add(go);
     }
 

@@ -1,5 +1,6 @@
 // Stand-in for the game's Attack (one swing, shot or cast of a weapon): plain, only what src/ calls.
-// Start pays the costs and triggers at once (no animation): melee hits characters in front, projectile attacks spawn and Setup the projectile.
+// Start pays the costs and starts the animation, which takes no time here: the attack triggers on its first update,
+// when melee hits characters in front and projectile attacks spawn and Setup the projectile.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -108,6 +109,10 @@ public partial class Attack
         {
             return false;
         }
+        if (m_requiresReload && !character.IsWeaponLoaded())
+        {
+            return false;
+        }
         if (m_attackType == AttackType.Projectile || m_requiresReload || m_bowDraw)
         {
             ItemDrop.ItemData ammo;
@@ -127,7 +132,10 @@ public partial class Attack
         {
             m_zanim.SetTrigger(m_attackAnimation);
         }
-        OnAttackTrigger();
+        if (m_requiresReload)
+        {
+            character.ResetLoadedWeapon();
+        }
         return true;
     }
 
@@ -241,6 +249,7 @@ public partial class Attack
     public void Update(float dt)
     {
         m_time += dt;
+        OnAttackTrigger();
     }
 
     public bool IsDone()
@@ -356,6 +365,7 @@ public partial class Attack
         }
         if (hitSomething)
         {
+            m_character.AddNoise(m_attackHitNoise);
             m_character.RaiseSkill(m_weapon != null ? m_weapon.m_shared.m_skillType : Skills.SkillType.None, m_raiseSkillAmount);
         }
     }

@@ -170,7 +170,7 @@ public partial class MonsterAI : BaseAI
                         continue;
                     }
                     float d = Vector3.Distance(c.transform.position, m_character.transform.position);
-                    if (d < bestDist)
+                    if (d < bestDist && CanSenseTarget(c, d))
                     {
                         bestDist = d;
                         best = c;
@@ -187,6 +187,15 @@ public partial class MonsterAI : BaseAI
             canSeeTarget = Vector3.Distance(m_targetCreature.transform.position, transform.position) < m_viewRange;
             canHearTarget = canSeeTarget;
         }
+    }
+
+    // As the game's: a sneaking player is seen only within the view range cut by its stealth; any
+    // character is heard within the range of the noise it makes.
+    private bool CanSenseTarget(Character target, float distance)
+    {
+        Player player = target as Player;
+        float viewRange = player != null ? m_viewRange * player.GetStealthFactor() : m_viewRange;
+        return distance < viewRange || distance < target.GetNoiseRange();
     }
 
     public override Character GetTargetCreature()

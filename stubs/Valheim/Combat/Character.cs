@@ -37,6 +37,7 @@ public partial class Character : MonoBehaviour, IDestructible
     public float m_speed = 4f;
     public float m_runSpeed = 7f;
     public float m_jumpForce = 10f;
+    public float m_jumpStaminaUsage = 10f;
     public float m_staggerDamageFactor;
     public Transform m_eye;
     public Action<float, Character> m_onDamaged;
@@ -62,6 +63,8 @@ public partial class Character : MonoBehaviour, IDestructible
     protected float m_currentEitr;
     protected float m_currentStamina;
     protected Vector3 m_moveDir = Vector3.zero;
+    protected Vector3 m_rootMotion = Vector3.zero;
+    protected float m_noiseRange;
     protected Vector3 m_lookDir = Vector3.forward;
     protected bool m_run;
     protected bool m_walk;
@@ -136,6 +139,29 @@ public partial class Character : MonoBehaviour, IDestructible
         {
             m_animEvent.CustomFixedUpdate(dt);
         }
+        UpdateWalking(dt);
+        m_noiseRange = Mathf.Max(0f, m_noiseRange - dt * 4f);
+    }
+
+    // As the game's: the move direction at the speed of the gait, or the animation's root motion when
+    // that is faster. The stand-in has no physics, so the body is moved here by its velocity.
+    private void UpdateWalking(float dt)
+    {
+        float speed = m_run ? m_runSpeed : (m_walk ? m_walkSpeed : m_speed);
+        speed *= m_run ? GetRunSpeedFactor() : GetJogSpeedFactor();
+        m_seman.ApplyStatusEffectSpeedMods(ref speed, m_moveDir);
+        Vector3 vel = m_moveDir * speed;
+        if (m_rootMotion.magnitude > vel.magnitude)
+        {
+            vel = m_rootMotion;
+        }
+        m_rootMotion = Vector3.zero;
+        if (m_body == null)
+        {
+            return;
+        }
+        m_body.velocity = vel;
+        transform.position += vel * dt;
     }
 
     public SEMan GetSEMan()
@@ -441,30 +467,51 @@ public partial class Character : MonoBehaviour, IDestructible
         return 1f;
     }
 
-    public float GetSpeed()
-    {
-        float speed = m_run ? m_runSpeed : (m_walk ? m_walkSpeed : m_speed);
-        speed *= m_run ? GetRunSpeedFactor() : GetJogSpeedFactor();
-        m_seman.ApplyStatusEffectSpeedMods(ref speed, m_moveDir);
-        return speed;
-    }
-
     public void AddRootMotion(Vector3 vel)
     {
-        if (m_body != null)
+        if (InDodge() || InAttack())
         {
-            m_body.velocity = vel;
+            m_rootMotion += vel;
         }
     }
 
     public virtual void Jump(bool force = false)
     {
+        if (InAttack() || IsEncumbered() || InDodge())
+        {
+            return;
+        }
+        if (IsPlayer())
+        {
+            float stamina = m_jumpStaminaUsage;
+            m_seman.ModifyJumpStaminaUsage(stamina, ref stamina);
+            if (!HaveStamina(stamina))
+            {
+                return;
+            }
+            UseStamina(stamina);
+        }
         if (m_body != null)
         {
             Vector3 v = m_body.velocity;
             v.y = m_jumpForce;
             m_body.velocity = v;
         }
+    }
+
+    // Noise that creatures hear, fading by 4 m a second; a player's goes through its status effects.
+    public void AddNoise(float range)
+    {
+        if (IsPlayer())
+        {
+            m_seman.ModifyNoise(range, ref range);
+        }
+        m_noiseRange = Mathf.Max(m_noiseRange, range);
+    }
+
+    public float GetNoiseRange()
+    {
+        return m_noiseRange;
     }
 
     // Damage

@@ -17,10 +17,27 @@ public partial class CharacterAnimEvent : MonoBehaviour
 
     public void CustomFixedUpdate(float fixedDeltaTime)
     {
+        if (m_character == null || m_animator == null)
+        {
+            return;
+        }
+        if (!m_character.InAttack())
+        {
+            m_animator.speed = 1f;
+        }
         if (m_pauseTimer > 0f)
         {
             m_pauseTimer -= fixedDeltaTime;
         }
+        // The engine evaluates the animator in the physics step and then calls OnAnimatorMove; the
+        // stand-in engine has no animation step, so the character's step does both here.
+        m_animator.Update(fixedDeltaTime);
+        OnAnimatorMove();
+    }
+
+    private void OnAnimatorMove()
+    {
+        m_character.AddRootMotion(m_animator.velocity);
     }
 
     public void OnAttackTrigger()
@@ -37,10 +54,20 @@ public partial class ZSyncAnimation : MonoBehaviour
     private readonly Dictionary<string, bool> m_bools = new Dictionary<string, bool>();
     private readonly Dictionary<string, float> m_floats = new Dictionary<string, float>();
     private readonly List<string> m_triggers = new List<string>();
+    private Animator m_animator;
+
+    protected virtual void Awake()
+    {
+        m_animator = GetComponentInChildren<Animator>();
+    }
 
     public void SetTrigger(string name)
     {
         m_triggers.Add(name);
+        if (m_animator != null)
+        {
+            m_animator.SetTrigger(name);
+        }
     }
 
     public void SetBool(string name, bool value)

@@ -209,11 +209,10 @@ public partial class Humanoid : Character
             return false;
         }
         Attack attack = template.Clone();
-        // Start triggers at once here, so the flag the game sets before its trigger is set first.
-        m_currentAttackIsSecondary = secondaryAttack;
         if (attack.Start(this, m_body, m_zanim, m_animEvent, m_visEquipment, weapon, m_previousAttack, m_timeSinceLastAttack, GetAttackDrawPercentage()))
         {
             m_currentAttack = attack;
+            m_currentAttackIsSecondary = secondaryAttack;
             m_previousAttack = attack;
             m_timeSinceLastAttack = 0f;
             return true;
@@ -224,6 +223,15 @@ public partial class Humanoid : Character
     protected bool HaveQueuedChain()
     {
         return false;
+    }
+
+    public virtual bool IsWeaponLoaded()
+    {
+        return false;
+    }
+
+    public virtual void ResetLoadedWeapon()
+    {
     }
 
     public override bool InAttack()
@@ -315,7 +323,9 @@ public partial class Humanoid : Character
             return true;
         }
         float blocked = Mathf.Min(total, blockPower);
-        UseStamina(10f * blocked / Mathf.Max(1f, blockPower));
+        float stamina = 10f * blocked / Mathf.Max(1f, blockPower);
+        m_seman.ModifyBlockStaminaUsage(stamina, ref stamina);
+        UseStamina(stamina);
         hit.ApplyModifier((total - blocked) / total);
         RaiseSkill(Skills.SkillType.Blocking, timedBlock ? 2f : 1f);
         if (timedBlock)

@@ -1,5 +1,6 @@
-// Stand-in for the game's Player (the local human-controlled character): plain, only what src/ calls.
-// Max health/stamina/eitr come from base values plus foods; Update runs every frame.
+// Stand-ins for the game's Player (the local human-controlled character) and PlayerController (its input):
+// plain, only what src/ calls. Max health/stamina/eitr come from base values plus foods; Update runs every
+// frame; the fixed step takes the attack input, the stamina of running and sneaking, and stealth.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -50,6 +51,9 @@ public partial class Player : Humanoid
     public float m_eitrRegen = 2f;
     public float m_eitrRegenDelay = 1f;
     public float m_dodgeStaminaUsage = 10f;
+    public float m_runStaminaDrain = 10f;
+    public float m_sneakStaminaDrain = 5f;
+    public float m_maxCarryWeight = 300f;
     public float m_guardianPowerCooldown;
     public StatusEffect m_guardianSE;
     public int m_maxFoods = 3;
@@ -67,8 +71,14 @@ public partial class Player : Humanoid
     protected float m_staminaRegenTimer;
     protected float m_eitrRegenTimer;
     protected float m_healthRegenTimer;
+    protected bool m_attack;
     protected bool m_attackHold;
+    protected bool m_secondaryAttack;
     protected bool m_secondaryAttackHold;
+    protected ItemDrop.ItemData m_weaponLoaded;
+    protected float m_stealthFactor = 1f;
+    protected float m_stealthFactorTarget = 1f;
+    protected float m_stealthFactorUpdateTimer;
     protected bool m_blockHold;
     protected bool m_godMode;
     protected bool m_ghostMode;
@@ -227,11 +237,121 @@ public partial class Player : Humanoid
                 m_inDodge = false;
             }
         }
+    }
+
+    public override void CustomFixedUpdate(float dt)
+    {
+        base.CustomFixedUpdate(dt);
+        if (m_dead)
+        {
+            return;
+        }
+        PlayerAttackInput(dt);
+        UpdateMovementStamina(dt);
+        UpdateStealth(dt);
+    }
+
+    // As the game's: a drawn weapon fires when its button is let go; others attack while it is pressed.
+    private void PlayerAttackInput(float dt)
+    {
         ItemDrop.ItemData weapon = GetCurrentWeapon();
-        if (weapon != null)
+        UpdateWeaponLoading(weapon);
+        if (weapon != null && weapon.m_shared.m_attack != null && weapon.m_shared.m_attack.m_bowDraw)
         {
             UpdateAttackBowDraw(weapon, dt);
+            return;
         }
+        if (m_attack || m_attackHold)
+        {
+            StartAttack(null, false);
+        }
+        if (m_secondaryAttack || m_secondaryAttackHold)
+        {
+            StartAttack(null, true);
+        }
+    }
+
+    // A weapon that needs reloading reloads on its own while it is in hand and not loaded.
+    private void UpdateWeaponLoading(ItemDrop.ItemData weapon)
+    {
+        if (weapon == null || weapon.m_shared.m_attack == null || !weapon.m_shared.m_attack.m_requiresReload || IsWeaponLoaded() || InAttack())
+        {
+            return;
+        }
+        if (!m_actionQueue.Exists(a => a.m_type == MinorActionData.ActionType.Reload))
+        {
+            QueueReloadAction();
+        }
+    }
+
+    public override bool IsWeaponLoaded()
+    {
+        return m_weaponLoaded != null && m_weaponLoaded == GetCurrentWeapon();
+    }
+
+    public override void ResetLoadedWeapon()
+    {
+        m_weaponLoaded = null;
+    }
+
+    private void UpdateMovementStamina(float dt)
+    {
+        if (m_moveDir.magnitude < 0.1f)
+        {
+            return;
+        }
+        if (m_run)
+        {
+            float drain = m_runStaminaDrain;
+            m_seman.ModifyRunStaminaDrain(drain, ref drain, m_moveDir);
+            if (HaveStamina())
+            {
+                UseStamina(drain * dt);
+            }
+            else
+            {
+                m_run = false;
+            }
+        }
+        else if (IsCrouching())
+        {
+            float drain = m_sneakStaminaDrain;
+            m_seman.ModifySneakStaminaUsage(drain, ref drain);
+            UseStamina(drain * dt);
+            if (!HaveStamina())
+            {
+                m_crouchToggled = false;
+            }
+        }
+    }
+
+    // As the game's: twice a second a crouching player's stealth target is set from the sneak skill
+    // (the stand-in world is unlit) and its status effects; stealth moves towards it.
+    private void UpdateStealth(float dt)
+    {
+        m_stealthFactorUpdateTimer += dt;
+        if (m_stealthFactorUpdateTimer > 0.5f)
+        {
+            m_stealthFactorUpdateTimer = 0f;
+            m_stealthFactorTarget = 1f;
+            if (IsCrouching())
+            {
+                m_stealthFactorTarget = Mathf.Lerp(0.5f, 0.2f, GetSkillFactor(Skills.SkillType.Sneak));
+                m_seman.ModifyStealth(m_stealthFactorTarget, ref m_stealthFactorTarget);
+                m_stealthFactorTarget = Mathf.Clamp01(m_stealthFactorTarget);
+            }
+        }
+        m_stealthFactor = Mathf.MoveTowards(m_stealthFactor, m_stealthFactorTarget, dt / 4f);
+    }
+
+    public float GetStealthFactor()
+    {
+        return m_stealthFactor;
+    }
+
+    public bool IsCrouching()
+    {
+        return m_crouchToggled;
     }
 
     private void UpdateStats(float dt)
@@ -290,6 +410,10 @@ public partial class Player : Humanoid
             {
                 UnequipItem(action.m_item);
             }
+            else if (action.m_type == MinorActionData.ActionType.Reload)
+            {
+                m_weaponLoaded = action.m_item;
+            }
         }
     }
 
@@ -321,33 +445,34 @@ public partial class Player : Humanoid
 
     protected void UpdateAttackBowDraw(ItemDrop.ItemData weapon, float dt)
     {
-        if (weapon == null || weapon.m_shared == null || weapon.m_shared.m_attack == null || !weapon.m_shared.m_attack.m_bowDraw)
+        if (m_blocking || InMinorAction())
         {
+            m_attackDrawTime = -1f;
             return;
         }
-        if (m_attackHold && !InAttack())
+        float stamina = weapon.GetDrawStaminaDrain();
+        float eitr = weapon.GetDrawEitrDrain();
+        bool haveStamina = stamina <= 0f || HaveStamina();
+        bool haveEitr = eitr <= 0f || HaveEitr();
+        if (m_attackDrawTime < 0f)
         {
-            float drain = weapon.GetDrawStaminaDrain() * dt;
-            if (drain > 0f && !HaveStamina(drain))
+            if (!m_attackHold)
             {
                 m_attackDrawTime = 0f;
-                return;
             }
-            UseStamina(drain);
-            float eitrDrain = weapon.GetDrawEitrDrain() * dt;
-            if (eitrDrain > 0f)
-            {
-                if (!HaveEitr(eitrDrain))
-                {
-                    m_attackDrawTime = 0f;
-                    return;
-                }
-                UseEitr(eitrDrain);
-            }
-            m_attackDrawTime += dt;
         }
-        else
+        else if (m_attackHold && haveStamina)
         {
+            m_attackDrawTime += dt;
+            UseStamina(stamina * dt);
+            UseEitr(eitr * dt);
+        }
+        else if (m_attackDrawTime > 0f)
+        {
+            if (haveStamina && haveEitr)
+            {
+                StartAttack(null, false);
+            }
             m_attackDrawTime = 0f;
         }
     }
@@ -359,10 +484,16 @@ public partial class Player : Humanoid
         return true;
     }
 
+    // The move direction is turned to where the player looks; attacks are taken in the fixed step.
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false)
     {
-        m_moveDir = movedir;
+        Vector3 look = m_lookDir;
+        look.y = 0f;
+        look.Normalize();
+        m_moveDir = movedir.z * look + movedir.x * Vector3.Cross(Vector3.up, look);
+        m_attack = attack;
         m_attackHold = attackHold;
+        m_secondaryAttack = secondaryAttack;
         m_secondaryAttackHold = secondaryAttackHold;
         m_blockHold = blockHold;
         SetBlocking(blockHold);
@@ -378,14 +509,6 @@ public partial class Player : Humanoid
         if (dodge)
         {
             Dodge(movedir.sqrMagnitude > 0f ? movedir : transform.forward);
-        }
-        if (attack)
-        {
-            StartAttack(null, false);
-        }
-        if (secondaryAttack)
-        {
-            StartAttack(null, true);
         }
     }
 
@@ -747,6 +870,18 @@ public partial class Player : Humanoid
         return total;
     }
 
+    public float GetMaxCarryWeight()
+    {
+        float limit = m_maxCarryWeight;
+        m_seman.ModifyMaxCarryWeight(limit, ref limit);
+        return limit;
+    }
+
+    public override bool IsEncumbered()
+    {
+        return m_inventory.GetTotalWeight() > GetMaxCarryWeight();
+    }
+
     public override float GetBodyArmor()
     {
         float armor = base.GetBodyArmor();
@@ -903,5 +1038,35 @@ public partial class Player : Humanoid
         }
         m_seman.RemoveAllStatusEffects(true);
         Message(MessageHud.MessageType.Center, "$msg_youdied");
+    }
+}
+
+// Reads the player's controls each fixed step and hands them to the player, as the game's does.
+public partial class PlayerController : MonoBehaviour
+{
+    private Player m_character;
+
+    protected virtual void Awake()
+    {
+        m_character = GetComponent<Player>();
+    }
+
+    protected virtual void FixedUpdate()
+    {
+        if (m_character == null || m_character != Player.m_localPlayer)
+        {
+            return;
+        }
+        if (!m_character.TakeInput())
+        {
+            m_character.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false);
+            return;
+        }
+        Vector3 movedir = Vector3.zero;
+        movedir.z += (ZInput.GetButton("Forward") ? 1f : 0f) - (ZInput.GetButton("Backward") ? 1f : 0f);
+        movedir.x += (ZInput.GetButton("Right") ? 1f : 0f) - (ZInput.GetButton("Left") ? 1f : 0f);
+        bool block = ZInput.GetButton("Block");
+        m_character.SetControls(movedir.normalized, ZInput.GetButtonDown("Attack"), ZInput.GetButton("Attack"), ZInput.GetButtonDown("SecondaryAttack"), ZInput.GetButton("SecondaryAttack"),
+            ZInput.GetButtonDown("Block"), block, ZInput.GetButtonDown("Jump"), ZInput.GetButtonDown("Crouch"), ZInput.GetButton("Run"), false);
     }
 }
