@@ -516,6 +516,19 @@ public partial class GameCamera : MonoBehaviour
         instance = this;
     }
 
+    // Follows the local player from behind its eyes, looking where it looks.
+    public virtual void LateUpdate()
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null)
+        {
+            return;
+        }
+        Vector3 look = player.GetLookDir();
+        transform.position = player.GetEyePoint() - look * 4f;
+        transform.rotation = Quaternion.LookRotation(look);
+    }
+
     public void AddShake(Vector3 point, float range, float strength, bool continous)
     {
         m_shakeIntensity = Mathf.Max(m_shakeIntensity, strength);

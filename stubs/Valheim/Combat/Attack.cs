@@ -56,6 +56,7 @@ public partial class Attack
     public float m_launchAngle;
     public int m_projectiles = 1;
     public int m_projectileBursts = 1;
+    public bool m_consumeItem;
     public GameObject m_spawnOnTrigger;
     public EffectList m_hitEffect = new EffectList();
     public EffectList m_startEffect = new EffectList();
@@ -410,5 +411,21 @@ public partial class Attack
             }
         }
         m_character.RaiseSkill(m_weapon != null ? m_weapon.m_shared.m_skillType : Skills.SkillType.None, m_raiseSkillAmount);
+        if (m_consumeItem)
+        {
+            ConsumeItem();
+        }
+    }
+
+    // A thrown or spent weapon leaves the hand: one of a stack, or the item itself.
+    private void ConsumeItem()
+    {
+        if (m_weapon.m_shared.m_maxStackSize > 1 && m_weapon.m_stack > 1)
+        {
+            m_weapon.m_stack--;
+            return;
+        }
+        m_character.UnequipItem(m_weapon, false);
+        m_character.GetInventory().RemoveItem(m_weapon);
     }
 }

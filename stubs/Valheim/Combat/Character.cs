@@ -594,6 +594,10 @@ public partial class Character : MonoBehaviour, IDestructible
         }
         float staggerBefore = hit.m_damage.GetTotalPhysicalDamage() + hit.m_damage.m_lightning;
         ApplyDamage(hit, true, true, mod);
+        if (hit.m_statusEffectHash != 0 && !m_dead)
+        {
+            m_seman.AddStatusEffect(hit.m_statusEffectHash, true, 0, hit.m_skillLevel);
+        }
         AddStaggerDamage(staggerBefore * hit.m_staggerMultiplier, hit.m_dir, hit);
         m_lastHit = hit;
     }

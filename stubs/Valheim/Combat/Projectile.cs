@@ -24,7 +24,7 @@ public partial class Projectile : MonoBehaviour, IProjectile
     public float m_gravity;
     public float m_rayRadius;
     public float m_hitNoise = 50f;
-    public bool m_respawnItemOnHit = true;
+    public bool m_respawnItemOnHit;
     public bool m_spawnOnTtl;
     public GameObject m_spawnOnHit;
     public float m_spawnOnHitChance = 1f;
@@ -72,9 +72,9 @@ public partial class Projectile : MonoBehaviour, IProjectile
             m_skill = hitData.m_skill;
             m_raiseSkillAmount = hitData.m_skillRaiseAmount;
         }
-        if (item != null && item.m_shared != null && item.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Consumable)
+        if (m_respawnItemOnHit)
         {
-            m_spawnItem = ammo;
+            m_spawnItem = item;
         }
         if (velocity.sqrMagnitude > 0.0001f)
         {
@@ -213,6 +213,10 @@ public partial class Projectile : MonoBehaviour, IProjectile
         if (m_spawnOnHit != null && (m_spawnOnHitChance >= 1f || Random.value < m_spawnOnHitChance))
         {
             SpawnOnHit(go, collider, normal);
+        }
+        if (m_spawnItem != null)
+        {
+            ItemDrop.DropItem(m_spawnItem, 0, hitPoint, transform.rotation);
         }
         UnityEngine.Object.Destroy(gameObject);
     }
