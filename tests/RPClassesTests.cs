@@ -36,6 +36,15 @@ namespace PathOfTheFallen.Tests
             GameHost.RunFrames(1);
         }
 
+        /// <summary>Presses a mouse button, lets it go, and gives what it fired time to land.</summary>
+        private static void Click(KeyCode button, int holdFrames = 1)
+        {
+            Input.SetKey(button, true);
+            GameHost.RunFrames(holdFrames);
+            Input.SetKey(button, false);
+            GameHost.RunFrames(30);
+        }
+
         private static T TreeField<T>(string name)
         {
             return (T)typeof(RPClassTreeUI).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
@@ -304,9 +313,73 @@ namespace PathOfTheFallen.Tests
             Assert.Equal(st + 20f * 1.15f, p.GetMaxStamina(), 2);
             Assert.Equal(1200f * 1.3f, p.GetFoods()[0].m_time, 2);
 
-            float limit = 300f;
-            p.GetSEMan().ModifyMaxCarryWeight(300f, ref limit);
-            Assert.Equal(400f, limit, 2);
+            Assert.Equal(400f, p.GetMaxCarryWeight(), 2);
+        }
+
+        [Fact]
+        public void ThiefLethalLeap_KnifeSpecialStrikeCountsAsABackAttack()
+        {
+            using var host = new PluginHost(NoProgression);
+            Player p = host.Player;
+            Choose(RPClassType.Thief);
+            Learn("root", "a1");
+            p.EquipItem(host.Give("KnifeFlint"));
+            Character troll = PluginHost.Spawn("Troll", p.transform.position + Vector3.forward * 1.5f).GetComponent<Character>();
+            troll.transform.rotation = Quaternion.LookRotation(Vector3.back);
+
+            float health = troll.GetHealth();
+            Click(KeyCode.Mouse0);
+            float stab = health - troll.GetHealth();
+            health = troll.GetHealth();
+            Click(KeyCode.Mouse2);
+
+            Assert.True(stab > 0f);
+            Assert.Equal(stab * 1.35f, health - troll.GetHealth(), 2);
+        }
+
+        [Fact]
+        public void HunterFalconsReach_ArrowFromTheBag_HitsHarderFromAfar()
+        {
+            using var host = new PluginHost(NoProgression + "[01. RP Classes - 4. Hunter]\nFalconConsecutiveHitsRequired = 100\n");
+            Player p = host.Player;
+            Choose(RPClassType.Hunter);
+            Learn("root", "a1");
+            p.EquipItem(host.Give("Bow"));
+            host.Give("ArrowWood", 10);
+            Character troll = PluginHost.Spawn("Troll", p.transform.position + Vector3.forward * 12f).GetComponent<Character>();
+
+            Click(KeyCode.Mouse0, 60);
+
+            Assert.Equal(9, host.Count("ArrowWood"));
+            // Bow and arrow 22 + 22, the Hunter's ranged +20%, at 12 m a quarter of a1's +25%.
+            Assert.Equal(44f * 1.2f * 1.125f, troll.GetMaxHealth() - troll.GetHealth(), 2);
+        }
+
+        [Fact]
+        public void SorcererEchoCharm_FreeFireballHitsHarder()
+        {
+            using var host = new PluginHost(NoProgression + "[01. RP Classes - 5. Sorcerer]\nArchmageFreeEitrEveryNCasts = 2\n");
+            Player p = host.Player;
+            Choose(RPClassType.Sorcerer);
+            Learn("root", "a1", "a2");
+            p.EquipItem(host.Give("StaffFireball"));
+            p.SetMaxEitr(200f);
+            p.AddEitr(200f);
+            Character troll = PluginHost.Spawn("Troll", p.transform.position + Vector3.forward * 8f).GetComponent<Character>();
+
+            // Every second cast is free; which of two comes first depends on the casts before.
+            var casts = new (float eitr, float damage)[2];
+            for (int i = 0; i < 2; i++)
+            {
+                float eitr = p.GetEitr(), health = troll.GetHealth();
+                Click(KeyCode.Mouse0);
+                casts[i] = (eitr - p.GetEitr(), health - troll.GetHealth());
+            }
+
+            var free = casts.Single(c => c.eitr < 1f);
+            var paid = casts.Single(c => c.eitr >= 1f);
+            Assert.True(paid.damage > 0f);
+            Assert.Equal(paid.damage * 1.4f, free.damage, 2);
         }
     }
 }
