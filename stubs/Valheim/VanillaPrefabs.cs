@@ -531,6 +531,93 @@ public static partial class VanillaPrefabs
         s_netPrefabs.Add(go);
     }
 
+    // How the ranged and magic weapons fire, as the game's: weapon, secondary attack?, what it fires (a projectile,
+    // "aoe:" an area that puts a status effect on the caster's side, "spawn:" a summoned creature), speed, eitr,
+    // health percentage. A bow fires the arrow of its ammo, a crossbow the bolt.
+    private static readonly object[][] s_rangedAttacks =
+    {
+        new object[] { "Bow", false, "", 60f, 0f, 0f },
+        new object[] { "CrossbowArbalest", false, "", 200f, 0f, 0f },
+        new object[] { "CrossbowRipper", false, "", 200f, 0f, 0f },
+        new object[] { "SpearFlint", true, "spear_projectile", 25f, 0f, 0f },
+        new object[] { "StaffFireball", false, "staff_fireball_projectile", 25f, 35f, 0f },
+        new object[] { "StaffIceShards", false, "staff_iceshard_projectile", 40f, 5f, 0f },
+        new object[] { "StaffLightning", false, "staff_lightning_projectile", 30f, 20f, 0f },
+        new object[] { "StaffClusterbomb", false, "staff_clusterbomb_projectile", 20f, 45f, 0f },
+        new object[] { "StaffGreenRoots", false, "staff_greenroots_projectile", 20f, 40f, 0f },
+        new object[] { "StaffShield", false, "aoe:Staff_shield", 0f, 50f, 0f },
+        new object[] { "StaffSkeleton", false, "spawn:Skeleton_Friendly", 0f, 40f, 10f },
+        new object[] { "StaffRedTroll", false, "spawn:Troll_Summoned", 0f, 0f, 50f },
+    };
+
+    private static void AddRangedAttacks()
+    {
+        foreach (string[] ammo in new[] { new[] { "ArrowWood", "$ammo_arrows", "bow_projectile" }, new[] { "BoltBone", "$ammo_bolts", "arbalest_projectile_bone" } })
+        {
+            ItemDrop.ItemData.SharedData shared = s_itemPrefabs.Find(p => p.name == ammo[0]).GetComponent<ItemDrop>().m_itemData.m_shared;
+            shared.m_ammoType = ammo[1];
+            shared.m_maxStackSize = 100;
+            shared.m_attack = new Attack();
+            shared.m_attack.m_attackProjectile = NewProjectile(ammo[2]);
+        }
+        foreach (object[] row in s_rangedAttacks)
+        {
+            ItemDrop.ItemData.SharedData shared = s_itemPrefabs.Find(p => p.name == (string)row[0]).GetComponent<ItemDrop>().m_itemData.m_shared;
+            Attack attack = (bool)row[1] ? shared.m_secondaryAttack : shared.m_attack;
+            attack.m_attackType = Attack.AttackType.Projectile;
+            attack.m_projectileVel = (float)row[3];
+            attack.m_attackEitr = (float)row[4];
+            attack.m_attackHealthPercentage = (float)row[5];
+            string fired = (string)row[2];
+            if (fired.StartsWith("aoe:"))
+            {
+                Aoe aoe = NewTemplate("staff_shield_aoe").AddComponent<Aoe>();
+                aoe.m_statusEffect = fired.Substring(4);
+                aoe.m_hitOwner = true;
+                aoe.m_hitEnemy = false;
+                aoe.m_radius = 10f;
+                aoe.m_ttl = 0.5f;
+                attack.m_attackProjectile = aoe.gameObject;
+            }
+            else if (fired.StartsWith("spawn:"))
+            {
+                SpawnAbility spawn = NewTemplate(fired.Substring(6).ToLowerInvariant() + "_spawn").AddComponent<SpawnAbility>();
+                spawn.m_spawnPrefab = new[] { s_netPrefabs.Find(p => p.name == fired.Substring(6)) };
+                attack.m_attackProjectile = spawn.gameObject;
+            }
+            else if (fired != "")
+            {
+                attack.m_attackProjectile = NewProjectile(fired);
+            }
+            // Bows, crossbows and staves draw, reload or cast without an attack's stamina; a throw takes it.
+            attack.m_attackStamina = (bool)row[1] ? attack.m_attackStamina : 0f;
+        }
+        Attack bow = s_itemPrefabs.Find(p => p.name == "Bow").GetComponent<ItemDrop>().m_itemData.m_shared.m_attack;
+        bow.m_bowDraw = true;
+        bow.m_drawDurationMin = 1f;
+        bow.m_drawStaminaDrain = 10f;
+        foreach (GameObject weapon in s_itemPrefabs.FindAll(p => p.name == "Bow" || p.name.StartsWith("Crossbow")))
+        {
+            ItemDrop.ItemData.SharedData shared = weapon.GetComponent<ItemDrop>().m_itemData.m_shared;
+            shared.m_ammoType = shared.m_skillType == SK.Crossbows ? "$ammo_bolts" : "$ammo_arrows";
+            shared.m_attack.m_requiresReload = shared.m_skillType == SK.Crossbows;
+            shared.m_attack.m_reloadTime = 3.4f;
+        }
+        // A thrown spear leaves the hand and lies where it hits.
+        Attack spearThrow = s_itemPrefabs.Find(p => p.name == "SpearFlint").GetComponent<ItemDrop>().m_itemData.m_shared.m_secondaryAttack;
+        spearThrow.m_consumeItem = true;
+        spearThrow.m_attackProjectile.GetComponent<Projectile>().m_respawnItemOnHit = true;
+    }
+
+    private static GameObject NewProjectile(string name)
+    {
+        GameObject go = NewTemplate(name);
+        go.AddComponent<ZNetView>();
+        go.AddComponent<Projectile>();
+        s_netPrefabs.Add(go);
+        return go;
+    }
+
     private static void AddCreature(string name, string token, F faction, bool boss, float health, bool humanoid, string trophy)
     {
         GameObject go = NewTemplate(name);
@@ -657,93 +744,6 @@ public static partial class VanillaPrefabs
         go.AddComponent<Player>();
         go.AddComponent<PlayerController>();
         s_netPrefabs.Add(go);
-    }
-
-    // How the ranged and magic weapons fire, as the game's: weapon, secondary attack?, what it fires (a projectile,
-    // "aoe:" an area that puts a status effect on the caster's side, "spawn:" a summoned creature), speed, eitr,
-    // health percentage. A bow fires the arrow of its ammo, a crossbow the bolt.
-    private static readonly object[][] s_rangedAttacks =
-    {
-        new object[] { "Bow", false, "", 60f, 0f, 0f },
-        new object[] { "CrossbowArbalest", false, "", 200f, 0f, 0f },
-        new object[] { "CrossbowRipper", false, "", 200f, 0f, 0f },
-        new object[] { "SpearFlint", true, "spear_projectile", 25f, 0f, 0f },
-        new object[] { "StaffFireball", false, "staff_fireball_projectile", 25f, 35f, 0f },
-        new object[] { "StaffIceShards", false, "staff_iceshard_projectile", 40f, 5f, 0f },
-        new object[] { "StaffLightning", false, "staff_lightning_projectile", 30f, 20f, 0f },
-        new object[] { "StaffClusterbomb", false, "staff_clusterbomb_projectile", 20f, 45f, 0f },
-        new object[] { "StaffGreenRoots", false, "staff_greenroots_projectile", 20f, 40f, 0f },
-        new object[] { "StaffShield", false, "aoe:Staff_shield", 0f, 50f, 0f },
-        new object[] { "StaffSkeleton", false, "spawn:Skeleton_Friendly", 0f, 40f, 10f },
-        new object[] { "StaffRedTroll", false, "spawn:Troll_Summoned", 0f, 0f, 50f },
-    };
-
-    private static void AddRangedAttacks()
-    {
-        foreach (string[] ammo in new[] { new[] { "ArrowWood", "$ammo_arrows", "bow_projectile" }, new[] { "BoltBone", "$ammo_bolts", "arbalest_projectile_bone" } })
-        {
-            ItemDrop.ItemData.SharedData shared = s_itemPrefabs.Find(p => p.name == ammo[0]).GetComponent<ItemDrop>().m_itemData.m_shared;
-            shared.m_ammoType = ammo[1];
-            shared.m_maxStackSize = 100;
-            shared.m_attack = new Attack();
-            shared.m_attack.m_attackProjectile = NewProjectile(ammo[2]);
-        }
-        foreach (object[] row in s_rangedAttacks)
-        {
-            ItemDrop.ItemData.SharedData shared = s_itemPrefabs.Find(p => p.name == (string)row[0]).GetComponent<ItemDrop>().m_itemData.m_shared;
-            Attack attack = (bool)row[1] ? shared.m_secondaryAttack : shared.m_attack;
-            attack.m_attackType = Attack.AttackType.Projectile;
-            attack.m_projectileVel = (float)row[3];
-            attack.m_attackEitr = (float)row[4];
-            attack.m_attackHealthPercentage = (float)row[5];
-            string fired = (string)row[2];
-            if (fired.StartsWith("aoe:"))
-            {
-                Aoe aoe = NewTemplate("staff_shield_aoe").AddComponent<Aoe>();
-                aoe.m_statusEffect = fired.Substring(4);
-                aoe.m_hitOwner = true;
-                aoe.m_hitEnemy = false;
-                aoe.m_radius = 10f;
-                aoe.m_ttl = 0.5f;
-                attack.m_attackProjectile = aoe.gameObject;
-            }
-            else if (fired.StartsWith("spawn:"))
-            {
-                SpawnAbility spawn = NewTemplate(fired.Substring(6).ToLowerInvariant() + "_spawn").AddComponent<SpawnAbility>();
-                spawn.m_spawnPrefab = new[] { s_netPrefabs.Find(p => p.name == fired.Substring(6)) };
-                attack.m_attackProjectile = spawn.gameObject;
-            }
-            else if (fired != "")
-            {
-                attack.m_attackProjectile = NewProjectile(fired);
-            }
-            // Bows, crossbows and staves draw, reload or cast without an attack's stamina; a throw takes it.
-            attack.m_attackStamina = (bool)row[1] ? attack.m_attackStamina : 0f;
-        }
-        Attack bow = s_itemPrefabs.Find(p => p.name == "Bow").GetComponent<ItemDrop>().m_itemData.m_shared.m_attack;
-        bow.m_bowDraw = true;
-        bow.m_drawDurationMin = 1f;
-        bow.m_drawStaminaDrain = 10f;
-        foreach (GameObject weapon in s_itemPrefabs.FindAll(p => p.name == "Bow" || p.name.StartsWith("Crossbow")))
-        {
-            ItemDrop.ItemData.SharedData shared = weapon.GetComponent<ItemDrop>().m_itemData.m_shared;
-            shared.m_ammoType = shared.m_skillType == SK.Crossbows ? "$ammo_bolts" : "$ammo_arrows";
-            shared.m_attack.m_requiresReload = shared.m_skillType == SK.Crossbows;
-            shared.m_attack.m_reloadTime = 3.4f;
-        }
-        // A thrown spear leaves the hand and lies where it hits.
-        Attack spearThrow = s_itemPrefabs.Find(p => p.name == "SpearFlint").GetComponent<ItemDrop>().m_itemData.m_shared.m_secondaryAttack;
-        spearThrow.m_consumeItem = true;
-        spearThrow.m_attackProjectile.GetComponent<Projectile>().m_respawnItemOnHit = true;
-    }
-
-    private static GameObject NewProjectile(string name)
-    {
-        GameObject go = NewTemplate(name);
-        go.AddComponent<ZNetView>();
-        go.AddComponent<Projectile>();
-        s_netPrefabs.Add(go);
-        return go;
     }
 
     // A few vanilla recipes, so that crafting has something to make: item, station, then pairs of (resource, amount).
