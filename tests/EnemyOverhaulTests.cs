@@ -109,17 +109,28 @@ namespace PathOfTheFallen.Tests
         [Fact]
         public void HamstrungAndArmorSunder_CutMoveSpeedAndBodyArmorByTheirPenalties()
         {
-            using var host = new PluginHost(Injuries + "HamstrungMoveSpeedPenalty = 0.25\nArmorSunderPenalty = 0.3\n");
+            // No class (whose choice screen would hold the controls) and no class speed.
+            using var host = new PluginHost("[00. Modules]\nEnableRPClasses = false\n" + Injuries + "HamstrungMoveSpeedPenalty = 0.25\nArmorSunderPenalty = 0.3\n");
             Player player = host.Player;
             player.EquipItem(player.GetInventory().AddItem("ArmorMageChest", 1, 1, 0, 0L, ""));
-            float speed = player.GetSpeed();
+            float WalkForward()
+            {
+                Vector3 start = player.transform.position;
+                Input.SetKey(KeyCode.W, true);
+                GameHost.RunFrames(50);
+                Input.SetKey(KeyCode.W, false);
+                GameHost.RunFrames(1);
+                return Vector3.Distance(start, player.transform.position);
+            }
+            float distance = WalkForward();
             float armor = player.GetBodyArmor();
             host.Run("devcommands");
 
             Assert.Contains("Applied Hamstrung", host.Run("enemyoverhaul injury hamstring"));
             host.Run("enemyoverhaul injury sunder");
 
-            Assert.Equal(speed * 0.75f, player.GetSpeed(), 3);
+            Assert.True(distance > 1f);
+            Assert.Equal(distance * 0.75f, WalkForward(), 3);
             Assert.Equal(armor * 0.7f, player.GetBodyArmor(), 3);
         }
 
@@ -252,6 +263,17 @@ namespace PathOfTheFallen.Tests
             return champion;
         }
 
+        [Fact]
+        public void ChampionNearThePlayer_ShowsItsChampionLabel_OnTheEnemyHud()
+        {
+            using var host = new PluginHost();
+            WakeChampion(host.Player, ChampionPerk.RageBooster);
+            GameHost.RunFrames(1);
+
+            string[] labels = EnemyHud.instance.GetComponentsInChildren<TMPro.TextMeshProUGUI>().Select(t => t.text).ToArray();
+            Assert.Single(labels, l => l.Contains("★★★"));
+        }
+
         private static void HitDown(Player player, Character champion, float toFraction)
         {
             HitData hit = new HitData();
@@ -324,18 +346,6 @@ namespace PathOfTheFallen.Tests
             host.Run("devcommands");
             GameObject crypt = ZoneSystem.instance.SpawnLocation("Crypt2", new Vector3(640f, 30f, 640f));
             Teleport exit = crypt.GetComponentsInChildren<Teleport>().Single(t => t.transform.position.y > 3000f);
-            // A hall 20 m in, with a floor and a ceiling, where the warden can stand.
-            GameObject hall = new GameObject("Room_Hall");
-            hall.transform.SetParent(crypt.GetComponentInChildren<DungeonGenerator>().transform, false);
-            hall.transform.localPosition = new Vector3(20f, 0f, 0f);
-            hall.AddComponent<Room>();
-            foreach (float y in new[] { -0.5f, 5.5f })
-            {
-                GameObject slab = new GameObject("Slab");
-                slab.transform.SetParent(hall.transform, false);
-                slab.transform.localPosition = new Vector3(0f, y, 0f);
-                slab.AddComponent<BoxCollider>().size = new Vector3(10f, 1f, 10f);
-            }
             player.TeleportTo(exit.transform.position + Vector3.forward * 3f, Quaternion.identity, false);
             GameHost.RunFrames(2);
 

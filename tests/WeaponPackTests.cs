@@ -6,6 +6,9 @@ namespace PathOfTheFallen.Tests
 {
     public class WeaponPackTests
     {
+        // The class choice screen that opens at the start takes the player's input while it is up.
+        private const string NoClassChoice = "[00. Modules]\nEnableRPClasses = false\n";
+
         private static Recipe RecipeFor(string prefab)
         {
             return ObjectDB.instance.m_recipes.Single(r => r != null && r.m_item != null && r.m_item.name == prefab);
@@ -42,21 +45,23 @@ namespace PathOfTheFallen.Tests
             Assert.Equal(0, player.GetInventory().CountItems("$item_guck"));
         }
 
-        /// <summary>Equips a staff of the given quality on a player with eitr to spare and casts it with the attack control.</summary>
+        /// <summary>Equips a staff of the given quality on a player with eitr to spare and casts it with the attack button, giving the cast time to land.</summary>
         private static void Cast(PluginHost host, string staff, int quality)
         {
             Player player = host.Player;
             player.SetMaxEitr(100f);
             player.AddEitr(100f);
             Assert.True(player.EquipItem(host.Give(staff, quality: quality)));
+            Input.SetKey(KeyCode.Mouse0, true);
             GameHost.RunFrames(1);
-            player.SetControls(Vector3.zero, true, false, false, false, false, false, false, false, false, false);
+            Input.SetKey(KeyCode.Mouse0, false);
+            GameHost.RunFrames(5);
         }
 
         [Fact]
         public void WhisperingWind_BladeCutsEachEnemyInItsPathOnce_WithinItsRange_ForTheLevelsSlash()
         {
-            using var host = new PluginHost();
+            using var host = new PluginHost(NoClassChoice);
             Player player = host.Player;
             Vector3 look = player.GetLookDir();
             Character[] trolls = new[] { 4f, 14f, 25f }.Select(d => PluginHost.Spawn("Troll", player.transform.position + look * d).GetComponent<Character>()).ToArray();
@@ -75,7 +80,7 @@ namespace PathOfTheFallen.Tests
         [Fact]
         public void Purification_CleansesAndHealsPlayersWithinItsRadius_ByTheStaffsLevel()
         {
-            using var host = new PluginHost();
+            using var host = new PluginHost(NoClassChoice);
             Player player = host.Player;
             host.Run("devcommands");
             host.Run("enemyoverhaul injury bleed");
@@ -149,13 +154,13 @@ namespace PathOfTheFallen.Tests
         [Fact]
         public void MountainRailgun_DrawingDrainsEitrAtItsQualityRate()
         {
-            using var host = new PluginHost("[03. Weapon Pack - 7. Mountain Staff (Thor Tuning Railgun)]\nDrawEitrDrainPerSecond = 10\nDrawEitrDrainExtraPerLevel = 5\n");
+            using var host = new PluginHost(NoClassChoice + "[03. Weapon Pack - 7. Mountain Staff (Thor Tuning Railgun)]\nDrawEitrDrainPerSecond = 10\nDrawEitrDrainExtraPerLevel = 5\n");
             Player player = host.Player;
             player.SetMaxEitr(100f);
             player.AddEitr(100f);
             Assert.True(player.EquipItem(host.Give("StaffMountain", quality: 3)));
 
-            player.SetControls(Vector3.zero, false, true, false, false, false, false, false, false, false, false);
+            Input.SetKey(KeyCode.Mouse0, true);
             float start = Time.time;
             GameHost.RunFrames(50);
             float held = Time.time - start;

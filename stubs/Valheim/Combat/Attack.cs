@@ -1,5 +1,6 @@
 // Stand-in for the game's Attack (one swing, shot or cast of a weapon): plain, only what src/ calls.
-// Start pays the costs and triggers at once (no animation): melee hits characters in front, projectile attacks spawn and Setup the projectile.
+// Start pays the costs and starts the animation, which takes no time here: the attack triggers on its first update,
+// when melee hits characters in front and projectile attacks spawn and Setup the projectile.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -55,6 +56,7 @@ public partial class Attack
     public float m_launchAngle;
     public int m_projectiles = 1;
     public int m_projectileBursts = 1;
+    public bool m_consumeItem;
     public GameObject m_spawnOnTrigger;
     public EffectList m_hitEffect = new EffectList();
     public EffectList m_startEffect = new EffectList();
@@ -108,6 +110,10 @@ public partial class Attack
         {
             return false;
         }
+        if (m_requiresReload && !character.IsWeaponLoaded())
+        {
+            return false;
+        }
         if (m_attackType == AttackType.Projectile || m_requiresReload || m_bowDraw)
         {
             ItemDrop.ItemData ammo;
@@ -131,7 +137,10 @@ public partial class Attack
         {
             m_zanim.SetTrigger(m_attackAnimation);
         }
-        OnAttackTrigger();
+        if (m_requiresReload)
+        {
+            character.ResetLoadedWeapon();
+        }
         return true;
     }
 
@@ -245,6 +254,7 @@ public partial class Attack
     public void Update(float dt)
     {
         m_time += dt;
+        OnAttackTrigger();
     }
 
     public bool IsDone()
@@ -360,6 +370,7 @@ public partial class Attack
         }
         if (hitSomething)
         {
+            m_character.AddNoise(m_attackHitNoise);
             m_character.RaiseSkill(m_weapon != null ? m_weapon.m_shared.m_skillType : Skills.SkillType.None, m_raiseSkillAmount);
         }
     }
@@ -404,5 +415,21 @@ public partial class Attack
             }
         }
         m_character.RaiseSkill(m_weapon != null ? m_weapon.m_shared.m_skillType : Skills.SkillType.None, m_raiseSkillAmount);
+        if (m_consumeItem)
+        {
+            ConsumeItem();
+        }
+    }
+
+    // A thrown or spent weapon leaves the hand: one of a stack, or the item itself.
+    private void ConsumeItem()
+    {
+        if (m_weapon.m_shared.m_maxStackSize > 1 && m_weapon.m_stack > 1)
+        {
+            m_weapon.m_stack--;
+            return;
+        }
+        m_character.UnequipItem(m_weapon, false);
+        m_character.GetInventory().RemoveItem(m_weapon);
     }
 }
