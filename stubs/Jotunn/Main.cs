@@ -9,7 +9,6 @@ namespace Jotunn
         internal const string HarmonyId = "com.jotunn.jotunn";
 
         private static readonly Harmony s_harmony;
-        private static bool s_vanillaPrefabsFired;
         private static bool s_configSynced;
 
         /// <summary>True once the custom content is in the running game.</summary>
@@ -64,11 +63,8 @@ namespace Jotunn
                 return;
             }
             Registered = false;
-            if (!s_vanillaPrefabsFired)
-            {
-                s_vanillaPrefabsFired = true;
-                Managers.PrefabManager.FireVanillaPrefabsAvailable();
-            }
+            // As in Jotunn, on every start of the game's object database, not once.
+            Managers.PrefabManager.FireVanillaPrefabsAvailable();
 
             Managers.ItemManager.Instance.RegisterAll(__instance);
             Managers.PieceManager.Instance.RegisterAll();
