@@ -102,6 +102,25 @@ namespace PathOfTheFallen.Tests
             Assert.True(far.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectPoison));
         }
 
+        [Fact]
+        public void BloodHarvest_RaisesATotemWhoseFieldBuffsThePlayer_UntilTheTotemFallsAndTheBuffLingersOut()
+        {
+            using var host = new PluginHost(NoClassChoice + "[03. Weapon Pack - 8. Plains Staff (Blood Harvest)]\nFlatHealthCostV2 = 10\n");
+            Player player = host.Player;
+            int buff = "SE_PlainsBloodFieldBuff".GetStableHashCode();
+
+            Cast(host, "StaffPlains", 1);
+
+            Assert.Equal(25f - 10f, player.GetHealth(), 1);
+            GameHost.RunFrames(50);
+            Assert.True(player.GetSEMan().HaveStatusEffect(buff));
+            // The totem stands 15 s at quality 1; the buff lingers 5 s after the field is gone.
+            GameHost.RunFrames(50, 0.3f);
+            Assert.True(player.GetSEMan().HaveStatusEffect(buff));
+            GameHost.RunFrames(30, 0.3f);
+            Assert.False(player.GetSEMan().HaveStatusEffect(buff));
+        }
+
         /// <summary>The centre of the right axe (the first sub-mesh) in a shown pair's skinned mesh.</summary>
         private static Vector3 RightAxeCentre(GameObject axes)
         {
