@@ -37,23 +37,14 @@ public partial class Piece : MonoBehaviour, Hoverable
     {
         Misc = 0,
         Crafting = 1,
-        BuildingWorkbench = 2,
-        BuildingStonecutter = 3,
-        Furniture = 4,
-        Feasts = 5,
-        Food = 6,
-        Meads = 7,
-        Max = 8,
-        All = 100
+        Meads = 7
     }
 
     [Flags]
     public enum UsageTagFlags
     {
         None = 0,
-        Food = 1,
-        Meads = 2,
-        Misc = 4
+        Food = 1
     }
 
     [Serializable]
@@ -79,7 +70,6 @@ public partial class Piece : MonoBehaviour, Hoverable
 
     public static List<Piece> s_allPieces = new List<Piece>();
 
-    public bool m_enabled = true;
     public string m_name = "";
     public string m_description = "";
     public Sprite m_icon;
@@ -127,7 +117,6 @@ public partial class Piece : MonoBehaviour, Hoverable
 public partial class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
-    public ItemDrop.ItemData.SharedData m_skill;
 }
 
 public partial class CraftingStation : MonoBehaviour, Hoverable, Interactable

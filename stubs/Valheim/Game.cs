@@ -125,7 +125,6 @@ public static partial class GameHost
 
 public partial class Menu : MonoBehaviour
 {
-    public static Menu instance;
 
     public static bool IsVisible()
     {
@@ -154,16 +153,6 @@ public static partial class ZInput
         KeyCode key;
         return s_buttons.TryGetValue(name, out key) && Input.GetKeyDown(key);
     }
-
-    public static bool GetKey(KeyCode key, bool logWarning = true)
-    {
-        return false;
-    }
-
-    public static bool GetKeyDown(KeyCode key, bool logWarning = true)
-    {
-        return false;
-    }
 }
 
 public static partial class TextInput
@@ -187,22 +176,6 @@ public partial class Terminal : MonoBehaviour
             FullLine = line;
             Context = context;
             Args = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-        }
-
-        public int Length
-        {
-            get
-            {
-                return Args.Length;
-            }
-        }
-
-        public string this[int i]
-        {
-            get
-            {
-                return Args[i];
-            }
         }
     }
 

@@ -220,38 +220,14 @@ public partial class Chat : Terminal
     }
 }
 
-public partial class Talker : MonoBehaviour
-{
-    public enum Type
-    {
-        Whisper,
-        Normal,
-        Shout,
-        Ping
-    }
-}
-
 public partial class Minimap : MonoBehaviour
 {
     public enum PinType
     {
         Icon0,
-        Icon1,
-        Icon2,
-        Icon3,
-        Death,
-        Bed,
-        Icon4,
-        Shout,
-        None,
-        Boss,
-        Player,
-        RandomEvent,
-        Ping,
-        EventArea,
-        Hildir1,
-        Hildir2,
-        Hildir3
+        Icon2 = 2,
+        Boss = 9,
+        Player
     }
 
     public enum MapMode
@@ -330,17 +306,6 @@ public partial class Minimap : MonoBehaviour
     public void RemovePin(PinData pin)
     {
         m_pins.Remove(pin);
-    }
-
-    public bool RemovePin(Vector3 pos, float radius)
-    {
-        PinData pin = m_pins.Find(p => Utils.DistanceXZ(p.m_pos, pos) < radius);
-        if (pin == null)
-        {
-            return false;
-        }
-        m_pins.Remove(pin);
-        return true;
     }
 
     public void DiscoverLocation(Vector3 pos, PinType type, string name, bool showMap)

@@ -306,12 +306,6 @@ public partial class Inventory
         Changed();
     }
 
-    public void RemoveAll()
-    {
-        m_inventory.Clear();
-        Changed();
-    }
-
     public int CountItems(string name, int quality = -1, bool matchWorldLevel = true)
     {
         int count = 0;
@@ -323,19 +317,6 @@ public partial class Inventory
             }
         }
         return count;
-    }
-
-    public ItemDrop.ItemData GetItem(string name, int quality = -1, bool isPrefabName = false)
-    {
-        foreach (ItemDrop.ItemData item in m_inventory)
-        {
-            string itemName = isPrefabName ? (item.m_dropPrefab != null ? item.m_dropPrefab.name : "") : item.m_shared.m_name;
-            if (itemName == name && (quality < 0 || item.m_quality == quality))
-            {
-                return item;
-            }
-        }
-        return null;
     }
 
     public void Changed()

@@ -44,7 +44,6 @@ public partial class InventoryGui : MonoBehaviour
     public Button m_craftCancelButton;
     public GameObject CraftingVibration;
     public EffectList m_craftItemEffects = new EffectList();
-    public EffectList m_craftItemDoneEffects = new EffectList();
     public float m_craftDuration = 2f;
     public InventoryGrid m_playerGrid;
     public InventoryGrid m_containerGrid;
@@ -531,18 +530,7 @@ public partial class InventoryElement
     public TMP_Text m_amount;
     public TMP_Text m_quality;
     public UITooltip m_tooltip;
-    public GuiBar m_durability;
     public bool m_used;
-}
-
-public partial class GuiBar : MonoBehaviour
-{
-    public float m_value = 1f;
-
-    public void SetValue(float value)
-    {
-        m_value = value;
-    }
 }
 
 public partial class UITooltip : MonoBehaviour

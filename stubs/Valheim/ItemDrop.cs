@@ -27,9 +27,7 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             Helmet = 6,
             Chest = 7,
             Ammo = 9,
-            Customization = 10,
             Legs = 11,
-            Hands = 12,
             Trophy = 13,
             TwoHandedWeapon = 14,
             Torch = 15,
@@ -38,7 +36,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             Utility = 18,
             Tool = 19,
             Attach_Atgeir = 20,
-            Fish = 21,
             TwoHandedWeaponLeft = 22,
             AmmoNonEquipable = 23,
             Trinket = 24
@@ -48,20 +45,11 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         {
             Unarmed,
             OneHanded,
-            TwoHandedClub,
-            Bow,
-            Shield,
-            Torch,
-            LeftTorch,
-            Atgeir,
-            TwoHandedAxe,
-            FishingRod,
-            Crossbow,
-            Knives,
-            Staves,
-            Greatsword,
-            MagicItem,
-            DualAxes
+            Bow = 3,
+            Torch = 5,
+            TwoHandedAxe = 8,
+            Crossbow = 10,
+            Staves = 12
         }
 
         [Serializable]
@@ -116,7 +104,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public HitData.DamageTypes m_damagesPerLevel;
             public float m_attackForce = 30f;
             public float m_backstabBonus = 4f;
-            public bool m_blockable;
             public bool m_tamedOnly;
             public StatusEffect m_attackStatusEffect;
             public float m_attackStatusEffectChance = 1f;
@@ -132,11 +119,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public Attack m_attack;
             public Attack m_secondaryAttack;
             public string m_ammoType = "";
-
-            public SharedData Clone()
-            {
-                return (SharedData)MemberwiseClone();
-            }
         }
 
         public int m_stack = 1;
@@ -246,11 +228,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             return icons[Mathf.Clamp(m_variant, 0, icons.Length - 1)];
         }
 
-        public int GetValue()
-        {
-            return m_shared.m_value * m_stack;
-        }
-
         public string GetTooltip(int stackOverride = -1)
         {
             return GetTooltip(this, m_quality, false, m_worldLevel, stackOverride, false);
@@ -348,10 +325,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
     public void SetStack(int stack)
     {
         m_itemData.m_stack = Mathf.Clamp(stack, 1, Mathf.Max(1, m_itemData.m_shared.m_maxStackSize));
-    }
-
-    public void Save()
-    {
     }
 
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)

@@ -22,11 +22,6 @@ public partial class Localization
         }
     }
 
-    public static void Reset()
-    {
-        s_instance = null;
-    }
-
     public string GetSelectedLanguage()
     {
         return m_language;

@@ -82,14 +82,8 @@ public partial class EffectArea : MonoBehaviour
     public enum Type
     {
         None = 0,
-        Heat = 1,
-        Fire = 2,
         PlayerBase = 4,
-        Burning = 8,
-        Teleport = 16,
-        NoMonsters = 32,
-        WarmCozyArea = 64,
-        PrivateProperty = 128
+        Burning = 8
     }
 
     public static List<EffectArea> s_allAreas = new List<EffectArea>();

@@ -80,10 +80,6 @@ public partial class ZRpc
     {
         m_timeSinceLastPing = 0f;
     }
-
-    public void Invoke(string method, params object[] parameters)
-    {
-    }
 }
 
 public partial struct ZDOID : IEquatable<ZDOID>
@@ -119,16 +115,6 @@ public partial struct ZDOID : IEquatable<ZDOID>
         return UserID.GetHashCode() ^ ID.GetHashCode();
     }
 
-    public static bool operator ==(ZDOID a, ZDOID b)
-    {
-        return a.Equals(b);
-    }
-
-    public static bool operator !=(ZDOID a, ZDOID b)
-    {
-        return !a.Equals(b);
-    }
-
     public override string ToString()
     {
         return UserID + ":" + ID;
@@ -139,10 +125,7 @@ public partial class ZDO
 {
     public enum ObjectType
     {
-        Default,
-        Prioritized,
-        Solid,
-        Terrain
+        Default
     }
 
     public ZDOID m_uid;
@@ -191,16 +174,6 @@ public partial class ZDO
         m_owner = uid;
     }
 
-    public bool IsOwner()
-    {
-        return true;
-    }
-
-    public bool IsValid()
-    {
-        return true;
-    }
-
     private void SetValue(int hash, object value)
     {
         m_values[hash] = value;
@@ -240,12 +213,6 @@ public partial class ZDO
     public string GetString(string name, string defaultValue = "") { return GetValue(name.GetStableHashCode(), defaultValue); }
     public long GetLong(string name, long defaultValue = 0L) { return GetValue(name.GetStableHashCode(), defaultValue); }
     public Vector3 GetVec3(string name, Vector3 defaultValue) { return GetValue(name.GetStableHashCode(), defaultValue); }
-    public int GetInt(int hash, int defaultValue = 0) { return GetValue(hash, defaultValue); }
-    public float GetFloat(int hash, float defaultValue = 0f) { return GetValue(hash, defaultValue); }
-    public bool GetBool(int hash, bool defaultValue = false) { return GetValue(hash, defaultValue); }
-    public string GetString(int hash, string defaultValue = "") { return GetValue(hash, defaultValue); }
-    public long GetLong(int hash, long defaultValue = 0L) { return GetValue(hash, defaultValue); }
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) { return GetValue(hash, defaultValue); }
 }
 
 public partial class ZDOMan
@@ -384,8 +351,6 @@ public partial class ZNetView : MonoBehaviour
     public void Register(string name, Action<long> f) { m_functions[name.GetStableHashCode()] = f; }
     public void Register<T>(string name, Action<long, T> f) { m_functions[name.GetStableHashCode()] = f; }
     public void Register<T, U>(string name, Action<long, T, U> f) { m_functions[name.GetStableHashCode()] = f; }
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) { m_functions[name.GetStableHashCode()] = f; }
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) { m_functions[name.GetStableHashCode()] = f; }
 
     public void InvokeRPC(string method, params object[] parameters)
     {
@@ -420,13 +385,6 @@ public partial class ZRoutedRpc
     public void Register<T>(string name, Action<long, T> f) { m_functions[name.GetStableHashCode()] = f; }
     public void Register<T, U>(string name, Action<long, T, U> f) { m_functions[name.GetStableHashCode()] = f; }
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) { m_functions[name.GetStableHashCode()] = f; }
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) { m_functions[name.GetStableHashCode()] = f; }
-    public void Register<T, U, V, B, K>(string name, Action<long, T, U, V, B, K> f) { m_functions[name.GetStableHashCode()] = f; }
-
-    public void InvokeRoutedRPC(string methodName, params object[] parameters)
-    {
-        InvokeRoutedRPC(ZDOMan.GetLocalPeerID(), methodName, parameters);
-    }
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
@@ -500,24 +458,7 @@ public partial class ZPackage
         m_stream.Position = 0;
     }
 
-    public void Write(int v) { m_writer.Write(v); }
-    public void Write(uint v) { m_writer.Write(v); }
-    public void Write(long v) { m_writer.Write(v); }
-    public void Write(ulong v) { m_writer.Write(v); }
-    public void Write(float v) { m_writer.Write(v); }
-    public void Write(double v) { m_writer.Write(v); }
-    public void Write(bool v) { m_writer.Write(v); }
-    public void Write(byte v) { m_writer.Write(v); }
-    public void Write(char v) { m_writer.Write(v); }
-    public void Write(string v) { m_writer.Write(v ?? ""); }
-    public void Write(byte[] v) { m_writer.Write(v.Length); m_writer.Write(v); }
-    public void Write(Vector3 v) { m_writer.Write(v.x); m_writer.Write(v.y); m_writer.Write(v.z); }
-    public void Write(Quaternion v) { m_writer.Write(v.x); m_writer.Write(v.y); m_writer.Write(v.z); m_writer.Write(v.w); }
-    public void Write(ZDOID v) { m_writer.Write(v.UserID); m_writer.Write(v.ID); }
-    public void Write(ZPackage pkg) { Write(pkg.GetArray()); }
 
-    public float ReadSingle() { return m_reader.ReadSingle(); }
-    public byte ReadByte() { return m_reader.ReadByte(); }
 
     public byte[] GetArray()
     {

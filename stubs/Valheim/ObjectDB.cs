@@ -65,20 +65,6 @@ public partial class ObjectDB : MonoBehaviour
         return null;
     }
 
-    public List<ItemDrop.ItemData> GetAllItems(ItemDrop.ItemData.ItemType type, string startWith)
-    {
-        List<ItemDrop.ItemData> result = new List<ItemDrop.ItemData>();
-        foreach (GameObject item in m_items)
-        {
-            ItemDrop drop = item != null ? item.GetComponent<ItemDrop>() : null;
-            if (drop != null && drop.m_itemData.m_shared.m_itemType == type && item.name.StartsWith(startWith))
-            {
-                result.Add(drop.m_itemData);
-            }
-        }
-        return result;
-    }
-
     public StatusEffect GetStatusEffect(int nameHash)
     {
         foreach (StatusEffect se in m_StatusEffects)

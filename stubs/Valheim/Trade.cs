@@ -59,17 +59,11 @@ public partial class Trader : MonoBehaviour, Hoverable, Interactable
         }
         return true;
     }
-
-    public void OnBought(TradeItem item)
-    {
-    }
 }
 
 public partial class StoreGui : MonoBehaviour
 {
     public static StoreGui instance;
-
-    public string m_coinPrefab = "Coins";
 
     private Trader m_trader;
     private List<Trader.TradeItem> m_itemList = new List<Trader.TradeItem>();
@@ -90,41 +84,9 @@ public partial class StoreGui : MonoBehaviour
         m_itemList = trader.GetAvailableItems();
     }
 
-    public void Hide()
-    {
-        m_trader = null;
-    }
-
     public List<Trader.TradeItem> GetItems()
     {
         return m_itemList;
-    }
-
-    // Buys one listed item for the local player: pays coins and adds the stack.
-    public bool BuyItem(Trader.TradeItem item)
-    {
-        Player player = Player.m_localPlayer;
-        if (player == null || item == null || item.m_prefab == null)
-        {
-            return false;
-        }
-        Inventory inventory = player.GetInventory();
-        GameObject coins = ObjectDB.instance.GetItemPrefab(m_coinPrefab);
-        string coinName = coins != null ? coins.GetComponent<ItemDrop>().m_itemData.m_shared.m_name : "$item_coins";
-        if (inventory.CountItems(coinName) < item.m_price)
-        {
-            return false;
-        }
-        if (!inventory.AddItem(item.m_prefab.gameObject, item.m_stack))
-        {
-            return false;
-        }
-        inventory.RemoveItem(coinName, item.m_price);
-        if (m_trader != null)
-        {
-            m_trader.OnBought(item);
-        }
-        return true;
     }
 }
 

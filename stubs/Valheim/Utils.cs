@@ -77,12 +77,6 @@ public partial struct Vector2i : IEquatable<Vector2i>
         this.y = y;
     }
 
-    public Vector2i(Vector2 v)
-    {
-        x = (int)v.x;
-        y = (int)v.y;
-    }
-
     public bool Equals(Vector2i other)
     {
         return x == other.x && y == other.y;
@@ -98,16 +92,6 @@ public partial struct Vector2i : IEquatable<Vector2i>
         return x * 73856093 ^ y * 19349663;
     }
 
-    public static bool operator ==(Vector2i a, Vector2i b)
-    {
-        return a.x == b.x && a.y == b.y;
-    }
-
-    public static bool operator !=(Vector2i a, Vector2i b)
-    {
-        return !(a == b);
-    }
-
     public override string ToString()
     {
         return "(" + x + ", " + y + ")";
@@ -117,21 +101,7 @@ public partial struct Vector2i : IEquatable<Vector2i>
 public enum GlobalKeys
 {
     PlayerDamage,
-    EnemyDamage,
-    WorldLevel,
-    EnemySpeedSize,
-    EnemyLevelUpRate,
-    PlayerEvents,
-    Fire,
-    DeathPenalty,
-    Preset,
-    NoPortals,
-    NoBossPortals,
-    NoMap,
-    NoBuildCost,
-    NoCraftCost,
-    AllPiecesUnlocked,
-    Max
+    NoCraftCost = 13
 }
 
 public partial interface Hoverable
@@ -151,12 +121,6 @@ namespace Splatform
     {
         public string m_platform;
         public string m_userID;
-
-        public PlatformUserID(string platform, string userID)
-        {
-            m_platform = platform;
-            m_userID = userID;
-        }
 
         public override string ToString()
         {

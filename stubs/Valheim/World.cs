@@ -1,4 +1,4 @@
-// Stand-ins for the game's world classes (Heightmap, WorldGenerator, ZoneSystem, Location, Vegvisir, Teleport, DungeonGenerator, Room, EnvMan, GameCamera, Sign): plain, a flat world whose biomes lie in rings around its centre.
+// Stand-ins for the game's world classes (Heightmap, WorldGenerator, ZoneSystem, Location, Vegvisir, Teleport, DungeonGenerator, Room, EnvMan, GameCamera): plain, a flat world whose biomes lie in rings around its centre.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -17,13 +17,10 @@ public partial class Heightmap : MonoBehaviour
         AshLands = 32,
         DeepNorth = 64,
         Ocean = 256,
-        Mistlands = 512,
-        All = 895
+        Mistlands = 512
     }
 
     public static Biome s_defaultBiome = Biome.Meadows;
-
-    public Biome m_biome = Biome.Meadows;
 
     public static Biome FindBiome(Vector3 point)
     {
@@ -32,11 +29,6 @@ public partial class Heightmap : MonoBehaviour
             return WorldGenerator.instance.GetBiome(point);
         }
         return s_defaultBiome;
-    }
-
-    public Biome GetBiome(Vector3 point, float oceanLevel = 0.02f, bool waterAlwaysOcean = false)
-    {
-        return FindBiome(point);
     }
 }
 
@@ -154,7 +146,6 @@ public partial class ZoneSystem : MonoBehaviour
     {
         public string m_prefabName = "";
         public SoftReference<GameObject> m_prefab;
-        public Heightmap.Biome m_biome;
     }
 
     public partial struct LocationInstance
@@ -211,19 +202,9 @@ public partial class ZoneSystem : MonoBehaviour
         m_globalKeys.Add(name.ToLowerInvariant());
     }
 
-    public void SetGlobalKey(GlobalKeys key)
-    {
-        SetGlobalKey(key.ToString());
-    }
-
     public void RemoveGlobalKey(string name)
     {
         m_globalKeys.Remove(name.ToLowerInvariant());
-    }
-
-    public void RemoveGlobalKey(GlobalKeys key)
-    {
-        RemoveGlobalKey(key.ToString());
     }
 
     public List<string> GetGlobalKeys()
@@ -448,8 +429,7 @@ public partial class ZoneSystem
     public enum SpawnMode
     {
         Full,
-        Client,
-        Ghost
+        Ghost = 2
     }
 }
 
@@ -458,7 +438,6 @@ public partial class Room : MonoBehaviour
     public bool m_entrance;
     public bool m_endCap;
     public bool m_divider;
-    public int m_weight = 1;
 
     public virtual void Awake()
     {
@@ -535,8 +514,3 @@ public partial class GameCamera : MonoBehaviour
     }
 }
 
-public partial class Sign : MonoBehaviour
-{
-    public string m_name = "Sign";
-    public string m_text = "";
-}

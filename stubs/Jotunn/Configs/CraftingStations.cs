@@ -3,7 +3,6 @@ namespace Jotunn.Configs
 {
     public static partial class CraftingStations
     {
-        public static string None => string.Empty;
         public static string Workbench => "piece_workbench";
         public static string Forge => "forge";
         public static string Cauldron => "piece_cauldron";

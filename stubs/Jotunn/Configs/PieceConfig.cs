@@ -9,25 +9,11 @@ namespace Jotunn.Configs
         public string Name = string.Empty;
         public string Description = string.Empty;
         public Sprite Icon;
-        public bool Enabled = true;
         public string PieceTable = string.Empty;
         public string Category = string.Empty;
         public string CraftingStation = string.Empty;
 
         private readonly List<RequirementConfig> m_requirements = new List<RequirementConfig>();
-
-        public RequirementConfig[] Requirements
-        {
-            get { return m_requirements.ToArray(); }
-            set
-            {
-                m_requirements.Clear();
-                if (value != null)
-                {
-                    m_requirements.AddRange(value);
-                }
-            }
-        }
 
         public void AddRequirement(RequirementConfig requirement)
         {

@@ -8,15 +8,6 @@ namespace UnityEngine
 {
     public static partial class ImageConversion
     {
-        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
-        {
-            bool ok = LoadImage(tex, data);
-            if (ok && markNonReadable)
-            {
-                tex.Apply(false, true);
-            }
-            return ok;
-        }
 
         public static bool LoadImage(this Texture2D tex, byte[] data)
         {

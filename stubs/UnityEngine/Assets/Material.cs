@@ -69,13 +69,7 @@ namespace UnityEngine
                 || m_vectors.ContainsKey(name) || m_textures.ContainsKey(name) || Shader.CommonProperties.Contains(name);
         }
 
-        public bool HasProperty(int nameID)
-        {
-            return HasProperty(Shader.NameOfID(nameID));
-        }
-
         public void SetColor(string name, Color value) { m_colors[name] = value; }
-        public void SetColor(int nameID, Color value) { SetColor(Shader.NameOfID(nameID), value); }
 
         public Color GetColor(string name)
         {
@@ -92,51 +86,17 @@ namespace UnityEngine
             return name == "_Color" || name == "_TintColor" ? Color.white : Color.clear;
         }
 
-        public Color GetColor(int nameID) { return GetColor(Shader.NameOfID(nameID)); }
-
         public void SetFloat(string name, float value) { m_floats[name] = value; }
-        public void SetFloat(int nameID, float value) { SetFloat(Shader.NameOfID(nameID), value); }
-
-        public float GetFloat(string name)
-        {
-            float f;
-            if (m_floats.TryGetValue(name, out f))
-            {
-                return f;
-            }
-            int i;
-            if (m_ints.TryGetValue(name, out i))
-            {
-                return i;
-            }
-            return 0f;
-        }
-
-        public float GetFloat(int nameID) { return GetFloat(Shader.NameOfID(nameID)); }
 
         public void SetInt(string name, int value) { m_ints[name] = value; m_floats[name] = value; }
-        public void SetInt(int nameID, int value) { SetInt(Shader.NameOfID(nameID), value); }
-
-        public int GetInt(string name)
-        {
-            int i;
-            if (m_ints.TryGetValue(name, out i))
-            {
-                return i;
-            }
-            return (int)GetFloat(name);
-        }
 
         public void SetTexture(string name, Texture value) { m_textures[name] = value; }
-        public void SetTexture(int nameID, Texture value) { SetTexture(Shader.NameOfID(nameID), value); }
 
         public Texture GetTexture(string name)
         {
             Texture t;
             return m_textures.TryGetValue(name, out t) ? t : null;
         }
-
-        public Texture GetTexture(int nameID) { return GetTexture(Shader.NameOfID(nameID)); }
 
         public void SetTextureOffset(string name, Vector2 value) { m_textureOffsets[name] = value; }
 

@@ -181,11 +181,6 @@ namespace UnityEngine
             }
         }
 
-        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true, int baseVertex = 0)
-        {
-            SetTriangles(triangles != null ? triangles.ToArray() : null, submesh, calculateBounds, baseVertex);
-        }
-
         public void GetBoneWeights(List<BoneWeight> boneWeights)
         {
             boneWeights.Clear();

@@ -8,10 +8,7 @@ namespace Unity.Collections
     public enum Allocator
     {
         Invalid = 0,
-        None = 1,
-        Temp = 2,
-        TempJob = 3,
-        Persistent = 4
+        Temp = 2
     }
 
     public partial struct NativeArray<T> : IDisposable, IEnumerable<T> where T : struct
@@ -30,11 +27,6 @@ namespace Unity.Collections
         {
             get { return m_items[index]; }
             set { m_items[index] = value; }
-        }
-
-        public T[] ToArray()
-        {
-            return m_items != null ? (T[])m_items.Clone() : new T[0];
         }
 
         public void Dispose()

@@ -6,7 +6,6 @@ namespace UnityEngine
     public partial class Shader : Object
     {
         private static readonly Dictionary<string, Shader> s_byName = new Dictionary<string, Shader>();
-        private static readonly Dictionary<string, int> s_propertyIds = new Dictionary<string, int>();
 
         // Properties that the common built-in shaders declare.
         internal static readonly HashSet<string> CommonProperties = new HashSet<string>
@@ -41,18 +40,6 @@ namespace UnityEngine
                 s_byName[name] = shader;
             }
             return shader;
-        }
-
-        internal static string NameOfID(int id)
-        {
-            foreach (KeyValuePair<string, int> kv in s_propertyIds)
-            {
-                if (kv.Value == id)
-                {
-                    return kv.Key;
-                }
-            }
-            return "#" + id;
         }
     }
 }

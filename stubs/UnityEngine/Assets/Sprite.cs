@@ -16,16 +16,6 @@ namespace UnityEngine
         public float pixelsPerUnit { get; private set; } = 100f;
         public Vector4 border { get; private set; }
 
-        public Bounds bounds
-        {
-            get
-            {
-                Vector2 size = new Vector2(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit);
-                Vector2 center = new Vector2((rect.width * 0.5f - pivot.x) / pixelsPerUnit, (rect.height * 0.5f - pivot.y) / pixelsPerUnit);
-                return new Bounds(new Vector3(center.x, center.y, 0f), new Vector3(size.x, size.y, 0f));
-            }
-        }
-
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0, SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default(Vector4))
         {
             if (texture == null)
@@ -53,8 +43,6 @@ namespace UnityEngine
             this.name = name;
         }
 
-        public int fontSize { get; set; }
-        public bool dynamic { get { return true; } }
     }
 
     public static partial class Graphics
@@ -76,11 +64,6 @@ namespace UnityEngine
                     to[y * w + x] = source.SampleNormalized((x + 0.5f) / w, (y + 0.5f) / h);
                 }
             }
-        }
-
-        public static void Blit(Texture source, RenderTexture dest, Material mat)
-        {
-            Blit(source, dest);
         }
     }
 }

@@ -8,54 +8,29 @@ namespace UnityEngine
     public enum FilterMode
     {
         Point = 0,
-        Bilinear = 1,
-        Trilinear = 2
+        Bilinear = 1
     }
 
     public enum TextureWrapMode
     {
         Repeat = 0,
-        Clamp = 1,
-        Mirror = 2,
-        MirrorOnce = 3
+        Clamp = 1
     }
 
     public enum TextureFormat
     {
-        Alpha8 = 1,
-        ARGB4444 = 2,
-        RGB24 = 3,
-        RGBA32 = 4,
-        ARGB32 = 5,
-        RGB565 = 7,
-        R16 = 9,
-        DXT1 = 10,
-        DXT5 = 12,
-        RGBA4444 = 13,
-        BGRA32 = 14,
-        RHalf = 15,
-        RGHalf = 16,
-        RGBAHalf = 17,
-        RFloat = 18,
-        RGFloat = 19,
-        RGBAFloat = 20,
-        R8 = 63
+        RGBA32 = 4
     }
 
     public enum RenderTextureFormat
     {
         ARGB32 = 0,
-        Depth = 1,
-        ARGBHalf = 2,
-        Default = 7,
-        ARGBFloat = 11,
-        R8 = 16
+        Default = 7
     }
 
     public enum RenderTextureReadWrite
     {
         Default = 0,
-        Linear = 1,
         sRGB = 2
     }
 
@@ -70,7 +45,6 @@ namespace UnityEngine
 
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public virtual bool isReadable { get { return true; } }
 
         // The pixel buffer, shared by Graphics.Blit and ReadPixels.
         internal Color[] Pixels
@@ -131,8 +105,6 @@ namespace UnityEngine
         public int mipmapCount { get; private set; }
         internal bool linear { get; private set; }
 
-        public override bool isReadable { get { return m_readable; } }
-
         private static int MipCount(int w, int h)
         {
             int n = 1;
@@ -169,11 +141,6 @@ namespace UnityEngine
             return (Color[])Pixels.Clone();
         }
 
-        public Color[] GetPixels(int miplevel)
-        {
-            return GetPixels();
-        }
-
         public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
         {
             CheckReadable();
@@ -207,29 +174,6 @@ namespace UnityEngine
                 throw new ArgumentException("Array size must be at least width*height");
             }
             Array.Copy(colors, px, px.Length);
-        }
-
-        public void SetPixels(Color[] colors, int miplevel)
-        {
-            SetPixels(colors);
-        }
-
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
-        {
-            CheckReadable();
-            Color[] px = Pixels;
-            for (int j = 0; j < blockHeight; j++)
-            {
-                for (int i = 0; i < blockWidth; i++)
-                {
-                    int dx = x + i;
-                    int dy = y + j;
-                    if (dx >= 0 && dy >= 0 && dx < m_width && dy < m_height)
-                    {
-                        px[dy * m_width + dx] = colors[j * blockWidth + i];
-                    }
-                }
-            }
         }
 
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
@@ -302,16 +246,6 @@ namespace UnityEngine
 
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
-
-        public bool Create()
-        {
-            return true;
-        }
-
-        public bool IsCreated()
-        {
-            return true;
-        }
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default)
         {

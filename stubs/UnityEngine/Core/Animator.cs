@@ -27,10 +27,8 @@ namespace UnityEngine
 
     public partial class Animator : Behaviour
     {
-        private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
         private readonly Dictionary<int, bool> m_bools = new Dictionary<int, bool>();
         private readonly HashSet<int> m_triggers = new HashSet<int>();
-        private int m_currentState;
         private AnimationClip m_clip;
         private float m_clipTime;
 
@@ -63,37 +61,6 @@ namespace UnityEngine
             }
         }
 
-        public float GetFloat(string name)
-        {
-            return GetFloat(StringToHash(name));
-        }
-
-        public float GetFloat(int id)
-        {
-            float v;
-            return m_floats.TryGetValue(id, out v) ? v : 0f;
-        }
-
-        public void SetFloat(string name, float value)
-        {
-            SetFloat(StringToHash(name), value);
-        }
-
-        public void SetFloat(int id, float value)
-        {
-            m_floats[id] = value;
-        }
-
-        public void SetFloat(string name, float value, float dampTime, float deltaTime)
-        {
-            SetFloat(name, value);
-        }
-
-        public void SetFloat(int id, float value, float dampTime, float deltaTime)
-        {
-            SetFloat(id, value);
-        }
-
         public bool GetBool(string name)
         {
             return GetBool(StringToHash(name));
@@ -103,16 +70,6 @@ namespace UnityEngine
         {
             bool v;
             return m_bools.TryGetValue(id, out v) && v;
-        }
-
-        public void SetBool(string name, bool value)
-        {
-            SetBool(StringToHash(name), value);
-        }
-
-        public void SetBool(int id, bool value)
-        {
-            m_bools[id] = value;
         }
 
         public void SetTrigger(string name)
@@ -135,16 +92,6 @@ namespace UnityEngine
                     m_clipTime = 0f;
                 }
             }
-        }
-
-        public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity)
-        {
-            m_currentState = StringToHash(stateName);
-        }
-
-        public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity)
-        {
-            m_currentState = stateNameHash;
         }
 
         // Evaluates the clip being played over deltaTime.

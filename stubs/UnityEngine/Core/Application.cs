@@ -3,9 +3,7 @@ namespace UnityEngine
 {
     public enum CursorLockMode
     {
-        None = 0,
-        Locked = 1,
-        Confined = 2
+        None = 0
     }
 
     public static partial class Cursor

@@ -52,23 +52,6 @@ namespace UnityEngine
                 Math.Max(c.z - h.z, Math.Min(position.z, c.z + h.z)));
         }
 
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-        {
-            float dist;
-            Vector3 normal;
-            hitInfo = default(RaycastHit);
-            Vector3 dir = ray.direction.normalized;
-            if (!IntersectRay(ray.origin, dir, 0f, maxDistance, out dist, out normal))
-            {
-                return false;
-            }
-            hitInfo.point = ray.origin + dir * dist;
-            hitInfo.normal = normal;
-            hitInfo.distance = dist;
-            hitInfo.collider = this;
-            return true;
-        }
-
         // Ray (or swept sphere of the given radius) against the shape; dir is unit length.
         internal virtual bool IntersectRay(Vector3 origin, Vector3 dir, float inflate, float maxDistance, out float distance, out Vector3 normal)
         {
@@ -184,18 +167,6 @@ namespace UnityEngine
         {
             get { return linearVelocity; }
             set { linearVelocity = value; }
-        }
-
-        public Vector3 position
-        {
-            get { return transform.position; }
-            set { transform.position = value; }
-        }
-
-        public Quaternion rotation
-        {
-            get { return transform.rotation; }
-            set { transform.rotation = value; }
         }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the engine's Component, Behaviour and MonoBehaviour: component lookups forwarded to the
-// owning GameObject, enabled state, Invoke timers and coroutines (run by EngineLoop).
+// owning GameObject, enabled state and coroutines (run by EngineLoop).
 using System;
 using System.Collections.Generic;
 
@@ -35,35 +35,9 @@ namespace UnityEngine
             }
         }
 
-        public string tag
-        {
-            get { return m_gameObject.tag; }
-            set { m_gameObject.tag = value; }
-        }
-
-        public Component GetComponent(Type type)
-        {
-            return m_gameObject.GetComponent(type);
-        }
-
         public T GetComponent<T>()
         {
             return m_gameObject.GetComponent<T>();
-        }
-
-        public Component GetComponent(string type)
-        {
-            return m_gameObject.GetComponent(type);
-        }
-
-        public Component GetComponentInChildren(Type t)
-        {
-            return m_gameObject.GetComponentInChildren(t, false);
-        }
-
-        public Component GetComponentInChildren(Type t, bool includeInactive)
-        {
-            return m_gameObject.GetComponentInChildren(t, includeInactive);
         }
 
         public T GetComponentInChildren<T>()
@@ -76,16 +50,6 @@ namespace UnityEngine
             return m_gameObject.GetComponentInChildren<T>(includeInactive);
         }
 
-        public Component[] GetComponentsInChildren(Type t)
-        {
-            return m_gameObject.GetComponentsInChildren(t, false);
-        }
-
-        public Component[] GetComponentsInChildren(Type t, bool includeInactive)
-        {
-            return m_gameObject.GetComponentsInChildren(t, includeInactive);
-        }
-
         public T[] GetComponentsInChildren<T>()
         {
             return m_gameObject.GetComponentsInChildren<T>(false);
@@ -96,34 +60,9 @@ namespace UnityEngine
             return m_gameObject.GetComponentsInChildren<T>(includeInactive);
         }
 
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result)
-        {
-            m_gameObject.GetComponentsInChildren(includeInactive, result);
-        }
-
-        public void GetComponentsInChildren<T>(List<T> results)
-        {
-            m_gameObject.GetComponentsInChildren(false, results);
-        }
-
-        public Component GetComponentInParent(Type t)
-        {
-            return m_gameObject.GetComponentInParent(t, false);
-        }
-
-        public Component GetComponentInParent(Type t, bool includeInactive)
-        {
-            return m_gameObject.GetComponentInParent(t, includeInactive);
-        }
-
         public T GetComponentInParent<T>()
         {
             return m_gameObject.GetComponentInParent<T>(false);
-        }
-
-        public T GetComponentInParent<T>(bool includeInactive)
-        {
-            return m_gameObject.GetComponentInParent<T>(includeInactive);
         }
     }
 
@@ -157,17 +96,5 @@ namespace UnityEngine
         internal bool m_started;
         internal bool m_enableCalled;
         internal readonly List<Coroutine> m_coroutines = new List<Coroutine>();
-
-        public static void print(object message)
-        {
-            Debug.Log(message);
-        }
-
-        // ---- Invoke ----
-
-        public void Invoke(string methodName, float time)
-        {
-            EngineLoop.AddInvoke(this, methodName, time, -1f);
-        }
     }
 }

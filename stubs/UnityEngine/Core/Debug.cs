@@ -16,17 +16,7 @@ namespace UnityEngine
             Write("Info   ", message);
         }
 
-        public static void Log(object message, Object context)
-        {
-            Write("Info   ", message);
-        }
-
         public static void LogWarning(object message)
-        {
-            Write("Warning", message);
-        }
-
-        public static void LogWarning(object message, Object context)
         {
             Write("Warning", message);
         }
@@ -36,30 +26,9 @@ namespace UnityEngine
             Write("Error  ", message);
         }
 
-        public static void LogError(object message, Object context)
-        {
-            Write("Error  ", message);
-        }
-
         public static void LogException(Exception exception)
         {
             Write("Error  ", exception);
-        }
-
-        public static void Assert(bool condition)
-        {
-            if (!condition)
-            {
-                Write("Error  ", "Assertion failed");
-            }
-        }
-
-        public static void Assert(bool condition, object message)
-        {
-            if (!condition)
-            {
-                Write("Error  ", "Assertion failed: " + message);
-            }
         }
     }
 }

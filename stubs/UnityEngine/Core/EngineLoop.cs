@@ -1,6 +1,6 @@
 // Stand-in for the engine's player loop: runs the life-cycle messages (Awake, OnEnable, Start, Update,
-// LateUpdate, FixedUpdate, OnDisable, OnDestroy) by reflection, Invoke timers, coroutines and
-// end-of-frame destruction. Step advances one frame; Reset clears the world for tests.
+// LateUpdate, FixedUpdate, OnDisable, OnDestroy) by reflection, coroutines and end-of-frame
+// destruction. Step advances one frame; Reset clears the world for tests.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -22,15 +22,6 @@ namespace UnityEngine
             public MethodInfo OnDestroy;
         }
 
-        private sealed partial class InvokeEntry
-        {
-            public MonoBehaviour Owner;
-            public string Method;
-            public float Due;
-            public float Repeat;
-            public bool Cancelled;
-        }
-
         private sealed partial class PendingDestroy
         {
             public Object Target;
@@ -43,9 +34,7 @@ namespace UnityEngine
         private static readonly object s_waitTime = new object();
 
         private static readonly Dictionary<Type, MessageSet> s_messageCache = new Dictionary<Type, MessageSet>();
-        private static readonly Dictionary<(Type, string, bool), MethodInfo> s_methodCache = new Dictionary<(Type, string, bool), MethodInfo>();
         private static readonly List<MonoBehaviour> s_behaviours = new List<MonoBehaviour>();
-        private static readonly List<InvokeEntry> s_invokes = new List<InvokeEntry>();
         private static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
         private static readonly List<PendingDestroy> s_pendingDestroy = new List<PendingDestroy>();
         private static float s_fixedAccumulator;
@@ -97,7 +86,6 @@ namespace UnityEngine
                 }
 
                 RunMessage(m => m.Update);
-                RunInvokes();
                 RunCoroutines(s_waitFrame);
                 RunMessage(m => m.LateUpdate);
                 RunCoroutines(s_waitEndOfFrame);
@@ -125,7 +113,6 @@ namespace UnityEngine
                 }
             }
             s_behaviours.RemoveAll(b => b.m_destroyed);
-            s_invokes.Clear();
             s_coroutines.Clear();
             s_pendingDestroy.Clear();
             s_fixedAccumulator = 0f;
@@ -193,29 +180,6 @@ namespace UnityEngine
                 Debug.LogException(inner);
                 return null;
             }
-        }
-
-        private static MethodInfo FindNamed(Type type, string name, bool oneParameter)
-        {
-            var key = (type, name, oneParameter);
-            MethodInfo found;
-            if (s_methodCache.TryGetValue(key, out found))
-            {
-                return found;
-            }
-            for (Type t = type; t != null && t != typeof(object) && found == null; t = t.BaseType)
-            {
-                foreach (MethodInfo m in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                {
-                    if (m.Name == name && m.GetParameters().Length == (oneParameter ? 1 : 0))
-                    {
-                        found = m;
-                        break;
-                    }
-                }
-            }
-            s_methodCache[key] = found;
-            return found;
         }
 
         // ---- Life cycle ----
@@ -348,66 +312,6 @@ namespace UnityEngine
                     Call(m, mb);
                 }
             }
-        }
-
-        // ---- Invoke ----
-
-        internal static void AddInvoke(MonoBehaviour mb, string methodName, float time, float repeat)
-        {
-            s_invokes.Add(new InvokeEntry { Owner = mb, Method = methodName, Due = Time.time + Math.Max(0f, time), Repeat = repeat });
-        }
-
-        internal static void CancelInvokes(MonoBehaviour mb, string methodName)
-        {
-            foreach (InvokeEntry e in s_invokes)
-            {
-                if (ReferenceEquals(e.Owner, mb) && (methodName == null || e.Method == methodName))
-                {
-                    e.Cancelled = true;
-                }
-            }
-            s_invokes.RemoveAll(e => e.Cancelled);
-        }
-
-        private static void RunInvokes()
-        {
-            foreach (InvokeEntry e in s_invokes.ToArray())
-            {
-                if (e.Cancelled)
-                {
-                    continue;
-                }
-                if (e.Owner.m_destroyed)
-                {
-                    e.Cancelled = true;
-                    continue;
-                }
-                if (e.Due > Time.time + 1e-5f)
-                {
-                    continue;
-                }
-                if (e.Repeat > 0f)
-                {
-                    e.Due += e.Repeat;
-                    if (e.Due <= Time.time)
-                    {
-                        e.Due = Time.time + e.Repeat;
-                    }
-                }
-                else
-                {
-                    e.Cancelled = true;
-                }
-                MethodInfo m = FindNamed(e.Owner.GetType(), e.Method, false);
-                if (m == null)
-                {
-                    Debug.LogError("Trying to Invoke method: " + e.Owner.GetType().Name + "." + e.Method + " couldn't be called.");
-                    e.Cancelled = true;
-                    continue;
-                }
-                Call(m, e.Owner);
-            }
-            s_invokes.RemoveAll(e => e.Cancelled);
         }
 
         // ---- Coroutines ----
@@ -714,7 +618,6 @@ namespace UnityEngine
                     Call(set.OnDisable, mb);
                 }
                 StopCoroutinesOf(mb);
-                CancelInvokes(mb, null);
                 if (mb.m_awoken)
                 {
                     Call(set.OnDestroy, mb);

@@ -1,4 +1,4 @@
-// Stand-in for the engine's Input: nothing is pressed unless a test sets key, button or axis state;
+// Stand-in for the engine's Input: nothing is pressed unless a key is set pressed;
 // "down"/"up" edges last until the end of the next frame step.
 using System.Collections.Generic;
 
@@ -42,16 +42,6 @@ namespace UnityEngine
         private static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> s_up = new HashSet<KeyCode>();
-        private static readonly Dictionary<string, float> s_axes = new Dictionary<string, float>();
-        private static readonly HashSet<string> s_buttonsHeld = new HashSet<string>();
-        private static readonly HashSet<string> s_buttonsDown = new HashSet<string>();
-        private static readonly HashSet<string> s_buttonsUp = new HashSet<string>();
-
-        public static Vector3 mousePosition { get; set; }
-
-        public static Vector2 mouseScrollDelta { get; set; }
-
-        public static string inputString { get; set; } = string.Empty;
 
         // ---- Test controls ----
 
@@ -75,19 +65,12 @@ namespace UnityEngine
         {
             s_down.Clear();
             s_up.Clear();
-            s_buttonsDown.Clear();
-            s_buttonsUp.Clear();
-            inputString = string.Empty;
         }
 
         internal static void ResetAll()
         {
             s_held.Clear();
-            s_axes.Clear();
-            s_buttonsHeld.Clear();
             EndFrame();
-            mousePosition = default(Vector3);
-            mouseScrollDelta = default(Vector2);
         }
 
         // ---- Queries ----
@@ -100,31 +83,6 @@ namespace UnityEngine
         public static bool GetKeyDown(KeyCode key)
         {
             return s_down.Contains(key);
-        }
-
-        private static KeyCode Parse(string name)
-        {
-            KeyCode k;
-            if (!string.IsNullOrEmpty(name) && System.Enum.TryParse(name.Replace(" ", ""), true, out k))
-            {
-                return k;
-            }
-            return KeyCode.None;
-        }
-
-        public static bool GetKey(string name)
-        {
-            return GetKey(Parse(name));
-        }
-
-        public static bool GetKeyDown(string name)
-        {
-            return GetKeyDown(Parse(name));
-        }
-
-        public static bool GetButton(string buttonName)
-        {
-            return s_buttonsHeld.Contains(buttonName);
         }
     }
 }

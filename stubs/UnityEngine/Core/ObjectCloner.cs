@@ -142,9 +142,6 @@ namespace UnityEngine
         {
             var copy = new GameObject(src.name, src.m_transform.GetType(), src.m_activeSelf);
             copy.layer = src.layer;
-            copy.tag = src.tag;
-            copy.isStatic = src.isStatic;
-            copy.hideFlags = src.hideFlags;
             map[src] = copy;
             Transform st = src.m_transform;
             Transform ct = copy.m_transform;
@@ -202,7 +199,6 @@ namespace UnityEngine
             Object copy = (Object)RuntimeHelpers.GetUninitializedObject(type);
             copy.RegisterNew();
             copy.name = original.name + "(Clone)";
-            copy.hideFlags = original.hideFlags;
             var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
             var seen = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
             CopyFields(original, copy, map, seen);

@@ -12,12 +12,6 @@ namespace UnityEngine
             s_rng = new System.Random(seed);
         }
 
-        public static int seed
-        {
-            get { return s_seed; }
-            set { InitState(value); }
-        }
-
         public static float value
         {
             get { return (float)s_rng.NextDouble(); }
@@ -65,11 +59,6 @@ namespace UnityEngine
                     }
                 }
             }
-        }
-
-        public static Quaternion rotation
-        {
-            get { return Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f)); }
         }
     }
 }

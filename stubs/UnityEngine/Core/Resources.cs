@@ -29,20 +29,5 @@ namespace UnityEngine
             s_builtin[key] = o;
             return o;
         }
-
-        public static T Load<T>(string path) where T : Object
-        {
-            return null;
-        }
-
-        public static Object Load(string path)
-        {
-            return null;
-        }
-
-        public static Object Load(string path, Type systemTypeInstance)
-        {
-            return null;
-        }
     }
 }

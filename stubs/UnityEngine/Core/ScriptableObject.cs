@@ -24,26 +24,5 @@ namespace UnityEngine
             EngineLoop.AwakeScriptableObject(so);
             return so;
         }
-
-        public static ScriptableObject CreateInstance(string className)
-        {
-            foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
-            {
-                Type t;
-                try
-                {
-                    t = asm.GetType(className, false);
-                }
-                catch (Exception)
-                {
-                    continue;
-                }
-                if (t != null)
-                {
-                    return CreateInstance(t);
-                }
-            }
-            return null;
-        }
     }
 }

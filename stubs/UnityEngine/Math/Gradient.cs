@@ -4,11 +4,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum GradientMode
-    {
-        Blend = 0,
-        Fixed = 1
-    }
 
     [Serializable]
     public partial struct GradientColorKey
@@ -41,8 +36,6 @@ namespace UnityEngine
     {
         private GradientColorKey[] m_colorKeys = new GradientColorKey[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
         private GradientAlphaKey[] m_alphaKeys = new GradientAlphaKey[] { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
-
-        public GradientMode mode = GradientMode.Blend;
 
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
         {
@@ -80,14 +73,6 @@ namespace UnityEngine
             inTangent = 0f;
             outTangent = 0f;
         }
-
-        public Keyframe(float time, float value, float inTangent, float outTangent)
-        {
-            this.time = time;
-            this.value = value;
-            this.inTangent = inTangent;
-            this.outTangent = outTangent;
-        }
     }
 
     [Serializable]
@@ -102,28 +87,6 @@ namespace UnityEngine
                 m_keys.AddRange(keys);
                 m_keys.Sort((a, b) => a.time.CompareTo(b.time));
             }
-        }
-
-        public Keyframe[] keys
-        {
-            get { return m_keys.ToArray(); }
-            set
-            {
-                m_keys.Clear();
-                if (value != null)
-                {
-                    m_keys.AddRange(value);
-                    m_keys.Sort((a, b) => a.time.CompareTo(b.time));
-                }
-            }
-        }
-
-        public int length { get { return m_keys.Count; } }
-
-        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            float slope = timeEnd != timeStart ? (valueEnd - valueStart) / (timeEnd - timeStart) : 0f;
-            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, slope), new Keyframe(timeEnd, valueEnd, slope, 0f));
         }
     }
 }

@@ -8,8 +8,7 @@ namespace UnityEngine
     public enum ParticleSystemSimulationSpace
     {
         Local = 0,
-        World = 1,
-        Custom = 2
+        World = 1
     }
 
     public enum ParticleSystemShapeType
@@ -18,9 +17,7 @@ namespace UnityEngine
         Hemisphere = 2,
         Cone = 4,
         Box = 5,
-        Mesh = 6,
-        Circle = 10,
-        Edge = 12
+        Circle = 10
     }
 
     public enum ParticleSystemStopBehavior
@@ -32,26 +29,19 @@ namespace UnityEngine
     public enum ParticleSystemRenderMode
     {
         Billboard = 0,
-        Stretch = 1,
-        HorizontalBillboard = 2,
-        VerticalBillboard = 3,
-        Mesh = 4,
-        None = 5
+        Stretch = 1
     }
 
     public enum ParticleSystemSortMode
     {
         None = 0,
-        Distance = 1,
-        OldestInFront = 2,
-        YoungestInFront = 3
+        Distance = 1
     }
 
     public enum ParticleSystemCurveMode
     {
         Constant = 0,
         Curve = 1,
-        TwoCurves = 2,
         TwoConstants = 3
     }
 
@@ -59,9 +49,7 @@ namespace UnityEngine
     {
         Color = 0,
         Gradient = 1,
-        TwoColors = 2,
-        TwoGradients = 3,
-        RandomColor = 4
+        TwoColors = 2
     }
 
     public partial class ParticleSystem : Component
@@ -83,7 +71,6 @@ namespace UnityEngine
         internal ParticleSystemSimulationSpace m_simulationSpace = ParticleSystemSimulationSpace.Local;
 
         // Emission module.
-        internal bool m_emissionEnabled = true;
         internal MinMaxCurve m_rateOverTime = new MinMaxCurve(10f);
         internal Burst[] m_bursts = new Burst[0];
 
@@ -154,10 +141,6 @@ namespace UnityEngine
         {
         }
 
-        public void Emit(int count)
-        {
-        }
-
         public partial struct Burst
         {
             public float time;
@@ -167,24 +150,6 @@ namespace UnityEngine
             public float probability;
 
             public Burst(float time, short count)
-            {
-                this.time = time;
-                this.count = new MinMaxCurve(count);
-                cycleCount = 1;
-                repeatInterval = 0.01f;
-                probability = 1f;
-            }
-
-            public Burst(float time, short minCount, short maxCount)
-            {
-                this.time = time;
-                count = new MinMaxCurve(minCount, maxCount);
-                cycleCount = 1;
-                repeatInterval = 0.01f;
-                probability = 1f;
-            }
-
-            public Burst(float time, float count)
             {
                 this.time = time;
                 this.count = new MinMaxCurve(count);
@@ -280,11 +245,6 @@ namespace UnityEngine
             {
                 return new MinMaxGradient(color);
             }
-
-            public static implicit operator MinMaxGradient(Gradient gradient)
-            {
-                return new MinMaxGradient(gradient);
-            }
         }
 
         public partial struct MainModule
@@ -319,7 +279,6 @@ namespace UnityEngine
                 m_ps = ps;
             }
 
-            public bool enabled { get { return m_ps.m_emissionEnabled; } set { m_ps.m_emissionEnabled = value; } }
             public MinMaxCurve rateOverTime { get { return m_ps.m_rateOverTime; } set { m_ps.m_rateOverTime = value; } }
 
             public void SetBursts(Burst[] bursts)
@@ -408,6 +367,5 @@ namespace UnityEngine
         public ParticleSystemSortMode sortMode { get; set; } = ParticleSystemSortMode.None;
         public float velocityScale { get; set; }
         public float lengthScale { get; set; } = 2f;
-        public Mesh mesh { get; set; }
     }
 }

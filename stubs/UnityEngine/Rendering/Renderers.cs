@@ -8,29 +8,12 @@ namespace UnityEngine
     public enum LightType
     {
         Spot = 0,
-        Directional = 1,
-        Point = 2,
-        Area = 3
+        Point = 2
     }
 
     public enum LightShadows
     {
-        None = 0,
-        Hard = 1,
-        Soft = 2
-    }
-
-    public enum LightRenderMode
-    {
-        Auto = 0,
-        ForcePixel = 1,
-        ForceVertex = 2
-    }
-
-    public enum LineAlignment
-    {
-        View = 0,
-        TransformZ = 1
+        None = 0
     }
 
     public partial class Renderer : Component
@@ -41,12 +24,6 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public int sortingOrder { get; set; }
-
-        public Bounds bounds
-        {
-            get { return new Bounds(transform != null ? transform.position : Vector3.zero, Vector3.zero); }
-        }
 
         public Material sharedMaterial
         {
@@ -229,7 +206,6 @@ namespace UnityEngine
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
         public LightShadows shadows { get; set; } = LightShadows.None;
-        public LightRenderMode renderMode { get; set; } = LightRenderMode.Auto;
     }
 
     public partial class LineRenderer : Renderer
@@ -264,15 +240,10 @@ namespace UnityEngine
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public Gradient colorGradient { get; set; } = new Gradient();
-        public LineAlignment alignment { get; set; }
     }
 
     public partial class TrailRenderer : Renderer
     {
-        public float time { get; set; } = 5f;
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
-        public bool emitting { get; set; } = true;
 
         public void Clear()
         {
@@ -285,39 +256,25 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode
     {
         Off = 0,
-        On = 1,
-        TwoSided = 2,
-        ShadowsOnly = 3
+        On = 1
     }
 
     public enum BlendMode
     {
         Zero = 0,
         One = 1,
-        DstColor = 2,
-        SrcColor = 3,
-        OneMinusDstColor = 4,
         SrcAlpha = 5,
-        OneMinusSrcColor = 6,
-        DstAlpha = 7,
-        OneMinusDstAlpha = 8,
-        SrcAlphaSaturate = 9,
         OneMinusSrcAlpha = 10
     }
 
     public enum CullMode
     {
-        Off = 0,
-        Front = 1,
-        Back = 2
+        Off = 0
     }
 
     public enum GraphicsDeviceType
     {
         OpenGL2 = 0,
-        Direct3D11 = 2,
-        Null = 4,
-        OpenGLCore = 17,
-        Vulkan = 21
+        Null = 4
     }
 }

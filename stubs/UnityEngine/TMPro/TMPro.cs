@@ -7,34 +7,22 @@ namespace TMPro
     public enum TextAlignmentOptions
     {
         TopLeft = 257,
-        Top = 258,
         TopRight = 260,
         Left = 513,
         Center = 514,
         Right = 516,
-        BottomLeft = 1025,
-        Bottom = 1026,
         BottomRight = 1028
     }
 
     public enum TextOverflowModes
     {
-        Overflow = 0,
-        Ellipsis = 1,
-        Masking = 2,
-        Truncate = 3
+        Overflow = 0
     }
 
     public enum TextWrappingModes
     {
         NoWrap = 0,
-        Normal = 1,
-        PreserveWhitespace = 2,
-        PreserveWhitespaceNoWrap = 3
-    }
-
-    public partial class TMP_FontAsset : ScriptableObject
-    {
+        Normal = 1
     }
 
     public partial class TMP_Text : MaskableGraphic
@@ -46,7 +34,6 @@ namespace TMPro
         public TextOverflowModes overflowMode { get; set; } = TextOverflowModes.Overflow;
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
         public bool richText { get; set; } = true;
-        public TMP_FontAsset font { get; set; }
     }
 
     public partial class TextMeshProUGUI : TMP_Text

@@ -10,14 +10,6 @@ namespace UnityEngine
             Vertical = 1
         }
 
-        public enum Edge
-        {
-            Left = 0,
-            Right = 1,
-            Top = 2,
-            Bottom = 3
-        }
-
         internal Vector2 m_anchorMin = new Vector2(0.5f, 0.5f);
         internal Vector2 m_anchorMax = new Vector2(0.5f, 0.5f);
         internal Vector2 m_pivot = new Vector2(0.5f, 0.5f);

@@ -21,14 +21,12 @@ namespace UnityEngine.UI
         public enum ScaleMode
         {
             ConstantPixelSize = 0,
-            ScaleWithScreenSize = 1,
-            ConstantPhysicalSize = 2
+            ScaleWithScreenSize = 1
         }
 
         public enum ScreenMatchMode
         {
             MatchWidthOrHeight = 0,
-            Expand = 1,
             Shrink = 2
         }
 
@@ -45,16 +43,10 @@ namespace UnityEngine.UI
     {
         public virtual Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
-        public virtual Material material { get; set; }
 
         public RectTransform rectTransform
         {
             get { return transform as RectTransform; }
-        }
-
-        public Canvas canvas
-        {
-            get { return GetComponentInParent<Canvas>(); }
         }
     }
 
@@ -79,17 +71,9 @@ namespace UnityEngine.UI
 
     public partial class Image : MaskableGraphic
     {
-        public enum Type
-        {
-            Simple = 0,
-            Sliced = 1,
-            Tiled = 2,
-            Filled = 3
-        }
 
         public Sprite sprite { get; set; }
         public bool preserveAspect { get; set; }
-        public Type type { get; set; } = Type.Simple;
     }
 
     public partial class Selectable : UIBehaviour
@@ -97,9 +81,7 @@ namespace UnityEngine.UI
         public enum Transition
         {
             None = 0,
-            ColorTint = 1,
-            SpriteSwap = 2,
-            Animation = 3
+            ColorTint = 1
         }
 
         public bool interactable { get; set; } = true;

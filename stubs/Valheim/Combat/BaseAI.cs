@@ -16,11 +16,6 @@ public partial class BaseAI : MonoBehaviour
     protected bool m_patrol;
     protected Vector3 m_spawnPoint = Vector3.zero;
 
-    public static List<BaseAI> Instances
-    {
-        get { return m_instances; }
-    }
-
     protected virtual void Awake()
     {
         m_instances.Add(this);

@@ -533,11 +533,6 @@ public partial class Character : MonoBehaviour, IDestructible
         return 0f;
     }
 
-    public DestructibleType GetDestructibleType()
-    {
-        return DestructibleType.Character;
-    }
-
     public void Damage(HitData hit)
     {
         if (hit == null)
@@ -738,5 +733,4 @@ public partial class Character : MonoBehaviour, IDestructible
 
 public partial class WeakSpot : MonoBehaviour
 {
-    public HitData.DamageModifiers m_damageModifiers;
 }

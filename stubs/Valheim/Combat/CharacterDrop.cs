@@ -13,7 +13,6 @@ public partial class CharacterDrop : MonoBehaviour
         public int m_amountMax = 1;
         public float m_chance = 1f;
         public bool m_levelMultiplier = true;
-        public bool m_dontScale;
     }
 
     public Vector3 m_spawnOffset = Vector3.zero;
@@ -111,13 +110,6 @@ public partial class DropTable
     public int m_dropMax = 1;
     public float m_dropChance = 1f;
     public bool m_oneOfEach;
-
-    public DropTable Clone()
-    {
-        DropTable copy = (DropTable)MemberwiseClone();
-        copy.m_drops = new List<DropData>(m_drops);
-        return copy;
-    }
 
     public List<GameObject> GetDropList()
     {

@@ -1,4 +1,4 @@
-// Stand-ins for the game's character helpers: CharacterAnimEvent, ZSyncAnimation, VisEquipment, EnemyHud, DamageText, CreatureSpawner and Smoke: plain, only what src/ calls.
+// Stand-ins for the game's character helpers: CharacterAnimEvent, ZSyncAnimation, VisEquipment, EnemyHud, DamageText and CreatureSpawner: plain, only what src/ calls.
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
@@ -52,7 +52,6 @@ public partial class CharacterAnimEvent : MonoBehaviour
 public partial class ZSyncAnimation : MonoBehaviour
 {
     private readonly Dictionary<string, bool> m_bools = new Dictionary<string, bool>();
-    private readonly Dictionary<string, float> m_floats = new Dictionary<string, float>();
     private readonly List<string> m_triggers = new List<string>();
     private Animator m_animator;
 
@@ -73,17 +72,6 @@ public partial class ZSyncAnimation : MonoBehaviour
     public void SetBool(string name, bool value)
     {
         m_bools[name] = value;
-    }
-
-    public bool GetBool(string name)
-    {
-        bool value;
-        return m_bools.TryGetValue(name, out value) && value;
-    }
-
-    public void SetFloat(string name, float value)
-    {
-        m_floats[name] = value;
     }
 }
 
@@ -186,9 +174,7 @@ public partial class DamageText : MonoBehaviour
         Weak,
         Immune,
         Heal,
-        TooHard,
-        Blocked,
-        Bonus
+        Bonus = 7
     }
 
     public static DamageText instance;
@@ -236,7 +222,3 @@ public partial class CreatureSpawner : MonoBehaviour
     public float m_respawnTimeMinuts = 20f;
 }
 
-public partial class Smoke : MonoBehaviour
-{
-    public float m_ttl = 10f;
-}

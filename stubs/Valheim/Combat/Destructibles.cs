@@ -1,4 +1,4 @@
-// Stand-ins for the game's breakable things: IDestructible, DestructibleType, Destructible, DropOnDestroyed, WearNTear, TreeBase, TreeLog, MineRock, MineRock5, Trap and Pickable: plain, only what src/ calls.
+// Stand-ins for the game's breakable things: IDestructible, DestructibleType, Destructible, DropOnDestroyed, WearNTear, TreeBase, TreeLog, MineRock, MineRock5 and Pickable: plain, only what src/ calls.
 using System;
 using UnityEngine;
 
@@ -7,14 +7,11 @@ public enum DestructibleType
 {
     None = 0,
     Default = 1,
-    Tree = 2,
-    Character = 4,
-    Everything = 7
+    Tree = 2
 }
 
 public partial interface IDestructible
 {
-    DestructibleType GetDestructibleType();
 
     void Damage(HitData hit);
 }
@@ -160,20 +157,6 @@ public partial class WearNTear : MonoBehaviour, IDestructible
 
     protected float m_currentHealth = -1f;
 
-    public DestructibleType GetDestructibleType()
-    {
-        return DestructibleType.Default;
-    }
-
-    public float GetHealthPercentage()
-    {
-        if (m_currentHealth < 0f)
-        {
-            return 1f;
-        }
-        return m_health > 0f ? Mathf.Clamp01(m_currentHealth / m_health) : 0f;
-    }
-
     public void Damage(HitData hit)
     {
         if (m_currentHealth < 0f)
@@ -191,11 +174,6 @@ public partial class WearNTear : MonoBehaviour, IDestructible
         {
             Remove();
         }
-    }
-
-    public void Repair()
-    {
-        m_currentHealth = m_health;
     }
 
     public void Remove(bool blockDrop = false)
@@ -216,11 +194,6 @@ public partial class TreeBase : MonoBehaviour, IDestructible
     public GameObject m_logPrefab;
 
     protected float m_currentHealth = -1f;
-
-    public DestructibleType GetDestructibleType()
-    {
-        return DestructibleType.Tree;
-    }
 
     public void Damage(HitData hit)
     {
@@ -262,11 +235,6 @@ public partial class TreeLog : MonoBehaviour, IDestructible
 
     protected float m_currentHealth = -1f;
 
-    public DestructibleType GetDestructibleType()
-    {
-        return DestructibleType.Tree;
-    }
-
     public void Damage(HitData hit)
     {
         StaticDamage.Hit(this, hit, ref m_currentHealth, m_health, m_damages, m_minToolTier, m_hitEffect, m_destroyedEffect, m_dropWhenDestroyed);
@@ -283,11 +251,6 @@ public partial class MineRock : MonoBehaviour, IDestructible
     public DropTable m_dropItems = new DropTable();
 
     protected float m_currentHealth = -1f;
-
-    public DestructibleType GetDestructibleType()
-    {
-        return DestructibleType.Default;
-    }
 
     public void Damage(HitData hit)
     {
@@ -306,19 +269,10 @@ public partial class MineRock5 : MonoBehaviour, IDestructible
 
     protected float m_currentHealth = -1f;
 
-    public DestructibleType GetDestructibleType()
-    {
-        return DestructibleType.Default;
-    }
-
     public void Damage(HitData hit)
     {
         StaticDamage.Hit(this, hit, ref m_currentHealth, m_health, m_damageModifiers, m_minToolTier, m_hitEffect, m_destroyedEffect, m_dropItems);
     }
-}
-
-public partial class Trap : MonoBehaviour
-{
 }
 
 public partial class Pickable : MonoBehaviour

@@ -17,9 +17,7 @@ public partial class HitData
         Frost = 64,
         Lightning = 128,
         Poison = 256,
-        Spirit = 512,
-        Physical = 31,
-        Elemental = 224
+        Spirit = 512
     }
 
     public enum DamageModifier
@@ -40,25 +38,10 @@ public partial class HitData
         Undefined,
         EnemyHit,
         PlayerHit,
-        Fall,
-        Drowning,
-        Burning,
+        Burning = 5,
         Freezing,
         Poisoned,
-        Water,
-        Smoke,
-        EdgeOfWorld,
-        Impact,
-        Cart,
-        Tree,
-        Self,
-        Structural,
-        Turret,
-        Boat,
-        Stalagtite,
-        Catapult,
-        CinderFire,
-        AshlandsOcean
+        Water
     }
 
     [Serializable]
@@ -329,11 +312,6 @@ public partial class HitData
     {
     }
 
-    public HitData(float damage)
-    {
-        m_damage.m_damage = damage;
-    }
-
     public HitData Clone()
     {
         HitData copy = (HitData)MemberwiseClone();
@@ -344,11 +322,6 @@ public partial class HitData
     public float GetTotalDamage()
     {
         return m_damage.GetTotalDamage();
-    }
-
-    public float GetTotalPhysicalDamage()
-    {
-        return m_damage.GetTotalPhysicalDamage();
     }
 
     public void ApplyArmor(float ac)

@@ -7,7 +7,6 @@ public partial class Humanoid : Character
     public ItemDrop.ItemData m_unarmedWeapon;
     public EffectList m_consumeItemEffects = new EffectList();
     public EffectList m_perfectBlockEffect = new EffectList();
-    public GameObject[] m_defaultItems = new GameObject[0];
 
     protected Inventory m_inventory;
     protected VisEquipment m_visEquipment;

@@ -38,7 +38,6 @@ public partial class Player : Humanoid
         public float m_time;
         public float m_duration;
         public string m_animation = "";
-        public EffectList m_startEffect;
     }
 
     public static Player m_localPlayer;

@@ -6,8 +6,6 @@ using UnityEngine;
 public partial interface IProjectile
 {
     void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo);
-
-    string GetTooltipString(int itemQuality);
 }
 
 public partial class Projectile : MonoBehaviour, IProjectile
@@ -80,11 +78,6 @@ public partial class Projectile : MonoBehaviour, IProjectile
         {
             transform.rotation = Quaternion.LookRotation(velocity);
         }
-    }
-
-    public string GetTooltipString(int itemQuality)
-    {
-        return "";
     }
 
     protected virtual void FixedUpdate()
@@ -284,11 +277,6 @@ public partial class Aoe : MonoBehaviour, IProjectile
         }
     }
 
-    public string GetTooltipString(int itemQuality)
-    {
-        return "";
-    }
-
     protected virtual void FixedUpdate()
     {
         float dt = Time.fixedDeltaTime > 0f ? Time.fixedDeltaTime : Time.deltaTime;
@@ -367,7 +355,6 @@ public partial class SpawnAbility : MonoBehaviour, IProjectile
     public int m_maxSpawned = 3;
     public float m_spawnRadius = 3f;
     public float m_projectileVelocity = 10f;
-    public float m_projectileAccuracy = 10f;
     public EffectList m_spawnEffects = new EffectList();
 
     protected Character m_owner;
@@ -384,11 +371,6 @@ public partial class SpawnAbility : MonoBehaviour, IProjectile
         m_weapon = item;
         m_ammo = ammo;
         Spawn();
-    }
-
-    public string GetTooltipString(int itemQuality)
-    {
-        return "";
     }
 
     private void Spawn()

@@ -140,11 +140,6 @@ public partial class SEMan
         return GetStatusEffect(nameHash) != null;
     }
 
-    public bool HaveStatusEffect(string name)
-    {
-        return HaveStatusEffect(name.GetStableHashCode());
-    }
-
     public StatusEffect GetStatusEffect(int nameHash)
     {
         if (nameHash == 0)
@@ -290,14 +285,6 @@ public partial class SEMan
         foreach (StatusEffect se in m_statusEffects)
         {
             se.ModifySneakStaminaUsage(baseStaminaUse, ref staminaUse);
-        }
-    }
-
-    public void ModifySwimStaminaUsage(float baseStaminaUse, ref float staminaUse)
-    {
-        foreach (StatusEffect se in m_statusEffects)
-        {
-            se.ModifySwimStaminaUsage(baseStaminaUse, ref staminaUse);
         }
     }
 

@@ -25,12 +25,7 @@ public partial class Skills : MonoBehaviour
         Jump = 100,
         Sneak = 101,
         Run = 102,
-        Swim = 103,
-        Fishing = 104,
-        Cooking = 105,
-        Farming = 106,
         Crafting = 107,
-        Ride = 110,
         All = 999
     }
 

@@ -4,14 +4,6 @@ using UnityEngine;
 
 public partial class StatusEffect : ScriptableObject
 {
-    [Flags]
-    public enum StatusAttribute
-    {
-        None = 0,
-        ColdResistance = 1,
-        DoubleImpactDamage = 2,
-        SailingPower = 4
-    }
 
     public string m_name = "";
     public string m_category = "";
