@@ -444,7 +444,7 @@ namespace PathOfTheFallen.Tests
             Assert.Equal(30f, p.GetFoods()[0].m_health, 2);
             Assert.Equal(fed, p.GetMaxHealth(), 2);
 
-            // Treasure Instinct (b1): a swing drains 0.65 of the usual 1; a hit wears the armour by 65% of its damage.
+            // Treasure Instinct (b1): a swing or a block drains 0.65 of the usual 1; a hit wears the armour by 65% of its damage.
             ItemDrop.ItemData sword = host.Give("SwordIron");
             ItemDrop.ItemData chest = host.Give("ArmorMageChest");
             p.EquipItem(sword);
@@ -455,6 +455,13 @@ namespace PathOfTheFallen.Tests
             float health = p.GetHealth();
             EnemyHit(p, greydwarf, 20f);
             Assert.Equal(100f - (health - p.GetHealth()) * 0.65f, chest.m_durability, 3);
+            ItemDrop.ItemData shield = host.Give("ShieldWood");
+            p.EquipItem(shield);
+            Input.SetKey(KeyCode.Mouse1, true);
+            GameHost.RunFrames(20);
+            EnemyHit(p, greydwarf, 0f, 10f);
+            Input.SetKey(KeyCode.Mouse1, false);
+            Assert.Equal(99.35f, shield.m_durability, 3);
 
             // Talent Awakening (a3): death takes an eighth of each skill, not a quarter.
             p.RaiseSkill(Skills.SkillType.Swords, 1000f);

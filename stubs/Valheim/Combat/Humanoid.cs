@@ -326,6 +326,10 @@ public partial class Humanoid : Character
         m_seman.ModifyBlockStaminaUsage(stamina, ref stamina);
         UseStamina(stamina);
         hit.ApplyModifier((total - blocked) / total);
+        if (blocker.m_shared.m_useDurability && IsPlayer())
+        {
+            blocker.m_durability -= blocker.m_shared.m_useDurabilityDrain;
+        }
         RaiseSkill(Skills.SkillType.Blocking, timedBlock ? 2f : 1f);
         if (timedBlock)
         {
