@@ -89,6 +89,15 @@ namespace PathOfTheFallen.Tests
             return station;
         }
 
+        /// <summary>Presses a mouse button, lets it go, and gives what it fired time to land.</summary>
+        public static void Click(KeyCode button, int holdFrames = 1)
+        {
+            Input.SetKey(button, true);
+            GameHost.RunFrames(holdFrames);
+            Input.SetKey(button, false);
+            GameHost.RunFrames(30);
+        }
+
         /// <summary>Destroys the plugin as quitting the game does, so its OnDestroy runs.</summary>
         public void Stop()
         {

@@ -50,15 +50,6 @@ namespace PathOfTheFallen.Tests
             GameHost.RunFrames(1);
         }
 
-        /// <summary>Presses a mouse button, lets it go, and gives what it fired time to land.</summary>
-        private static void Click(KeyCode button, int holdFrames = 1)
-        {
-            Input.SetKey(button, true);
-            GameHost.RunFrames(holdFrames);
-            Input.SetKey(button, false);
-            GameHost.RunFrames(30);
-        }
-
         private static T TreeField<T>(string name)
         {
             return (T)typeof(RPClassTreeUI).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
@@ -375,10 +366,10 @@ namespace PathOfTheFallen.Tests
             troll.transform.rotation = Quaternion.LookRotation(Vector3.back);
 
             float health = troll.GetHealth();
-            Click(KeyCode.Mouse0);
+            PluginHost.Click(KeyCode.Mouse0);
             float stab = health - troll.GetHealth();
             health = troll.GetHealth();
-            Click(KeyCode.Mouse2);
+            PluginHost.Click(KeyCode.Mouse2);
 
             Assert.True(stab > 0f);
             Assert.Equal(stab * 1.35f, health - troll.GetHealth(), 2);
@@ -395,7 +386,7 @@ namespace PathOfTheFallen.Tests
             host.Give("ArrowWood", 10);
             Character troll = PluginHost.Spawn("Troll", p.transform.position + Vector3.forward * 12f).GetComponent<Character>();
 
-            Click(KeyCode.Mouse0, 60);
+            PluginHost.Click(KeyCode.Mouse0, 60);
 
             Assert.Equal(9, host.Count("ArrowWood"));
             // Bow and arrow 22 + 22, the Hunter's ranged +20%, at 12 m a quarter of a1's +25%.
@@ -419,7 +410,7 @@ namespace PathOfTheFallen.Tests
             for (int i = 0; i < 2; i++)
             {
                 float eitr = p.GetEitr(), health = troll.GetHealth();
-                Click(KeyCode.Mouse0);
+                PluginHost.Click(KeyCode.Mouse0);
                 casts[i] = (eitr - p.GetEitr(), health - troll.GetHealth());
             }
 

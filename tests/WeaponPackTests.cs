@@ -45,17 +45,14 @@ namespace PathOfTheFallen.Tests
             Assert.Equal(0, player.GetInventory().CountItems("$item_guck"));
         }
 
-        /// <summary>Equips a staff of the given quality on a player with eitr to spare and casts it with the attack button, giving the cast time to land.</summary>
+        /// <summary>Equips a staff of the given quality on a player with eitr to spare and casts it with the attack button.</summary>
         private static void Cast(PluginHost host, string staff, int quality)
         {
             Player player = host.Player;
             player.SetMaxEitr(100f);
             player.AddEitr(100f);
             Assert.True(player.EquipItem(host.Give(staff, quality: quality)));
-            Input.SetKey(KeyCode.Mouse0, true);
-            GameHost.RunFrames(1);
-            Input.SetKey(KeyCode.Mouse0, false);
-            GameHost.RunFrames(5);
+            PluginHost.Click(KeyCode.Mouse0);
         }
 
         [Fact]
