@@ -1,7 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using Jotunn.Configs;
 using TorreZa;
 using UnityEngine;
 using Xunit;
@@ -130,17 +128,20 @@ namespace PathOfTheFallen.Tests
         [Fact]
         public void RecipeString_SkipsEntriesWithOneField_DropsEntriesWithNoAmounts_AndKeepsPerLevelOnlyEntries()
         {
-            // The strings are read once per process at registration; the rule is checked on the
-            // parser the registration calls.
-            using var host = new PluginHost();
-            var config = new ItemConfig();
-            MethodInfo parse = typeof(QuabenixEitrArmorPlugin).GetMethod("ParseAndAddRequirements", BindingFlags.NonPublic | BindingFlags.Static);
+            // The strings are read once per start of the game, when the armour is registered, so
+            // the config is read by a new start of the game.
+            string[] hood = FreshStart.Run(typeof(EitrArmorTests), nameof(RegisteredHoodRecipe),
+                "[04. Eitr Armor - 1. Black Forest Set]\nHoodRecipe = Iron:2:1 ,Wood,Stone:0:0, Crystal:0:1,Resin:x:3,,Flint:3\n");
 
-            parse.Invoke(null, new object[] { config, " Iron:2:1 ,Wood,Stone:0:0,Crystal:0:1,Resin:x:3,,Flint:3" });
+            Assert.Equal(new[] { "Iron:2:1", "Crystal:0:1", "Resin:0:3", "Flint:3:0" }, hood);
+        }
 
-            Assert.Equal(
-                new[] { "Iron:2:1", "Crystal:0:1", "Resin:0:3", "Flint:3:0" },
-                config.Requirements.Select(r => r.Item + ":" + r.Amount + ":" + r.AmountPerLevel).ToArray());
+        /// <summary>Starts the game with the config; returns the registered Black Forest hood recipe.</summary>
+        public static string[] RegisteredHoodRecipe(string config)
+        {
+            using var host = new PluginHost(config);
+            Recipe recipe = ObjectDB.instance.m_recipes.Single(r => r.m_item.name == QuabenixEitrArmorPlugin.BFHoodPrefab);
+            return recipe.m_resources.Select(r => r.m_resItem.name + ":" + r.m_amount + ":" + r.m_amountPerLevel).ToArray();
         }
     }
 }

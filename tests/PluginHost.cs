@@ -2,6 +2,7 @@
 // with what it prints kept for the test to read.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using BepInEx;
@@ -116,6 +117,36 @@ namespace PathOfTheFallen.Tests
             Stop();
             EngineLoop.Reset();
             System.Console.SetOut(m_stdout);
+            Directory.SetCurrentDirectory(Path.GetTempPath());
+            Directory.Delete(Folder, true);
+        }
+    }
+
+    /// <summary>
+    /// A new start of the game: a new process that runs a public static method of a test class,
+    /// so what the plugin keeps for the life of a process starts over.
+    /// </summary>
+    internal static class FreshStart
+    {
+        /// <summary>Runs the method with the argument in a new process; returns the lines it returned.</summary>
+        public static string[] Run(Type type, string method, string argument)
+        {
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+            foreach (string arg in new[] { type.Assembly.Location, type.FullName, method, argument })
+            {
+                start.ArgumentList.Add(arg);
+            }
+            using Process process = Process.Start(start);
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            Assert.Equal(0, process.ExitCode);
+            return output.Split('\n', StringSplitOptions.RemoveEmptyEntries);
+        }
+
+        public static void Main(string[] args)
+        {
+            var lines = (string[])typeof(FreshStart).Assembly.GetType(args[0]).GetMethod(args[1]).Invoke(null, new object[] { args[2] });
+            System.Console.Write(string.Join("\n", lines));
         }
     }
 }

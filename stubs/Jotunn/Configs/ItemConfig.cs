@@ -17,19 +17,6 @@ namespace Jotunn.Configs
 
         private readonly List<RequirementConfig> m_requirements = new List<RequirementConfig>();
 
-        public RequirementConfig[] Requirements
-        {
-            get { return m_requirements.ToArray(); }
-            set
-            {
-                m_requirements.Clear();
-                if (value != null)
-                {
-                    m_requirements.AddRange(value);
-                }
-            }
-        }
-
         public void AddRequirement(RequirementConfig requirement)
         {
             if (requirement != null)
