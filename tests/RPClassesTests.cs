@@ -428,12 +428,15 @@ namespace PathOfTheFallen.Tests
             Choose(RPClassType.Beggar);
             Learn("root", "a1", "a2", "a3", "b1");
 
-            // Campfire Stew (a1): a meal keeps its full stats as it runs down.
+            // Campfire Stew (a1): a meal keeps its full stats as it runs down...
             Assert.True(p.ConsumeItem(p.GetInventory(), host.Give("CookedMeat")));
             float fed = p.GetMaxHealth();
             GameHost.RunFrames(100, 10f);
             Assert.Equal(30f, p.GetFoods()[0].m_health, 2);
             Assert.Equal(fed, p.GetMaxHealth(), 2);
+            // ...and a mead's effect, which keeps a second one off, runs a quarter shorter.
+            Assert.True(p.ConsumeItem(p.GetInventory(), host.Give("MeadHealthMinor")));
+            Assert.Equal(90f, p.GetSEMan().GetStatusEffect("Potion_health_minor".GetStableHashCode()).m_ttl, 2);
 
             // Treasure Instinct (b1): a swing or a block drains 0.65 of the usual 1; a hit wears the armour by 65% of its damage.
             ItemDrop.ItemData sword = host.Give("SwordIron");

@@ -423,6 +423,18 @@ public static partial class VanillaPrefabs
             se.m_icon = BlankIcon;
             s_statusEffectList.Add(se);
         }
+        // A mead: no food, an effect whose category takes no second mead of it while it runs.
+        StatusEffect potion = ScriptableObject.CreateInstance<StatusEffect>();
+        potion.name = "Potion_health_minor";
+        potion.m_name = "$item_meadhealthminor";
+        potion.m_category = "healthpotion";
+        potion.m_ttl = 120f;
+        potion.m_icon = BlankIcon;
+        s_statusEffectList.Add(potion);
+        AddItem("MeadHealthMinor", IT.Consumable, SK.None, "", 0f, "");
+        ItemDrop.ItemData.SharedData mead = s_itemPrefabs[s_itemPrefabs.Count - 1].GetComponent<ItemDrop>().m_itemData.m_shared;
+        mead.m_food = mead.m_foodStamina = mead.m_foodBurnTime = mead.m_foodRegen = 0f;
+        mead.m_consumeStatusEffect = potion;
     }
 
     private static GameObject NewTemplate(string name)
