@@ -423,7 +423,7 @@ public static partial class VanillaPrefabs
             se.m_icon = BlankIcon;
             s_statusEffectList.Add(se);
         }
-        // A mead: no food, an effect whose category takes no second mead of it while it runs.
+        // A mead: no food, one status effect of the healing potions.
         StatusEffect potion = ScriptableObject.CreateInstance<StatusEffect>();
         potion.name = "Potion_health_minor";
         potion.m_name = "$item_meadhealthminor";
