@@ -83,7 +83,7 @@ namespace PathOfTheFallen.Tests
             CraftingStation station = Spawn(prefab, Player.transform.position + Vector3.forward).GetComponent<CraftingStation>();
             for (int i = 0; i < extensions.Length; i++)
             {
-                Spawn(extensions[i], station.transform.position + Vector3.right * (i + 1));
+                Spawn(extensions[i], station.transform.position + Vector3.right * (i + 1) * 0.5f);
             }
             GameHost.RunFrames(1);
             station.Interact(Player, false, false);

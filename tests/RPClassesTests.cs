@@ -50,6 +50,14 @@ namespace PathOfTheFallen.Tests
             GameHost.RunFrames(1);
         }
 
+        /// <summary>Presses jump with the block button held, as a player dodges.</summary>
+        private static void Dodge()
+        {
+            Input.SetKey(KeyCode.Mouse1, true);
+            Press(KeyCode.Space);
+            Input.SetKey(KeyCode.Mouse1, false);
+        }
+
         private static T TreeField<T>(string name)
         {
             return (T)typeof(RPClassTreeUI).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
@@ -316,24 +324,79 @@ namespace PathOfTheFallen.Tests
         }
 
         [Fact]
-        public void Hildir_SellsRebirthScroll_WhichReopensClassChoice_AndIsSpentOnTheNewClass()
+        public void Hildir_SellsRebirthScroll_StoreClosesAsThePlayerWalksAway_TheScrollReopensClassChoice_AndIsSpentOnTheNewClass()
         {
             using var host = new PluginHost();
             Player p = host.Player;
             Choose(RPClassType.Warrior);
-
-            Trader hildir = Object.Instantiate(ZNetScene.instance.GetPrefab("Hildir")).GetComponent<Trader>();
-            Trader.TradeItem scroll = hildir.GetAvailableItems().Single(t => t.m_prefab != null && t.m_prefab.name == RPPlayerClassManager.RebirthScrollPrefabName);
-            Assert.Equal(1000, scroll.m_price);
             Trader haldor = Object.Instantiate(ZNetScene.instance.GetPrefab("Haldor")).GetComponent<Trader>();
-            Assert.DoesNotContain(haldor.GetAvailableItems(), t => t.m_prefab == scroll.m_prefab);
+            Assert.DoesNotContain(haldor.GetAvailableItems(), t => t.m_prefab.name == RPPlayerClassManager.RebirthScrollPrefabName);
 
-            ItemDrop.ItemData item = p.GetInventory().AddItem(RPPlayerClassManager.RebirthScrollPrefabName, 1, 1, 0, 0, "");
+            Trader hildir = PluginHost.Spawn("Hildir", p.transform.position + Vector3.forward * 2f).GetComponent<Trader>();
+            hildir.Interact(p, false, false);
+            StoreGui store = StoreGui.instance;
+            int scroll = store.GetItems().FindIndex(t => t.m_prefab.name == RPPlayerClassManager.RebirthScrollPrefabName);
+            Assert.Equal(1000, store.GetItems()[scroll].m_price);
+            store.SelectItem(scroll, false);
+            host.Give("Coins", 900);
+            store.OnBuyItem();
+            Assert.Equal(0, host.Count(RPPlayerClassManager.RebirthScrollPrefabName));
+            host.Give("Coins", 300);
+            store.OnBuyItem();
+            Assert.Equal(1, host.Count(RPPlayerClassManager.RebirthScrollPrefabName));
+            Assert.Equal(200, host.Count("Coins"));
+
+            // The class keys wait while the store is shown; walking away closes it.
+            Press(KeyCode.K);
+            Assert.False(RPClassTreeUI.IsOpen);
+            Input.SetKey(KeyCode.S, true);
+            GameHost.RunFrames(60);
+            Input.SetKey(KeyCode.S, false);
+            Assert.False(StoreGui.IsVisible());
+            Press(KeyCode.K);
+            Assert.True(RPClassTreeUI.IsOpen);
+            Press(KeyCode.K);
+
+            ItemDrop.ItemData item = p.GetInventory().GetAllItems().Single(i => i.m_dropPrefab.name == RPPlayerClassManager.RebirthScrollPrefabName);
             Assert.False(p.ConsumeItem(p.GetInventory(), item));
             Assert.Equal(1, p.GetInventory().CountItems("$item_rp_rebirth_scroll"));
             Choose(RPClassType.Knight);
             Assert.Equal(RPClassType.Knight, RPPlayerClassManager.GetPlayerClass(p));
             Assert.Equal(0, p.GetInventory().CountItems("$item_rp_rebirth_scroll"));
+        }
+
+        [Fact]
+        public void ThiefPhantomDodge_BlockAndJumpNextToAnAlertedEnemy_GivesTheShadowStep_APlainJumpDoesNot()
+        {
+            using var host = new PluginHost(NoProgression);
+            Player p = host.Player;
+            Choose(RPClassType.Thief);
+            Learn("root", "a1", "a2");
+            PluginHost.Spawn("Greydwarf", p.transform.position + Vector3.forward * 3f);
+            GameHost.RunFrames(5);
+
+            Press(KeyCode.Space);
+            Assert.False(Has(p, "SE_RPShadowStep"));
+            GameHost.RunFrames(50);
+            Dodge();
+            Assert.True(Has(p, "SE_RPShadowStep"));
+        }
+
+        [Fact]
+        public void HunterSnare_ADodgeLeavesATrap_ThatRootsAndWoundsATrollSteppingIn()
+        {
+            using var host = new PluginHost(NoProgression);
+            Player p = host.Player;
+            Choose(RPClassType.Hunter);
+            Learn("root", "b1", "b2");
+            Character troll = PluginHost.Spawn("Troll", p.transform.position + Vector3.forward * 2f).GetComponent<Character>();
+
+            Dodge();
+            GameHost.RunFrames(20);
+
+            Assert.True(troll.GetHealth() < troll.GetMaxHealth());
+            Assert.True(troll.GetComponent<HunterEnemySlowComponent>().IsActive);
+            Assert.Equal(0f, troll.GetComponent<HunterEnemySlowComponent>().SpeedMultiplier);
         }
 
         [Fact]

@@ -184,15 +184,54 @@ namespace PathOfTheFallen.Tests
             Assert.Equal(100f - 20f * held, player.GetEitr(), 0);
         }
 
+        /// <summary>Selects a recipe on the open crafting screen, presses Craft and waits for the craft to end.</summary>
+        private static void Craft(string prefab)
+        {
+            InventoryGui.instance.SelectRecipe(RecipeFor(prefab));
+            InventoryGui.instance.OnCraftPressed();
+            GameHost.RunFrames(200);
+        }
+
         [Fact]
-        public void NecromancerSoup_EatenThroughConsumeItem_RaisesMaxEitrByItsEitrValue()
+        public void PlainsDualAxes_AreRefusedAtAForgeWithTwoExtensions_AndCraftedAtLevel4()
+        {
+            using var host = new PluginHost();
+            host.Give("BlackMetal", 30);
+            host.Give("FineWood", 10);
+            host.Give("LinenThread", 15);
+            host.Give("LoxPelt", 4);
+            CraftingStation forge = host.UseStation("forge", "forge_ext1", "forge_ext2");
+
+            Craft("AxeDualPlains");
+            Assert.Equal(0, host.Count("AxeDualPlains"));
+
+            PluginHost.Spawn("forge_ext3", forge.transform.position + Vector3.left);
+            forge.Interact(host.Player, false, false);
+            Craft("AxeDualPlains");
+            Assert.Equal(1, host.Count("AxeDualPlains"));
+            Assert.Equal(0, host.Count("BlackMetal"));
+        }
+
+        [Fact]
+        public void NecromancerSoup_CraftsAtACauldronWithOneExtension_NotWithout_AndEatenRaisesMaxEitrByItsEitrValue()
         {
             using var host = new PluginHost();
             Player player = host.Player;
             Assert.Equal(0f, player.GetMaxEitr());
+            host.Give("WitheredBone");
+            host.Give("Thistle");
+            host.Give("Entrails", 2);
+            host.Give("Ooze");
+            CraftingStation cauldron = host.UseStation("piece_cauldron");
 
-            Assert.True(player.ConsumeItem(player.GetInventory(), host.Give("FoodNecroSoup")));
+            Craft("FoodNecroSoup");
+            Assert.Equal(0, host.Count("FoodNecroSoup"));
+            PluginHost.Spawn("cauldron_ext1_spice", cauldron.transform.position + Vector3.right);
+            cauldron.Interact(player, false, false);
+            Craft("FoodNecroSoup");
+            Assert.Equal(3, host.Count("FoodNecroSoup"));
 
+            Assert.True(player.ConsumeItem(player.GetInventory(), player.GetInventory().GetAllItems().Single(i => i.m_dropPrefab.name == "FoodNecroSoup")));
             Assert.Equal(50f, player.GetMaxEitr(), 1);
         }
 

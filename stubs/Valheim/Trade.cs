@@ -65,12 +65,30 @@ public partial class StoreGui : MonoBehaviour
 {
     public static StoreGui instance;
 
+    public float m_hideDistance = 5f;
+
     private Trader m_trader;
     private List<Trader.TradeItem> m_itemList = new List<Trader.TradeItem>();
+    private Trader.TradeItem m_selectedItem;
 
     public virtual void Awake()
     {
         instance = this;
+    }
+
+    // As the game's: the store closes on Escape, or when the player walks away from the trader.
+    public virtual void Update()
+    {
+        if (m_trader == null)
+        {
+            return;
+        }
+        Player player = Player.m_localPlayer;
+        if (player == null || player.IsDead() || Input.GetKeyDown(KeyCode.Escape)
+            || Vector3.Distance(m_trader.transform.position, player.transform.position) > m_hideDistance)
+        {
+            Hide();
+        }
     }
 
     public static bool IsVisible()
@@ -82,6 +100,37 @@ public partial class StoreGui : MonoBehaviour
     {
         m_trader = trader;
         m_itemList = trader.GetAvailableItems();
+        m_selectedItem = m_itemList.Count > 0 ? m_itemList[0] : null;
+    }
+
+    public void Hide()
+    {
+        m_trader = null;
+        m_selectedItem = null;
+    }
+
+    // A click on the item's row in the list.
+    public void SelectItem(int index, bool center)
+    {
+        m_selectedItem = index >= 0 && index < m_itemList.Count ? m_itemList[index] : null;
+    }
+
+    // The Buy button: the selected item for its price in coins, refused with too few coins.
+    public void OnBuyItem()
+    {
+        Player player = Player.m_localPlayer;
+        if (m_trader == null || m_selectedItem == null || player == null)
+        {
+            return;
+        }
+        Inventory inventory = player.GetInventory();
+        string coins = ObjectDB.instance.GetItemPrefab("Coins").GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+        if (inventory.CountItems(coins) < m_selectedItem.m_price
+            || inventory.AddItem(m_selectedItem.m_prefab.name, m_selectedItem.m_stack, m_selectedItem.m_prefab.m_itemData.m_quality, 0, 0L, "") == null)
+        {
+            return;
+        }
+        inventory.RemoveItem(coins, m_selectedItem.m_price);
     }
 
     public List<Trader.TradeItem> GetItems()

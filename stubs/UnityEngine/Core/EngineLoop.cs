@@ -61,13 +61,12 @@ namespace UnityEngine
 
                 RunStarts();
 
+                // The fixed steps catch up with the frame's clock, so the two stay within one fixed step.
                 s_fixedAccumulator += Time.deltaTime;
-                int fixedSteps = 0;
                 float fixedDt = Time.fixedDeltaTime > 0f ? Time.fixedDeltaTime : 0.02f;
-                while (s_fixedAccumulator + 1e-6f >= fixedDt && fixedSteps < 16)
+                while (s_fixedAccumulator + 1e-6f >= fixedDt)
                 {
                     s_fixedAccumulator -= fixedDt;
-                    fixedSteps++;
                     Time.s_inFixedStep = true;
                     Time.s_fixedTime += fixedDt;
                     try
@@ -79,10 +78,6 @@ namespace UnityEngine
                         Time.s_inFixedStep = false;
                     }
                     RunCoroutines(s_waitFixed);
-                }
-                if (fixedSteps >= 16)
-                {
-                    s_fixedAccumulator = 0f;
                 }
 
                 RunMessage(m => m.Update);

@@ -85,6 +85,7 @@ public partial class Player : Humanoid
     protected bool m_pvp;
     protected bool m_inDodge;
     protected float m_dodgeTimer;
+    protected Vector3 m_dodgeDir;
     protected bool m_noPlacementCost;
     protected CraftingStation m_currentStation;
 
@@ -242,6 +243,11 @@ public partial class Player : Humanoid
 
     public override void CustomFixedUpdate(float dt)
     {
+        // The roll: about 3 m along the dodge direction over its half second.
+        if (m_inDodge)
+        {
+            AddRootMotion(m_dodgeDir * 6f);
+        }
         base.CustomFixedUpdate(dt);
         if (m_dead)
         {
@@ -509,12 +515,17 @@ public partial class Player : Humanoid
         }
         if (dodge)
         {
-            Dodge(movedir.sqrMagnitude > 0f ? movedir : transform.forward);
+            Dodge(m_moveDir.sqrMagnitude > 0f ? m_moveDir : -look);
         }
     }
 
+    // As the game's: a roll in the given direction, not while rolling or attacking.
     protected void Dodge(Vector3 dodgeDir)
     {
+        if (m_inDodge || InAttack())
+        {
+            return;
+        }
         float stamina = m_dodgeStaminaUsage;
         m_seman.ModifyDodgeStaminaUsage(m_dodgeStaminaUsage, ref stamina);
         if (!HaveStamina(stamina))
@@ -524,7 +535,7 @@ public partial class Player : Humanoid
         UseStamina(stamina);
         m_inDodge = true;
         m_dodgeTimer = 0.5f;
-        m_lookDir = dodgeDir;
+        m_dodgeDir = dodgeDir.normalized;
     }
 
     public override bool InDodge()
@@ -1127,7 +1138,10 @@ public partial class PlayerController : MonoBehaviour
         Vector3 movedir = Vector3.zero;
         movedir.z += (ZInput.GetButton("Forward") ? 1f : 0f) - (ZInput.GetButton("Backward") ? 1f : 0f);
         movedir.x += (ZInput.GetButton("Right") ? 1f : 0f) - (ZInput.GetButton("Left") ? 1f : 0f);
+        // As the game's: jump with the block button held dodges instead.
+        bool blockHold = ZInput.GetButton("Block");
+        bool jump = ZInput.GetButtonDown("Jump");
         m_character.SetControls(movedir.normalized, ZInput.GetButtonDown("Attack"), ZInput.GetButton("Attack"), ZInput.GetButtonDown("SecondaryAttack"), ZInput.GetButton("SecondaryAttack"),
-            ZInput.GetButtonDown("Block"), ZInput.GetButton("Block"), ZInput.GetButtonDown("Jump"), ZInput.GetButtonDown("Crouch"), ZInput.GetButton("Run"), false);
+            ZInput.GetButtonDown("Block"), blockHold, jump && !blockHold, ZInput.GetButtonDown("Crouch"), ZInput.GetButton("Run"), false, jump && blockHold);
     }
 }
