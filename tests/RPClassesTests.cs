@@ -337,7 +337,7 @@ namespace PathOfTheFallen.Tests
             StoreGui store = StoreGui.instance;
             int scroll = store.GetItems().FindIndex(t => t.m_prefab.name == RPPlayerClassManager.RebirthScrollPrefabName);
             Assert.Equal(1000, store.GetItems()[scroll].m_price);
-            store.SelectItem(scroll, false);
+            store.SelectItem(scroll);
             host.Give("Coins", 900);
             store.OnBuyItem();
             Assert.Equal(0, host.Count(RPPlayerClassManager.RebirthScrollPrefabName));

@@ -110,7 +110,7 @@ public partial class StoreGui : MonoBehaviour
     }
 
     // A click on the item's row in the list.
-    public void SelectItem(int index, bool center)
+    public void SelectItem(int index)
     {
         m_selectedItem = index >= 0 && index < m_itemList.Count ? m_itemList[index] : null;
     }
