@@ -11,25 +11,6 @@ namespace PathOfTheFallen.Tests
     // checked here are the defaults of the config.
     public class EitrArmorTests
     {
-        /// <summary>Selects the listed recipe for the prefab (for an upgrade, the listed item) and crafts it.</summary>
-        private static bool Craft(string prefab, ItemDrop.ItemData upgrade = null)
-        {
-            InventoryGui gui = InventoryGui.instance;
-            if (upgrade != null)
-            {
-                gui.OnTabUpgradePressed();
-            }
-            var pair = gui.GetAvailableRecipes().FirstOrDefault(p => p.Recipe.m_item.name == prefab && p.ItemData == upgrade);
-            if (pair == null)
-            {
-                return false;
-            }
-            gui.SelectRecipe(pair.Recipe, upgrade);
-            gui.OnCraftPressed();
-            GameHost.RunFrames(150);
-            return true;
-        }
-
         [Fact]
         public void ForgeCraft_BlackForestHood_TakesItsConfiguredRecipe_AndGivesTheBaseArmourHood()
         {
@@ -41,7 +22,7 @@ namespace PathOfTheFallen.Tests
             host.Give("Thistle", 10);
             host.UseStation("forge");
 
-            Assert.True(Craft(QuabenixEitrArmorPlugin.BFHoodPrefab));
+            Assert.True(PluginHost.Craft(QuabenixEitrArmorPlugin.BFHoodPrefab));
 
             ItemDrop.ItemData hood = player.GetInventory().GetAllItems().Single(i => i.m_dropPrefab != null && i.m_dropPrefab.name == QuabenixEitrArmorPlugin.BFHoodPrefab);
             Assert.Equal("$item_forestshaman_hood", hood.m_shared.m_name);
@@ -67,7 +48,7 @@ namespace PathOfTheFallen.Tests
             host.Give("Crystal", 10);
             host.UseStation("forge", "forge_ext1", "forge_ext2");
 
-            Assert.True(Craft(QuabenixEitrArmorPlugin.MTChestPrefab, robe));
+            Assert.True(PluginHost.Craft(QuabenixEitrArmorPlugin.MTChestPrefab, robe));
 
             ItemDrop.ItemData upgraded = player.GetInventory().GetAllItems().Single(i => i.m_dropPrefab != null && i.m_dropPrefab.name == QuabenixEitrArmorPlugin.MTChestPrefab);
             Assert.Equal(2, upgraded.m_quality);

@@ -90,6 +90,25 @@ namespace PathOfTheFallen.Tests
             return station;
         }
 
+        /// <summary>Selects the listed recipe for the prefab (for an upgrade, the listed item) and crafts it.</summary>
+        public static bool Craft(string prefab, ItemDrop.ItemData upgrade = null)
+        {
+            InventoryGui gui = InventoryGui.instance;
+            if (upgrade != null)
+            {
+                gui.OnTabUpgradePressed();
+            }
+            var pair = gui.GetAvailableRecipes().FirstOrDefault(p => p.Recipe.m_item.name == prefab && p.ItemData == upgrade);
+            if (pair == null)
+            {
+                return false;
+            }
+            gui.SelectRecipe(pair.Recipe, upgrade);
+            gui.OnCraftPressed();
+            GameHost.RunFrames(150);
+            return true;
+        }
+
         /// <summary>Presses a mouse button, lets it go, and gives what it fired time to land.</summary>
         public static void Click(KeyCode button, int holdFrames = 1)
         {

@@ -9,11 +9,6 @@ namespace PathOfTheFallen.Tests
         // The class choice screen that opens at the start takes the player's input while it is up.
         private const string NoClassChoice = "[00. Modules]\nEnableRPClasses = false\n";
 
-        private static Recipe RecipeFor(string prefab)
-        {
-            return ObjectDB.instance.m_recipes.Single(r => r != null && r.m_item != null && r.m_item.name == prefab);
-        }
-
         [Fact]
         public void SwampDualAxes_AreRegisteredWithTheirDamage_RefusedBelowForgeLevel2_AndCraftedThereFromTheirRecipe()
         {
@@ -25,18 +20,13 @@ namespace PathOfTheFallen.Tests
             host.Give("Guck", 6);
             CraftingStation forge = host.UseStation("forge");
 
-            InventoryGui gui = InventoryGui.instance;
-            gui.SelectRecipe(RecipeFor("AxeDualSwamp"));
-            gui.OnCraftPressed();
-            GameHost.RunFrames(200);
+            Assert.True(PluginHost.Craft("AxeDualSwamp"));
             Assert.Equal(0, host.Count("AxeDualSwamp"));
             Assert.Equal(25, host.Count("Iron"));
 
             PluginHost.Spawn("forge_ext1", forge.transform.position + Vector3.right);
             forge.Interact(player, false, false);
-            gui.SelectRecipe(RecipeFor("AxeDualSwamp"));
-            gui.OnCraftPressed();
-            GameHost.RunFrames(200);
+            Assert.True(PluginHost.Craft("AxeDualSwamp"));
 
             ItemDrop.ItemData axe = player.GetInventory().GetAllItems().Single(i => i.m_shared.m_name == "$item_axedual_swamp");
             Assert.Equal(65f, axe.m_shared.m_damages.m_slash);
@@ -184,14 +174,6 @@ namespace PathOfTheFallen.Tests
             Assert.Equal(100f - 20f * held, player.GetEitr(), 0);
         }
 
-        /// <summary>Selects a recipe on the open crafting screen, presses Craft and waits for the craft to end.</summary>
-        private static void Craft(string prefab)
-        {
-            InventoryGui.instance.SelectRecipe(RecipeFor(prefab));
-            InventoryGui.instance.OnCraftPressed();
-            GameHost.RunFrames(200);
-        }
-
         [Fact]
         public void PlainsDualAxes_AreRefusedAtAForgeWithTwoExtensions_AndCraftedAtLevel4()
         {
@@ -202,12 +184,12 @@ namespace PathOfTheFallen.Tests
             host.Give("LoxPelt", 4);
             CraftingStation forge = host.UseStation("forge", "forge_ext1", "forge_ext2");
 
-            Craft("AxeDualPlains");
+            Assert.True(PluginHost.Craft("AxeDualPlains"));
             Assert.Equal(0, host.Count("AxeDualPlains"));
 
             PluginHost.Spawn("forge_ext3", forge.transform.position + Vector3.left);
             forge.Interact(host.Player, false, false);
-            Craft("AxeDualPlains");
+            Assert.True(PluginHost.Craft("AxeDualPlains"));
             Assert.Equal(1, host.Count("AxeDualPlains"));
             Assert.Equal(0, host.Count("BlackMetal"));
         }
@@ -224,11 +206,11 @@ namespace PathOfTheFallen.Tests
             host.Give("Ooze");
             CraftingStation cauldron = host.UseStation("piece_cauldron");
 
-            Craft("FoodNecroSoup");
+            Assert.True(PluginHost.Craft("FoodNecroSoup"));
             Assert.Equal(0, host.Count("FoodNecroSoup"));
             PluginHost.Spawn("cauldron_ext1_spice", cauldron.transform.position + Vector3.right);
             cauldron.Interact(player, false, false);
-            Craft("FoodNecroSoup");
+            Assert.True(PluginHost.Craft("FoodNecroSoup"));
             Assert.Equal(3, host.Count("FoodNecroSoup"));
 
             Assert.True(player.ConsumeItem(player.GetInventory(), player.GetInventory().GetAllItems().Single(i => i.m_dropPrefab.name == "FoodNecroSoup")));
