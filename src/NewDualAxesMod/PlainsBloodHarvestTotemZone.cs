@@ -70,6 +70,7 @@ namespace NewDualAxesMod
                     // Values come from Init on the owner. If the key is absent, the config value
                     // is used, else 15s.
                     m_duration = m_nview.GetZDO().GetFloat("cwp_dur", MagicStavesModule.PlainsTotemDuration != null ? MagicStavesModule.PlainsTotemDuration.Value : 15f);
+                    m_radius = m_nview.GetZDO().GetFloat("cwp_rad", m_radius);
                 }
 
                 // Non-owner peers never call Init, so they build visuals and aura here from the
@@ -110,6 +111,7 @@ namespace NewDualAxesMod
             if (m_nview != null && m_nview.IsValid() && m_nview.GetZDO() != null)
             {
                 m_nview.GetZDO().Set("cwp_dur", m_duration);
+                m_nview.GetZDO().Set("cwp_rad", m_radius);
                 // Non-player owners give id 0; the key is then not written, and readers fall back
                 // to 0.
                 if (m_ownerPlayerId != 0L)
