@@ -1157,10 +1157,12 @@ namespace PelroNix
         public static class Patch_Humanoid_BlockAttack
         {
             public static float ActiveBlockMultiplier = 1.0f;
+            internal static bool InBlockAttack = false;
 
             public static void Prefix(Humanoid __instance)
             {
                 ActiveBlockMultiplier = 1.0f; // Reset by instance
+                InBlockAttack = true;
                 if (!(__instance is Player p)) return;
 
                 var cls = RPPlayerClassManager.GetPlayerClass(p);
@@ -1192,6 +1194,7 @@ namespace PelroNix
             public static void Finalizer()
             {
                 ActiveBlockMultiplier = 1.0f;
+                InBlockAttack = false;
             }
         }
 
@@ -1201,7 +1204,7 @@ namespace PelroNix
         {
             public static void Postfix(ItemDrop.ItemData __instance, ref float __result)
             {
-                if (Patch_Humanoid_BlockAttack.ActiveBlockMultiplier != 1.0f)
+                if (Patch_Humanoid_BlockAttack.InBlockAttack)
                 {
                     __result *= Patch_Humanoid_BlockAttack.ActiveBlockMultiplier;
                     return;
