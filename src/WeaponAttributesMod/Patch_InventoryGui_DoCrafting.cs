@@ -16,6 +16,7 @@ namespace WeaponAttributesMod
         private static FieldInfo m_craftRecipeField = typeof(InventoryGui).GetField("m_craftRecipe", BindingFlags.Instance | BindingFlags.NonPublic);
         private static FieldInfo m_craftUpgradeItemField = typeof(InventoryGui).GetField("m_craftUpgradeItem", BindingFlags.Instance | BindingFlags.NonPublic);
         private static MethodInfo m_updateCraftingPanelMethod = typeof(InventoryGui).GetMethod("UpdateCraftingPanel", BindingFlags.Instance | BindingFlags.NonPublic);
+        private static System.Collections.Generic.List<ItemDataData> s_itemsBeforeCraft;
 
         // Prefix: captura los datos ANTES de que DoCrafting consuma el item y destruya su m_customData
         public static bool Prefix(InventoryGui __instance, Player player)
@@ -195,6 +196,7 @@ namespace WeaponAttributesMod
             {
                 WeaponAttributesPlugin.m_upgradingEnchant = WeaponAttributesPlugin.GetAttributeEnchantString(upgradeItem);
                 WeaponAttributesPlugin.m_upgradingBoss = WeaponAttributesPlugin.GetEnchantBossKey(upgradeItem);
+                s_itemsBeforeCraft = new System.Collections.Generic.List<ItemDataData>(player.GetInventory().GetAllItems());
                 int currentLevel = WeaponAttributesPlugin.GetEnchantLevel(upgradeItem);
                 if (currentLevel > 0)
                 {
@@ -216,8 +218,8 @@ namespace WeaponAttributesMod
             if (!string.IsNullOrEmpty(WeaponAttributesPlugin.m_upgradingEnchant) && player != null)
             {
                 Recipe currentRecipe = m_craftRecipeField != null ? (Recipe)m_craftRecipeField.GetValue(__instance) : null;
-                // With no prefix name to match, the first unenchanted item with a drop prefab
-                // receives the enchant.
+                // With no prefix name to match, the first newly added unenchanted item with a
+                // drop prefab receives the enchant.
                 string wantedPrefab = currentRecipe != null && currentRecipe.m_item != null && currentRecipe.m_item.m_itemData != null && currentRecipe.m_item.m_itemData.m_dropPrefab != null
                     ? currentRecipe.m_item.m_itemData.m_dropPrefab.name
                     : null;
@@ -228,6 +230,7 @@ namespace WeaponAttributesMod
                 {
                     var item = allItems[i];
                     if (item == null || item.m_dropPrefab == null) continue;
+                    if (s_itemsBeforeCraft != null && s_itemsBeforeCraft.Contains(item)) continue;
                     if (wantedPrefab != null && !string.Equals(item.m_dropPrefab.name, wantedPrefab, StringComparison.OrdinalIgnoreCase)) continue;
 
                     // Skip items that already have an enchant
@@ -253,6 +256,7 @@ namespace WeaponAttributesMod
             }
 
             // The state is cleared after every craft so the next craft cannot inherit it.
+            s_itemsBeforeCraft = null;
             WeaponAttributesPlugin.m_upgradingEnchant = null;
             WeaponAttributesPlugin.m_upgradingBoss = null;
             WeaponAttributesPlugin.m_upgradingLevel = null;
