@@ -505,15 +505,15 @@ namespace PelroNix
             s_headerTitleText.alignment = TextAnchor.MiddleLeft;
 
             // Header Progression Border and Fill tracks
-            GameObject progBorder = CreateFramedBox(window.transform, new Vector2(142f, 428f), new Vector2(456f, 40f), new Color(0.08f, 0.07f, 0.06f, 0.96f), new Color(0.70f, 0.54f, 0.26f, 0.92f));
+            GameObject progBox = CreateFramedBox(window.transform, new Vector2(142f, 428f), new Vector2(456f, 40f), new Color(0.08f, 0.07f, 0.06f, 0.96f), new Color(0.70f, 0.54f, 0.26f, 0.92f));
             // CreateFramedBox returns the inner box. Its parent is the border, which hides the
             // whole bar and takes the pulsing colour.
-            s_progOuterObj = progBorder.transform.parent.gameObject;
+            s_progOuterObj = progBox.transform.parent.gameObject;
             s_progBorderImg = s_progOuterObj.GetComponent<Image>();
 
             // Bar fill is inset by 1px on every side so it sits inside the border frame.
             GameObject progFill = new GameObject("ClassXpFill", typeof(RectTransform), typeof(Image));
-            progFill.transform.SetParent(progBorder.transform, false);
+            progFill.transform.SetParent(progBox.transform, false);
             s_progFillRt = progFill.GetComponent<RectTransform>();
             s_progFillRt.anchorMin = new Vector2(0.0f, 0.0f);
             // Fill width comes from anchorMax.x, which the refresh sets to the progress fraction.
@@ -528,7 +528,7 @@ namespace PelroNix
 
             // Miniature breakthrough trophy icon
             GameObject progTrophyIcon = new GameObject("BreakthroughTrophyIcon", typeof(RectTransform), typeof(Image));
-            progTrophyIcon.transform.SetParent(progBorder.transform, false);
+            progTrophyIcon.transform.SetParent(progBox.transform, false);
             RectTransform progTrophyRt = progTrophyIcon.GetComponent<RectTransform>();
             progTrophyRt.anchorMin = new Vector2(0.0f, 0.5f);
             progTrophyRt.anchorMax = new Vector2(0.0f, 0.5f);
@@ -539,11 +539,11 @@ namespace PelroNix
             s_progTrophyIconImg.preserveAspect = true;
             s_progTrophyIconImg.raycastTarget = false;
 
-            s_progStatusText = CreateSimpleLabel(progBorder.transform, new Vector2(16f, 0f), new Vector2(404f, 36f), fontBoldSerif, 13, new Color(0.98f, 0.93f, 0.82f, 1.0f), TextAnchor.MiddleCenter);
+            s_progStatusText = CreateSimpleLabel(progBox.transform, new Vector2(16f, 0f), new Vector2(404f, 36f), fontBoldSerif, 13, new Color(0.98f, 0.93f, 0.82f, 1.0f), TextAnchor.MiddleCenter);
             s_progStatusText.supportRichText = true;
 
             // Clicking the bar triggers the breakthrough
-            s_progBreakthroughBtn = progBorder.AddComponent<Button>();
+            s_progBreakthroughBtn = progBox.AddComponent<Button>();
             // No colour transition, so clicking never overrides the colours the refresh and pulse
             // write.
             s_progBreakthroughBtn.transition = Selectable.Transition.None;
