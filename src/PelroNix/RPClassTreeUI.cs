@@ -1547,8 +1547,8 @@ namespace PelroNix
             bool hasRequiredItem = local.NoCostCheat() || totalCarried >= 1;
 
             // Header icon: shows the required trophy (or class emblem fallback)
-            Sprite active = RPClassProgressionManager.GetTrophyIcon(trophyPrefab);
-            s_progTrophyIconImg.sprite = active != null ? active : RPIcons.GetClassIcon(cls);
+            Sprite trophyIcon = RPClassProgressionManager.GetTrophyIcon(trophyPrefab);
+            s_progTrophyIconImg.sprite = trophyIcon != null ? trophyIcon : RPIcons.GetClassIcon(cls);
             // Greyed when the trophy is not carried, as a hint that it is needed.
             s_progTrophyIconImg.color = hasRequiredItem ? Color.white : new Color(0.65f, 0.65f, 0.65f, 0.85f);
 
