@@ -1578,10 +1578,10 @@ namespace PelroNix
                 s_progBorderImg.color = new Color(0.68f, 0.52f, 0.26f, 0.9f);
                 s_progFillImg.color = new Color(0.58f, 0.42f, 0.14f, 0.72f);
                 // Only one trophy is needed, so the indicator is always 1/1 or 0/1.
-                string shardIndicator = hasRequiredItem ? "<color=#80E878>1/1</color>" : "<color=#FF8878>0/1</color>";
+                string trophyIndicator = hasRequiredItem ? "<color=#80E878>1/1</color>" : "<color=#FF8878>0/1</color>";
                 s_progStatusText.text = string.Format(Loc("$rp_prog_tree_filling"),
                     level, 7, currentXp, requiredXp,
-                    trophyLabel, shardIndicator);
+                    trophyLabel, trophyIndicator);
             }
         }
 
