@@ -1843,12 +1843,12 @@ namespace PelroNix
                     s_hudRelicRootObj.SetActive(true);
 
                 // The clone shares the guardian power root's parent; offset it beside the original when that is visible.
-                Vector2 parentPropsPos = gpRoot.anchoredPosition;
+                Vector2 gpRootPos = gpRoot.anchoredPosition;
                 // When the guardian power slot is visible the relic slot sits 76 px to its right;
                 // otherwise it takes the same spot.
                 Vector2 desiredPos = gpRoot.gameObject.activeSelf
-                    ? new Vector2(parentPropsPos.x + 76f, parentPropsPos.y)
-                    : parentPropsPos;
+                    ? new Vector2(gpRootPos.x + 76f, gpRootPos.y)
+                    : gpRootPos;
                 
                 // The position is written only when it moved by more than about 0.22 px
                 // (sqrMagnitude 0.05). This avoids dirtying the layout every HUD update.
