@@ -1864,48 +1864,48 @@ namespace PelroNix
                 // buff, so only its cooldown is shown.
                 if (hasBeggarRelic)
                 {
-                    bool hasWolfSwarmSpine = RPClassEvolutionManager.HasBeggarNode(player, "relic2");
-                    targetIcon = RPIcons.GetEvolutionNodeIcon(hasWolfSwarmSpine ? "beggar_relic2" : "beggar_relic1");
+                    bool hasRelicUpgrade = RPClassEvolutionManager.HasBeggarNode(player, "relic2");
+                    targetIcon = RPIcons.GetEvolutionNodeIcon(hasRelicUpgrade ? "beggar_relic2" : "beggar_relic1");
                     nameToken = "$rp_beg_relic1_hud";
                     timerReady = RPBeggarEvolutionCombat.RelicCooldownRemaining;
                     activeDuration = 0f;
                 }
                 else if (hasSorcererRelic)
                 {
-                    bool hasDeathLightSpine = RPClassEvolutionManager.HasSorcererNode(player, "relic2");
-                    targetIcon = RPIcons.GetEvolutionNodeIcon(hasDeathLightSpine ? "sorcerer_relic2" : "sorcerer_relic1");
+                    bool hasRelicUpgrade = RPClassEvolutionManager.HasSorcererNode(player, "relic2");
+                    targetIcon = RPIcons.GetEvolutionNodeIcon(hasRelicUpgrade ? "sorcerer_relic2" : "sorcerer_relic1");
                     nameToken = "$rp_src_relic1_hud";
                     timerReady = RPSorcererEvolutionCombat.RelicCooldownRemaining;
                     activeDuration = RPSorcererEvolutionCombat.GetActiveArcaneShieldRemaining(player);
                 }
                 else if (hasHunterRelic)
                 {
-                    bool hasVolleySpine = RPClassEvolutionManager.HasHunterNode(player, "relic2");
-                    targetIcon = RPIcons.GetEvolutionNodeIcon(hasVolleySpine ? "hunter_relic2" : "hunter_relic1");
+                    bool hasRelicUpgrade = RPClassEvolutionManager.HasHunterNode(player, "relic2");
+                    targetIcon = RPIcons.GetEvolutionNodeIcon(hasRelicUpgrade ? "hunter_relic2" : "hunter_relic1");
                     nameToken = "$rp_hnt_relic1_hud";
                     timerReady = RPHunterEvolutionCombat.RelicCooldownRemaining;
                     activeDuration = RPHunterEvolutionCombat.GetActiveDeadEyeRemaining(player);
                 }
                 else if (hasThiefRelic)
                 {
-                    bool hasShadowSpine = RPClassEvolutionManager.HasThiefNode(player, "relic2");
-                    targetIcon = RPIcons.GetEvolutionNodeIcon(hasShadowSpine ? "thief_relic2" : "thief_relic1");
+                    bool hasRelicUpgrade = RPClassEvolutionManager.HasThiefNode(player, "relic2");
+                    targetIcon = RPIcons.GetEvolutionNodeIcon(hasRelicUpgrade ? "thief_relic2" : "thief_relic1");
                     nameToken = "$rp_thf_relic1_hud";
                     timerReady = RPThiefEvolutionCombat.RelicCooldownRemaining;
                     activeDuration = RPThiefEvolutionCombat.GetActiveUltimateEvasionRemaining(player);
                 }
                 else if (hasKnightRelic)
                 {
-                    bool hasIronVowSpine = RPClassEvolutionManager.HasKnightNode(player, "relic2");
-                    targetIcon = RPIcons.GetEvolutionNodeIcon(hasIronVowSpine ? "knight_relic2" : "knight_relic1");
+                    bool hasRelicUpgrade = RPClassEvolutionManager.HasKnightNode(player, "relic2");
+                    targetIcon = RPIcons.GetEvolutionNodeIcon(hasRelicUpgrade ? "knight_relic2" : "knight_relic1");
                     nameToken = "$rp_knt_relic1_hud";
                     timerReady = RPKnightEvolutionCombat.RelicCooldownRemaining;
                     activeDuration = RPKnightEvolutionCombat.GetActiveUltimateDefenseRemaining(player);
                 }
                 else
                 {
-                    bool hasBerserkerSpine = RPClassEvolutionManager.HasWarriorNode(player, "relic2");
-                    targetIcon = RPIcons.GetEvolutionNodeIcon(hasBerserkerSpine ? "war_relic2" : "war_relic1");
+                    bool hasRelicUpgrade = RPClassEvolutionManager.HasWarriorNode(player, "relic2");
+                    targetIcon = RPIcons.GetEvolutionNodeIcon(hasRelicUpgrade ? "war_relic2" : "war_relic1");
                     nameToken = "$rp_war_relic1_hud";
                     timerReady = RPWarriorEvolutionCombat.RelicCooldownRemaining;
                     activeDuration = RPWarriorEvolutionCombat.GetActiveBerserkerRageRemaining(player);
