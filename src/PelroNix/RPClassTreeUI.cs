@@ -2136,21 +2136,21 @@ namespace PelroNix
                 object firstElemData = elements[0];
                 // Uses slot index 7 (the eighth slot) as the right end, or the last slot when
                 // fewer exist. A count of 8 gives index 7; a count of 5 gives index 4.
-                object firstLastElemData = elements[Mathf.Min(7, elements.Count - 1)];
+                object lastElemData = elements[Mathf.Min(7, elements.Count - 1)];
 
-                if (firstElemData == null || firstLastElemData == null)
+                if (firstElemData == null || lastElemData == null)
                     return;
 
                 GameObject goFirst = s_elemGoField.GetValue(firstElemData) as GameObject;
-                GameObject goLastFirst = s_elemGoField.GetValue(firstLastElemData) as GameObject;
+                GameObject goLast = s_elemGoField.GetValue(lastElemData) as GameObject;
 
-                if (goFirst == null || goLastFirst == null)
+                if (goFirst == null || goLast == null)
                     return;
 
                 RectTransform rtFirst = goFirst.GetComponent<RectTransform>();
-                RectTransform rtLastFirst = goLastFirst.GetComponent<RectTransform>();
+                RectTransform rtLast = goLast.GetComponent<RectTransform>();
 
-                if (rtFirst == null || rtLastFirst == null)
+                if (rtFirst == null || rtLast == null)
                     return;
 
                 // Initialize custom XP bar root under HotKeyBar
@@ -2164,7 +2164,7 @@ namespace PelroNix
 
                 // Claim space exactly from left edge of slot 1 to right edge of slot 8
                 float barX = rtFirst.localPosition.x + rtFirst.rect.xMin;
-                float barRightX = rtLastFirst.localPosition.x + rtLastFirst.rect.xMax;
+                float barRightX = rtLast.localPosition.x + rtLast.rect.xMax;
                 // The bar's bottom edge sits on the top edge of slot 1, in the hotbar's local
                 // space.
                 float barY = rtFirst.localPosition.y + rtFirst.rect.yMax;
