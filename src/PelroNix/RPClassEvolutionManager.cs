@@ -1735,10 +1735,10 @@ namespace PelroNix
                 GameObject coinsPrefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("Coins") : null;
                 if (coinsPrefab != null)
                 {
-                    ItemDrop id = coinsPrefab.GetComponent<ItemDrop>();
-                    if (id != null && id.m_itemData != null && id.m_itemData.m_shared != null)
+                    ItemDrop coinsDrop = coinsPrefab.GetComponent<ItemDrop>();
+                    if (coinsDrop != null && coinsDrop.m_itemData != null && coinsDrop.m_itemData.m_shared != null)
                     {
-                        coinName = id.m_itemData.m_shared.m_name;
+                        coinName = coinsDrop.m_itemData.m_shared.m_name;
                     }
                 }
 
