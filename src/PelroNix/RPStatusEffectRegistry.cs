@@ -67,7 +67,7 @@ public static class RPStatusEffectRegistry
 		foreach (RPClassType cls in array)
 		{
 			SE_RPClass se = ScriptableObject.CreateInstance<SE_RPClass>();
-			((Object)se).name = GetEffectName(cls);
+			se.name = GetEffectName(cls);
 			se.ClassType = cls;
 			se.m_name = RPClassConfig.GetClassToken(cls);
 			se.m_tooltip = "";
@@ -103,7 +103,7 @@ public static class RPStatusEffectRegistry
 	private static void RegisterPassive<T>(RPClassType cls, string effectName, string nameToken, Sprite icon) where T : StatusEffect
 	{
 		T se = ScriptableObject.CreateInstance<T>();
-		((Object)se).name = effectName;
+		se.name = effectName;
 		se.m_name = nameToken;
 		se.m_tooltip = "";
 		se.m_icon = icon;
