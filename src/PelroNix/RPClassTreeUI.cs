@@ -1518,8 +1518,8 @@ namespace PelroNix
             int level = RPClassProgressionManager.GetClassLevel(local);
 
             // Level 7 is the cap here: the bar shows full with the class emblem and stays
-            // unclickable. The hotbar XP bar uses the same literal 7 to hide itself.
-            if (level >= 7)
+            // unclickable. The hotbar XP bar uses the same MaxClassLevel to hide itself.
+            if (level >= RPClassProgressionManager.MaxClassLevel)
             {
                 s_progFillRt.anchorMax = new Vector2(1f, 1f);
                 s_progFillImg.color = new Color(0.76f, 0.56f, 0.18f, 0.65f);
@@ -1527,7 +1527,7 @@ namespace PelroNix
 
                 s_progTrophyIconImg.sprite = RPIcons.GetClassIcon(cls);
                 s_progTrophyIconImg.color = Color.white;
-                s_progStatusText.text = string.Format(Loc("$rp_prog_tree_max"), 7);
+                s_progStatusText.text = string.Format(Loc("$rp_prog_tree_max"), RPClassProgressionManager.MaxClassLevel);
                 s_progBreakthroughBtn.interactable = false;
                 return;
             }
@@ -1580,7 +1580,7 @@ namespace PelroNix
                 // Only one trophy is needed, so the indicator is always 1/1 or 0/1.
                 string trophyIndicator = hasRequiredItem ? "<color=#80E878>1/1</color>" : "<color=#FF8878>0/1</color>";
                 s_progStatusText.text = string.Format(Loc("$rp_prog_tree_filling"),
-                    level, 7, currentXp, requiredXp,
+                    level, RPClassProgressionManager.MaxClassLevel, currentXp, requiredXp,
                     trophyLabel, trophyIndicator);
             }
         }
@@ -2112,7 +2112,7 @@ namespace PelroNix
                 int level = RPClassProgressionManager.GetClassLevel(local);
                 // Matches the cap of 7 used by the tree header. At the cap the hotbar bar is
                 // hidden instead of shown full.
-                int levelCap = 7;
+                int levelCap = RPClassProgressionManager.MaxClassLevel;
                 // Players with no class, or at the cap, have no XP to show.
                 if (cls == RPClassType.None || level >= levelCap)
                 {

@@ -458,7 +458,7 @@ namespace PelroNix
                 // The level is passed as typed, and the printed value is read back afterward.
                 RPClassProgressionManager.SetClassLevelAndXp(p, level, 0);
                 Console.instance.Print("Class Level set to: " + RPClassProgressionManager.GetClassLevel(p) +
-                    " / " + 7);
+                    " / " + RPClassProgressionManager.MaxClassLevel);
                 return;
             }
 
