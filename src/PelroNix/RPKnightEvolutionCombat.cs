@@ -591,7 +591,7 @@ namespace PelroNix
             var main = ps.main;
             main.loop = false;
             main.startLifetime = 0.55f;
-            main.startSpeed = (float)speed;
+            main.startSpeed = speed;
             main.startSize = 0.30f;
             main.startColor = col;
             main.simulationSpace = ParticleSystemSimulationSpace.World;
