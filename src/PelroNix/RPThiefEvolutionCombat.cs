@@ -76,8 +76,7 @@ namespace PelroNix
             prefab.m_ttl = ttl;
             prefab.m_category = "RPEvolution";
 
-            var customSE = new CustomStatusEffect(prefab, false);
-            ItemManager.Instance.AddStatusEffect(customSE);
+            ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(prefab, false));
             return prefab;
         }
 
