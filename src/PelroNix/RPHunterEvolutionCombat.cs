@@ -540,19 +540,19 @@ namespace PelroNix
                 
                 // Piercing: with the upgraded Dead Eye active, arrows pierce 1 target.
                 // Empowered shots with a2 pierce up to 12 targets.
-                int springPierces = 0;
+                int pierces = 0;
                 if (__instance.m_skill == Skills.SkillType.Bows || __instance.m_skill == Skills.SkillType.Crossbows)
                 {
                     if (HasDeadEyeActive(player) && RPClassEvolutionManager.HasHunterNode(player, "relic2"))
                     {
-                        springPierces = Mathf.Max(springPierces, 1);
+                        pierces = Mathf.Max(pierces, 1);
                     }
                     if (isEmpowered && RPClassEvolutionManager.HasHunterNode(player, "a2"))
                     {
-                        springPierces = Mathf.Max(springPierces, 12);
+                        pierces = Mathf.Max(pierces, 12);
                     }
                 }
-                comp.RemainingPierces = springPierces;
+                comp.RemainingPierces = pierces;
                 
                 // ultA: Celestial Volley. If empowered, trigger volley on impact.
                 comp.TriggerCelestialVolley = isEmpowered && RPClassEvolutionManager.HasHunterNode(player, "ultA");
