@@ -845,20 +845,20 @@ namespace PelroNix
         {
             if (ZNetScene.instance != null)
             {
-                GameObject forgeprefab = ZNetScene.instance.GetPrefab("vfx_sledge_iron_hit");
-                if (forgeprefab == null)
+                GameObject hitVfxPrefab = ZNetScene.instance.GetPrefab("vfx_sledge_iron_hit");
+                if (hitVfxPrefab == null)
                 {
-                    forgeprefab = ZNetScene.instance.GetPrefab("vfx_sledge_hit");
+                    hitVfxPrefab = ZNetScene.instance.GetPrefab("vfx_sledge_hit");
                 }
 
-                if (forgeprefab != null)
+                if (hitVfxPrefab != null)
                 {
-                    UnityEngine.Object.Instantiate(forgeprefab, origin + forward * 1.8f, Quaternion.LookRotation(forward));
+                    UnityEngine.Object.Instantiate(hitVfxPrefab, origin + forward * 1.8f, Quaternion.LookRotation(forward));
                     if (earthquake)
                     {
                         // The earthquake variant adds a second impact farther ahead, at 3.8 m
                         // instead of 1.8 m.
-                        UnityEngine.Object.Instantiate(forgeprefab, origin + forward * 3.8f, Quaternion.LookRotation(forward));
+                        UnityEngine.Object.Instantiate(hitVfxPrefab, origin + forward * 3.8f, Quaternion.LookRotation(forward));
                     }
                 }
 
