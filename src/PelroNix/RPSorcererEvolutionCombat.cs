@@ -310,10 +310,10 @@ namespace PelroNix
             Vector3 blastPos = deadSkeleton.GetCenterPoint();
             SpawnArcaneBurstVfx(blastPos, 9.5f, 44, true);
 
-            var alive = Character.GetAllCharacters();
-            for (int i = 0; i < alive.Count; i++)
+            var allChars = Character.GetAllCharacters();
+            for (int i = 0; i < allChars.Count; i++)
             {
-                var target = alive[i];
+                var target = allChars[i];
                 // The blast only hits living non-player characters hostile to the necromancer. It
                 // never hits the skeleton itself or the necromancer.
                 if (target == null || target == necromancer || target == deadSkeleton || target.IsDead() || target.IsPlayer()) continue;
