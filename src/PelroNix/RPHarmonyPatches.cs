@@ -732,15 +732,15 @@ namespace PelroNix
                     return;
                 }
 
-                float quadTtl = guardianPrefab.m_ttl;
-                if (quadTtl <= 0f)
+                float prefabTtl = guardianPrefab.m_ttl;
+                if (prefabTtl <= 0f)
                 {
                     return;
                 }
 
                 int nameHash = guardianPrefab.NameHash();
                 // TTL do prefab multiplicado pelo bônus configurado no .cfg.
-                float boosted = quadTtl * (1f + extra);
+                float boosted = prefabTtl * (1f + extra);
                 var others = new List<Player>();
                 Player.GetPlayersInRange(__instance.transform.position, 10.5f, others);
 
