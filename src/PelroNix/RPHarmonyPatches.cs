@@ -353,9 +353,9 @@ namespace PelroNix
                     // Thief
                     if (attackerClass == RPClassType.Thief)
                     {
-                        bool onslaught = IsPositionalBackstabOrLeap(__instance, attackerPlayer, hit);
+                        bool backstabOrLeap = IsPositionalBackstabOrLeap(__instance, attackerPlayer, hit);
 
-                        if (onslaught)
+                        if (backstabOrLeap)
                         {
                             float backBonus = RPClassConfig.ThiefPositionalBackstabBonus.Value;
                             if (backBonus > 0f)
