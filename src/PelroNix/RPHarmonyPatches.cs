@@ -327,16 +327,16 @@ namespace PelroNix
                     if (attackerClass == RPClassType.Warrior)
                     {
                         float hpRatio = __instance.GetHealthPercentage();
-                        bool berserkerRage = RPClassEvolutionManager.HasWarriorNode(attackerPlayer, "b3");
+                        bool hasExecutioner = RPClassEvolutionManager.HasWarriorNode(attackerPlayer, "b3");
 
-                        if (hpRatio >= 0.999f || (berserkerRage && hpRatio <= 0.30f))
+                        if (hpRatio >= 0.999f || (hasExecutioner && hpRatio <= 0.30f))
                         {
                             float fullHpBonus = RPClassConfig.WarriorFullHPEnemyDamageBonus.Value;
                             if (fullHpBonus > 0f)
                                 SE_RPClass.ScaleCombatDamageOnly(ref hit.m_damage, 1f + fullHpBonus);
                         }
 
-                        if (berserkerRage && !__instance.IsPlayer() && __instance.IsStaggering())
+                        if (hasExecutioner && !__instance.IsPlayer() && __instance.IsStaggering())
                             SE_RPClass.ScaleCombatDamageOnly(ref hit.m_damage, 1.35f);
 
                         if (!hit.m_ranged && RPClassEvolutionManager.HasWarriorNode(attackerPlayer, "b1"))
