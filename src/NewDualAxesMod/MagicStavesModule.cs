@@ -722,7 +722,7 @@ namespace NewDualAxesMod
         {
             if (s_crescentBladeMesh != null) return s_crescentBladeMesh;
 
-            const int umbrella = 32;
+            const int segments = 32;
             List<Vector3> verts = new List<Vector3>();
             List<Vector3> norms = new List<Vector3>();
             List<Vector2> uvs = new List<Vector2>();
@@ -731,9 +731,9 @@ namespace NewDualAxesMod
             float rOuter = 1.22f;
             float halfSpan = 1.08f;
 
-            for (int j = 0; j <= umbrella; j++)
+            for (int j = 0; j <= segments; j++)
             {
-                float t = (float)j / (float)umbrella;
+                float t = (float)j / (float)segments;
                 float x = Mathf.Lerp(-halfSpan, halfSpan, t);
                 float dorsal = Mathf.Sin(t * Mathf.PI);
 
@@ -765,7 +765,7 @@ namespace NewDualAxesMod
 
             // k0 and k1 index the four-vertex groups of neighbouring sections. Four quads (eight
             // triangles) join anchor–upper, upper–spine, anchor–lower and lower–spine.
-            for (int j = 0; j < umbrella; j++)
+            for (int j = 0; j < segments; j++)
             {
                 int k0 = j * 4;
                 int k1 = (j + 1) * 4;
