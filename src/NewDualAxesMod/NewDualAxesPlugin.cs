@@ -1584,7 +1584,7 @@ namespace NewDualAxesMod
                 }
             }
 
-            int rHandIdx = -1, lHandIdx = -1;
+            int bestRightScore = -1, bestLeftScore = -1;
             for (int i = 0; i < bCount; i++)
             {
                 if (bones[i] == null) continue;
@@ -1604,10 +1604,11 @@ namespace NewDualAxesMod
                 bool r = bl.Contains("right") || bl.Contains("r_hand") || bl.Contains("hand_r") || bl.EndsWith(".r") || bl.EndsWith("_r");
                 bool l = bl.Contains("left") || bl.Contains("l_hand") || bl.Contains("hand_l") || bl.EndsWith(".l") || bl.EndsWith("_l");
 
-                // rHandIdx and lHandIdx hold the best score seen so far, not a bone index. A later
-                // bone on the same side replaces an earlier one only if it scores strictly higher.
-                if (r && sc > rHandIdx) { rHandIdx = sc; rightIdx = i; }
-                else if (l && sc > lHandIdx) { lHandIdx = sc; leftIdx = i; }
+                // bestRightScore and bestLeftScore hold the best score seen so far, not a bone
+                // index. A later bone on the same side replaces an earlier one only if it scores
+                // strictly higher.
+                if (r && sc > bestRightScore) { bestRightScore = sc; rightIdx = i; }
+                else if (l && sc > bestLeftScore) { bestLeftScore = sc; leftIdx = i; }
             }
 
             // When no bone scores, right defaults to 0 and left to 1 (or 0). With a single bone,
