@@ -346,12 +346,12 @@ namespace NewDualAxesMod
             int[] bakedTris,
             BoneWeight[] weights,
             out Quaternion rotInBone,
-            out Vector3 gripInBoneNormalized,
+            out Vector3 gripInBoneMeters,
             out float pommelRatio,
             string sideLabel)
         {
             rotInBone = Quaternion.identity;
-            gripInBoneNormalized = Vector3.zero;
+            gripInBoneMeters = Vector3.zero;
             pommelRatio = 0.33f;
 
             if (boneIdx < 0 || boneIdx >= bones.Length || bones[boneIdx] == null) return false;
@@ -464,7 +464,7 @@ namespace NewDualAxesMod
             // This rotation maps mesh +Y onto the shaft, pommel to blade, and mesh +Z onto the
             // cutting edge. The embedded meshes are measured along Y for their length when scaled.
             rotInBone = Quaternion.LookRotation(bladeDir, shaftDir);
-            gripInBoneNormalized = gripPointMeters;
+            gripInBoneMeters = gripPointMeters;
 
             if (ModLogger != null)
             {
