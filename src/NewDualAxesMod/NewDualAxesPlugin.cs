@@ -1145,10 +1145,10 @@ namespace NewDualAxesMod
                 posOffset = vb.center - rotated;
             }
 
-            float width = Mathf.Max(0.4f, customMesh.bounds.size.y);
+            float anchorLen = Mathf.Max(0.4f, customMesh.bounds.size.y);
             // Example: target 0.76 m, relative scale 1 and mesh height 0.8 give a scale of 0.95. A
             // degenerate donor mesh gets only this scale, with no rotation or offset.
-            float scale = localMeshScale / width;
+            float scale = localMeshScale / anchorLen;
 
             mf.sharedMesh = BakeTransformedMesh(customMesh, posOffset, rot, scale);
             mr.sharedMaterials = new Material[] { customMat };
