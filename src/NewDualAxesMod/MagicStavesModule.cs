@@ -1320,10 +1320,10 @@ namespace NewDualAxesMod
                 if (rend == null) continue;
 
                 int verts = m.sharedMesh != null ? m.sharedMesh.vertexCount : 0;
-                string projName = m.name.ToLowerInvariant();
+                string lname = m.name.ToLowerInvariant();
                 // Names containing glow, plane or fx count as effects and are never chosen as the
                 // main mesh.
-                if (projName.Contains("glow") || projName.Contains("plane") || projName.Contains("fx"))
+                if (lname.Contains("glow") || lname.Contains("plane") || lname.Contains("fx"))
                 {
                     rend.enabled = false;
                     continue;
