@@ -470,9 +470,9 @@ namespace NewDualAxesMod
             if (mat.HasProperty("_TintColor")) mat.SetColor("_TintColor", lightningColor);
 
             // 1. Ambient plasma field aura
-            GameObject flameObj = new GameObject("OuterPlasmaAura");
-            flameObj.transform.SetParent(base.transform, false);
-            this.m_outerGlow = flameObj.AddComponent<LineRenderer>();
+            GameObject auraObj = new GameObject("OuterPlasmaAura");
+            auraObj.transform.SetParent(base.transform, false);
+            this.m_outerGlow = auraObj.AddComponent<LineRenderer>();
             this.m_outerGlow.useWorldSpace = true;
             this.m_outerGlow.positionCount = 2;
             this.m_outerGlow.SetPosition(0, start);
