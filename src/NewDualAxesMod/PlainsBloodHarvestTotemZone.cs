@@ -494,9 +494,9 @@ namespace NewDualAxesMod
                 // m_owner is only set in Init, so on peers that never ran Init it stays null and
                 // enemies are picked by hostility to the local player instead; on the owner,
                 // hostility to the caster decides.
-                bool skeletonTargetsSummoner = m_owner != null && BaseAI.IsEnemy(m_owner, c);
+                bool hostileToOwner = m_owner != null && BaseAI.IsEnemy(m_owner, c);
                 bool ambientForLocal = m_owner == null && Player.m_localPlayer != null && BaseAI.IsEnemy(Player.m_localPlayer, c);
-                if (!skeletonTargetsSummoner && !ambientForLocal)
+                if (!hostileToOwner && !ambientForLocal)
                 {
                     continue;
                 }
