@@ -597,11 +597,11 @@ namespace TorreZa
                 else
                 {
                     // Black/Dark Brown threads & trim: Desaturate to slate shades
-                    float sSlate = 0.56f;
+                    float hSlate = 0.56f;
                     // Everything outside the two bands keeps its value and gets hue 0.56, with
                     // saturation held between 0.05 and 0.28.
                     float sDesat = Mathf.Clamp(sOld * 0.35f, 0.05f, 0.28f);
-                    Color slate = Color.HSVToRGB(sSlate, sDesat, vOld);
+                    Color slate = Color.HSVToRGB(hSlate, sDesat, vOld);
                     slate.a = c.a;
                     return slate;
                 }
