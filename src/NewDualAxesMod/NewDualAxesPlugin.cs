@@ -951,8 +951,7 @@ namespace NewDualAxesMod
         internal static void ParseAndAddRequirements(ItemConfig cfg, string recipeStr)
         {
             if (string.IsNullOrEmpty(recipeStr)) return;
-            string safeRecipe = recipeStr;
-            string[] parts = safeRecipe.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] parts = recipeStr.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (string part in parts)
             {
                 string[] sub = part.Trim().Split(':');
