@@ -742,13 +742,13 @@ namespace PelmeTec
                 if (s_smoothedRttMs >= 0f)
                     return s_displayPingMs;
 
-                float dlKiBs, ulKiBs, progress, extra;
-                int totalPacketLoss;
-                net.GetNetStats(out dlKiBs, out ulKiBs, out totalPacketLoss, out progress, out extra);
-                if (totalPacketLoss <= 0)
+                float localQuality, remoteQuality, outByteSec, inByteSec;
+                int ping;
+                net.GetNetStats(out localQuality, out remoteQuality, out ping, out outByteSec, out inByteSec);
+                if (ping <= 0)
                     return 0;
 
-                return totalPacketLoss;
+                return ping;
             }
         }
 
