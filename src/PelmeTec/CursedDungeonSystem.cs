@@ -1911,7 +1911,7 @@ namespace PelmeTec
             EnsureWorldPerTypeCurseQuotaBuilt();
 
             int revealedCursed = 0;
-            int exploredDungeons = 0;
+            int totalDungeons = 0;
             int cursedAlreadyCleansed = 0;
             Vector3 playerPos = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
             float nearestCursedMapDist = float.MaxValue;
@@ -1930,7 +1930,7 @@ namespace PelmeTec
 
                 if (IsEnterableDungeonLocationPrefab(prefabName))
                 {
-                    exploredDungeons++;
+                    totalDungeons++;
 
                     Vector2s wZone = kvp.Key;
                     string uniqueId = $"dg_z_{wZone.x}_{wZone.y}";
@@ -1962,7 +1962,7 @@ namespace PelmeTec
             }
 
             if (revealedCursed > 0)
-                statusMsg = $"Marked {revealedCursed} active Cursed Dungeons out of {exploredDungeons} total world dungeons (~10% per dungeon type; Cleansed: {cursedAlreadyCleansed}). Nearest: {nearestCursedName} at ({nearestCursedPos.x:F0}, {nearestCursedPos.z:F0}) — {nearestCursedMapDist:F0}m away!";
+                statusMsg = $"Marked {revealedCursed} active Cursed Dungeons out of {totalDungeons} total world dungeons (~10% per dungeon type; Cleansed: {cursedAlreadyCleansed}). Nearest: {nearestCursedName} at ({nearestCursedPos.x:F0}, {nearestCursedPos.z:F0}) — {nearestCursedMapDist:F0}m away!";
             else
                 statusMsg = "0 active Cursed Dungeons found (check CursedDungeonChance in config or run on server host).";
 
