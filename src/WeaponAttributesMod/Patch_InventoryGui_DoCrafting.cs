@@ -86,20 +86,20 @@ namespace WeaponAttributesMod
                     return false;
                 }
 
-                Inventory upgradeCaption = player.GetInventory();
+                Inventory inventory = player.GetInventory();
                 int requiredTrophies = WeaponAttributesPlugin.GetMobTrophyCountForLevel(targetLevel);
 
                 if (targetLevel <= 1)
                 {
                     ItemDataData bossKeyItem = null;
                     if (!string.IsNullOrEmpty(requiredBossPrefab))
-                        bossKeyItem = WeaponAttributesPlugin.FindInventoryItem(upgradeCaption, requiredBossPrefab);
+                        bossKeyItem = WeaponAttributesPlugin.FindInventoryItem(inventory, requiredBossPrefab);
 
-                    int baseTrophyCount = !string.IsNullOrEmpty(trophyPrefab) ? WeaponAttributesPlugin.CountInventoryItem(upgradeCaption, trophyPrefab) : 0;
+                    int baseTrophyCount = !string.IsNullOrEmpty(trophyPrefab) ? WeaponAttributesPlugin.CountInventoryItem(inventory, trophyPrefab) : 0;
                     // The elder accepts TrophyFrostTroll in place of its own trophy, so both are
                     // counted together.
                     if (string.Equals(bossKey, "elder", StringComparison.OrdinalIgnoreCase))
-                        baseTrophyCount += WeaponAttributesPlugin.CountInventoryItem(upgradeCaption, "TrophyFrostTroll");
+                        baseTrophyCount += WeaponAttributesPlugin.CountInventoryItem(inventory, "TrophyFrostTroll");
 
                     if (bossKeyItem == null || baseTrophyCount < 1)
                     {
@@ -109,14 +109,14 @@ namespace WeaponAttributesMod
 
                     // One boss item and one trophy are spent. The boss's own trophy is preferred,
                     // and the frost troll trophy is used only for the elder.
-                    upgradeCaption.RemoveItem(bossKeyItem, 1);
-                    if (!string.IsNullOrEmpty(trophyPrefab) && WeaponAttributesPlugin.CountInventoryItem(upgradeCaption, trophyPrefab) >= 1)
+                    inventory.RemoveItem(bossKeyItem, 1);
+                    if (!string.IsNullOrEmpty(trophyPrefab) && WeaponAttributesPlugin.CountInventoryItem(inventory, trophyPrefab) >= 1)
                     {
-                        WeaponAttributesPlugin.RemoveInventoryItem(upgradeCaption, trophyPrefab, 1);
+                        WeaponAttributesPlugin.RemoveInventoryItem(inventory, trophyPrefab, 1);
                     }
                     else if (string.Equals(bossKey, "elder", StringComparison.OrdinalIgnoreCase))
                     {
-                        WeaponAttributesPlugin.RemoveInventoryItem(upgradeCaption, "TrophyFrostTroll", 1);
+                        WeaponAttributesPlugin.RemoveInventoryItem(inventory, "TrophyFrostTroll", 1);
                     }
 
                     // Attributes stored on the boss item win. The static map is the fallback when
@@ -131,9 +131,9 @@ namespace WeaponAttributesMod
                 }
                 else
                 {
-                    int totalTrophyCount = !string.IsNullOrEmpty(trophyPrefab) ? WeaponAttributesPlugin.CountInventoryItem(upgradeCaption, trophyPrefab) : 0;
+                    int totalTrophyCount = !string.IsNullOrEmpty(trophyPrefab) ? WeaponAttributesPlugin.CountInventoryItem(inventory, trophyPrefab) : 0;
                     if (string.Equals(bossKey, "elder", StringComparison.OrdinalIgnoreCase))
-                        totalTrophyCount += WeaponAttributesPlugin.CountInventoryItem(upgradeCaption, "TrophyFrostTroll");
+                        totalTrophyCount += WeaponAttributesPlugin.CountInventoryItem(inventory, "TrophyFrostTroll");
 
                     if (totalTrophyCount < requiredTrophies)
                     {
@@ -147,13 +147,13 @@ namespace WeaponAttributesMod
                     int trophiesToRemove = requiredTrophies;
                     if (!string.IsNullOrEmpty(trophyPrefab))
                     {
-                        int removedPref = WeaponAttributesPlugin.RemoveInventoryItem(upgradeCaption, trophyPrefab, trophiesToRemove);
+                        int removedPref = WeaponAttributesPlugin.RemoveInventoryItem(inventory, trophyPrefab, trophiesToRemove);
                         trophiesToRemove -= removedPref;
                     }
 
                     if (trophiesToRemove > 0 && string.Equals(bossKey, "elder", StringComparison.OrdinalIgnoreCase))
                     {
-                        WeaponAttributesPlugin.RemoveInventoryItem(upgradeCaption, "TrophyFrostTroll", trophiesToRemove);
+                        WeaponAttributesPlugin.RemoveInventoryItem(inventory, "TrophyFrostTroll", trophiesToRemove);
                     }
 
                     string[] bossAttrs = null;
