@@ -2,7 +2,7 @@ using System;
 using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
-using ItemDataData = ItemDrop.ItemData;
+using ItemData = ItemDrop.ItemData;
 
 namespace WeaponAttributesMod
 {
@@ -16,7 +16,7 @@ namespace WeaponAttributesMod
         private static FieldInfo m_craftRecipeField = typeof(InventoryGui).GetField("m_craftRecipe", BindingFlags.Instance | BindingFlags.NonPublic);
         private static FieldInfo m_craftUpgradeItemField = typeof(InventoryGui).GetField("m_craftUpgradeItem", BindingFlags.Instance | BindingFlags.NonPublic);
         private static MethodInfo m_updateCraftingPanelMethod = typeof(InventoryGui).GetMethod("UpdateCraftingPanel", BindingFlags.Instance | BindingFlags.NonPublic);
-        private static System.Collections.Generic.List<ItemDataData> s_itemsBeforeCraft;
+        private static System.Collections.Generic.List<ItemData> s_itemsBeforeCraft;
 
         // Prefix: captura los datos ANTES de que DoCrafting consuma el item y destruya su m_customData
         public static bool Prefix(InventoryGui __instance, Player player)
@@ -31,7 +31,7 @@ namespace WeaponAttributesMod
 
             if (currentRecipe != null && SoulCauldronGuiHelper.IsCauldronRecipe(currentRecipe))
             {
-                ItemDataData cauldronItem = m_craftUpgradeItemField != null ? (ItemDataData)m_craftUpgradeItemField.GetValue(__instance) : null;
+                ItemData cauldronItem = m_craftUpgradeItemField != null ? (ItemData)m_craftUpgradeItemField.GetValue(__instance) : null;
                 SoulCauldronGuiHelper.ExecuteCauldronExtraction(player, currentRecipe, cauldronItem);
 
                 if (m_updateCraftingPanelMethod != null)
@@ -46,7 +46,7 @@ namespace WeaponAttributesMod
 
             if (currentRecipe != null && SacredIdolsSystem.IsCustomIdolRecipe(currentRecipe))
             {
-                ItemDataData customIdolItem = m_craftUpgradeItemField != null ? (ItemDataData)m_craftUpgradeItemField.GetValue(__instance) : null;
+                ItemData customIdolItem = m_craftUpgradeItemField != null ? (ItemData)m_craftUpgradeItemField.GetValue(__instance) : null;
                 // When idol crafting reports false, the recipe falls through to the later checks
                 // and possibly to vanilla crafting.
                 if (SacredIdolsSystem.ExecuteCustomIdolCrafting(__instance, player, currentRecipe, customIdolItem, m_updateCraftingPanelMethod))
@@ -57,7 +57,7 @@ namespace WeaponAttributesMod
 
             if (currentRecipe != null && Patch_InventoryGui_UpdateRecipeList.IsOurRecipe(currentRecipe))
             {
-                ItemDataData upgradedSourceItem = m_craftUpgradeItemField != null ? (ItemDataData)m_craftUpgradeItemField.GetValue(__instance) : null;
+                ItemData upgradedSourceItem = m_craftUpgradeItemField != null ? (ItemData)m_craftUpgradeItemField.GetValue(__instance) : null;
                 if (upgradedSourceItem == null)
                 {
                     // Without a selected weapon nothing is spent and vanilla crafting is still
@@ -91,7 +91,7 @@ namespace WeaponAttributesMod
 
                 if (targetLevel <= 1)
                 {
-                    ItemDataData bossKeyItem = null;
+                    ItemData bossKeyItem = null;
                     if (!string.IsNullOrEmpty(requiredBossPrefab))
                         bossKeyItem = WeaponAttributesPlugin.FindInventoryItem(inventory, requiredBossPrefab);
 
@@ -191,12 +191,12 @@ namespace WeaponAttributesMod
 
             // This is a normal upgrade of a weapon. Its enchant is saved here because the vanilla
             // craft replaces the item and its custom data is lost.
-            ItemDataData upgradeItem = m_craftUpgradeItemField != null ? (ItemDataData)m_craftUpgradeItemField.GetValue(__instance) : null;
+            ItemData upgradeItem = m_craftUpgradeItemField != null ? (ItemData)m_craftUpgradeItemField.GetValue(__instance) : null;
             if (upgradeItem != null && WeaponAttributesPlugin.IsWeapon(upgradeItem))
             {
                 WeaponAttributesPlugin.m_upgradingEnchant = WeaponAttributesPlugin.GetAttributeEnchantString(upgradeItem);
                 WeaponAttributesPlugin.m_upgradingBoss = WeaponAttributesPlugin.GetEnchantBossKey(upgradeItem);
-                s_itemsBeforeCraft = new System.Collections.Generic.List<ItemDataData>(player.GetInventory().GetAllItems());
+                s_itemsBeforeCraft = new System.Collections.Generic.List<ItemData>(player.GetInventory().GetAllItems());
                 int currentLevel = WeaponAttributesPlugin.GetEnchantLevel(upgradeItem);
                 if (currentLevel > 0)
                 {
