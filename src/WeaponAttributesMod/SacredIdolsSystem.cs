@@ -298,12 +298,12 @@ namespace WeaponAttributesMod
                 GameObject lightObj = new GameObject("CustomIdolAuraLight");
                 lightObj.transform.SetParent(newIdolPrefab.transform, false);
                 lightObj.transform.localPosition = new Vector3(0f, 0.22f, 0f);
-                Light lideMLight = lightObj.AddComponent<Light>();
-                lideMLight.type = LightType.Point;
-                lideMLight.color = isDestruction ? new Color(1f, 0.2f, 0.22f, 1f) : new Color(1f, 0.84f, 0.32f, 1f);
-                lideMLight.range = 1.8f;
-                lideMLight.intensity = 0.85f;
-                lideMLight.shadows = LightShadows.None;
+                Light auraLight = lightObj.AddComponent<Light>();
+                auraLight.type = LightType.Point;
+                auraLight.color = isDestruction ? new Color(1f, 0.2f, 0.22f, 1f) : new Color(1f, 0.84f, 0.32f, 1f);
+                auraLight.range = 1.8f;
+                auraLight.intensity = 0.85f;
+                auraLight.shadows = LightShadows.None;
             }
 
             Sprite coolIdolIconSprite = null;
