@@ -132,16 +132,16 @@ namespace WeaponAttributesMod
             
             if (SoulExtractionSystem.IsFilledSoulCrystal(__instance.m_itemData))
             {
-                string fillFilled = Localization.instance.Localize("$wa_item_soul_crystal_filled");
+                string genericFilledName = Localization.instance.Localize("$wa_item_soul_crystal_filled");
                 string bossKey = SoulExtractionSystem.GetFilledCrystalBossKey(__instance.m_itemData);
                 int level = SoulExtractionSystem.GetFilledCrystalLevel(__instance.m_itemData);
                 string customName = SoulExtractionSystem.GetFilledCrystalDisplayName(bossKey, level, true);
                 
                 // Only the localized generic filled-crystal name is swapped. If it does not appear
                 // in the hover text, the text is left unchanged.
-                if (!string.IsNullOrEmpty(__result) && !string.IsNullOrEmpty(fillFilled))
+                if (!string.IsNullOrEmpty(__result) && !string.IsNullOrEmpty(genericFilledName))
                 {
-                    __result = __result.Replace(fillFilled, customName);
+                    __result = __result.Replace(genericFilledName, customName);
                 }
             }
         }
