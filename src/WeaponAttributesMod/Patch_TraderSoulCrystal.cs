@@ -310,9 +310,9 @@ namespace WeaponAttributesMod
                     float baseSz = s_recipeListBaseSizeField != null ? (float)s_recipeListBaseSizeField.GetValue(gui) : 0f;
                     // The height is the larger of the base size and rows times spacing. For
                     // example, 12 rows at 30 units give 360, which beats a base of 300.
-                    float count = availListFinal.Count * gui.m_recipeListSpace;
-                    float fin2 = Mathf.Max(baseSz, count);
-                    gui.m_recipeListRoot.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, fin2);
+                    float rowsHeight = availListFinal.Count * gui.m_recipeListSpace;
+                    float listSize = Mathf.Max(baseSz, rowsHeight);
+                    gui.m_recipeListRoot.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, listSize);
                 }
             }
         }
