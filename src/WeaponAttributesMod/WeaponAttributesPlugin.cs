@@ -719,7 +719,7 @@ namespace WeaponAttributesMod
             // This is true for any two-handed item type. The polearm skill returns 0.95 before the
             // flag is read, so below it the flag separates two-handed swords, axes and clubs from
             // one-handed ones.
-            bool isPolearm = (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon || item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft);
+            bool isTwoHanded = (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon || item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft);
 
             // Knives / Unarmed
             if (skillType == Skills.SkillType.Knives || skillType == Skills.SkillType.Unarmed) return 0.75f;
@@ -734,13 +734,13 @@ namespace WeaponAttributesMod
             if (skillType == Skills.SkillType.Polearms) return 0.95f;
 
             // Two-handed swords and axes
-            if (isPolearm)
+            if (isTwoHanded)
             {
                 if (skillType == Skills.SkillType.Swords || skillType == Skills.SkillType.Axes) return 1.25f;
             }
 
             // Two-handed clubs
-            if (isPolearm && skillType == Skills.SkillType.Clubs) return 1.20f;
+            if (isTwoHanded && skillType == Skills.SkillType.Clubs) return 1.20f;
 
             // Elemental / Blood magic
             if (skillType == Skills.SkillType.ElementalMagic || skillType == Skills.SkillType.BloodMagic) return 0.90f;
