@@ -833,12 +833,12 @@ namespace WeaponAttributesMod
                     if (isYagluth)
                     {
                         // Vertical cooling Lava -> Plasma -> Purple gradient!
-                        float fy = x / 63f; // horizontal progress for lava readout
+                        float widthFactor = x / 63f; // horizontal progress for lava readout
                         float heightFactor = y / 63f; // vertical progress (0 = bottom, 1 = tip)
                         // Mixes the inverted height (weight 0.48) with x (weight 0.62) and clamps
                         // to 0–1. Example: x = 63, y = 0 gives 1.1, clamped to 1, so brightCore. x
                         // = 0, y = 63 gives 0, so dkLava.
-                        float gradientFactor = Mathf.Clamp01((1f - heightFactor) * 0.48f + fy * 0.62f);
+                        float gradientFactor = Mathf.Clamp01((1f - heightFactor) * 0.48f + widthFactor * 0.62f);
 
                         Color dkLava = new Color(0.24f, 0.015f, 0.06f, 1f);
                         Color purplePlasma = new Color(0.42f, 0.06f, 0.68f, 1f);
