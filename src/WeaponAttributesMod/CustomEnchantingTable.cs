@@ -1222,11 +1222,11 @@ namespace WeaponAttributesMod
                                         m.uv = uvs;
                                         // Empty secondary UVs and uniform opaque black vertex colours
                                         Vector2[] pureUv2 = new Vector2[vCount];
-                                        Color32[] whiteColors = new Color32[vCount];
-                                        Color32 clearColor = new Color32(0, 0, 0, 255);
-                                        for (int c = 0; c < vCount; c++) whiteColors[c] = clearColor;
+                                        Color32[] blackColors = new Color32[vCount];
+                                        Color32 opaqueBlack = new Color32(0, 0, 0, 255);
+                                        for (int c = 0; c < vCount; c++) blackColors[c] = opaqueBlack;
                                         m.uv2 = pureUv2;
-                                        m.colors32 = whiteColors;
+                                        m.colors32 = blackColors;
                                         m.triangles = tris;
                                         // Runs after triangles are set. Tangents are derived from
                                         // the positions, normals, UVs and triangles assigned
