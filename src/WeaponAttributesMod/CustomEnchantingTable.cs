@@ -1023,25 +1023,25 @@ namespace WeaponAttributesMod
                                         Vector3 bonemassCenter = new Vector3(0f, 0.885f, 0f);
                                         Vector3 moderCenter = new Vector3(0f, 0.5f, 0f);
                                         Vector3 yagluthCenter = new Vector3(0f, 0.46f, 0f);
-                                        Vector3 ladlePivot = Vector3.zero;
+                                        Vector3 partPivot = Vector3.zero;
                                         // Animated parts are re-centred on a pivot so their
                                         // animators rotate and scale around it rather than the
                                         // model origin. The part is then placed back at that
                                         // pivot, so its world position is unchanged. Example: an
                                         // Elder orb vertex at (0.1, 0.9, 0) becomes (0.1, 0.02,
                                         // 0), and the part sits at (0, 0.88, 0).
-                                        if (isElderOrb) ladlePivot = elderCenter;
-                                        else if (isBonemass) ladlePivot = bonemassCenter;
-                                        else if (isModer) ladlePivot = moderCenter;
-                                        else if (isYagluth) ladlePivot = yagluthCenter;
-                                        else if (isLadle) ladlePivot = pivotPos;
-                                        else if (isBrew) ladlePivot = bowlBasePos;
+                                        if (isElderOrb) partPivot = elderCenter;
+                                        else if (isBonemass) partPivot = bonemassCenter;
+                                        else if (isModer) partPivot = moderCenter;
+                                        else if (isYagluth) partPivot = yagluthCenter;
+                                        else if (isLadle) partPivot = pivotPos;
+                                        else if (isBrew) partPivot = bowlBasePos;
                                         for (int v = 0; v < vCount; v++)
                                         {
                                             Vector3 pt = new Vector3(br.ReadSingle(), br.ReadSingle(), br.ReadSingle());
                                             // A zero pivot means no shift, which is also what
                                             // subtracting zero would give.
-                                            verts[v] = ladlePivot != Vector3.zero ? (pt - ladlePivot) : pt;
+                                            verts[v] = partPivot != Vector3.zero ? (pt - partPivot) : pt;
                                         }
                                         for (int n = 0; n < vCount; n++) norms[n] = new Vector3(br.ReadSingle(), br.ReadSingle(), br.ReadSingle());
                                         for (int u = 0; u < vCount; u++) uvs[u] = new Vector2(br.ReadSingle(), br.ReadSingle());
