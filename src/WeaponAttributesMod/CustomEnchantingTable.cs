@@ -329,11 +329,11 @@ namespace WeaponAttributesMod
                 modelRoot.transform.localScale = Vector3.one;
 
                 // Child collider container stays on the model root so native build highlight shows the custom mesh box
-                BoxCollider heart = modelRoot.AddComponent<BoxCollider>();
+                BoxCollider modelCol = modelRoot.AddComponent<BoxCollider>();
                 // Centering at half the height puts the box's base on the ground. Example: height
                 // 1.35 gives a centre at y = 0.675.
-                heart.center = new Vector3(0f, colliderSize.y * 0.5f, 0f);
-                heart.size = colliderSize;
+                modelCol.center = new Vector3(0f, colliderSize.y * 0.5f, 0f);
+                modelCol.size = colliderSize;
 
                 // Add top-level clickable/highlight collider on prefab root of exactly the same dimensions
                 BoxCollider rootCol = prefab.GetComponent<BoxCollider>();
