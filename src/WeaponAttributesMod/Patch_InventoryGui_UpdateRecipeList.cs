@@ -124,7 +124,7 @@ namespace WeaponAttributesMod
             {
                 enchantHex = "#D87A38";
             }
-            string stageClass = canCraft ? enchantHex : "#787878";
+            string labelColorHex = canCraft ? enchantHex : "#787878";
             Color disabledColor = new Color(0.5f, 0.5f, 0.5f, 0.9f);
 
             Transform iconTransform = newest.Find("icon");
@@ -150,11 +150,11 @@ namespace WeaponAttributesMod
                     if (targetLevel <= 1)
                     {
                         string shortLabel = GetShortBossLabel(bossKey);
-                        nameText.text = $"{displayBase} <color={stageClass}>[{shortLabel}]</color>";
+                        nameText.text = $"{displayBase} <color={labelColorHex}>[{shortLabel}]</color>";
                     }
                     else
                     {
-                        nameText.text = $"{displayBase} <color={stageClass}>(+{targetLevel})</color>";
+                        nameText.text = $"{displayBase} <color={labelColorHex}>(+{targetLevel})</color>";
                     }
                 }
             }
