@@ -203,8 +203,8 @@ namespace WeaponAttributesMod
                             boldNameRect.sizeDelta = boldNameRect.sizeDelta - new Vector2(4f, 0f);
                         }
 
-                        string pluginColorHex = canCraft ? bossColorHex : "#787878";
-                        qText.text = $"{weapon.m_quality}<color={pluginColorHex}>+{currentEnchantLevel}</color>";
+                        string levelColorHex = canCraft ? bossColorHex : "#787878";
+                        qText.text = $"{weapon.m_quality}<color={levelColorHex}>+{currentEnchantLevel}</color>";
                     }
                     else
                     {
