@@ -196,11 +196,11 @@ namespace WeaponAttributesMod
                                 qualityTransform.localPosition.z);
                         }
 
-                        RectTransform boldNameRect = nameTransform as RectTransform;
-                        if (boldNameRect != null)
+                        RectTransform nameRect = nameTransform as RectTransform;
+                        if (nameRect != null)
                         {
-                            boldNameRect.anchoredPosition = boldNameRect.anchoredPosition + new Vector2(4f, 0f);
-                            boldNameRect.sizeDelta = boldNameRect.sizeDelta - new Vector2(4f, 0f);
+                            nameRect.anchoredPosition = nameRect.anchoredPosition + new Vector2(4f, 0f);
+                            nameRect.sizeDelta = nameRect.sizeDelta - new Vector2(4f, 0f);
                         }
 
                         string levelColorHex = canCraft ? bossColorHex : "#787878";
