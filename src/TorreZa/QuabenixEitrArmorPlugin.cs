@@ -590,9 +590,9 @@ namespace TorreZa
                 else if (isGolden)
                 {
                     // Example: H 0.12, S 0.50, V 0.80 maps to H 0.062, S 0.41, V 0.768.
-                    Color silverCyan = Color.HSVToRGB(0.062f, Mathf.Clamp01(sOld * 0.82f), Mathf.Clamp01(vOld * 0.96f));
-                    silverCyan.a = c.a;
-                    return silverCyan;
+                    Color goldenCol = Color.HSVToRGB(0.062f, Mathf.Clamp01(sOld * 0.82f), Mathf.Clamp01(vOld * 0.96f));
+                    goldenCol.a = c.a;
+                    return goldenCol;
                 }
                 else
                 {
