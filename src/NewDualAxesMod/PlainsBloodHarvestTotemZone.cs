@@ -98,7 +98,7 @@ namespace NewDualAxesMod
             m_owner = owner;
 
             // Sorcerer ultB (Blood of the Witness): longer duration and wider reach.
-            if (owner is Player sorcUltBTotem && PelroNix.RPClassEvolutionManager.HasSorcererNode(sorcUltBTotem, "ultB"))
+            if (owner is Player ownerPlayer && PelroNix.RPClassEvolutionManager.HasSorcererNode(ownerPlayer, "ultB"))
             {
                 // With the default 15s this gives 20.25s, and the radius goes from 12 to 16.2
                 // (also ×1.35). The multiplier is applied before the 1s floor.
