@@ -130,7 +130,7 @@ namespace WeaponAttributesMod
                 // Build custom Blender-converted 3D mesh model hierarchy
                 BuildCustomBlenderModel(prefab, cachedBaseShader, pieceLayerTarget);
 
-                // Step 4: Configure Custom Workbench Build Menu Piece via Jotunn
+                // Configure Custom Workbench Build Menu Piece via Jotunn
                 var config = new PieceConfig();
                 config.PieceTable = "Hammer"; // Hardcoded game key string for native Piece Table
                 config.Category = "Crafting";
